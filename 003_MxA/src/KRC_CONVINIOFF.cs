@@ -1,0 +1,68 @@
+namespace MxA
+{
+    /// <summary>
+    /// Cyclic block that sends command 40 for one conveyor; it has no ACTIVE output.
+    /// </summary>
+    public class KRC_CONVINIOFF
+    {
+        public bool BUSY { get; private set; }
+
+        public bool DONE { get; private set; }
+
+        public bool ABORTED { get; private set; }
+
+        public bool ERROR { get; private set; }
+
+        public int ERRORID { get; private set; }
+
+        public short AXISGROUPIDX;
+
+        public bool EXECUTECMD;
+
+        public short CONVEYORNUMBER;
+
+        public short BUFFERMODE;
+
+        public void OnCycle()
+        {
+            // Only indexes 1 to 5 are valid; others give error 506.
+            if ((AXISGROUPIDX < 1) || (AXISGROUPIDX > 5))
+            {
+                ERRORID = 0x1FA;//506;
+                ERROR = true;
+            }
+            else
+            {
+                ERRORID = 0;
+                ERROR = false;
+
+                MXA_EXECUTECOMMAND_1.AXISGROUPIDX = AXISGROUPIDX;
+                MXA_EXECUTECOMMAND_1.EXECUTE = EXECUTECMD;
+                MXA_EXECUTECOMMAND_1.CMDID = 40;
+                MXA_EXECUTECOMMAND_1.BUFFERMODE = BUFFERMODE;
+                MXA_EXECUTECOMMAND_1.COMMANDSIZE = 1;
+
+                MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = true;
+                MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = true;
+                MXA_EXECUTECOMMAND_1.IGNOREINIT = false;
+
+                MXA_EXECUTECOMMAND_1.OnCycle();
+
+                // The conveyor number goes into integer slot 1, but only in the cycle the command
+                // block asks for parameters.
+                if (MXA_EXECUTECOMMAND_1.WRITECMDPAR)
+                {
+                    GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].COMMAND.CMDPARINT[1] = GLOBAL.INT_TO_DINT(CONVEYORNUMBER);
+                }
+
+                BUSY = MXA_EXECUTECOMMAND_1.BUSY;
+                DONE = MXA_EXECUTECOMMAND_1.DONE;
+                ABORTED = MXA_EXECUTECOMMAND_1.ABORTED;
+                ERRORID = MXA_EXECUTECOMMAND_1.ERRORID;
+                ERROR = ERRORID != 0;
+            }
+        }
+
+        private MXA_EXECUTECOMMAND MXA_EXECUTECOMMAND_1 = new MXA_EXECUTECOMMAND();
+    }
+}

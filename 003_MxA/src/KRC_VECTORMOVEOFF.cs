@@ -1,0 +1,50 @@
+namespace MxA
+{
+  /// <summary>
+  /// Switches vector monitoring off with command 45; it can run directly or be queued according to
+  /// BUFFERMODE.
+  /// </summary>
+  public class KRC_VECTORMOVEOFF
+  {
+    public short AXISGROUPIDX;
+    public bool EXECUTECMD;
+    public short BUFFERMODE;
+    private MXA_EXECUTECOMMAND MXA_EXECUTECOMMAND_1 = new MXA_EXECUTECOMMAND();
+    public bool BUSY { get; private set; }
+    public bool DONE { get; private set; }
+    public bool ABORTED { get; private set; }
+    public bool ERROR { get; private set; }
+    public int ERRORID { get; private set; }
+    public int ORDERID { get; private set; }
+
+    public void OnCycle()
+    {
+      ORDERID = 0;
+      ERRORID = 0;
+
+      if ( ( AXISGROUPIDX < 1 ) | ( AXISGROUPIDX > 5 ) )
+      {
+        ERRORID = 506;
+        ERROR = true;
+        return;
+      }
+
+      MXA_EXECUTECOMMAND_1.AXISGROUPIDX = AXISGROUPIDX;
+      MXA_EXECUTECOMMAND_1.EXECUTE = EXECUTECMD;
+      MXA_EXECUTECOMMAND_1.CMDID = 45;
+      MXA_EXECUTECOMMAND_1.BUFFERMODE = BUFFERMODE;
+      MXA_EXECUTECOMMAND_1.COMMANDSIZE = 1;
+      MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = true;
+      MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = true;
+      MXA_EXECUTECOMMAND_1.IGNOREINIT = false;
+      MXA_EXECUTECOMMAND_1.OnCycle();
+
+      BUSY = MXA_EXECUTECOMMAND_1.BUSY;
+      DONE = MXA_EXECUTECOMMAND_1.DONE;
+      ABORTED = MXA_EXECUTECOMMAND_1.ABORTED;
+      ERRORID = MXA_EXECUTECOMMAND_1.ERRORID;
+		ERROR =  ERRORID != 0;
+      ORDERID = MXA_EXECUTECOMMAND_1.ORDERID;
+    }
+  }
+}

@@ -1,0 +1,113 @@
+using System;
+using MxA;
+
+namespace MxA
+{
+  /// <summary>
+  /// Drives an absolute linear move through MC_MOVE, once per cycle.
+  /// </summary>
+  public class MC_MOVELINEARABSOLUTE
+  {
+    public Int16 AXISGROUPIDX; // required
+    public bool EXECUTE; // required
+
+    public float VELOCITY; // required
+    public float ACCELERATION; // required
+
+    public Int16 ORITYPE; // required
+    public Int16 QUEUEMODE; // required
+
+    // Specifies the ending point for the robots motion.
+    // The position data type consists of X, Y, Z, A, B, and C.
+    // The X, Y, and Z values are expressed in mm.
+    public E6POS _POSITION = new E6POS();
+    public E6POS POSITION { get { return _POSITION; } set { _POSITION.CopyFrom(value); } }
+
+
+    public COORDSYS _COORDINATESYSTEM = new COORDSYS();
+    public COORDSYS COORDINATESYSTEM { get { return _COORDINATESYSTEM; } set { _COORDINATESYSTEM.CopyFrom(value); } }
+
+    public APO _APPROXIMATE = new APO();
+    public APO APPROXIMATE { get { return _APPROXIMATE; } set { _APPROXIMATE.CopyFrom(value); } }
+
+    public bool COMACPT { get; private set; } // a new job was accepted; Delayed edge
+    public bool COMBUSY { get; private set; } // job in command processing is currently processing command;
+    public bool BUSY { get; private set; } // Rough PLC cycle
+    public bool ACTIVE { get; private set; } // job is executing motion actions on control
+    public bool DONE { get; private set; } // job is done successfully
+    public bool COMMANDABORTED { get; private set; } // job command has been aborted
+    public bool ERROR { get; private set; }
+    public Int32 ERRORID { get; private set; }
+    public Int32 ORDERID { get; private set; }
+
+    /// <summary>
+    /// Persistent so MC_MOVE keeps its job state between cycles.
+    /// </summary>
+    MC_MOVE MC_MOVE_1 = new MC_MOVE();
+
+    E6POS _M_CIRCHP = new E6POS();
+    private E6POS M_CIRCHP { get { return _M_CIRCHP; } set { _M_CIRCHP.CopyFrom(value); } }
+    E6AXIS _M_AXISPOSITION = new E6AXIS();
+    private E6AXIS M_AXISPOSITION { get { return _M_AXISPOSITION; } set { _M_AXISPOSITION.CopyFrom(value); } }
+
+    public void OnCycle()
+    {
+      this.ORDERID = 0;
+
+      // Groups outside 1 to 5 give error 506, and MC_MOVE does not run that cycle.
+      if(this.AXISGROUPIDX < 1 || this.AXISGROUPIDX > 5)
+      {
+        this.ERRORID = 506;
+        this.ERROR = true;
+        return;
+      }
+
+      MC_MOVE_1.AXISGROUPIDX = this.AXISGROUPIDX;
+      MC_MOVE_1.CMDID = 1;
+      MC_MOVE_1.EXECUTE = this.EXECUTE;
+      // Move type 2 is the absolute linear move; the circle inputs are zeroed while ORITYPE is
+      // passed through.
+      MC_MOVE_1.MOVETYPE = 2;
+      MC_MOVE_1.POSITION = this.POSITION;
+      MC_MOVE_1.AXISPOSITION = M_AXISPOSITION;
+      MC_MOVE_1.CIRCHP = M_CIRCHP;
+      // Linear moves feed the ABSOLUTE velocity and acceleration inputs.
+      MC_MOVE_1.ABSOLUTEVELOCITY = this.VELOCITY;
+      MC_MOVE_1.ABSOLUTEACCELERATION = this.ACCELERATION;
+      MC_MOVE_1.COORDINATESYSTEM = this.COORDINATESYSTEM;
+      MC_MOVE_1.ORITYPE = this.ORITYPE;
+      MC_MOVE_1.CIRCTYPE = 0;
+      MC_MOVE_1.CIRCANGLE = 0;
+      MC_MOVE_1.APPROXIMATE = this.APPROXIMATE;
+      // All components, S and T included, are marked valid for the absolute target.
+      MC_MOVE_1.POSVALIDX = true;
+      MC_MOVE_1.POSVALIDY = true;
+      MC_MOVE_1.POSVALIDZ = true;
+      MC_MOVE_1.POSVALIDA = true;
+      MC_MOVE_1.POSVALIDB = true;
+      MC_MOVE_1.POSVALIDC = true;
+      MC_MOVE_1.POSVALIDE1 = true;
+      MC_MOVE_1.POSVALIDE2 = true;
+      MC_MOVE_1.POSVALIDE3 = true;
+      MC_MOVE_1.POSVALIDE4 = true;
+      MC_MOVE_1.POSVALIDE5 = true;
+      MC_MOVE_1.POSVALIDE6 = true;
+      MC_MOVE_1.POSVALIDS = true;
+      MC_MOVE_1.POSVALIDT = true;
+      MC_MOVE_1.QUEUEMODE = this.QUEUEMODE;
+
+      MC_MOVE_1.OnCycle();
+
+      this.COMACPT = MC_MOVE_1.COMACPT;
+      this.COMBUSY = MC_MOVE_1.COMBUSY;
+      this.BUSY = MC_MOVE_1.BUSY;
+      this.ACTIVE = MC_MOVE_1.ACTIVE;
+      this.DONE = MC_MOVE_1.DONE;
+      this.COMMANDABORTED = MC_MOVE_1.COMMANDABORTED;
+      this.ERRORID = MC_MOVE_1.ERRORID;
+      // ERROR follows ERRORID, so the two never disagree after a full cycle.
+      this.ERROR = (this.ERRORID != 0);
+      this.ORDERID = MC_MOVE_1.ORDERID;
+    }
+  }
+}

@@ -1,0 +1,22 @@
+namespace ZENTANOR.Library.Drivers.LANDALIA.DeviceManager;
+
+public enum IiqkaAuthMode
+{
+    Auto,
+    Kratos,
+    Basic
+}
+
+public enum IiqkaUploadPhase
+{
+    Idle,
+    Connecting,
+    Authenticating,
+    ResolvingInstance,
+    WaitingForSpoc,
+    CreatingDirectory,
+    Uploading,
+    Verifying,
+    Analyzing,
+    Done
+}

@@ -1,0 +1,100 @@
+namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA.Classes
+{
+    /// <summary>
+    /// Wraps KRC_MOVEAXISABSOLUTE, the block behind axis-space moves. Status properties read
+    /// straight through to cmd, so they are only as current as the last OnCycle.
+    /// </summary>
+    public class AXIS : IMXACommand
+    {
+        public bool BUSY
+        {
+            get
+            {
+                bool cmponentvalue = cmd.BUSY;
+                return cmponentvalue;
+            }
+        }
+
+        /// <summary>
+        /// Nullable to match output commands, which return null. A motion block always gives a
+        /// value.
+        /// </summary>
+        public bool? ACTIVE
+        {
+            get
+            {
+                bool componentvalue = cmd.ACTIVE;
+                return componentvalue;
+            }
+        }
+
+        public bool DONE
+        {
+            get
+            {
+                bool componentvalue = cmd.DONE;
+                return componentvalue;
+            }
+        }
+
+        public bool ABORTED
+        {
+            get
+            {
+                bool componentvalue = cmd.ABORTED;
+                return componentvalue;
+            }
+        }
+
+        public bool ERROR
+        {
+            get
+            {
+                bool componentvalue = cmd.ERROR;
+                return componentvalue;
+            }
+        }
+
+        public int ERRORID
+        {
+            get
+            {
+                int componentvalue = cmd.ERRORID;
+                return componentvalue;
+            }
+        }
+
+        public short AXISGROUPIDX
+        {
+            get { short cmponentvalue = cmd.AXISGROUPIDX; return cmponentvalue; }
+            set { cmd.AXISGROUPIDX = value; }
+        }
+
+        public short BUFFERMODE
+        {
+            get { short cmponentvalue = cmd.BUFFERMODE; return cmponentvalue; }
+            set { cmd.BUFFERMODE = value; }
+        }
+
+        public bool EXECUTECMD
+        {
+            get { bool cmponentvalue = cmd.EXECUTECMD; return cmponentvalue; }
+            set { cmd.EXECUTECMD = value; }
+        }
+
+        /// <summary>
+        /// Sequence number of the driver task this order belongs to.
+        /// </summary>
+        public int TaskSequence { get; set; }
+
+        /// <summary>
+        /// Each call advances the block's state machine, and inputs set on cmd are only latched
+        /// here.
+        /// </summary>
+        public void OnCycle() { cmd.OnCycle(); }
+        /// <summary>
+        /// Public so axis targets and velocity can be set on the block directly.
+        /// </summary>
+        public MxA.KRC_MOVEAXISABSOLUTE cmd = new MxA.KRC_MOVEAXISABSOLUTE();
+    }
+}

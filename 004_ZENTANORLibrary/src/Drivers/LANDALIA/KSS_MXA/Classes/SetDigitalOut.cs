@@ -1,0 +1,90 @@
+namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA.Classes
+{
+    /// <summary>
+    /// Wraps KRC_WRITEDIGITALOUTPUT. Its status reads straight through to cmd after each OnCycle.
+    /// </summary>
+    public class SetDigitalOut : IMXACommand
+    {
+        public bool BUSY
+        {
+            get
+            {
+                bool cmponentvalue = cmd.BUSY;
+                return cmponentvalue;
+            }
+        }
+
+        /// <summary>
+        /// This block has no ACTIVE output, so callers must treat null as unknown, not as inactive.
+        /// </summary>
+        public bool? ACTIVE
+        {
+            get
+            {
+                return null;
+            }
+        }
+
+        public bool DONE
+        {
+            get
+            {
+                bool componentvalue = cmd.DONE;
+                return componentvalue;
+            }
+        }
+
+        public bool ABORTED
+        {
+            get
+            {
+                bool componentvalue = cmd.ABORTED;
+                return componentvalue;
+            }
+        }
+
+        public bool ERROR
+        {
+            get
+            {
+                bool componentvalue = cmd.ERROR;
+                return componentvalue;
+            }
+        }
+
+        public int ERRORID
+        {
+            get
+            {
+                int componentvalue = cmd.ERRORID;
+                return componentvalue;
+            }
+        }
+
+        public short AXISGROUPIDX
+        { get { short cmponentvalue = cmd.AXISGROUPIDX; return cmponentvalue; } set { cmd.AXISGROUPIDX = value; }
+          }
+
+        public short BUFFERMODE
+        { get { short cmponentvalue = cmd.BUFFERMODE; return cmponentvalue; } set { cmd.BUFFERMODE = value; }
+        }
+
+        public bool EXECUTECMD
+        { get { bool cmponentvalue = cmd.EXECUTECMD; return cmponentvalue; } set { cmd.EXECUTECMD = value; }
+        }
+
+        /// <summary>
+        /// Sequence number of the driver task this order belongs to.
+        /// </summary>
+        public int TaskSequence { get; set; }
+
+        /// <summary>
+        /// Each call advances the block's state machine, and EXECUTECMD changes take effect here.
+        /// </summary>
+        public void OnCycle() { cmd.OnCycle(); }
+        /// <summary>
+        /// Public so the output number and value can be set on the block directly.
+        /// </summary>
+        public MxA.KRC_WRITEDIGITALOUTPUT cmd = new MxA.KRC_WRITEDIGITALOUTPUT();
+    }
+}

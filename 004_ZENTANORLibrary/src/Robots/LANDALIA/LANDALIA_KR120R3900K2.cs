@@ -1,0 +1,89 @@
+using ZENTANOR.Core.Geometry;
+using ZENTANOR.Core.Classes;
+using ZENTANOR.Core.Primitives.Enums;
+using ZENTANOR.Library.Solvers.LANDALIA;
+using System.Numerics;
+using ZENTANOR.Core.Interfaces;
+using ZENTANOR.Core.Data;
+
+namespace ZENTANOR.Library.Robots.LANDALIA
+{
+  /// <summary>
+  /// Represents a LANDALIA KR120 R3900K 2 robot.
+  /// </summary>
+  public class LANDALIA_KR120R3900K2 : IRobotProperties
+  {
+    public string Name { get; set; } = string.Empty;
+    public string ShortName { get; set; } = string.Empty;
+    public string Instance { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Fills every catalogue value for this arm; each joint array has six entries, index 0 to 5 for
+    /// joints 1 to 6.
+    /// </summary>
+    public LANDALIA_KR120R3900K2()
+    {
+      Name = "LANDALIA Quantec-2 KR120 R3900K-2";
+      ShortName = "KR120 R3900K-2";
+      Instance = "LANDALIA.LANDALIA_KR120R3900K2";
+      KinematicsSolver = new LANDALIA_6DOF();
+      // Joint centre positions with the arm in its zero pose. Example: joint 2 to joint 3 is 1900
+      // - 550 = 1350 up, and joint 3 to joint 5 is 2550 - 730 = 1820 along X.
+      AxisCenter =
+      [
+        new(0, 0, 0),
+        new(730, 0, 550),
+        new(730, 0, 1900),
+        new(730, 0, 2015),
+        new(2550, 0, 2015),
+        new(2765, 0, 2015),
+      ];
+      AxisDirection =
+      [
+        new(0, 0, 1),
+        new(0, -1, 0),
+        new(0, -1, 0),
+        new(-1, 0, 0),
+        new(0, -1, 0),
+        new(1, 0, 0),
+      ];
+      // Speed, minimum and maximum follow the same joint order as AxisCenter, and each minimum
+      // stays below its maximum.
+      AxisSpeed = [105, 101, 110, 190, 180, 260];
+      AxisRangeMin = [-185, -120, -120, -350, -125, -350];
+      AxisRangeMax = [185, 70, 168, 350, 125, 350];
+      RootCS = Matrix4x4.Identity;
+      // Must come after AxisCenter, because the flange origin is read from the joint 6 centre.
+      FlangeCS = new CoordinateSystem(AxisCenter[5], new(0, 0, -1), new(0, 1, 0));
+      Geometry = Resources.LANDALIA_KR120R3900K2.FromBrotliJson<PolyMesh[]>();
+      ToolDictionary = new() { { "0", new Tool() } };
+      InitialBase = new Base();
+      Data = new MetaData();
+      CollisionGeometry = [];
+      RedundancyIndex = 0;
+    }
+
+    public IKinematicSolver KinematicsSolver { get; set; }
+    public AxisName[] AxisMap { get; set; }
+    public Vector3[] AxisCenter { get; set; }
+    public Vector3[] AxisDirection { get; set; }
+    public Matrix4x4 RootCS { get; set; }
+    public Matrix4x4 FlangeCS { get; set; }
+    public float[] AxisSpeed { get; set; }
+    public float[] AxisRangeMin { get; set; }
+    public float[] AxisRangeMax { get; set; }
+    public PolyMesh[] Geometry { get; set; }
+    public PolyMesh[] CollisionGeometry { get; set; }
+    public ExternalAxis[] ExternalAxes { get; set; }
+    public Dictionary<string, Tool> ToolDictionary { get; set; }
+    public Base InitialBase { get; set; }
+    public MetaData Data { get; set; }
+    public PolyMesh CellGeometry { get; set; }
+    public int RedundancyIndex { get; set; }
+    /// <summary>
+    /// Keep equal to Name set in the constructor.
+    /// </summary>
+    public static string StaticName { get; } = "LANDALIA Quantec-2 KR120 R3900K-2";
+    public static string StaticShortName { get; } = "KR120 R3900K-2";
+  }
+}

@@ -1,0 +1,83 @@
+using Grasshopper.Kernel;
+using ZENTANOR.GH.Params;
+using ZENTANOR.Library.Robots.UR;
+using System;
+using System.Drawing;
+
+namespace ZENTANOR.GH.Components.Robots
+{
+    /// <summary>
+    /// Grasshopper component that outputs a ready-made UR_20 robot definition. It has no inputs and
+    /// appears under Other Robots.
+    /// </summary>
+    public class UR_20 : GH_Component
+    {
+        private Core.Interfaces.IRobotProperties robot = null;
+
+        public UR_20()
+          : base("Robot", "ROBOT", "Robot definition.", "ZENTANOR Preview", "04 | Other Robots")
+        {
+
+            // The base constructor has already registered the output under the generic "Robot"
+            // names, so both the component and its output are renamed here. The field is always
+            // null at this point, so this block always runs.
+            if (this.robot == null)
+            {
+                this.Name = ZENTANOR.Library.Robots.UR.UR_20.StaticName;
+                this.NickName = ZENTANOR.Library.Robots.UR.UR_20.StaticShortName;
+                this.Description = "Robot definition of " + ZENTANOR.Library.Robots.UR.UR_20.StaticName;
+                this.Params.Output[0].Name = ZENTANOR.Library.Robots.UR.UR_20.StaticName;
+                this.Params.Output[0].NickName = ZENTANOR.Library.Robots.UR.UR_20.StaticShortName;
+                this.Params.Output[0].Description = "Robot definition of " + ZENTANOR.Library.Robots.UR.UR_20.StaticName;
+            }
+
+        }
+        protected override void RegisterInputParams(GH_InputParamManager pManager)
+        {
+        }
+
+        protected override void RegisterOutputParams(GH_OutputParamManager pManager)
+        {
+            pManager.AddParameter(new RobotParam(), this.Name, this.NickName, this.Description, GH_ParamAccess.item);
+        }
+
+        /// <summary>
+        /// Builds the robot and renames only the component, not the output parameter.
+        /// </summary>
+        private void InitializeRobot()
+        {
+            robot = new ZENTANOR.Library.Robots.UR.UR_20();
+            this.Name = robot.Name;
+            this.NickName = robot.ShortName;
+            this.Description = "Robot definition of " + robot.Name;
+        }
+
+        protected override void SolveInstance(IGH_DataAccess DA)
+        {
+            // The robot model is built once and cached in the field. It is rebuilt only if it is
+            // missing or has no geometry.
+            if (this.robot == null || this.robot.Geometry == null || this.robot.Geometry.Length == 0)
+            {
+                robot = new ZENTANOR.Library.Robots.UR.UR_20();
+            }
+            // The same cached properties object is wrapped in a new Robot on every solution.
+            DA.SetData(0, new Robot(this.robot));
+        }
+
+        public override GH_Exposure Exposure => GH_Exposure.quinary;
+
+        protected override System.Drawing.Bitmap Icon
+        {
+            get
+            {
+                return Properties.Resources.UR20_24px;
+            }
+        }
+
+        /// <summary>
+        /// Gets the unique ID for this component. Do not change this ID after release.
+        /// </summary>
+        public override Guid ComponentGuid
+        { get { return new Guid("{6e54345d-b38a-4d74-8312-42565159a581}"); } }
+    }
+}
