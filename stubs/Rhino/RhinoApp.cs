@@ -1,0 +1,83 @@
+// Stand-in for Rhino's RhinoApp (RhinoCommon): the version, the command line, and the UI thread's work queue.
+// Rhino itself can't run here. The program that plays the host (GH_Document's solve loop in stubs/Grasshopper)
+// is the UI thread: it drains the queue with RunUiQueue and waits for work with WaitForUiWork.
+using System.Collections.Concurrent;
+
+namespace Rhino
+{
+    public static class RhinoApp
+    {
+        private static readonly ConcurrentQueue<(Delegate Method, object[] Args)> uiQueue = new();
+        private static readonly SemaphoreSlim uiWork = new(0);
+
+        /// <summary>The Rhino version this stand-in reports: Rhino 8.</summary>
+        public static Version Version { get; } = new Version(8, 0);
+
+        /// <summary>Raised on the UI thread when its queue has run empty.</summary>
+        public static event EventHandler Idle;
+
+        /// <summary>Queues a call for the UI thread; it runs when the host drains the queue.</summary>
+        public static void InvokeOnUiThread(Delegate method, params object[] args)
+        {
+            uiQueue.Enqueue((method, args ?? Array.Empty<object>()));
+            uiWork.Release();
+        }
+
+        /// <summary>Writes a line to Rhino's command line: here the console.</summary>
+        public static void WriteLine(string message) => Console.WriteLine(message);
+
+        /// <summary>
+        /// The UI thread's synchronization context: an await that starts on the UI thread resumes through the queue,
+        /// as it does on Rhino's UI thread. It counts the async void methods started on it and not yet finished.
+        /// </summary>
+        public static UiSynchronizationContext UiContext { get; } = new UiSynchronizationContext();
+
+        /// <summary>
+        /// Host side: runs every queued call, those queued meanwhile too, then raises Idle once.
+        /// Returns whether any call ran.
+        /// </summary>
+        public static bool RunUiQueue()
+        {
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(UiContext);
+            try
+            {
+                bool ran = false;
+                while (uiQueue.TryDequeue(out var call))
+                {
+                    uiWork.Wait(0);
+                    ran = true;
+                    call.Method.DynamicInvoke(call.Args);
+                }
+                Idle?.Invoke(null, EventArgs.Empty);
+                return ran;
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        /// <summary>Host side: waits until a call is queued or the time runs out; returns whether one is queued.</summary>
+        public static bool WaitForUiWork(int milliseconds)
+        {
+            if (!uiQueue.IsEmpty) return true;
+            if (uiWork.Wait(milliseconds)) { uiWork.Release(); return true; }
+            return !uiQueue.IsEmpty;
+        }
+
+        public sealed class UiSynchronizationContext : SynchronizationContext
+        {
+            private int pendingOperations;
+
+            /// <summary>Async void methods started on the UI thread that have not finished yet.</summary>
+            public int PendingOperations => Volatile.Read(ref pendingOperations);
+
+            public override void Post(SendOrPostCallback d, object state) => InvokeOnUiThread(d, state);
+            public override void Send(SendOrPostCallback d, object state) => d(state);
+            public override void OperationStarted() => Interlocked.Increment(ref pendingOperations);
+            public override void OperationCompleted() => Interlocked.Decrement(ref pendingOperations);
+            public override SynchronizationContext CreateCopy() => this;
+        }
+    }
+}

@@ -1,0 +1,47 @@
+// Stand-in for Rhino's document (RhinoDoc, its object table and its views). The objects are kept in a model of the
+// served Rhino3dm (File3dm); a redraw runs the enabled display conduits (Rhino.Display) as Rhino's views would.
+using Rhino.Display;
+using Rhino.FileIO;
+using Rhino.Geometry;
+
+namespace Rhino
+{
+    public sealed class RhinoDoc
+    {
+        /// <summary>The document Rhino has open; Rhino always has one.</summary>
+        public static RhinoDoc ActiveDoc { get; } = new RhinoDoc();
+
+        public RhinoDoc()
+        {
+            Objects = new ObjectTable(Model);
+            Views = new ViewTable();
+        }
+
+        /// <summary>The model that holds this document's objects.</summary>
+        public File3dm Model { get; } = new File3dm();
+        public ObjectTable Objects { get; }
+        public ViewTable Views { get; }
+
+        public sealed class ObjectTable
+        {
+            private readonly File3dm model;
+            internal ObjectTable(File3dm model) { this.model = model; }
+
+            /// <summary>Adds a mesh object; returns its id.</summary>
+            public Guid AddMesh(Mesh mesh) => model.Objects.AddMesh(mesh);
+        }
+
+        public sealed class ViewTable
+        {
+            /// <summary>While false, Redraw draws nothing.</summary>
+            public bool RedrawEnabled { get; set; } = true;
+
+            /// <summary>Redraws the views: every enabled conduit computes its bounds and draws.</summary>
+            public void Redraw()
+            {
+                if (!RedrawEnabled) return;
+                DisplayConduit.DrawAll();
+            }
+        }
+    }
+}
