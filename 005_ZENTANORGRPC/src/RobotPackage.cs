@@ -107,7 +107,7 @@ public class RobotPackage
     /// Materializes the robot for local replay: build from <see cref="Setup"/>, then overlay the
     /// archive's applied settings values.
     /// </summary>
-    public Robot BuildRobot()
+    public ZENTANOR.Core.Classes.Robot BuildRobot()
     {
         if (Setup?.RobotSetup == null)
             throw new InvalidOperationException("Robot package carries no robot setup.");
@@ -133,11 +133,11 @@ public class RobotPackage
     /// Runs the recorded task list on a built robot, returning the result (null when the
     /// package carries no task list).
     /// </summary>
-    public async System.Threading.Tasks.Task<SimulationResult?> RunTaskAsync(Robot robot) =>
+    public async System.Threading.Tasks.Task<ZENTANOR.Core.Classes.SimulationResult?> RunTaskAsync(ZENTANOR.Core.Classes.Robot robot) =>
         Task != null ? await robot.Driver.AddTask(Task.FromGRPC()) : null;
 
     /// <summary>Builds the robot and runs its task list in one step.</summary>
-    public async System.Threading.Tasks.Task<(Robot Robot, SimulationResult? Result)> ReplayAsync()
+    public async System.Threading.Tasks.Task<(ZENTANOR.Core.Classes.Robot Robot, ZENTANOR.Core.Classes.SimulationResult? Result)> ReplayAsync()
     {
         // The robot is built before the task runs, and the robot is returned even when there is no
         // task, in which case the result is null.

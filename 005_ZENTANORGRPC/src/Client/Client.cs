@@ -22,6 +22,8 @@ using Status = ZENTANOR.Core.Classes.Status;
 
 namespace ZENTANOR.GRPC.Client
 {
+    using Task = System.Threading.Tasks.Task; // the message ZENTANOR.GRPC.Task would hide it
+
     public class Client : IDisposable
     {
         public string clientID { get; internal set; } = "";
@@ -283,7 +285,7 @@ namespace ZENTANOR.GRPC.Client
 
                 if (reply.Id == "")
                 {
-                    return new SetupFeedback(new TaskFeedback(Status.Failed, "Failed to setup: " + reply.Status), new(), null);
+                    return new SetupFeedback(new TaskFeedback(Status.Error, "Failed to setup: " + reply.Status), new(), null);
                 }
                 else
                 {
@@ -292,19 +294,19 @@ namespace ZENTANOR.GRPC.Client
             }
             catch (RpcException exception) when (exception.StatusCode == StatusCode.DeadlineExceeded)
             {
-                return new SetupFeedback(new TaskFeedback(Status.Failed,
+                return new SetupFeedback(new TaskFeedback(Status.Error,
                     "Failed to setup: the server did not respond within " + SetupTimeout.TotalSeconds + "s."),
                     new(), null);
             }
             catch (RpcException exception)
             {
-                return new SetupFeedback(new TaskFeedback(Status.Failed,
+                return new SetupFeedback(new TaskFeedback(Status.Error,
                         "Failed to setup (" + exception.StatusCode + "): " + exception.Status.Detail), new(),
                     null);
             }
             catch (Exception exception)
             {
-                return new SetupFeedback(new TaskFeedback(Status.Failed, "Failed to setup: " + exception.Message), new(),
+                return new SetupFeedback(new TaskFeedback(Status.Error, "Failed to setup: " + exception.Message), new(),
                     null);
             }
 
@@ -529,7 +531,7 @@ public async Task<SimulationFeedback> AddTask(ZENTANOR.Core.Commands.Task? task 
     {
         if (task is null)
         {
-            return new(new TaskFeedback(Status.Failed,"No task to send."), new ZENTANOR.Core.Classes.SimulationResult());
+            return new(new TaskFeedback(Status.Error,"No task to send."), new ZENTANOR.Core.Classes.SimulationResult());
         }
 
         actTask = task;
@@ -569,18 +571,18 @@ public async Task<SimulationFeedback> AddTask(ZENTANOR.Core.Commands.Task? task 
             string status = string.IsNullOrEmpty(reply.Status)
                 ? "The server reported no status for this task. Check the server log."
                 : reply.Status;
-            return new(new TaskFeedback(Status.Failed, status), reply.SimulationResultData.FromGRPC());
+            return new(new TaskFeedback(Status.Error, status), reply.SimulationResultData.FromGRPC());
         }
     }
     catch (RpcException exception) when (exception.StatusCode == StatusCode.Cancelled
                                          && cancellationToken.IsCancellationRequested)
     {
-        return new(new TaskFeedback(Status.Failed, "Task superseded by a newer request."),
+        return new(new TaskFeedback(Status.Error, "Task superseded by a newer request."),
             new ZENTANOR.Core.Classes.SimulationResult());
     }
     catch (RpcException exception) when (exception.StatusCode == StatusCode.DeadlineExceeded)
     {
-        return new(new TaskFeedback(Status.Failed,
+        return new(new TaskFeedback(Status.Error,
                 "The server did not respond within " + TaskTimeout.TotalSeconds +
                 "s. The task may still be processing - check the server."),
             new ZENTANOR.Core.Classes.SimulationResult());

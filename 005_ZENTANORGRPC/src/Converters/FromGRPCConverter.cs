@@ -98,7 +98,7 @@ public static class FromGRPCConverter
         if (state == null) {
             return new Core.Primitives.RobotState {
                 ConnectionFeedback = "No valid robot feedback from server.",
-                Status = Core.Primitives.Enums.RobotStatus.ERROR
+                Status = Core.Primitives.Enums.RobotStatus.Error
             };
         }
 
@@ -209,7 +209,7 @@ public static class FromGRPCConverter
             ExternalAxisValues = unit.ExternalAxisValues.ToArray(),
             ExternalAxisOutOfReach = unit.ExternalAxisOutofreach.ToArray(),
             isAlarm = unit.Alarm,
-            MotionType = Enum.TryParse(unit.MotionType, true, out CommandType type) ? type : CommandType.UNKNOWN
+            MotionType = Enum.TryParse(unit.MotionType, true, out CommandType type) ? type : CommandType.Unknown
         };
     }
 
@@ -542,9 +542,9 @@ public static class FromGRPCConverter
         switch (toolType)
         {
             case FrameType.Fixed:
-                return Core.Primitives.Enums.FrameType.FIXED;
+                return Core.Primitives.Enums.FrameType.Fixed;
             case FrameType.External:
-                return Core.Primitives.Enums.FrameType.EXTERNAL;
+                return Core.Primitives.Enums.FrameType.External;
             default:
                 throw new ArgumentOutOfRangeException("enum translation failed.");
         }
@@ -554,11 +554,11 @@ public static class FromGRPCConverter
         switch (cartesianReference)
         {
             case CartesianReference.Absolute:
-                return Core.Primitives.Enums.CartesianReference.ABSOLUTE;
+                return Core.Primitives.Enums.CartesianReference.Absolute;
             case CartesianReference.Relative:
-                return Core.Primitives.Enums.CartesianReference.RELATIVE;
+                return Core.Primitives.Enums.CartesianReference.Relative;
             case CartesianReference.Parent:
-                return Core.Primitives.Enums.CartesianReference.PARENT;
+                return Core.Primitives.Enums.CartesianReference.Parent;
             default:
                 throw new ArgumentOutOfRangeException("enum translation failed.");
         }
@@ -567,15 +567,15 @@ public static class FromGRPCConverter
     public static Core.Primitives.Enums.ExternalAxisType FromGRPC(this ZENTANOR.GRPC.ExternalAxisType axisType) {
         switch (axisType) {
             case ExternalAxisType.LinearRail:
-                return Core.Primitives.Enums.ExternalAxisType.LINEAR_RAIL;
+                return Core.Primitives.Enums.ExternalAxisType.LinearRail;
             case ExternalAxisType.LinearDouble:
-                return Core.Primitives.Enums.ExternalAxisType.LINEAR_DOUBLE;
+                return Core.Primitives.Enums.ExternalAxisType.LinearDouble;
             case ExternalAxisType.LinearTriple:
-                return Core.Primitives.Enums.ExternalAxisType.LINEAR_TRIPLE;
+                return Core.Primitives.Enums.ExternalAxisType.LinearTriple;
             case ExternalAxisType.RotarySingle:
-                return Core.Primitives.Enums.ExternalAxisType.ROTARY_SINGLE;
+                return Core.Primitives.Enums.ExternalAxisType.RotarySingle;
             case ExternalAxisType.RotaryDouble:
-                return Core.Primitives.Enums.ExternalAxisType.ROTARY_DOUBLE;
+                return Core.Primitives.Enums.ExternalAxisType.RotaryDouble;
             case ExternalAxisType.Agv:
                 return Core.Primitives.Enums.ExternalAxisType.AGV;
             default:
@@ -607,11 +607,11 @@ public static class FromGRPCConverter
         switch (robotStatus)
         {
             case ZENTANOR.GRPC.RobotStatus.Idle:
-                return Core.Primitives.Enums.RobotStatus.IDLE;
+                return Core.Primitives.Enums.RobotStatus.Idle;
             case ZENTANOR.GRPC.RobotStatus.Active:
-                return Core.Primitives.Enums.RobotStatus.ACTIVE;
+                return Core.Primitives.Enums.RobotStatus.Active;
             case ZENTANOR.GRPC.RobotStatus.Error:
-                return Core.Primitives.Enums.RobotStatus.ERROR;
+                return Core.Primitives.Enums.RobotStatus.Error;
             default:
                 throw new ArgumentOutOfRangeException("enum translation failed.");
         }

@@ -176,7 +176,7 @@ public static class ToGRPCConverter
              Id = unit.ID,
              InterpolationFactor = unit.InterpolationFactor,
              Alarm = unit.isAlarm,
-             MotionType = unit.MotionType == CommandType.NONE ? string.Empty : unit.MotionType.ToString(),
+             MotionType = unit.MotionType == CommandType.Unknown ? string.Empty : unit.MotionType.ToString(),
          };
 
          // Each flag and value array is optional on the core unit. A null array leaves the
@@ -233,7 +233,7 @@ public static class ToGRPCConverter
 
         foreach (Core.Classes.Variable variable in variables)
         {
-            variableArray.Variables.Add(value: variable.ToGRPC());
+            variableArray.Variables.Add(item: variable.ToGRPC());
         }
 
         return variableArray;
@@ -392,7 +392,7 @@ public static class ToGRPCConverter
             case CommandCategory.Motion:
                 switch (command.Type)
                 {
-                    case CommandType.CP:
+                    case CommandType.CPGroup:
                         return new TaskPayload
                         {
                             MotionGroupTask = ((Core.Commands.Motion.Groups.CPMotionGroup)command).ToGRPC()
@@ -402,7 +402,7 @@ public static class ToGRPCConverter
                         {
                             MotionGroupTask = ((Core.Commands.Motion.Groups.PTPMotionGroup)command).ToGRPC()
                         };
-                    case CommandType.Spline:
+                    case CommandType.SplineGroup:
                         return new TaskPayload
                         {
                             MotionGroupTask =
@@ -657,7 +657,7 @@ public static class ToGRPCConverter
             case CommandType.Axis:
                 var axisCmd = new MotionCommand {AxisMotion = ((Core.Commands.Motion.Axis)motion).ToGRPC()};
                 return axisCmd;
-            case CommandType.Circ:
+            case CommandType.Circular:
                 var circCmd = new MotionCommand
                     {CircularMotion = ((Core.Commands.Motion.Circular)motion).ToGRPC()};
                 return circCmd;
@@ -938,13 +938,13 @@ public static class ToGRPCConverter
         // Type. Any other type throws.
         switch (variable.Type)
         {
-            case VariableType.sgl_t:
+            case VariableType.Float:
                 return new Variable{Name = variable.Name, Single = variable.GetStateFloat()};
-            case VariableType.int_t:
+            case VariableType.Integer:
                 return new Variable{Name = variable.Name, Integer = variable.GetStateInteger()};
-            case VariableType.bool_t:
+            case VariableType.Bool:
                 return new Variable{Name = variable.Name, Boolean = variable.GetStateBool()};
-            case VariableType.str_t:
+            case VariableType.String:
                 return new Variable{Name = variable.Name, Text = variable.GetStateString()};
             default:
                 throw new ArgumentOutOfRangeException("enum translation failed.");
@@ -984,7 +984,7 @@ public static class ToGRPCConverter
                 return ExternalAxisType.RotarySingle;
             case Core.Primitives.Enums.ExternalAxisType.RotaryDouble:
                 return ExternalAxisType.RotaryDouble;
-            case Core.Primitives.Enums.ExternalAxisType.Agv:
+            case Core.Primitives.Enums.ExternalAxisType.AGV:
                 return ExternalAxisType.Agv;
             default:
                 throw new ArgumentOutOfRangeException("enum translation failed.");
@@ -1000,11 +1000,11 @@ public static class ToGRPCConverter
     {
         switch (cartesianReference)
         {
-            case Core.Primitives.Enums.CartesianReference.ABSOLUTE:
+            case Core.Primitives.Enums.CartesianReference.Absolute:
                 return CartesianReference.Absolute;
-            case Core.Primitives.Enums.CartesianReference.RELATIVE:
+            case Core.Primitives.Enums.CartesianReference.Relative:
                 return CartesianReference.Relative;
-            case Core.Primitives.Enums.CartesianReference.PARENT:
+            case Core.Primitives.Enums.CartesianReference.Parent:
                 return CartesianReference.Parent;
             default:
                 throw new ArgumentOutOfRangeException("enum translation failed.");
@@ -1020,9 +1020,9 @@ public static class ToGRPCConverter
     {
         switch (frameType)
         {
-            case Core.Primitives.Enums.FrameType.FIXED:
+            case Core.Primitives.Enums.FrameType.Fixed:
                 return FrameType.Fixed;
-            case Core.Primitives.Enums.FrameType.EXTERNAL:
+            case Core.Primitives.Enums.FrameType.External:
                 return FrameType.External;
             default:
                 throw new ArgumentOutOfRangeException("enum translation failed.");
@@ -1038,15 +1038,15 @@ public static class ToGRPCConverter
     {
         switch (taskType)
         {
-            case Core.Primitives.Enums.TaskType.SIMULATE:
+            case Core.Primitives.Enums.TaskType.SimulateTask:
                 return TaskType.SimulateTask;
-            case Core.Primitives.Enums.TaskType.EXECUTE:
+            case Core.Primitives.Enums.TaskType.ExecuteTask:
                 return TaskType.ExecuteTask;
-            case Core.Primitives.Enums.TaskType.EXECUTE_ON_SUCCESSFUL_SIMULATION:
+            case Core.Primitives.Enums.TaskType.ExecuteOnSimulationSuccessTask:
                 return TaskType.ExecuteOnSimulationSuccessTask;
-            case Core.Primitives.Enums.TaskType.SIMULATE_AND_EXECUTE:
+            case Core.Primitives.Enums.TaskType.SimulateAndExecuteTask:
                 return TaskType.SimulateAndExecuteTask;
-            case Core.Primitives.Enums.TaskType.CONTAINER:
+            case Core.Primitives.Enums.TaskType.Container:
                 return TaskType.Container;
             default:
                 throw new ArgumentOutOfRangeException("enum translation failed.");
@@ -1098,11 +1098,11 @@ public static class ToGRPCConverter
     {
         switch (robotStatus)
         {
-            case Core.Primitives.Enums.RobotStatus.IDLE:
+            case Core.Primitives.Enums.RobotStatus.Idle:
                 return RobotStatus.Idle;
-            case Core.Primitives.Enums.RobotStatus.ACTIVE:
+            case Core.Primitives.Enums.RobotStatus.Active:
                 return RobotStatus.Active;
-            case Core.Primitives.Enums.RobotStatus.ERROR:
+            case Core.Primitives.Enums.RobotStatus.Error:
                 return RobotStatus.Error;
             default:
                 throw new ArgumentOutOfRangeException("enum translation failed.");
