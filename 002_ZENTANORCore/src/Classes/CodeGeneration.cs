@@ -5,7 +5,6 @@ using System.Numerics;
 using ZENTANOR.Core.Commands;
 using ZENTANOR.Core.Commands.Action;
 using ZENTANOR.Core.Commands.Flow;
-using ZENTANOR.Core.Commands.IO;
 using ZENTANOR.Core.Commands.Motion;
 using ZENTANOR.Core.Commands.Motion.Groups;
 using ZENTANOR.Core.Geometry;
@@ -13,9 +12,6 @@ using ZENTANOR.Core.Geometry.Extensions;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.Core.Primitives.Enums;
-using ZENTANOR.Core.Primitives.Robot;
-using ZENTANOR.Core.Primitives.Robot.Dimensions;
-using ZENTANOR.Core.Primitives.Robot.Extensions;
 using Task = ZENTANOR.Core.Commands.Task;
 
 namespace ZENTANOR.Core.Classes;
@@ -398,7 +394,7 @@ public class CodeGeneration
 
                     // Only LIN and circular motions produce code; other types in the group are
                     // skipped.
-                    for (int i = 0; i < motionGroup.CPMotions.Count; i++)
+                    for (int i = 0; i < motionGroup.CPMotions.Length; i++)
                     {
                         IMotion motion = motionGroup.CPMotions[i];
 

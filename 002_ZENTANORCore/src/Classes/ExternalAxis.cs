@@ -44,7 +44,7 @@ public class ExternalAxis : IGeneric
             RangeMax = (float[])RangeMax.Clone(),
             Speed = (float[])Speed.Clone(),
             Orientation = Orientation.Select(matrix => matrix.Clone()).ToArray(),
-            Position = Position.Clone(),
+            Position = new CartesianPosition(Position),
             Geometry = Geometry,
             Data = this.Data
         };

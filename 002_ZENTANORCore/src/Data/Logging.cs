@@ -46,7 +46,7 @@ namespace ZENTANOR.Core.Data
         /// A message repeating the last one with the same id only bumps Count and Time, so a burst
         /// of identical messages takes one slot.
         /// </summary>
-        public static void WriteLine(string log, string id)
+        public static void WriteLine(string log, string id = "")
         {
             lock (writeLock)
             {

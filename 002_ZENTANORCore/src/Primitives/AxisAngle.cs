@@ -59,7 +59,7 @@ namespace ZENTANOR.Core.Primitives
 
             // The upper 3x3 must be a pure rotation, with no scale or shear, for this to give a
             // unit quaternion.
-            Quaternion q = Quaternion.CreateFromRotationMatrix(matrix);
+            System.Numerics.Quaternion q = System.Numerics.Quaternion.CreateFromRotationMatrix(matrix);
             // This is the sine of half the rotation angle. Max guards against a slightly negative
             // 1 - w² from rounding, which would make Sqrt return NaN.
             float sinHalf = MathF.Sqrt(MathF.Max(0f, 1f - q.W * q.W));
@@ -125,7 +125,7 @@ namespace ZENTANOR.Core.Primitives
             // yields NaN.
             if (angle == 0)
                 return Matrix4x4.CreateTranslation(new Vector3(X, Y, Z));
-            Matrix4x4 rotationMatrix = Matrix4x4.CreateFromQuaternion(Quaternion.CreateFromAxisAngle(axis, angle));
+            Matrix4x4 rotationMatrix = Matrix4x4.CreateFromQuaternion(System.Numerics.Quaternion.CreateFromAxisAngle(axis, angle));
             rotationMatrix.Translation = new Vector3(X, Y, Z);
             return rotationMatrix;
         }
