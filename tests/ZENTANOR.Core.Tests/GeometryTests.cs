@@ -3,6 +3,7 @@ using System.Text.Json;
 using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Data;
 using ZENTANOR.Core.Geometry;
+using ZENTANOR.Core.Geometry.Extensions;
 using ZENTANOR.Core.Primitives;
 using static ZENTANOR.Core.Tests.PoseTests;
 
@@ -106,5 +107,14 @@ public class GeometryTests
 
         // An axis without geometry has no moving piece to carry it.
         Assert.Throws<InvalidOperationException>(() => new ExternalAxis { AxisType = axis.AxisType }.WithWorkpiece(workpiece));
+    }
+
+    [Fact]
+    public void ToolpathReductionKeepsOnlyPointsBeyondTheTolerance()
+    {
+        // An L with a slight bump on its first leg: the bump stays within 0.5, the corner does not.
+        var path = new List<Vector3> { new(0, 0, 0), new(5, 0.2f, 0), new(10, 0, 0), new(10, 5, 0), new(10, 10, 0) };
+        Assert.Equal(new[] { true, false, true, false, true }, path.ReduceSegments(0.5f));
+        Assert.Equal(new[] { true, true, true, false, true }, path.ReduceSegments(0.1f));
     }
 }

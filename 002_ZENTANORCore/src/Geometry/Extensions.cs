@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Numerics;
 
 namespace ZENTANOR.Core.Geometry.Extensions
@@ -53,6 +54,53 @@ namespace ZENTANOR.Core.Geometry.Extensions
             if (angle < 0f)
                 angle += 2f * MathF.PI;
             return angle;
+        }
+
+        /// <summary>
+        /// Reduces a polyline as Douglas-Peucker does: a point is dropped when it lies within
+        /// <paramref name="tolerance"/> of the chord between the points kept around it. Returns one
+        /// flag per point, true where the point is kept; the first and last are always kept.
+        /// </summary>
+        public static List<bool> ReduceSegments(this List<Vector3> points, float tolerance)
+        {
+            var keep = new List<bool>(new bool[points.Count]);
+            if (points.Count == 0)
+                return keep;
+
+            keep[0] = true;
+            keep[points.Count - 1] = true;
+            var spans = new Stack<(int From, int To)>();
+            spans.Push((0, points.Count - 1));
+            while (spans.Count > 0)
+            {
+                (int from, int to) = spans.Pop();
+                int farthest = -1;
+                float distance = tolerance;
+                for (int i = from + 1; i < to; i++)
+                {
+                    float d = DistanceToSegment(points[i], points[from], points[to]);
+                    if (d > distance)
+                    {
+                        distance = d;
+                        farthest = i;
+                    }
+                }
+                if (farthest < 0)
+                    continue;
+
+                keep[farthest] = true;
+                spans.Push((from, farthest));
+                spans.Push((farthest, to));
+            }
+            return keep;
+        }
+
+        private static float DistanceToSegment(Vector3 point, Vector3 start, Vector3 end)
+        {
+            Vector3 segment = end - start;
+            float length = segment.LengthSquared();
+            float t = length > 0f ? Math.Clamp(Vector3.Dot(point - start, segment) / length, 0f, 1f) : 0f;
+            return Vector3.Distance(point, start + t * segment);
         }
     }
 }

@@ -35,7 +35,7 @@ namespace ZENTANOR.Core.Primitives
             Id = position.Id;
         }
 
-        public CartesianPosition(float X, float Y, float Z, float A, float B, float C)
+        public CartesianPosition(float X, float Y, float Z, float A = 0, float B = 0, float C = 0)
         {
             Matrix = new CoordinateSystem(new Euler(X, Y, Z, A, B, C)).GetMatrix4x4;
             Parent = Matrix4x4.Identity;

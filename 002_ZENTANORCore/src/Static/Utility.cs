@@ -2,12 +2,12 @@ using System.Runtime.InteropServices;
 
 namespace ZENTANOR.Core.Static
 {
-    public class Utility
+    public static class Utility
     {
         /// <summary>
         /// True if any element is true; a null or empty array gives false.
         /// </summary>
-        public static bool BooleanSum(bool[] boolArray)
+        public static bool BooleanSum(this bool[] boolArray)
         {
             if (boolArray is null)
                 return false;
