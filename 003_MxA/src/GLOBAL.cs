@@ -13,6 +13,12 @@ namespace MxA
 		/// Plain public counters. Nothing in this file reads or changes them.
 		/// </summary>
 		public static int TESTCNT, TESTCNTR, TESTCNTW;
+
+		/// <summary>
+		/// Axis groups run from 1 to MAX_AXISGROUPS, the slots of KRC_AXISGROUPREFARR after 0.
+		/// </summary>
+		public const short MAX_AXISGROUPS = 5;
+		public const int INT32_MIN_VAL = Int32.MinValue, INT32_MAX_VAL = Int32.MaxValue;
 		
 		/// <summary>
 		/// A single shared instance. The setter copies into it and never replaces it, so any

@@ -1,9 +1,10 @@
 namespace MxA
 {
   /// <summary>
-  /// These enums are internal; the public blocks take plain Int16 codes instead.
+  /// These enums are internal except MXA_BUFFERMODE, which callers cast to a block's Int16
+  /// BUFFERMODE; the public blocks take plain Int16 codes.
   /// </summary>
-  internal enum MXA_BUFFERMODE
+  public enum MXA_BUFFERMODE
   {
     MXA_DIRECT,
     MXA_ABORTING,
