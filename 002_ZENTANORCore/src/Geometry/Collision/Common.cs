@@ -104,6 +104,7 @@ namespace ZENTANOR.Core.Geometry.Collision
     /// </summary>
     internal enum SplitAxis
     {
+        NoSplit = -1,
         XAxisNegative = 0,
         XAxisPositive = 1,
         YAxisNegative = 2,

@@ -153,7 +153,7 @@ internal sealed class Volume
                         if (overlap)
                         {
                             ref var voxel = ref GetVoxel(z, y, x);
-                            if (voxel == VoxelValue.Empty)
+                            if (voxel == VoxelValue.PrimitiveUndefined)
                             {
                                 voxel = VoxelValue.PrimitiveOnSurface;
                                 NumVoxelsOnSurface++;
@@ -268,7 +268,7 @@ internal sealed class Volume
                 for (uint k = k0; k < k1; k++)
                 {
                     ref var v = ref GetVoxel(i, j, k);
-                    if (v == VoxelValue.Empty)
+                    if (v == VoxelValue.PrimitiveUndefined)
                         v = VoxelValue.PrimitiveOutsideSurfaceToWalk;
                 }
     }
@@ -314,7 +314,7 @@ internal sealed class Volume
         // Walking stops at the first non-empty cell, so surface voxels block the spread.
         for (int i = start, d = 0; d < maxDistance && i < end && i >= 0 && i < Data.Length; i += stride, d++)
         {
-            if (Data[i] != VoxelValue.Empty) break;
+            if (Data[i] != VoxelValue.PrimitiveUndefined) break;
             Data[i] = VoxelValue.PrimitiveOutsideSurfaceToWalk;
         }
     }
@@ -323,7 +323,7 @@ internal sealed class Volume
     {
         for (int i = start, d = 0; d < maxDistance && i >= end && i >= 0 && i < Data.Length; i -= stride, d++)
         {
-            if (Data[i] != VoxelValue.Empty) break;
+            if (Data[i] != VoxelValue.PrimitiveUndefined) break;
             Data[i] = VoxelValue.PrimitiveOutsideSurfaceToWalk;
         }
     }
@@ -337,7 +337,7 @@ internal sealed class Volume
                 for (uint k = 0; k < nz; k++)
                 {
                     ref var v = ref GetVoxel(i, j, k);
-                    if (v == VoxelValue.Empty)
+                    if (v == VoxelValue.PrimitiveUndefined)
                     {
                         v = VoxelValue.PrimitiveInsideSurface;
                         interiorList.Add(new Voxel(i, j, k));
