@@ -2,6 +2,8 @@
 // Rhino itself can't run here. The program that plays the host (GH_Document's solve loop in stubs/Grasshopper)
 // is the UI thread: it drains the queue with RunUiQueue and waits for work with WaitForUiWork.
 using System.Collections.Concurrent;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 namespace Rhino
 {
@@ -47,7 +49,14 @@ namespace Rhino
                 {
                     uiWork.Wait(0);
                     ran = true;
-                    call.Method.DynamicInvoke(call.Args);
+                    try
+                    {
+                        call.Method.DynamicInvoke(call.Args);
+                    }
+                    catch (TargetInvocationException e) when (e.InnerException != null)
+                    {
+                        ExceptionDispatchInfo.Throw(e.InnerException);
+                    }
                 }
                 Idle?.Invoke(null, EventArgs.Empty);
                 return ran;

@@ -28,7 +28,7 @@ namespace Grasshopper.Kernel
             }
         }
 
-        public static Rectangle ToRectangle(RectangleF rectangle) => Rectangle.Round(rectangle);
+        public static Rectangle ToRectangle(this RectangleF rectangle) => Rectangle.Round(rectangle);
 
         /// <summary>Turns data into a T where Grasshopper would: the same value, a number of another kind, or text.</summary>
         public static bool ToType<T>(object data, out T destination)

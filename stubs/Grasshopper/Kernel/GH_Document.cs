@@ -9,12 +9,13 @@
 //   b.Params.Output[0].VolatileData                     // an output's data tree: Paths, get_Branch(i), AllData(true)
 //   b.AllRuntimeMessages, b.RuntimeMessages(level)      // the runtime messages of b's last solution
 //   doc.RemoveObject(component, false); doc.Dispose();  // RemovedFromDocument; the document closes
+//   doc.FilePath = "cell.gh";                           // optional: the file the document stands for
 //
-// Solve is the UI thread: while it runs, Rhino's UI synchronization context is current, so an await that starts in
-// SolveInstance resumes through RhinoApp's queue, and RhinoApp.InvokeOnUiThread calls run between solutions. It
-// solves every expired object in dependency order, then runs queued calls and due scheduled solutions and solves
-// what they expired, until nothing is queued, scheduled or awaited for QuietMilliseconds; false if MaxSolutions or
-// SettleTimeout came first.
+// Solve plays Grasshopper's UI thread and shows the document on Instances.ActiveCanvas. While it runs, Rhino's UI
+// synchronization context is current, so an await that starts in SolveInstance resumes through RhinoApp's queue,
+// and RhinoApp.InvokeOnUiThread calls run between solutions. It solves every expired object in dependency order,
+// then runs queued calls and due scheduled solutions and solves what they expired, until nothing is queued,
+// scheduled or awaited for QuietMilliseconds; it returns false if MaxSolutions or SettleTimeout came first.
 using System.Drawing;
 using Grasshopper.GUI.Canvas;
 using Rhino;
@@ -22,6 +23,15 @@ using Rhino;
 namespace Grasshopper.Kernel
 {
     public delegate void GH_ScheduleDelegate(GH_Document doc);
+
+    public class GH_DocumentProperties
+    {
+        private readonly GH_Document document;
+        internal GH_DocumentProperties(GH_Document document) { this.document = document; }
+
+        /// <summary>The name of the document's file, empty while it has none.</summary>
+        public string ProjectFileName => Path.GetFileName(document.FilePath ?? string.Empty);
+    }
 
     public class GH_Document : IDisposable
     {
@@ -36,6 +46,10 @@ namespace Grasshopper.Kernel
 
         public GH_PreviewFilter PreviewFilter { get; set; } = GH_PreviewFilter.None;
         public IList<IGH_DocumentObject> Objects => objects.AsReadOnly();
+
+        /// <summary>The file the document was loaded from or saved to; null while it has none.</summary>
+        public string FilePath { get; set; }
+        public GH_DocumentProperties Properties => new GH_DocumentProperties(this);
 
         /// <summary>Solutions run so far.</summary>
         public int SolutionCount { get; private set; }

@@ -30,6 +30,10 @@ namespace Grasshopper.Kernel
                 return List.IndexOf(parameter);
             }
 
+            /// <summary>Adds a parameter with the access it already has.</summary>
+            public int AddParameter(IGH_Param parameter, string name, string nickname, string description)
+                => AddParameter(parameter, name, nickname, description, parameter.Access);
+
             /// <summary>Adds a standard parameter; on inputs a default becomes its persistent data.</summary>
             private protected int Add(IGH_PersistentParam parameter, string name, string nickname, string description, GH_ParamAccess access, object[] defaults)
             {
