@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Numerics;
 
-using LANDALIA.Resources;
 
 namespace ZENTANOR.Library.Robots.LANDALIA
 {

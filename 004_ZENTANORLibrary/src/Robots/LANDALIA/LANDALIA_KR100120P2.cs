@@ -9,7 +9,6 @@ using ZENTANOR.Library.Solvers.LANDALIA;
 using System.Collections.Generic;
 using System.Numerics;
 
-using LANDALIA.Resources;
 
 namespace ZENTANOR.Library.Robots.LANDALIA
 {

@@ -1,7 +1,6 @@
 using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Data;
 using ZENTANOR.Core.Geometry;
-using ZENTANOR.Core.Geometry.Boolean;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.Core.Primitives.Enums;

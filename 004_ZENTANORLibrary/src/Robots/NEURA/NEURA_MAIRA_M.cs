@@ -9,7 +9,6 @@ using ZENTANOR.Library.Solvers.NEURA;
 using System.Collections.Generic;
 using System.Numerics;
 
-using NEURA.Resources;
 
 namespace ZENTANOR.Library.Robots.NEURA
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Numerics;
 
-using UR.Resources;
 
 using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Data;
