@@ -26,7 +26,7 @@ public static class Compression
     /// Reverses ToBrotliAsync followed by serialisation: Base64 decode, Brotli decompress, then
     /// UTF-16 to UTF-8 transcoding, because System.Text.Json reads only UTF-8 from a stream.
     /// </summary>
-    public static T? FromBrotliJson<T>(string value)
+    public static T? FromBrotliJson<T>(this string value)
     {
         byte[] base64 = Convert.FromBase64String(value);
         using var inputStream = new MemoryStream(base64, false);

@@ -54,5 +54,48 @@ namespace ZENTANOR.Core.Geometry.Extensions
                 angle += 2f * MathF.PI;
             return angle;
         }
+
+        /// <summary>
+        /// Which points of a polyline to keep so that the dropped ones lie within
+        /// <paramref name="tolerance"/> of the kept segments (Douglas-Peucker), one flag per point;
+        /// the first and last points are always kept.
+        /// </summary>
+        public static List<bool> ReduceSegments(this List<Vector3> points, float tolerance)
+        {
+            var keep = new List<bool>(new bool[points.Count]);
+            if (points.Count == 0)
+                return keep;
+            keep[0] = true;
+            keep[points.Count - 1] = true;
+
+            var spans = new Stack<(int From, int To)>();
+            spans.Push((0, points.Count - 1));
+            while (spans.Count > 0)
+            {
+                var (from, to) = spans.Pop();
+                Vector3 chord = points[to] - points[from];
+                float length2 = chord.LengthSquared();
+                int farthest = -1;
+                float distance = tolerance;
+                for (int i = from + 1; i < to; i++)
+                {
+                    // Distance to the segment, or to its start where the segment has no length.
+                    Vector3 offset = points[i] - points[from];
+                    float t = length2 > 0f ? Math.Clamp(Vector3.Dot(offset, chord) / length2, 0f, 1f) : 0f;
+                    float d = Vector3.Distance(offset, chord * t);
+                    if (d > distance)
+                    {
+                        distance = d;
+                        farthest = i;
+                    }
+                }
+                if (farthest < 0)
+                    continue;
+                keep[farthest] = true;
+                spans.Push((from, farthest));
+                spans.Push((farthest, to));
+            }
+            return keep;
+        }
     }
 }

@@ -59,6 +59,6 @@ namespace ZENTANOR.Core.Geometry
 
         public static Transform operator *(Transform first, Transform second) => Multiply(first, second);
 
-        public static explicit operator Matrix4x4(Transform transform) => transform._matrix;
+        public static implicit operator Matrix4x4(Transform transform) => transform._matrix;
     }
 }

@@ -10,6 +10,7 @@ using System.Numerics;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Axis = ZENTANOR.Core.Commands.Motion.Axis;
+using TransformExtensions = ZENTANOR.Core.Geometry.Extensions.Extensions;
 
 namespace ZENTANOR.Library.Utility;
 
@@ -716,7 +717,7 @@ public class Imports
                 if (text == "http://cam.autodesk.com for LANDALIA|zentanor http://www.ixviro.org/kukaprc")
                     continue;
 
-                var cmdInsert = new InsertCode([text], isVisible: true);
+                var cmdInsert = new InsertCode([text], isComment: true);
                 // A comment is placed before the movement that follows it, at index
                 // movements.Count.
                 commands.Add((movements.Count, cmdInsert));

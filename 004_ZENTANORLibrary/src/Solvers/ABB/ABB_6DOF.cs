@@ -319,7 +319,7 @@ namespace ZENTANOR.Library.Solvers.ABB {
             // A mounting tool uses the bare flange frame (A04Length and A06Offset, no TCP terms)
             // and drops the base frame, mirroring the IK branch that applies the tool before any
             // world transform.
-            if (t.ToolType == FrameType.TOOL_MOUNTING) {
+            if (t.ToolType == FrameType.External) {
                 toolCS = new CoordinateSystem(new Vector3(dims.A01Offset * -1f + dims.A03Length + dims.A04Length, 0f, dims.A01Length + dims.A02Length + dims.A03Offset * -1f + dims.A06Offset),
                         new Vector3(0f, 0f, -1f),
                         new Vector3(0f, 1f, 0f));
@@ -410,7 +410,7 @@ namespace ZENTANOR.Library.Solvers.ABB {
                 CartesianData = new CartesianTarget() {
                     Posture = nvar,
                     Position = new CartesianPosition() {
-                        Matrix = wristCenterCs, Reference = CartesianReference.World,
+                        Matrix = wristCenterCs, Reference = CartesianReference.Absolute,
                         Parent = tcpMatrix
                     },
                     Redundancy = target.AxisValues[robotData.RedundancyIndex]
@@ -442,7 +442,7 @@ namespace ZENTANOR.Library.Solvers.ABB {
             Matrix4x4 targetM = target.Position.Matrix;
 
             //Mounting Tool is applied locally before any world Transform
-            if (tool.ToolType == FrameType.TOOL_MOUNTING) {
+            if (tool.ToolType == FrameType.External) {
                 Matrix4x4 mountedM = targetM;
                 MatrixFrame.Apply(ref mountedM, MatrixFrame.CsToCs(Matrix4x4.Identity, baseFixM));
                 Matrix4x4 toolMountingFixM = MatrixFrame.CsToCs(mountedM, tcpM);
@@ -473,7 +473,7 @@ namespace ZENTANOR.Library.Solvers.ABB {
                 
                 for (int i = 0; i < robotData.ExternalAxes.Length; i++) {
                     var external = robotData.ExternalAxes[i];
-                    if (external.AxisType == ExternalAxisType.LINEAR_AXIS) {
+                    if (external.AxisType == ExternalAxisType.LinearRail) {
                         var anchor = Vector3.Normalize(MatrixFrame.ZAxis(external.Orientation[0]));
                         var riseAmount = GetExternalAxisValue(target.ExternalAxisValues, dofIndex);
                         
@@ -485,7 +485,7 @@ namespace ZENTANOR.Library.Solvers.ABB {
                         MatrixFrame.Apply(ref invertedBaseAccum, translation);
                         MatrixFrame.Apply(ref invertedBaseAccum, change);
                         
-                    } else if (external.AxisType == ExternalAxisType.ROTATIONAL_POSITIONER) {
+                    } else if (external.AxisType == ExternalAxisType.RotarySingle) {
                         // External axis values are in degrees.
                         float axisValue = GetExternalAxisValue(target.ExternalAxisValues, dofIndex) / 180f * MathF.PI;
 
@@ -501,7 +501,7 @@ namespace ZENTANOR.Library.Solvers.ABB {
                         MatrixFrame.Apply(ref offsetM, MatrixFrame.ChangeBasis(baseFrameM, Matrix4x4.Identity));
                         MatrixFrame.Apply(ref offsetM, worldBack);
                         MatrixFrame.Apply(ref offsetM, spindle);
-                    } else if (external.AxisType == ExternalAxisType.ROTATIONAL_POSITIONER_2) {
+                    } else if (external.AxisType == ExternalAxisType.RotaryDouble) {
                         float axisValue1 = GetExternalAxisValue(target.ExternalAxisValues, dofIndex) / 180f * MathF.PI;
                         // Reads the next value as the second positioner axis, so
                         // ExternalAxisValues must keep the two in order.
@@ -819,7 +819,7 @@ namespace ZENTANOR.Library.Solvers.ABB {
             
             for (int i = 0; i < robotData.ExternalAxes.Length; i++) {
                 var external = robotData.ExternalAxes[i];
-                if (external.AxisType == ExternalAxisType.LINEAR_AXIS) {
+                if (external.AxisType == ExternalAxisType.LinearRail) {
                     Vector3 anchor = new CoordinateSystem(external.Orientation[0]).Normal;
                     anchor = Vector3.Normalize(anchor);
                     var riseAmount = GetExternalAxisValue(target.ExternalAxisValues, dofIndex);
@@ -843,7 +843,7 @@ namespace ZENTANOR.Library.Solvers.ABB {
                             visualizationXForms[visualizationXForms.Count - 1][0] = new CoordinateSystem();
                     }
                     
-                } else if (external.AxisType == ExternalAxisType.ROTATIONAL_POSITIONER) {
+                } else if (external.AxisType == ExternalAxisType.RotarySingle) {
                     float axisValue = GetExternalAxisValue(target.ExternalAxisValues, dofIndex) / 180f * MathF.PI;
 
                     CoordinateSystem positionerPositionCs = new CoordinateSystem(external.Position.Matrix.Clone());
@@ -894,7 +894,7 @@ namespace ZENTANOR.Library.Solvers.ABB {
                     if (visualizationXForms != null & hasCell)
                         visualizationXForms[visualizationXForms.Count - 1][0] = newBaseXForm;
                     
-                } else if (external.AxisType == ExternalAxisType.ROTATIONAL_POSITIONER_2) {
+                } else if (external.AxisType == ExternalAxisType.RotaryDouble) {
                     float axisValue1 = GetExternalAxisValue(target.ExternalAxisValues, dofIndex) / 180f * MathF.PI;
                     float axisValue2 = GetExternalAxisValue(target.ExternalAxisValues, dofIndex + 1) / 180f * MathF.PI;
 

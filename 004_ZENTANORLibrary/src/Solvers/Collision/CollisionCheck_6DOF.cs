@@ -64,7 +64,7 @@ namespace ZENTANOR.Library.Solvers.Collision
 
             for (int i = 0; i < mesh.CollisionConvexHull.Count; i++)
             {
-                BoundingBox world = BoundingBox.TransformAABB(mesh.CollisionConvexHull[i].LocalBoundingBox, in worldTransform);
+                BoundingBox world = BoundingBox.TransformAABB(mesh.CollisionConvexHull[i].LocalBoundingBox, worldTransform);
                 // hullBoxes needs at least one slot per collision hull or this write throws.
                 hullBoxes[i] = world;
                 // The first hull seeds the merge so the default box never widens the result; with

@@ -141,6 +141,7 @@ namespace ZENTANOR.Library.Solvers.Collision
         {
             ReadOnlySpan<Vector3> pointSpan = MemoryMarshal.CreateReadOnlySpan(in point, 1);
             Matrix4x4 identity = Matrix4x4.Identity;
+            Matrix4x4 transform = mesh.Transform;
 
             float min = float.MaxValue;
             for (int i = 0; i < mesh.CollisionConvexHull.Count; i++)
@@ -149,7 +150,7 @@ namespace ZENTANOR.Library.Solvers.Collision
                 if (vertices.Count == 0) continue;
                 float dist = GjkManaged.ComputeMinimumDistance(
                     CollectionsMarshal.AsSpan(vertices),
-                    ref mesh.Transform,
+                    ref transform,
                     pointSpan,
                     ref identity);
                 if (dist < min) min = dist;

@@ -5,6 +5,7 @@ using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Geometry.Extensions;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
+using Enums = ZENTANOR.Core.Primitives.Enums;
 
 namespace ZENTANOR.Library.Solvers.FANUC;
 
@@ -272,7 +273,7 @@ public class FANUC_6DOF : Generic.Solver
 		var toolFrame = BuildFkToolFrame(tool, in dims);
 		// With a stationary tool the flange frame carries no TCP offset, and the robot base is
 		// placed at world origin.
-		if (tool.ToolType == Enums.FrameType.StationaryTool) {
+		if (tool.ToolType == Enums.FrameType.External) {
 			toolFrame = new CoordinateSystem(
 				new Vector3(
 					dims.A01Offset * -1f + dims.A03Length + dims.A04Length,
@@ -362,7 +363,7 @@ public class FANUC_6DOF : Generic.Solver
 				Position = new CartesianPosition
 				{
 					Matrix = flipFrame,
-					Reference = Enums.CartesianReference.Robot,
+					Reference = Enums.CartesianReference.Absolute,
 					Parent = cartesianParent,
 				},
 				Redundancy = target.AxisValues[robotData.RedundancyIndex],
@@ -423,7 +424,7 @@ public class FANUC_6DOF : Generic.Solver
 		// With a stationary tool the part is carried by the robot. The target is first expressed
 		// relative to the fixed tool, and tool and base are then treated as identity for the
 		// remaining steps.
-		if (tool.ToolType == Enums.FrameType.StationaryTool) {
+		if (tool.ToolType == Enums.FrameType.External) {
 			var mount = Generic.MatrixFrame.CsToCs(
 				Matrix4x4.Identity, in inverseBase);
 			Generic.MatrixFrame.Apply(ref ptC, in mount);
@@ -474,7 +475,7 @@ public class FANUC_6DOF : Generic.Solver
 					Generic.MatrixFrame.Apply(ref inverseBase, in placeRail);
 					Generic.MatrixFrame.Apply(ref negShift, in translateRail);
 					Generic.MatrixFrame.Apply(ref negShift, in placeRail);
-				} else if (ext.AxisType == Enums.ExternalAxisType.RotaryArmPositioner) {
+				} else if (ext.AxisType == Enums.ExternalAxisType.RotarySingle) {
 					var angle = Generic.Solver.GetExternalAxisValue(
 						target.ExternalAxisValues, dofIndex) / 180f * float.Pi;
 					var jointInTool = ext.Orientation[0];
@@ -492,7 +493,7 @@ public class FANUC_6DOF : Generic.Solver
 					Generic.MatrixFrame.Apply(ref offsetM, in relFromJoint);
 					Generic.MatrixFrame.Apply(ref offsetM, in relToJoint);
 					Generic.MatrixFrame.Apply(ref offsetM, in swing);
-				} else if (ext.AxisType == Enums.ExternalAxisType.TwoLinkPositioner) {
+				} else if (ext.AxisType == Enums.ExternalAxisType.RotaryDouble) {
 					var shoulder      = Generic.Solver.GetExternalAxisValue(
 						target.ExternalAxisValues, dofIndex) / 180f * float.Pi;
 					var elbow         = Generic.Solver.GetExternalAxisValue(
@@ -763,7 +764,7 @@ public class FANUC_6DOF : Generic.Solver
 					if (useMeshes)
 						visualizationXForms[^1][0] = new CoordinateSystem();
 				}
-			} else if (ext.AxisType == Enums.ExternalAxisType.RotaryArmPositioner) {
+			} else if (ext.AxisType == Enums.ExternalAxisType.RotarySingle) {
 				var angle = Generic.Solver.GetExternalAxisValue(
 					target.ExternalAxisValues, dofIndex) / 180f * float.Pi;
 				var posFrame = new CoordinateSystem(ext.Position.Matrix.Clone());
@@ -801,7 +802,7 @@ public class FANUC_6DOF : Generic.Solver
 					CoordinateSystem.WorldXY);
 				if (visualizationXForms != null && useMeshes)
 					visualizationXForms[^1][0] = jointJ1OriginInRobotBase;
-			} else if (ext.AxisType == Enums.ExternalAxisType.TwoLinkPositioner) {
+			} else if (ext.AxisType == Enums.ExternalAxisType.RotaryDouble) {
 				var shoulder = Generic.Solver.GetExternalAxisValue(
 					target.ExternalAxisValues, dofIndex) / 180f * float.Pi;
 				var elbow = Generic.Solver.GetExternalAxisValue(

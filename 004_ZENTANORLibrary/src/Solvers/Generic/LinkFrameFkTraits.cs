@@ -61,7 +61,7 @@ namespace ZENTANOR.Library.Solvers.Generic
 			string previousToolId = null;
 			foreach (ZENTANOR.Core.Interfaces.ICommand command in commands)
 			{
-				if (command.Category == ZENTANOR.Core.Primitives.Enums.CommandCategory.@internal)
+				if (command.Category == ZENTANOR.Core.Primitives.Enums.CommandCategory.Motion)
 				{
 					ZENTANOR.Core.Interfaces.IMotionGroup group = (ZENTANOR.Core.Interfaces.IMotionGroup)command;
 					ZENTANOR.Core.Classes.SimulationData[] groupFrames = group.SimulationData;
@@ -90,7 +90,7 @@ namespace ZENTANOR.Library.Solvers.Generic
 						dwellList.Add(firstInGroup);
 						bool synchronousMotion = groupFrames[index].Motion != null
 						                         && groupFrames[index].Motion.Type
-						                         == ZENTANOR.Core.Primitives.Enums.CommandType.BatchedMovePtpSynchroAxis;
+						                         == ZENTANOR.Core.Primitives.Enums.CommandType.Axis;
 						barrierList.Add(false);
 						firstInGroup = false;
 
@@ -120,8 +120,8 @@ namespace ZENTANOR.Library.Solvers.Generic
 
 					previousToolId = group.ToolID;
 				}
-				else if (command.Type == ZENTANOR.Core.Primitives.Enums.CommandType.SetToolLengthX
-				         || command.Type == ZENTANOR.Core.Primitives.Enums.CommandType.SetToolLengthX_Extended)
+				else if (command.Type == ZENTANOR.Core.Primitives.Enums.CommandType.Hold
+				         || command.Type == ZENTANOR.Core.Primitives.Enums.CommandType.WaitForVariable)
 				{
 					// A tool-length change ends the preceding motion at rest and restarts at rest.
 					if (dwellList.Count > 0)
@@ -383,7 +383,7 @@ namespace ZENTANOR.Library.Solvers.Generic
 				// A null tool ID is looked up as the empty string so the dictionary call does not
 				// receive null.
 				robot.Properties?.ToolDictionary?.TryGetValue(group.ToolID ?? string.Empty, out tool);
-				if (tool != null && tool.ToolType == ZENTANOR.Core.Primitives.Enums.FrameType.Baseframe)
+				if (tool != null && tool.ToolType == ZENTANOR.Core.Primitives.Enums.FrameType.External)
 				{
 					// For a base-frame tool the origin comes from forward kinematics rather than
 					// the recorded Cartesian position.

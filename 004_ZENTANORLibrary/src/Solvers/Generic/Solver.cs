@@ -23,6 +23,8 @@ using ZENTANOR.Core.Primitives.Enums;
 
 namespace ZENTANOR.Library.Solvers.Generic
 {
+    using Utility = ZENTANOR.Core.Static.Utility;
+
     public partial class Solver : IKinematicSolver
     {
         /// <summary>
@@ -284,7 +286,7 @@ namespace ZENTANOR.Library.Solvers.Generic
             // down, because their posture depends on what came before.
             for (int i = 0; i < simulatedCommands.Count; i++)
             {
-                if (simulatedCommands[i].Type == CommandType.PTPM)
+                if (simulatedCommands[i].Type == CommandType.PTPGroup)
                 {
                     ptpGroups.Add(simulatedCommands[i]);
                 }
@@ -301,7 +303,7 @@ namespace ZENTANOR.Library.Solvers.Generic
 
                 for (int b = 0; b < mGroup.PTPMotions.Length; b++)
                 {
-                    if (mGroup.PTPMotions[b].Type == CommandType.AXIS)
+                    if (mGroup.PTPMotions[b].Type == CommandType.Axis)
                     {
                         // An AXIS move already has joint values; only the Cartesian pose is
                         // computed for it.
@@ -326,7 +328,7 @@ namespace ZENTANOR.Library.Solvers.Generic
             var cpGroupStart = new Dictionary<CPMotionGroup, SimulationData>();
             for (int i = 0; i < simulatedCommands.Count; i++)
             {
-                if (simulatedCommands[i].Type == CommandType.PTPM)
+                if (simulatedCommands[i].Type == CommandType.PTPGroup)
                 {
                     var mGroup = (PTPMotionGroup)simulatedCommands[i];
                     // An unsolved first target of a joint group makes the run fail as a whole;
@@ -353,7 +355,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                         lastSolution = OutOfReach(end) ? null : end;
                     }
                 }
-                else if (simulatedCommands[i].Type == CommandType.CPM)
+                else if (simulatedCommands[i].Type == CommandType.CPGroup)
                 {
                     var mGroup = (CPMotionGroup)simulatedCommands[i];
 
@@ -408,7 +410,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                             // per target and records its length and index.
                             slots.Add((mGroup, slot++, t, ((LIN)t).Target, 0, 0));
                         }
-                        else if (t.Type == CommandType.CMT)
+                        else if (t.Type == CommandType.Circular)
                         {
                             var circle = (Circular)t;
                             for (int k = 0; k < circle.Targets.Length; k++)
@@ -511,7 +513,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                             ((LIN)mGroup.CPMotions[j]).Target.Posture = Posture();
                             simulationDataList.Add(InverseKinematicsCp(((LIN)mGroup.CPMotions[j]).Target, robot, mGroup, mGroup.CPMotions[j], Neighbour(), false));
                         }
-                        else if (mGroup.CPMotions[j].Type == CommandType.CMT)
+                        else if (mGroup.CPMotions[j].Type == CommandType.Circular)
                         {
                             var cmMotion = (Circular)mGroup.CPMotions[j];
                             for (int t = 0; t < cmMotion.Targets.Length; t++)
@@ -561,7 +563,7 @@ namespace ZENTANOR.Library.Solvers.Generic
             // null following group.
             for (int i = 0; i <= simulatedCommands.Count; i++)
             {
-                var group = i < simulatedCommands.Count && (simulatedCommands[i].Type == CommandType.PTPM || simulatedCommands[i].Type == CommandType.CPM)
+                var group = i < simulatedCommands.Count && (simulatedCommands[i].Type == CommandType.PTPGroup || simulatedCommands[i].Type == CommandType.CPGroup)
                     ? (IMotionGroup)simulatedCommands[i] : null;
 
                 // Non-motion commands are collected between two motion groups and handed to the
@@ -590,7 +592,7 @@ namespace ZENTANOR.Library.Solvers.Generic
 
             for (int x = 0; x < simulatedCommands.Count; x++)
             {
-                if (simulatedCommands[x].Type == CommandType.PTPM)
+                if (simulatedCommands[x].Type == CommandType.PTPGroup)
                 {
                     var mGroup = (PTPMotionGroup)simulatedCommands[x];
 
@@ -619,7 +621,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                         }
 
                         // The joint values are matched to the turns of the previous position
-                        if (mGroup.PTPMotions[y].Type != CommandType.AXIS && (onPath == null || !onPath[y]))
+                        if (mGroup.PTPMotions[y].Type != CommandType.Axis && (onPath == null || !onPath[y]))
                         {
                             // Only solved targets are matched; AXIS targets keep the values that
                             // were given.
@@ -721,7 +723,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                         previousCartesianEndSpeed = 0.0f;
                     }
                 }
-                else if (simulatedCommands[x].Type == CommandType.CPM)
+                else if (simulatedCommands[x].Type == CommandType.CPGroup)
                 {
                     var mGroup = (CPMotionGroup)simulatedCommands[x];
 
@@ -734,7 +736,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                     int index = 0;
                     for (int y = 0; y < mGroup.CPMotions.Length; y++)
                     {
-                        bool isArc = mGroup.CPMotions[y].Type == CommandType.CMT;
+                        bool isArc = mGroup.CPMotions[y].Type == CommandType.Circular;
                         // An arc contributes one sample per target, so sample index and motion
                         // index advance separately.
                         int blocks = isArc ? ((Circular)mGroup.CPMotions[y]).Targets.Length : 1;
@@ -932,7 +934,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                     // target.
                     motionGroupsTargets.Add(((IMotionGroup)simulatedCommands[x]).SimulationData.Last());
                 }
-                else if (simulatedCommands[x].Type == CommandType.HOLD)
+                else if (simulatedCommands[x].Type == CommandType.Hold)
                 {
                     ((Action.Hold)simulatedCommands[x]).HoldPosition = motionGroupsTargets.Count > 0 ? motionGroupsTargets[^1] : null;
                 }
@@ -1008,14 +1010,14 @@ namespace ZENTANOR.Library.Solvers.Generic
                     };
                 }
 
-                if (motionGroups[i].Type == CommandType.PTPM)
+                if (motionGroups[i].Type == CommandType.PTPGroup)
                 {
                     SimulationData[] mGroup = motionGroups[i].SimulationData;
 
                     // One sample per 0.1 s of motion or per 10 mm of travel, whichever gives more.
                     InterpolateAxis(mGroup, lastTarget, 0.1f, 10, robot, motionGroups[i], splinePlan, keep);
                 }
-                else if (motionGroups[i].Type == CommandType.CPM)
+                else if (motionGroups[i].Type == CommandType.CPGroup)
                 {
                     SimulationData[] mGroup = motionGroups[i].SimulationData;
 
@@ -1140,7 +1142,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                             // unchanged as well.
                             bool thisSegmentFromEarlier = fromEarlier && previousKept;
 
-                            if (simulation.Motion.Type != CommandType.AXIS)
+                            if (simulation.Motion.Type != CommandType.Axis)
                             {
                                 if (!thisSegmentFromEarlier)
                                 {
@@ -1189,7 +1191,7 @@ namespace ZENTANOR.Library.Solvers.Generic
 
                             // Singularity flags are recomputed only for Cartesian moves; joint
                             // moves cannot outrun their axes.
-                            bool lowers = simulation.Motion.Type == CommandType.LIN || simulation.Motion.Type == CommandType.CMT;
+                            bool lowers = simulation.Motion.Type == CommandType.LIN || simulation.Motion.Type == CommandType.Circular;
 
                             if (lowers && !(thisSegmentFromEarlier && previousKept && previousKeptTime))
                             {
@@ -1279,7 +1281,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                         factors[3 * j + 2] = samples[j].AverageSpeedFactor;
                         // Joint values are stored for every joint target, but for Cartesian groups
                         // only for the last one, which the next group starts from.
-                        if (group.Type == CommandType.PTPM || j == samples.Length - 1)
+                        if (group.Type == CommandType.PTPGroup || j == samples.Length - 1)
                         {
                             joints[j] = (float[])samples[j].JointData.AxisValues.Clone();
                         }
@@ -1417,7 +1419,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                     // that motion.
                     chainMaximumTime = 0.0;
                 }
-                else if (command.Type == CommandType.HOLD && ((Action.Hold)command).HoldPosition is { } holdPos)
+                else if (command.Type == CommandType.Hold && ((Action.Hold)command).HoldPosition is { } holdPos)
                 {
                     chainTotalTime += ((Action.Hold)command).Time;
                     chainMaximumTime += ((Action.Hold)command).Time;
@@ -1449,7 +1451,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                         simulationDataContainers.Add(new SimulationDataContainer(command, [holdPos], absoluteHoldTime));
                     }
                 }
-                else if (command.Type == CommandType.HOLD && firstSampleInChain != null)
+                else if (command.Type == CommandType.Hold && firstSampleInChain != null)
                 {
                     // No motion before the hold: it is anchored at the start of the program
                     float absoluteHoldTime = (float)chainTotalTime;
@@ -1525,7 +1527,7 @@ namespace ZENTANOR.Library.Solvers.Generic
             var interpolated = target.InterpolatedData;
             // Joint moves, targets without samples and unreachable targets are never put onto a
             // path.
-            if (target.Motion?.Type == CommandType.AXIS || interpolated is null || interpolated.Length == 0 || (target.IsOutOfReach != null && Array.IndexOf(target.IsOutOfReach, true) >= 0))
+            if (target.Motion?.Type == CommandType.Axis || interpolated is null || interpolated.Length == 0 || (target.IsOutOfReach != null && Array.IndexOf(target.IsOutOfReach, true) >= 0))
             {
                 return false;
             }
@@ -1586,9 +1588,9 @@ namespace ZENTANOR.Library.Solvers.Generic
             switch (flow.Type)
             {
                 // A flow result adds nothing to the flattened list.
-                case CommandType.FLOW_RESULT:
+                case CommandType.End:
                     break;
-                case CommandType.IFELSE:
+                case CommandType.IfElse:
                 {
                     // Only the IF side is flattened into the main run; the ELSE side is simulated
                     // separately by the flow checks.
@@ -1599,7 +1601,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                     }
                     break;
                 }
-                case CommandType.WHILE:
+                case CommandType.While:
                 {
                     // The loop body appears once in the main run.
                     foreach (var inner in ((While)flow).Body.Commands)
@@ -1638,7 +1640,7 @@ namespace ZENTANOR.Library.Solvers.Generic
             return false;
         }
 
-        private static IReadOnlyList<ICommand> BodyOf(While loop) => loop.Body?.Commands ?? Array.Empty<ICommand>();
+        private static IReadOnlyList<ICommand> BodyOf(While loop) => (IReadOnlyList<ICommand>)loop.Body?.Commands ?? Array.Empty<ICommand>();
 
         /// <summary>
         /// A group counts only when it holds at least one motion.
@@ -1859,7 +1861,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                             var start = last != null && at != null && !Flagged(at) ? StartAt(last, at) : null;
 
                             // The ELSE code is simulated on its own, from the robot's last position where that can be reached
-                            var ELSE = new Task { TaskType = TaskType.NASTV, Name = "ELSE of " + name };
+                            var ELSE = new Task { TaskType = TaskType.SimulateTask, Name = "ELSE of " + name };
                             if (start != null)
                             {
                                 ELSE.Commands.Add(start);
@@ -1974,9 +1976,9 @@ namespace ZENTANOR.Library.Solvers.Generic
             var start = StartAt(from, at);
             // A two-command task: a joint move to the end sample, then the first motion of the
             // target group.
-            var path = new Task { TaskType = TaskType.NASTV, Name = description };
+            var path = new Task { TaskType = TaskType.SimulateTask, Name = description };
             path.Commands.Add(start);
-            path.Commands.Add(entry);
+            path.Commands.Add((ICommand)entry);
 
             var simulated = await SimulateSide(flow, path, settings, description, checks);
             if (simulated != null)
@@ -2936,7 +2938,7 @@ namespace ZENTANOR.Library.Solvers.Generic
             {
                 int dofCount = GetDofCount(props.ExternalAxes[idx].AxisType);
                 // Gantry coordinates are not checked against the axis limits
-                bool checkLimits = props.ExternalAxes[idx].AxisType != ExternalAxisType.Gantry;
+                bool checkLimits = props.ExternalAxes[idx].AxisType != ExternalAxisType.AGV;
                 for (int d = 0; checkLimits && d < dofCount && eai + d < position.ExternalAxisValues.Length; d++)
                 {
                     float val = position.ExternalAxisValues[eai + d];
@@ -2952,12 +2954,12 @@ namespace ZENTANOR.Library.Solvers.Generic
 
         public static int GetDofCount(ExternalAxisType type) => type switch
         {
-            ExternalAxisType.Linear => 1,
-            ExternalAxisType.Rotary => 1,
-            ExternalAxisType.BiRotaryPolygon => 2,
-            ExternalAxisType.BiRotaryEllipsoid => 2,
-            ExternalAxisType.TriRotary => 3,
-            ExternalAxisType.Gantry => 3,
+            ExternalAxisType.LinearRail => 1,
+            ExternalAxisType.RotarySingle => 1,
+            ExternalAxisType.RotaryDouble => 2,
+            ExternalAxisType.LinearDouble => 2,
+            ExternalAxisType.LinearTriple => 3,
+            ExternalAxisType.AGV => 3,
             _ => 1,
         };
 
@@ -3032,7 +3034,7 @@ namespace ZENTANOR.Library.Solvers.Generic
             for (int idx = 0; idx < props.ExternalAxes.Length; idx++)
             {
                 int dofCount = GetDofCount(props.ExternalAxes[idx].AxisType);
-                bool checkLimits = props.ExternalAxes[idx].AxisType != ExternalAxisType.Gantry;
+                bool checkLimits = props.ExternalAxes[idx].AxisType != ExternalAxisType.AGV;
                 for (int d = 0; checkLimits && d < dofCount && eai + d < position.ExternalAxisValues.Length; d++)
                 {
                     float val = position.ExternalAxisValues[eai + d];
@@ -3639,7 +3641,7 @@ namespace ZENTANOR.Library.Solvers.Generic
 
                 bool isLinear = current.Motion.Type == CommandType.LIN;
                 // Other motion types get no samples here.
-                if (!isLinear && current.Motion.Type != CommandType.CMT)
+                if (!isLinear && current.Motion.Type != CommandType.Circular)
                 {
                     return;
                 }
@@ -3822,7 +3824,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                 }
 
                 if (container.Command.Category == CommandCategory.Motion
-                    || container.Command.Type == CommandType.HOLD && container.SimulationData != null && container.SimulationData.Length != 0)
+                    || container.Command.Type == CommandType.Hold && container.SimulationData != null && container.SimulationData.Length != 0)
                 {
                     containers.Add(container);
                 }
@@ -3901,7 +3903,7 @@ namespace ZENTANOR.Library.Solvers.Generic
             IMotionGroup holdGroup = null;
             // A hold, or the state just after one, takes the tool of the motion before it, or of
             // the next motion when none comes before.
-            if (containers[containerIndex].Command.Type == CommandType.HOLD || containerIndex >= 1 && containers[containerIndex - 1].Command.Type == CommandType.HOLD)
+            if (containers[containerIndex].Command.Type == CommandType.Hold || containerIndex >= 1 && containers[containerIndex - 1].Command.Type == CommandType.Hold)
             {
                 for (int k = containerIndex; k >= 0; k--)
                 {
@@ -3965,7 +3967,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                 }
                 else if (containerIndex > 0 && sampleIndex == 0)
                 {
-                    previousToolId = containers[containerIndex - 1].Command.Type == CommandType.HOLD
+                    previousToolId = containers[containerIndex - 1].Command.Type == CommandType.Hold
                         ? holdGroup.ToolID
                         : ((IMotionGroup)containers[containerIndex - 1].Command).ToolID;
 
@@ -4004,7 +4006,7 @@ namespace ZENTANOR.Library.Solvers.Generic
             var transformations = new List<List<CoordinateSystem>>();
             bool externalTool = false;
             IMotionGroup group = null;
-            if (containers[containerIndex].Command.Type == CommandType.HOLD)
+            if (containers[containerIndex].Command.Type == CommandType.Hold)
             {
                 group = holdGroup;
             }
@@ -4019,7 +4021,7 @@ namespace ZENTANOR.Library.Solvers.Generic
             }
 
             // Joint moves interpolate joints; Cartesian moves interpolate frames and solve.
-            if (to.Motion.Type == CommandType.PTP || to.Motion.Type == CommandType.AXIS)
+            if (to.Motion.Type == CommandType.PTP || to.Motion.Type == CommandType.Axis)
             {
                 result.JointData.AxisValues = AxisValuesInterpolation(from.JointData.AxisValues, to.JointData.AxisValues, factor);
                 toolId = group.ToolID;
@@ -4056,7 +4058,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                     {
                         start = new CoordinateSystem(((PTP)from.Motion).Target.Position.Matrix);
                     }
-                    else if (from.Motion.Type == CommandType.AXIS)
+                    else if (from.Motion.Type == CommandType.Axis)
                     {
                         from = ForwardKinematics(from.JointData, settings.Robot, group, null, null);
                         start = new CoordinateSystem(from.CartesianData.Position.Parent);
@@ -4141,7 +4143,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                 robotState.CommandID = "";
             }
 
-            robotState.Status = RobotStatus.Simulated;
+            robotState.Status = RobotStatus.Idle;
             return robotState;
         }
 
@@ -4192,7 +4194,7 @@ namespace ZENTANOR.Library.Solvers.Generic
                 ToolFrame = data.CartesianData.Position.Matrix,
                 FlangeFrame = flange.GetMatrix4x4,
                 NormalizedToolpathFactor = 0f,
-                Status = RobotStatus.Simulated
+                Status = RobotStatus.Idle
             };
         }
 

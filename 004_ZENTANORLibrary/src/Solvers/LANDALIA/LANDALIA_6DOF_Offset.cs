@@ -242,7 +242,7 @@ public class LANDALIA_6DOF_Offset : Solver
             axis6CS.Origin);
         axis6CS.Transform(rot3);
 
-        if (tool.ToolType == FrameType.BASE)
+        if (tool.ToolType == FrameType.External)
         {
             // Reset axis6CS
             axis6CS = new CoordinateSystem(new Vector3(
@@ -362,7 +362,7 @@ public class LANDALIA_6DOF_Offset : Solver
                 Position = new CartesianPosition()
                 {
                     Matrix = (Matrix4x4)tcpFrame,
-                    Reference = CartesianReference.Base,
+                    Reference = CartesianReference.Absolute,
                     Parent = axis4CSSimulation,
                 },
                 Redundancy = target.AxisValues[robotData.RedundancyIndex]
@@ -457,7 +457,7 @@ public class LANDALIA_6DOF_Offset : Solver
 
         Matrix4x4 toolInvOffset = target.Position.Matrix;
         Matrix4x4 tcpFrameB;
-        if (tool.ToolType == FrameType.BASE)
+        if (tool.ToolType == FrameType.External)
         {
             Matrix4x4 worldFrame = Matrix4x4.Identity;
             Matrix4x4 toolInvOffsetBB = MatrixFrame.CsToCs(in worldFrame, in baseFrame);
@@ -495,7 +495,7 @@ public class LANDALIA_6DOF_Offset : Solver
             {
                 ExternalAxis ext = robotData.ExternalAxes[i];
 
-                if (ext.AxisType == ExternalAxisType.LINEAR_SLIDE)
+                if (ext.AxisType == ExternalAxisType.LinearRail)
                 {
                     Vector3 sliderDir = Vector3.Normalize(MatrixFrame.ZAxis(in ext.Orientation[0]));
                     float val = GetExternalAxisValue(target.ExternalAxisValues, extAxisAcc);
@@ -510,7 +510,7 @@ public class LANDALIA_6DOF_Offset : Solver
                     MatrixFrame.Apply(ref basetoolInvOffset, in extAxisMatrix);
 
                 }
-                else if (ext.AxisType == ExternalAxisType.ROTARY_TABLE)
+                else if (ext.AxisType == ExternalAxisType.RotarySingle)
                 {
                     float valRad = GetExternalAxisValue(target.ExternalAxisValues, extAxisAcc) / 180f * (float)Math.PI;
                     Matrix4x4 tableOrientation = ext.Orientation[0];
@@ -530,7 +530,7 @@ public class LANDALIA_6DOF_Offset : Solver
                     MatrixFrame.Apply(ref offsetM, in basisChange);
                     MatrixFrame.Apply(ref offsetM, in rotTable);
                 }
-                else if (ext.AxisType == ExternalAxisType.ROTARY_AXIS)
+                else if (ext.AxisType == ExternalAxisType.RotaryDouble)
                 {
                     float val1Rad = GetExternalAxisValue(target.ExternalAxisValues, extAxisAcc) / 180f * (float)Math.PI;
                     float val2Rad = GetExternalAxisValue(target.ExternalAxisValues, extAxisAcc + 1) / 180f * (float)Math.PI;
@@ -1282,7 +1282,7 @@ public class LANDALIA_6DOF_Offset : Solver
         for (int i = 0; i < robotData.ExternalAxes.Length; i++)
         {
             var ext = robotData.ExternalAxes[i];
-            if (ext.AxisType == ExternalAxisType.LINEAR_SLIDE)
+            if (ext.AxisType == ExternalAxisType.LinearRail)
             {
                 // Unlike the IK path, which moves by -val, the forward path moves the root by +val
                 // along the rail.
@@ -1307,7 +1307,7 @@ public class LANDALIA_6DOF_Offset : Solver
                         visualizationXForms[visualizationXForms.Count - 1][0] = new CoordinateSystem();
                 }
             }
-            else if (ext.AxisType == ExternalAxisType.ROTARY_TABLE)
+            else if (ext.AxisType == ExternalAxisType.RotarySingle)
             {
                 float valRad = GetExternalAxisValue(target.ExternalAxisValues, extAxisAcc) / 180f * (float)Math.PI;
                 var extShift = new CoordinateSystem(ext.Position.Matrix);
@@ -1355,7 +1355,7 @@ public class LANDALIA_6DOF_Offset : Solver
                     && robotData.CellGeometry.CollisionConvexHull.Count > 0)
                     visualizationXForms[visualizationXForms.Count - 1][0] = rotMYCS;
             }
-            else if (ext.AxisType == ExternalAxisType.ROTARY_AXIS)
+            else if (ext.AxisType == ExternalAxisType.RotaryDouble)
             {
                 float val1Rad = GetExternalAxisValue(target.ExternalAxisValues, extAxisAcc) / 180f * (float)Math.PI;
                 float val2Rad = GetExternalAxisValue(target.ExternalAxisValues, extAxisAcc + 1) / 180f * (float)Math.PI;

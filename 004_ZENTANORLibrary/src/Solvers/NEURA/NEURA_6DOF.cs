@@ -359,7 +359,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
             localCs.Transform((Matrix4x4)rotate3);
 
             //align to wristpoint on W plane
-            if (tool.ToolType == FrameType.Mechanical)
+            if (tool.ToolType == FrameType.External)
             {
                 localCs = new CoordinateSystem(robotData.AxisCenter[5],
                     new Vector3(1, 0, 0), new Vector3(0, 1, 0), true);
@@ -460,7 +460,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                     Position = new CartesianPosition
                     {
                         Matrix = result.GetMatrix4x4,
-                        Reference = CartesianReference.Tool,
+                        Reference = CartesianReference.Absolute,
                         Parent = parentCs,
                     },
                     Redundancy = target.AxisValues[robotData.RedundancyIndex]
@@ -520,7 +520,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
             Matrix4x4 wristPt = MatrixFrame.TranslationFrame(new Vector3(0, 0, a04Length * -1));
             Matrix4x4 wristM = target.Position.Matrix;
 
-            if (tool.ToolType == FrameType.Mechanical)
+            if (tool.ToolType == FrameType.External)
             {
                 Matrix4x4 mechanicalBase = wristM;
                 Matrix4x4 toolOrigin = Matrix4x4.Identity;
@@ -540,7 +540,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                 MatrixFrame.Origin(in offsetFrame),
                 MatrixFrame.XAxis(in wristM),
                 MatrixFrame.YAxis(in wristM),
-                keepYDirection: true);
+                true);
 
             Matrix4x4 wristCorrection = MatrixFrame.CsToCsWithInverse(in offsetFrame, in initialBaseFrame, in dCsWq);
             MatrixFrame.Apply(ref wristPt, in wristCorrection);
@@ -562,7 +562,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                 for (int eaI = 0; eaI < robotData.ExternalAxes.Length; eaI++)
                 {
                     ExternalAxis ea = robotData.ExternalAxes[eaI];
-                    if (ea.AxisType == ExternalAxisType.Rail)
+                    if (ea.AxisType == ExternalAxisType.LinearRail)
                     {
                         Vector3 vec = Vector3.Normalize(MatrixFrame.ZAxis(in ea.Orientation[0]));
                         float dist = Solver.GetExternalAxisValue(target.ExternalAxisValues, start);
@@ -574,7 +574,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                         MatrixFrame.Apply(ref invertedBaseFrame, in translationBack);
                         MatrixFrame.Apply(ref invertedBaseFrame, in rotationOffset);
                     }
-                    else if (ea.AxisType == ExternalAxisType.Positioner)
+                    else if (ea.AxisType == ExternalAxisType.RotarySingle)
                     {
                         float value1 = Solver.GetExternalAxisValue(target.ExternalAxisValues, start) / 180 * MathF.PI * 1;
                         Matrix4x4 externalFrame = ea.Orientation[0];
@@ -597,7 +597,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                         MatrixFrame.Apply(ref offsetM, in toolShift);
                         MatrixFrame.Apply(ref offsetM, in poRot);
                     }
-                    else if (ea.AxisType == ExternalAxisType.Static)
+                    else if (ea.AxisType == ExternalAxisType.RotaryDouble)
                     {
                         float value1 = Solver.GetExternalAxisValue(target.ExternalAxisValues, start) / 180 * MathF.PI * 1;
                         float value2 = Solver.GetExternalAxisValue(target.ExternalAxisValues, start + 1) / 180 * MathF.PI * 1;
@@ -626,7 +626,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                         MatrixFrame.Apply(ref offsetM, in poRot);
                         MatrixFrame.Apply(ref offsetM, in poRot2);
                     }
-                    else if (ea.AxisType == ExternalAxisType.Base)
+                    else if (ea.AxisType == ExternalAxisType.AGV)
                     {
                         Matrix4x4 externalFrame = ea.Orientation[0];
                         float xv = Solver.GetExternalAxisValue(target.ExternalAxisValues, start);
@@ -702,7 +702,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
             for (int eaI = 0; eaI < robotData.ExternalAxes.Length; eaI++)
             {
                 ExternalAxis ea = robotData.ExternalAxes[eaI];
-                if (ea.AxisType == ExternalAxisType.Rail)
+                if (ea.AxisType == ExternalAxisType.LinearRail)
                 {
                     CoordinateSystem v = new CoordinateSystem(ea.Orientation[0]);
                     Vector3 vec = Vector3.Normalize(v.Normal);
@@ -722,7 +722,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                         visualizationXForms[eaI + 1][1] = new CoordinateSystem();
                     }
                 }
-                else if (ea.AxisType == ExternalAxisType.Positioner)
+                else if (ea.AxisType == ExternalAxisType.RotarySingle)
                 {
                     float value1 = Solver.GetExternalAxisValue(target.ExternalAxisValues, start) / 180 * MathF.PI * 1;
 
@@ -774,7 +774,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                     // time.
                     invertedBaseShift = Transform.CSToCS(CoordinateSystem.WorldXY, CoordinateSystem.WorldXY);
                 }
-                else if (ea.AxisType == ExternalAxisType.Static)
+                else if (ea.AxisType == ExternalAxisType.RotaryDouble)
                 {
                     float value1 = Solver.GetExternalAxisValue(target.ExternalAxisValues, start) / 180 * MathF.PI * 1;
                     float value2 = Solver.GetExternalAxisValue(target.ExternalAxisValues, start + 1) / 180 * MathF.PI * 1;
@@ -839,7 +839,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
 
                     invertedBaseShift = Transform.CSToCS(CoordinateSystem.WorldXY, CoordinateSystem.WorldXY);
                 }
-                else if (ea.AxisType == ExternalAxisType.Base)
+                else if (ea.AxisType == ExternalAxisType.AGV)
                 {
                     float xValue = Solver.GetExternalAxisValue(target.ExternalAxisValues, start);
                     float yValue = Solver.GetExternalAxisValue(target.ExternalAxisValues, start + 1);

@@ -7,6 +7,7 @@ using ZENTANOR.Core.Data;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Geometry.Extensions;
 using ZENTANOR.Core.Primitives;
+using Enums = ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Interfaces;
 using static ZENTANOR.Library.Solvers.Generic.Solver;
@@ -366,7 +367,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
 
             // A base-type tool leaves the arm flange untouched and drops the group base frame,
             // matching the Base branch in BuildWristTarget.
-            if (tool.ToolType == Enums.FrameType.Base)
+            if (tool.ToolType == Enums.FrameType.External)
             {
                 cs7 = new CoordinateSystem(robotData.AxisCenter[6],new Vector3(1, 0, 0),new Vector3(0, 1, 0), true);
                 cs0 = CoordinateSystem.WorldXY;
@@ -453,7 +454,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                     Position = new CartesianPosition
                     {
                         Matrix = robotCsResult,
-                        Reference = Enums.CartesianReference.World,
+                        Reference = Enums.CartesianReference.Absolute,
                         Parent = parent
                     },
                     Redundancy = target.AxisValues[robotData.RedundancyIndex],
@@ -521,7 +522,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
             Matrix4x4 M_A04 = MatrixFrame.TranslationFrame(new Vector3(0, 0, a04Length * -1));
             Matrix4x4 M_target = target.Position.Matrix;
 
-            if (tool.ToolType == Enums.FrameType.Base)
+            if (tool.ToolType == Enums.FrameType.External)
             {
                 Matrix4x4 M_worldTarget = M_target;
                 Matrix4x4 M_tt = Matrix4x4.Identity;
@@ -560,7 +561,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                 for (int k = 0; k < robotData.ExternalAxes.Length; k++)
                 {
                     var ea = robotData.ExternalAxes[k];
-                    if (ea.AxisType == Enums.ExternalAxisType.Linear)
+                    if (ea.AxisType == Enums.ExternalAxisType.LinearRail)
                     {
                         Vector3 motionAxis = Vector3.Normalize(MatrixFrame.ZAxis(in ea.Orientation[0]));
                         float v = GetExternalAxisValue(target.ExternalAxisValues, off);
@@ -574,7 +575,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                         MatrixFrame.Apply(ref positionerBase, in subMd);
                         MatrixFrame.Apply(ref positionerBase, in M_toPos);
                     }
-                    else if (ea.AxisType == Enums.ExternalAxisType.Rotary)
+                    else if (ea.AxisType == Enums.ExternalAxisType.RotarySingle)
                     {
                         float th = GetExternalAxisValue(target.ExternalAxisValues, off) / 180 * MathF.PI;
                         Matrix4x4 M_cs = ea.Orientation[0];
@@ -588,7 +589,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                         MatrixFrame.Apply(ref offsetM, in M_rad);
                         MatrixFrame.Apply(ref offsetM, in M_rot);
                     }
-                    else if (ea.AxisType == Enums.ExternalAxisType.Rotary2)
+                    else if (ea.AxisType == Enums.ExternalAxisType.RotaryDouble)
                     {
                         float t1 = GetExternalAxisValue(target.ExternalAxisValues, off) / 180 * MathF.PI;
                         float t2 = GetExternalAxisValue(target.ExternalAxisValues, off + 1) / 180 * MathF.PI;
@@ -611,7 +612,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                         MatrixFrame.Apply(ref offsetM, in R1);
                         MatrixFrame.Apply(ref offsetM, in R2);
                     }
-                    else if (ea.AxisType == Enums.ExternalAxisType.CylindPositioner)
+                    else if (ea.AxisType == Enums.ExternalAxisType.AGV)
                     {
                         Matrix4x4 M = ea.Orientation[0];
                         float x = GetExternalAxisValue(target.ExternalAxisValues, off);
@@ -681,7 +682,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
             for (int i = 0; i < robotData.ExternalAxes.Length; i++)
             {
                 ExternalAxis extAx = robotData.ExternalAxes[i];
-                if (extAx.AxisType == Enums.ExternalAxisType.Linear)
+                if (extAx.AxisType == Enums.ExternalAxisType.LinearRail)
                 {
                     Vector3 externalAxis = Vector3.Normalize(new CoordinateSystem(extAx.Orientation[0]).Normal);
                     float deltaVal = GetExternalAxisValue(target.ExternalAxisValues, axisOffset);
@@ -699,7 +700,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                         visualizationXForms[i + 1][1] = new CoordinateSystem();
                     }
                 }
-                else if (extAx.AxisType == Enums.ExternalAxisType.Rotary)
+                else if (extAx.AxisType == Enums.ExternalAxisType.RotarySingle)
                 {
                     float th = GetExternalAxisValue(target.ExternalAxisValues, axisOffset) / 180 * MathF.PI;
                     CoordinateSystem extCs0 = new CoordinateSystem(extAx.Position.Matrix.Clone());
@@ -734,7 +735,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                     // frames are not moved by the group base a second time.
                     invertedBaseShift = Transform.CSToCS(CoordinateSystem.WorldXY, CoordinateSystem.WorldXY);
                 }
-                else if (extAx.AxisType == Enums.ExternalAxisType.Rotary2)
+                else if (extAx.AxisType == Enums.ExternalAxisType.RotaryDouble)
                 {
                     float th1 = GetExternalAxisValue(target.ExternalAxisValues, axisOffset) / 180 * MathF.PI;
                     float th2 = GetExternalAxisValue(target.ExternalAxisValues, axisOffset + 1) / 180 * MathF.PI;
@@ -780,7 +781,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
                         foreach (var s in visualizationXForms[i]) s.Transform(rootToHalo);
                     invertedBaseShift = Transform.CSToCS(CoordinateSystem.WorldXY, CoordinateSystem.WorldXY);
                 }
-                else if (extAx.AxisType == Enums.ExternalAxisType.CylindPositioner)
+                else if (extAx.AxisType == Enums.ExternalAxisType.AGV)
                 {
                     float x_val = GetExternalAxisValue(target.ExternalAxisValues, axisOffset);
                     float y_val = GetExternalAxisValue(target.ExternalAxisValues, axisOffset + 1);

@@ -227,7 +227,7 @@ public class UR_6DOF : Generic.Solver
 
         // With an external TCP the robot carries no tool, so the flange itself is tracked and the
         // base shift is neutral.
-        if (tool.ToolType == ZENTANOR.Core.Primitives.Enums.FrameType.IRT_TCF)
+        if (tool.ToolType == ZENTANOR.Core.Primitives.Enums.FrameType.External)
         {
             tcpPlane = new CoordinateSystem(robotData.FlangeCS);
             baseCs = CoordinateSystem.WorldXY;
@@ -323,7 +323,7 @@ public class UR_6DOF : Generic.Solver
                 Position = new CartesianPosition
                 {
                     Matrix = flangePlane,
-                    Reference = CartesianReference.Robot,
+                    Reference = CartesianReference.Absolute,
                     Parent = parentMatrix,
                 },
                 Redundancy = target.AxisValues[robotData.RedundancyIndex],
@@ -830,7 +830,7 @@ public class UR_6DOF : Generic.Solver
 
         // With an external TCP the target is carried through the base frame and the tool frame
         // is used as the flange mount.
-        if (tool.ToolType == Core.Primitives.Enums.FrameType.IRT_TCF)
+        if (tool.ToolType == Core.Primitives.Enums.FrameType.External)
         {
             var alignedFrame = tcpTarget;
             var neutralRotationDelta = CsToCs(Matrix4x4.Identity, basePlane);
@@ -864,7 +864,7 @@ public class UR_6DOF : Generic.Solver
             for (int i = 0; i < robotData.ExternalAxes.Length; i++)
             {
                 var externalAxis = robotData.ExternalAxes[i];
-                if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.PRISMATIC)
+                if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.LinearRail)
                 {
                     // Shift the base frame back by the travel along the rail direction.
                     var railDirection = System.Numerics.Vector3.Normalize(ZAxis(externalAxis.Orientation[0]));
@@ -882,7 +882,7 @@ public class UR_6DOF : Generic.Solver
                     Apply(ref invertedBaseFrame, in railShift);
                     Apply(ref invertedBaseFrame, in railLocalInverse);
                 }
-                else if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.TURNING)
+                else if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.RotarySingle)
                 {
                     var angleRadians = Generic.Solver.GetExternalAxisValue(target.ExternalAxisValues, slot) /
                                        180.0f * MathF.PI;
@@ -909,7 +909,7 @@ public class UR_6DOF : Generic.Solver
                     Apply(ref offsetM, in workingFrameToIdentity);
                     Apply(ref offsetM, in turningTransform);
                 }
-                else if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.SWIVELING)
+                else if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.RotaryDouble)
                 {
                     var firstAngleRadians = Generic.Solver.GetExternalAxisValue(target.ExternalAxisValues, slot) /
                                             180.0f * MathF.PI;
@@ -1027,7 +1027,7 @@ public class UR_6DOF : Generic.Solver
         for (int j = 0; j < robotData.ExternalAxes.Length; j++)
         {
             var externalAxis = robotData.ExternalAxes[j];
-            if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.PRISMATIC)
+            if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.LinearRail)
             {
                 var externalAxisCs = new CoordinateSystem(externalAxis.Orientation[0]);
                 var modelMatrix = System.Numerics.Vector3.Normalize(externalAxisCs.Normal);
@@ -1053,7 +1053,7 @@ public class UR_6DOF : Generic.Solver
                     visualizationXForms[j + 1][1] = new CoordinateSystem();
                 }
             }
-            else if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.TURNING)
+            else if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.RotarySingle)
             {
                 var firstAngle =
                     Generic.Solver.GetExternalAxisValue(target.ExternalAxisValues, slot) / 180.0f * MathF.PI;
@@ -1110,7 +1110,7 @@ public class UR_6DOF : Generic.Solver
 
                 invertedBaseShift = Transform.CSToCS(CoordinateSystem.WorldXY, CoordinateSystem.WorldXY);
             }
-            else if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.SWIVELING)
+            else if (externalAxis.AxisType == Core.Primitives.Enums.ExternalAxisType.RotaryDouble)
             {
                 var firstAngle =
                     Generic.Solver.GetExternalAxisValue(target.ExternalAxisValues, slot) / 180.0f * MathF.PI;
