@@ -3835,9 +3835,10 @@ namespace ZENTANOR.Library.Solvers.Generic
         }
 
         /// <summary>
-        /// The robot's state at a normalized point (0 to 1) of the simulated program.
+        /// The robot's state at a normalized point (0 to 1) of the simulated program. With <paramref name="fillReaches"/> a
+        /// sample that was never checked gets its reach flags from the axis limits, as the simulation sets them.
         /// </summary>
-        public RobotState StateFromSimulationData(List<SimulationDataContainer> simulationDataContainers, IKinematicSolverSettings settings, List<Task> tasks, float state, bool includeVariables = true)
+        public RobotState StateFromSimulationData(List<SimulationDataContainer> simulationDataContainers, IKinematicSolverSettings settings, List<Task> tasks, float state, bool includeVariables = true, bool fillReaches = false)
         {
             if (simulationDataContainers == null || simulationDataContainers.Count == 0)
             {
@@ -4085,6 +4086,11 @@ namespace ZENTANOR.Library.Solvers.Generic
             result.IsColliding = to.IsColliding;
             result.IsOutOfReach = (bool[])to.IsOutOfReach?.Clone();
             result.IsSingularity = to.IsSingularity;
+            if (fillReaches && result.IsOutOfReach == null)
+            {
+                CheckReachabilityInPlace(ref result, settings.Robot);
+                CheckExternalReachabilityInPlace(ref result, settings.Robot);
+            }
 
             var robotTransformations = new Matrix4x4[transformations.Count][];
             for (int k = 0; k < transformations.Count; k++)
