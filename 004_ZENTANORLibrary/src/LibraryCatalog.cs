@@ -13,6 +13,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using CartesianPosition = ZENTANOR.Core.Primitives.CartesianPosition;
+using ExternalAxis = ZENTANOR.Core.Classes.ExternalAxis;
 
 namespace ZENTANOR.Library
 {
