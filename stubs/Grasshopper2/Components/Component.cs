@@ -132,11 +132,13 @@ public abstract class Component : IDocumentObject
 
     internal void Solve(Solution solution)
     {
-        // Cleared first, so an expire that the solve itself causes (an input added, a delayed
-        // expire) makes the document solve the component again.
+        // Cleared first, so an expire that the solve itself causes (an input it adds) makes the
+        // document solve the component again.
         Expired = false;
         lock (messages)
             messages.Clear();
+        foreach (var output in Parameters.Outputs)
+            output.Data = new Tree<object?>();
         var inputs = Parameters.Inputs;
         foreach (var input in inputs)
             foreach (var failure in input.Collect())
@@ -147,15 +149,21 @@ public abstract class Component : IDocumentObject
         {
             foreach (var input in missing)
                 AddMessage(MessageLevel.Warning, "Input '" + input.Nomen.Name + "' failed to collect data.", "");
-            foreach (var output in Parameters.Outputs)
-                output.Data = new Tree<object?>();
         }
         else
         {
-            BeforeProcess(solution);
-            var iterations = DataAccess.Match(this, inputs);
-            Process(iterations, CancellationToken.None);
-            DataAccess.Gather(this, iterations, Parameters.Outputs);
+            // An exception that escapes the component's own code becomes its error, as a host shows it.
+            try
+            {
+                BeforeProcess(solution);
+                var iterations = DataAccess.Match(this, inputs);
+                Process(iterations, CancellationToken.None);
+                DataAccess.Gather(this, iterations, Parameters.Outputs);
+            }
+            catch (Exception e)
+            {
+                AddMessage(MessageLevel.Error, e.GetBaseException().Message, "");
+            }
         }
     }
 }
