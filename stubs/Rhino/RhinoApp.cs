@@ -35,7 +35,7 @@ namespace Rhino
         public static UiSynchronizationContext UiContext { get; } = new UiSynchronizationContext();
 
         /// <summary>
-        /// Host side: runs every queued call, those queued meanwhile too, then raises Idle once.
+        /// Host side: runs the calls queued so far (those they queue wait for the next turn), then raises Idle once.
         /// Returns whether any call ran.
         /// </summary>
         public static bool RunUiQueue()
@@ -44,11 +44,9 @@ namespace Rhino
             SynchronizationContext.SetSynchronizationContext(UiContext);
             try
             {
-                bool ran = false;
-                while (uiQueue.TryDequeue(out var call))
+                int queued = uiQueue.Count;
+                for (int i = 0; i < queued && uiQueue.TryDequeue(out var call); i++)
                 {
-                    uiWork.Wait(0);
-                    ran = true;
                     try
                     {
                         call.Method.DynamicInvoke(call.Args);
@@ -59,7 +57,7 @@ namespace Rhino
                     }
                 }
                 Idle?.Invoke(null, EventArgs.Empty);
-                return ran;
+                return queued > 0;
             }
             finally
             {
@@ -70,9 +68,14 @@ namespace Rhino
         /// <summary>Host side: waits until a call is queued or the time runs out; returns whether one is queued.</summary>
         public static bool WaitForUiWork(int milliseconds)
         {
-            if (!uiQueue.IsEmpty) return true;
-            if (uiWork.Wait(milliseconds)) { uiWork.Release(); return true; }
-            return !uiQueue.IsEmpty;
+            DateTime until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+            while (uiQueue.IsEmpty)
+            {
+                // One signal per queued call: those of calls already run are used up here.
+                int left = (int)Math.Max(0, (until - DateTime.UtcNow).TotalMilliseconds);
+                if (!uiWork.Wait(left)) return !uiQueue.IsEmpty;
+            }
+            return true;
         }
 
         public sealed class UiSynchronizationContext : SynchronizationContext

@@ -13,22 +13,23 @@ namespace Rhino
 
         public RhinoDoc()
         {
-            Objects = new ObjectTable(Model);
-            Views = new ViewTable();
+            Objects = new ObjectTable(this);
         }
 
-        /// <summary>The model that holds this document's objects.</summary>
-        public File3dm Model { get; } = new File3dm();
+        private File3dm model;
+
+        /// <summary>The model that holds this document's objects, made when the first one is added.</summary>
+        public File3dm Model => model ??= new File3dm();
         public ObjectTable Objects { get; }
-        public ViewTable Views { get; }
+        public ViewTable Views { get; } = new ViewTable();
 
         public sealed class ObjectTable
         {
-            private readonly File3dm model;
-            internal ObjectTable(File3dm model) { this.model = model; }
+            private readonly RhinoDoc doc;
+            internal ObjectTable(RhinoDoc doc) { this.doc = doc; }
 
             /// <summary>Adds a mesh object; returns its id.</summary>
-            public Guid AddMesh(Mesh mesh) => model.Objects.AddMesh(mesh);
+            public Guid AddMesh(Mesh mesh) => doc.Model.Objects.AddMesh(mesh);
         }
 
         public sealed class ViewTable

@@ -15,7 +15,7 @@
 // synchronization context is current, so an await that starts in SolveInstance resumes through RhinoApp's queue,
 // and RhinoApp.InvokeOnUiThread calls run between solutions. It solves every expired object in dependency order,
 // then runs queued calls and due scheduled solutions and solves what they expired, until nothing is queued,
-// scheduled or awaited for QuietMilliseconds; it returns false if MaxSolutions or SettleTimeout came first.
+// scheduled or awaited for QuietMilliseconds; it returns false if MaxRounds or SettleTimeout came first.
 using System.Drawing;
 using Grasshopper.GUI.Canvas;
 using Rhino;
@@ -53,8 +53,8 @@ namespace Grasshopper.Kernel
 
         /// <summary>Solutions run so far.</summary>
         public int SolutionCount { get; private set; }
-        /// <summary>Solve gives up after this many solutions in one call.</summary>
-        public int MaxSolutions { get; set; } = 200;
+        /// <summary>Solve gives up after this many rounds of work (queued calls run, solutions scheduled or expired).</summary>
+        public int MaxRounds { get; set; } = 500;
         /// <summary>Solve gives up when the document has not settled in this time.</summary>
         public TimeSpan SettleTimeout { get; set; } = TimeSpan.FromMinutes(2);
         /// <summary>How long nothing may happen before Solve takes the document as settled.</summary>
@@ -103,7 +103,7 @@ namespace Grasshopper.Kernel
             solving = true;
             try
             {
-                for (int round = 0; round == 0 || (solveAgain && round < MaxSolutions); round++)
+                for (int round = 0; round == 0 || (solveAgain && round < MaxRounds); round++)
                 {
                     solveAgain = false;
                     SolutionCount++;
@@ -164,9 +164,8 @@ namespace Grasshopper.Kernel
             try
             {
                 DateTime deadline = DateTime.UtcNow + SettleTimeout;
-                int limit = SolutionCount + MaxSolutions;
                 NewSolution(false);
-                while (SolutionCount < limit)
+                for (int round = 0; round < MaxRounds; round++)
                 {
                     bool worked = RhinoApp.RunUiQueue();
                     worked |= RunDueSchedule();
@@ -176,6 +175,7 @@ namespace Grasshopper.Kernel
                         worked = true;
                     }
                     if (worked) continue;
+                    round--;
                     TimeSpan left = deadline - DateTime.UtcNow;
                     if (left <= TimeSpan.Zero) return false;
                     DateTime? due;
