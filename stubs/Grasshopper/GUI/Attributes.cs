@@ -4,7 +4,6 @@
 using System.Drawing;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
-using Grasshopper.Kernel.Attributes;
 
 namespace Grasshopper.Kernel
 {

@@ -12,7 +12,6 @@ namespace Grasshopper.Kernel.Data
 
         public int[] Indices { get; }
         public int Length => Indices.Length;
-        public int this[int index] => Indices[index];
 
         public int CompareTo(GH_Path other)
         {
@@ -36,8 +35,6 @@ namespace Grasshopper.Kernel.Data
         IList<GH_Path> Paths { get; }
         int PathCount { get; }
         int DataCount { get; }
-        bool IsEmpty { get; }
-        IList get_Branch(GH_Path path);
         IList get_Branch(int index);
         IEnumerable<IGH_Goo> AllData(bool skipNulls);
     }
@@ -75,10 +72,8 @@ namespace Grasshopper.Kernel.Data
         public IList<List<T>> Branches => store.Branches.AsReadOnly();
         public int PathCount => store.Paths.Count;
         public int DataCount => store.DataCount;
-        public bool IsEmpty => DataCount == 0;
 
         public List<T> get_Branch(GH_Path path) => store.Find(path);
-        IList IGH_Structure.get_Branch(GH_Path path) => store.Find(path);
         IList IGH_Structure.get_Branch(int index) => store.Branches[index];
 
         /// <summary>The branch at path, made empty first if the tree lacks it.</summary>
@@ -119,13 +114,9 @@ namespace Grasshopper
 
         public IList<GH_Path> Paths => store.Paths.AsReadOnly();
         public int BranchCount => store.Paths.Count;
-        public int DataCount => store.DataCount;
 
         public List<T> Branch(GH_Path path) => store.Find(path);
         IList IGH_DataTree.Branch(GH_Path path) => store.Find(path);
-        public List<T> EnsurePath(GH_Path path) => store.Ensure(path);
-
         public void Add(T data, GH_Path path) => store.Ensure(path).Add(data);
-        public void AddRange(IEnumerable<T> data, GH_Path path) => store.Ensure(path).AddRange(data);
     }
 }

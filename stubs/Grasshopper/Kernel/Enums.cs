@@ -18,17 +18,17 @@ namespace Grasshopper.Kernel
     public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
 
     /// <summary>Where an object is in a solution: Blank (expired or never solved) until it has been computed.</summary>
-    public enum GH_SolutionPhase { Blank, Collecting, Collected, Computing, Computed, Failed }
+    public enum GH_SolutionPhase { Blank, Collecting, Computing, Computed, Failed }
 
-    public enum GH_GetterResult { success, cancel, accept }
+    public enum GH_GetterResult { success, cancel }
 
     public enum GH_ObjectResponse { Ignore, Handled, Capture, Release }
 
     public enum GH_PreviewFilter { None, Selected }
 
-    public enum GH_DocumentContext { Unknown, Loaded, Unloaded, Open, Close, Lock, Unlock }
+    public enum GH_DocumentContext { Unknown, Loaded, Unloaded, Close }
 
-    public enum GH_ObjectEventType { Unknown, Preview, Enabled, NickName, Icon, Sources, Layout }
+    public enum GH_ObjectEventType { Unknown, Preview, Enabled, Sources }
 
     [Flags]
     public enum GH_Conversion { None = 0, Primary = 1, Secondary = 2, Both = 3 }

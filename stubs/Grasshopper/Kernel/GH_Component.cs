@@ -7,11 +7,8 @@ using System.Drawing;
 using System.Windows.Forms;
 using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Data;
-using Grasshopper.Kernel.Parameters;
-using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.Geometry;
 
 namespace Grasshopper.Kernel
 {
@@ -222,7 +219,6 @@ namespace Grasshopper.Kernel
         public virtual Guid Id => Guid.Empty;
         public virtual string AuthorName => string.Empty;
         public virtual string AuthorContact => string.Empty;
-        public virtual string Version => AssemblyVersion;
         public virtual string AssemblyVersion => GetType().Assembly.GetName().Version?.ToString() ?? string.Empty;
     }
 }

@@ -3,7 +3,6 @@
 using System.Drawing;
 using System.Windows.Forms;
 using GH_IO.Serialization;
-using Grasshopper.Kernel.Attributes;
 
 namespace Grasshopper.Kernel
 {
@@ -38,7 +37,6 @@ namespace Grasshopper.Kernel
         void ComputeData();
         void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text);
         IList<string> RuntimeMessages(GH_RuntimeMessageLevel level);
-        GH_RuntimeMessageLevel RuntimeMessageLevel { get; }
         void ClearRuntimeMessages();
     }
 
@@ -179,12 +177,6 @@ namespace Grasshopper.Kernel
         public IList<GH_RuntimeMessage> AllRuntimeMessages
         {
             get { lock (messages) return messages.ToList(); }
-        }
-
-        /// <summary>The gravest level among the runtime messages.</summary>
-        public GH_RuntimeMessageLevel RuntimeMessageLevel
-        {
-            get { lock (messages) return messages.Count == 0 ? GH_RuntimeMessageLevel.Blank : messages.Max(m => m.Type); }
         }
 
         public void ClearRuntimeMessages()

@@ -2,7 +2,6 @@
 // parameters on a document). A parameter is wired to its sources (AddSource), collects their data, or its own
 // persistent data when it has no source, and casts every item into its type.
 using System.Collections;
-using System.Drawing;
 using System.Windows.Forms;
 using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Data;
@@ -18,13 +17,11 @@ namespace Grasshopper.Kernel
         bool Optional { get; set; }
         bool MutableNickName { get; set; }
         GH_ParamKind Kind { get; }
-        Type Type { get; }
         string TypeName { get; }
         IList<IGH_Param> Sources { get; }
         IList<IGH_Param> Recipients { get; }
         int SourceCount { get; }
         void AddSource(IGH_Param source);
-        void AddSource(IGH_Param source, int index);
         void RemoveSource(IGH_Param source);
         void RemoveAllSources();
         IGH_Structure VolatileData { get; }
@@ -68,7 +65,6 @@ namespace Grasshopper.Kernel
         public bool Optional { get; set; }
         public bool MutableNickName { get; set; } = true;
         public GH_ParamKind Kind => owner == null ? GH_ParamKind.floating : owner.Params.Input.Contains(this) ? GH_ParamKind.input : GH_ParamKind.output;
-        public Type Type => typeof(T);
         public virtual string TypeName => typeof(T).Name;
 
         GH_Component IOwnedParam.Owner { get => owner; set => owner = value; }
@@ -84,12 +80,10 @@ namespace Grasshopper.Kernel
         public override void CreateAttributes() => m_attributes = new GH_FloatingParamAttributes(this);
 
         /// <summary>Wires source's data into this parameter, after its other sources.</summary>
-        public void AddSource(IGH_Param source) => AddSource(source, sources.Count);
-
-        public void AddSource(IGH_Param source, int index)
+        public void AddSource(IGH_Param source)
         {
             if (source == null || sources.Contains(source)) return;
-            sources.Insert(Math.Min(index, sources.Count), source);
+            sources.Add(source);
             (source as IRecipientHost)?.AddRecipient(this);
             SourcesChanged();
         }

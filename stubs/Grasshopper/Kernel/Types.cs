@@ -12,7 +12,6 @@ namespace Grasshopper.Kernel.Types
     public interface IGH_Goo
     {
         bool IsValid { get; }
-        string IsValidWhyNot { get; }
         string TypeName { get; }
         string TypeDescription { get; }
         IGH_Goo Duplicate();
@@ -37,7 +36,6 @@ namespace Grasshopper.Kernel.Types
         }
 
         public abstract bool IsValid { get; }
-        public virtual string IsValidWhyNot => IsValid ? string.Empty : $"This {TypeName} is not valid.";
         public abstract string TypeName { get; }
         public abstract string TypeDescription { get; }
         public abstract IGH_Goo Duplicate();
