@@ -1,0 +1,108 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using ZENTANOR.Core.Classes;
+using ZENTANOR.Core.Commands.Motion;
+using ZENTANOR.Core.Commands.Motion.Groups;
+using ZENTANOR.Core.Primitives;
+using ZENTANOR.GRPC.Client;
+
+namespace ZENTANOR.Server.Tests;
+
+/// <summary>The server started in this process on a free loopback port, as `--urls https://127.0.0.1:&lt;port&gt;` starts it.</summary>
+public sealed class ServerFixture
+{
+    public string Url { get; }
+
+    public ServerFixture()
+    {
+        TcpListener listener = new(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        new Thread(() => typeof(RobotControlService).Assembly.EntryPoint!.Invoke(null, [new[] { "--urls", Url }])) { IsBackground = true }.Start();
+        using HttpClient http = Http();
+        for (int i = 0; i < 150; i++)
+        {
+            try { http.GetAsync(Url + "/license").Wait(); return; }
+            catch (AggregateException) { Thread.Sleep(200); }
+        }
+    }
+
+    public static HttpClient Http() => new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
+}
+
+/// <summary>The server's jobs through 005's Client, as the plug-ins' Core components call them.</summary>
+public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
+{
+    private async Task<Client> Connected(bool grpcWeb = false)
+    {
+        Client client = new();
+        Assert.Equal(Status.Success, (await client.Connect(server.Url, grpcWeb)).Status);
+        return client;
+    }
+
+    private static CartesianTarget Target(float x, float y, float z) => new(new CartesianPosition(x, y, z, 0f, 90f, 0f), 0.15f);
+
+    private static void Near(float[] expected, float[] actual) => Assert.All(expected.Zip(actual), pair => Assert.Equal(pair.First, pair.Second, 0.01f));
+
+    [Fact]
+    public async Task AKrlRobotSimulatesAPtpAndALinAndAnswersItsStatesItsProgramAndHeartbeats()
+    {
+        using Client client = await Connected();
+        SetupFeedback setup = await client.SetupRobot("server_test_krl", new Library.Robots.LANDALIA.LANDALIA_KR10R11003(), "LANDALIA.KSS_KRL_Driver");
+        Assert.Equal(Status.Success, setup.TaskFeedback.Status);
+        Assert.False(setup.LicenseState.IsValid);
+        Assert.Contains("AxisStartA1", setup.Settings.Keys);
+
+        ZENTANOR.Core.Commands.Task task = new();
+        task.Commands.Add(new PTPMotionGroup([new PTP(Target(500f, 0f, 600f))], "") { ToolID = "0" });
+        task.Commands.Add(new CPMotionGroup([new LIN(Target(500f, 200f, 600f))], "") { ToolID = "0" });
+        SimulationFeedback feedback = await client.AddTask(task, setup.Settings);
+        Assert.Equal(Status.Success, feedback.ConnectionFeedback.Status);
+        Assert.True(feedback.Result.IsValid);
+        string program = Assert.Single(feedback.Result.Files, file => file.Name.EndsWith(".src")).Content;
+        Assert.Contains("PTP ", program);
+        Assert.Contains("LIN ", program);
+
+        List<SimulationResultUnit> units = feedback.Result.SimulationResultData;
+        Near(units[0].AxisValues, (await client.UpdateRobot(0f))!.AxisPosition.AxisValues);
+        Near(units[^1].AxisValues, (await client.UpdateRobot(1f))!.AxisPosition.AxisValues);
+
+        for (int i = 0; i < 50 && client.LastFeedbackUtc == DateTime.MinValue; i++) await Task.Delay(100);
+        Assert.NotEqual(DateTime.MinValue, client.LastFeedbackUtc);
+    }
+
+    [Fact]
+    public async Task ADriverThatRequiresALicenseIsRefusedAndNoLicenseIsEverValid()
+    {
+        using HttpClient http = ServerFixture.Http();
+        HttpRequestMessage request = new(HttpMethod.Get, server.Url + "/license") { Version = HttpVersion.Version20, VersionPolicy = HttpVersionPolicy.RequestVersionExact };
+        JsonNode license = JsonNode.Parse(await (await http.SendAsync(request)).Content.ReadAsStringAsync())!["licenseState"]!;
+        Assert.False(license["isValid"]!.GetValue<bool>());
+
+        using Client client = await Connected();
+        SetupFeedback setup = await client.SetupRobot("server_test_ur", new Library.Robots.UR.UR_5(), "UR.UR_Driver");
+        Assert.Equal(Status.Error, setup.TaskFeedback.Status);
+        Assert.Contains("requires a license", setup.TaskFeedback.Message);
+    }
+
+    [Fact]
+    public async Task AnUnknownDriverClassIsAnErrorAndTheServerKeepsServing()
+    {
+        using Client client = await Connected();
+        SetupFeedback setup = await client.SetupRobot("server_test_unknown", new Library.Robots.LANDALIA.LANDALIA_KR10R11003(), "LANDALIA.No_Such_Driver");
+        Assert.Equal(Status.Error, setup.TaskFeedback.Status);
+        Assert.Contains("Unknown driver class", setup.TaskFeedback.Message);
+        await client.Ping();
+    }
+
+    [Fact]
+    public async Task TheLibraryIsDescribedOverGrpcWeb()
+    {
+        using Client client = await Connected(grpcWeb: true);
+        JsonArray drivers = (await client.DescribeLibrary())!["drivers"]!.AsArray();
+        Assert.False(drivers.Single(driver => driver!["robot_driver_class"]!.GetValue<string>() == "LANDALIA.KSS_KRL_Driver")!["requires_license"]!.GetValue<bool>());
+        Assert.True(drivers.Single(driver => driver!["robot_driver_class"]!.GetValue<string>() == "UR.UR_Driver")!["requires_license"]!.GetValue<bool>());
+    }
+}
