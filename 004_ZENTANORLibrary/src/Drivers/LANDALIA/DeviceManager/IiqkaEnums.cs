@@ -4,7 +4,8 @@ public enum IiqkaAuthMode
 {
     Auto,
     Kratos,
-    Basic
+    Basic,
+    SharedKey
 }
 
 public enum IiqkaUploadPhase
