@@ -854,9 +854,7 @@ public class Methods
                         // of the current culture.
                         string name = string.IsNullOrEmpty(robotName) ? "the robot" : robotName;
                         return FormattableString.Invariant(
-                            $"An AXIS motion has {axisMot.Target.AxisValues.Length} axis values, but " +
-                            $"{name} has {robotAxisCount} axes. Use {robotAxisCount}-DOF AXIS motions " +
-                            $"for this robot (external axis values are set separately).");
+                            $"An AXIS motion has {axisMot.Target.AxisValues.Length} axis values, but {name} has {robotAxisCount} axes. Use {robotAxisCount}-DOF AXIS motions for this robot (external axis values are set separately).");
                     }
                 }
             }

@@ -381,7 +381,7 @@ namespace ZENTANOR.Library.Drivers.ABB
                 SolverSettings.StatusTurn = Methods.DerivePostureFromStartPosition(
                     Robot, Robot.Properties, autoJoints, toolID);
 
-            var autoTask = Methods.PostProcessTask(ref task, Robot.Properties, speed, speed, AxisOffset, autoJoints, toolID, statusTurn: s.StatusTurn);
+            var autoTask = Methods.PostProcessTask(ref task, Robot.Properties, speed, speed, AxisOffset, autoJoints, toolID, initialStatusTurn: s.StatusTurn);
 
             if (autoTask.Status != Status.Success)
             {

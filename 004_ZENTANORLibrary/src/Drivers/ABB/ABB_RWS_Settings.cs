@@ -58,7 +58,7 @@ namespace ZENTANOR.Library.Drivers.ABB
         public float MaxQueueDepth = 96;
 
         /// <summary>The driver's streaming behavior — the single place the controller's enum is spelled out.</summary>
-        public StreamingMode Mode => StreamingModes.Parse(StreamingMode);
+        public StreamingMode Mode => StreamingModes.Parse(StreamingMode, true, false);
 
         public ABB_RWS_Settings()
         {

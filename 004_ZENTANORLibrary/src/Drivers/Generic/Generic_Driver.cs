@@ -42,9 +42,9 @@ public class Generic_Driver : IRobotDriver
     }
 
     /// <summary>
-    /// Both arguments are ignored, and every call returns a fresh default state.
+    /// The arguments are ignored, and every call returns a fresh default state.
     /// </summary>
-    public Task<RobotState> UpdateSimulation(float normalizedState, bool toStream)
+    public Task<RobotState> UpdateSimulation(float normalizedState, bool toStream, bool includeVariables = true)
     {
         return System.Threading.Tasks.Task.FromResult(new RobotState());
     }

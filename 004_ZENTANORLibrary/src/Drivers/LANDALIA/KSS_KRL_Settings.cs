@@ -15,6 +15,12 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
         public const string KssVersionKrc2To5 = "KRC2-KRC5 (KSS <= 8.7)";
         public const string KssVersionIiqkaOs2 = "iiQKA.OS 2 (KSS >= 9.0)";
 
+        /// <summary>
+        /// Field names of the two tabs.
+        /// </summary>
+        public const string Fundamentals = "Fundamentals";
+        public const string AdvancedSettings = "AdvancedSettings";
+
         #region Fields
 
         /// <summary>

@@ -4,6 +4,7 @@ using ZENTANOR.Core.Commands;
 using ZENTANOR.Core.Commands.Action;
 using ZENTANOR.Core.Commands.Motion.Groups;
 using ZENTANOR.Core.Interfaces;
+using Task = ZENTANOR.Core.Commands.Task;
 
 namespace ZENTANOR.Library.Drivers.LANDALIA
 {

@@ -5,6 +5,7 @@ using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Commands;
 using ZENTANOR.Core.Commands.Motion;
 using ZENTANOR.Core.Commands.Motion.Groups;
+using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.Library.Solvers.Generic;
 using ZENTANOR.Library.Solvers.LANDALIA;

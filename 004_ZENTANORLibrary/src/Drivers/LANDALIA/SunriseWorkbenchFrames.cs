@@ -8,6 +8,7 @@ using ZENTANOR.Core.Commands.Motion;
 using ZENTANOR.Core.Commands.Motion.Groups;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
+using Task = ZENTANOR.Core.Commands.Task;
 
 namespace ZENTANOR.Library.Drivers.LANDALIA
 {

@@ -268,7 +268,7 @@ namespace ZENTANOR.Library.Drivers.UR
                 driverSettings.CPSpeed,
                 driverSettings.PTPSpeed,
                 AxisOffset,
-                endFlangeToolID: endFlangeToolID);
+                initialTool: endFlangeToolID);
             if (feedback.Status != ZENTANOR.Core.Classes.Status.OK)
             {
                 Logging.WriteLine("Post processing error: " + feedback.Message);

@@ -503,7 +503,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
             lin.cmd.EXECUTECMD = false;
             lin.cmd.ACCELERATION = 0;
             lin.cmd.AXISGROUPIDX = axisGroupIdx;
-            lin.cmd.BUFFERMODE = (short)MxABufferMode.Buffered;
+            lin.cmd.BUFFERMODE = (short)MXA_BUFFERMODE.MXA_BUFFERED;
 
             var coordSys = new MxA.COORDSYS();
             coordSys.TOOL = ResolveToolNumber(motionGroup.ToolID);
@@ -574,7 +574,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
             ptp.cmd.EXECUTECMD = false;
             ptp.cmd.ACCELERATION = 0;
             ptp.cmd.AXISGROUPIDX = axisGroupIdx;
-            ptp.cmd.BUFFERMODE = (short)MxABufferMode.Buffered;
+            ptp.cmd.BUFFERMODE = (short)MXA_BUFFERMODE.MXA_BUFFERED;
             var coordSys = new MxA.COORDSYS();
             coordSys.TOOL = ResolveToolNumber(motionGroup.ToolID);
             coordSys.BASE = Convert.ToInt16(motionGroup.Base.BaseId);
@@ -637,7 +637,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
             axis.cmd.EXECUTECMD = false;
             axis.cmd.ACCELERATION = 0;
             axis.cmd.AXISGROUPIDX = axisGroupIdx;
-            axis.cmd.BUFFERMODE = (short)MxABufferMode.Buffered;
+            axis.cmd.BUFFERMODE = (short)MXA_BUFFERMODE.MXA_BUFFERED;
             var apo = new MxA.APO();
             apo.PTP_MODE = PtpApproximationMode(motionGroup.Interpolation);
             if (apo.PTP_MODE != 0) apo.CPTP = Convert.ToInt16(((KSS_MXA_Settings)Driver.Settings).CPTP);
@@ -697,7 +697,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
             axis.cmd.AXISGROUPIDX = axisGroupIdx;
             // An aborting servo step replaces the orders before it in the controller instead of
             // queuing behind them.
-            axis.cmd.BUFFERMODE = aborting ? (short)MxABufferMode.Aborting : (short)MxABufferMode.Buffered;
+            axis.cmd.BUFFERMODE = aborting ? (short)MXA_BUFFERMODE.MXA_ABORTING : (short)MXA_BUFFERMODE.MXA_BUFFERED;
 
             var apo = new MxA.APO();
             apo.PTP_MODE = 1;
@@ -746,7 +746,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
                 var setOut = new ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA.Classes.SetDigitalOut();
                 setOut.cmd.EXECUTECMD = false;
                 setOut.cmd.AXISGROUPIDX = axisGroupIdx;
-                setOut.cmd.BUFFERMODE = (short)MxABufferMode.Buffered;
+                setOut.cmd.BUFFERMODE = (short)MXA_BUFFERMODE.MXA_BUFFERED;
                 setOut.cmd.NUMBER = Convert.ToInt16(number);
                 setOut.cmd.VALUE = Convert.ToBoolean(setVariable.VariableToSet.State);
                 setOut.cmd.BCONTINUE = false;
@@ -759,7 +759,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
                 var setOut = new ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA.Classes.SetAnalogOut();
                 setOut.cmd.EXECUTECMD = false;
                 setOut.cmd.AXISGROUPIDX = axisGroupIdx;
-                setOut.cmd.BUFFERMODE = (short)MxABufferMode.Buffered;
+                setOut.cmd.BUFFERMODE = (short)MXA_BUFFERMODE.MXA_BUFFERED;
                 setOut.cmd.NUMBER = Convert.ToInt16(number);
                 setOut.cmd.VALUE = setVariable.VariableToSet.GetStateFloat();
                 setOut.cmd.BCONTINUE = false;
@@ -801,7 +801,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
                 // each reset of the flag goes in the aborting mode.
                 if (firstCommandOfTask)
                 {
-                    command.BUFFERMODE = (short)MxABufferMode.Aborting;
+                    command.BUFFERMODE = (short)MXA_BUFFERMODE.MXA_ABORTING;
                     firstCommandOfTask = false;
                 }
 

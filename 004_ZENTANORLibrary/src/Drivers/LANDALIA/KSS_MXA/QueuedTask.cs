@@ -1,4 +1,5 @@
 using ZENTANOR.Core.Commands;
+using Task = ZENTANOR.Core.Commands.Task;
 
 namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
 {
