@@ -291,7 +291,7 @@ public class Methods
         }
 
         bufferedBases.Clear();
-        return new TaskFeedback(Status.OK, "");
+        return new TaskFeedback(Status.Success, "");
     }
 
     /// <summary>
@@ -511,7 +511,7 @@ public class Methods
             }
 
 
-            if (cmd.Type == CommandType.CP)
+            if (cmd.Type == CommandType.CPGroup)
             {
                 CPMotionGroup baseGroup = (CPMotionGroup)baseCommand;
 

@@ -19,9 +19,9 @@ public static class TaskReplay
     {
         // Only a normal task is marked; an implicit run, or a task already of another type, is
         // returned as it is.
-        if (!explicitRun || previous.TaskType != TaskType.Normal) return previous;
+        if (!explicitRun || previous.TaskType != TaskType.SimulateTask) return previous;
         // The copy shares the commands and data of the task it replays.
-        return new Task(previous.Commands, previous.Name) { TaskType = TaskType.PseudoRun, Data = previous.Data };
+        return new Task(previous.Commands, previous.Name) { TaskType = TaskType.SimulateAndExecuteTask, Data = previous.Data };
     }
 
     /// <summary>Whether a task executes motion: where <see cref="LivePose.Executes"/> holds, and for a replay only where it is explicit.</summary>

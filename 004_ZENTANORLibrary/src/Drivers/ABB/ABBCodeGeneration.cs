@@ -115,10 +115,10 @@ namespace ZENTANOR.Library.Drivers.ABB
                 if (command == null) continue;
                 if (command.Category == CommandCategory.Flow)
                 {
-                    if (command.Type == CommandType.If || command.Type == CommandType.While) return true;
+                    if (command.Type == CommandType.IfElse || command.Type == CommandType.While) return true;
                 }
                 // A group command is walked into, so an If or While nested at any depth counts.
-                if (command.Category == CommandCategory.Group && ContainsFlow((ZENTANOR.Core.Commands.Task)command)) return true;
+                if (command.Category == CommandCategory.Task && ContainsFlow((ZENTANOR.Core.Commands.Task)command)) return true;
             }
             return false;
         }
@@ -469,7 +469,7 @@ namespace ZENTANOR.Library.Drivers.ABB
                 // Slots are handed out in the cell's own axes order; an axis may straddle the
                 // sixth slot, and its extra letters print as "(none)".
                 int count = Solvers.Generic.Solver.GetDofCount(axis.AxisType);
-                bool mechanicalUnit = axis.AxisType == ExternalAxisType.RotationalPositioner || axis.AxisType == ExternalAxisType.TwoAxisPositioner;
+                bool mechanicalUnit = axis.AxisType == ExternalAxisType.RotarySingle || axis.AxisType == ExternalAxisType.RotaryDouble;
                 string letters = LetterRange(slot, count);
                 string unit = "";
                 if (mechanicalUnit)
@@ -480,7 +480,7 @@ namespace ZENTANOR.Library.Drivers.ABB
                     _positionerUnits.Add(unitName);
                     unit = unitName + " ";
                 }
-                if (axis.AxisType == ExternalAxisType.Linear) HasRail = true;
+                if (axis.AxisType == ExternalAxisType.LinearRail) HasRail = true;
                 string name = string.IsNullOrEmpty(axis.Name) ? axis.AxisType.ToString() : axis.Name;
                 _description.Add($"{letters}: {unit}{name} ({Kind(axis.AxisType)})");
                 // Only the first positioner sets the coordinated unit and its frame; a later one
@@ -564,9 +564,9 @@ namespace ZENTANOR.Library.Drivers.ABB
         {
             switch (type)
             {
-                case ExternalAxisType.Linear: return "rail carrying the robot, mm";
-                case ExternalAxisType.RotationalPositioner: return "rotary positioner, deg";
-                case ExternalAxisType.TwoAxisPositioner: return "two-axis positioner, tilt then table, deg";
+                case ExternalAxisType.LinearRail: return "rail carrying the robot, mm";
+                case ExternalAxisType.RotarySingle: return "rotary positioner, deg";
+                case ExternalAxisType.RotaryDouble: return "two-axis positioner, tilt then table, deg";
                 default: return type.ToString();
             }
         }

@@ -249,20 +249,20 @@ namespace ZENTANOR.Library.Drivers.ABB {
             // Cleared so that an unmatched TaskType returns null and no files are built.
             SimulationResult = null;
             switch (task.TaskType) {
-                case Enums.TaskType.OLP:
+                case Enums.TaskType.ExecuteTask:
                     SimulationResult = new SimulationResult();
                     SimulationResult.Code = await GenerateRAPID(task, settings, AxisOffset, Robot.Properties.ToolDictionary, Robot.Properties.ExternalAxes);
                     break;
-                case Enums.TaskType.Reachability:
+                case Enums.TaskType.SimulateTask:
                     SimulationData = await ABBsolver.SimulateTask(task, SolverSettings);
                     SimulationResult = SimulationDataContainer.ToSimulationResult(SimulationData, AxisOffset);
                     break;
-                case Enums.TaskType.Either:
+                case Enums.TaskType.SimulateAndExecuteTask:
                     SimulationData = await ABBsolver.SimulateTask(task, SolverSettings);
                     SimulationResult = SimulationDataContainer.ToSimulationResult(SimulationData, AxisOffset);
                     SimulationResult.Code = await GenerateRAPID(task, settings, AxisOffset, Robot.Properties.ToolDictionary, Robot.Properties.ExternalAxes);
                     break;
-                case Enums.TaskType.Simulation:
+                case Enums.TaskType.ExecuteOnSimulationSuccessTask:
                     SimulationData = await ABBsolver.SimulateTask(task, SolverSettings);
                     SimulationResult = SimulationDataContainer.ToSimulationResult(SimulationData, AxisOffset);
                     // For Simulation, code is generated only when the simulation is valid. Either

@@ -114,10 +114,10 @@ namespace ZENTANOR.Library.Drivers.ABB
                         && variableAdd.GetStateBool();
                     // A replayed Generate task is promoted to Default so it executes, but only
                     // while Run is on. Otherwise the replay is simulated only, as Generate.
-                    var settingType = previous.TaskType == TaskType.Generate ? TaskType.Default : previous.TaskType;
+                    var settingType = previous.TaskType == TaskType.SimulateTask ? TaskType.SimulateAndExecuteTask : previous.TaskType;
                     var add = new Core.Commands.Task(previous.Commands, previous.Name)
                     {
-                        TaskType = runLoopRunning ? settingType : TaskType.Generate,
+                        TaskType = runLoopRunning ? settingType : TaskType.SimulateTask,
                         Data = previous.Data,
                     };
                     task = add;
@@ -397,12 +397,12 @@ namespace ZENTANOR.Library.Drivers.ABB
             List<SimulationDataContainer>? simulationData = null;
 
             SimulationResult? tempSimulationResult = null;
-            if (task.TaskType == TaskType.Generate || task.TaskType == TaskType.Default || task.TaskType == TaskType.Step)
+            if (task.TaskType == TaskType.SimulateTask || task.TaskType == TaskType.SimulateAndExecuteTask || task.TaskType == TaskType.ExecuteOnSimulationSuccessTask)
             {
                 simulationData = await solver.SimulateTask(task, SolverSettings);
                 tempSimulationResult = SimulationDataContainer.ToSimulationResult(simulationData, AxisOffset);
             }
-            else if (task.TaskType == TaskType.Debug)
+            else if (task.TaskType == TaskType.ExecuteTask)
             {
                 tempSimulationResult = new();
             }
@@ -424,13 +424,13 @@ namespace ZENTANOR.Library.Drivers.ABB
 
             // Debug tasks are not simulated above, but queue mode needs end joints to track
             // completion, so the task is simulated here only for that.
-            if (final is null && mode == StreamingMode.Queue && liveRun && task.TaskType == TaskType.Debug)
+            if (final is null && mode == StreamingMode.Queue && liveRun && task.TaskType == TaskType.ExecuteTask)
             {
                 final = await solver.SimulateTask(task, SolverSettings);
             }
 
             // Executing operations generate RAPID code
-            if (task.TaskType == TaskType.Debug || task.TaskType == TaskType.Default || task.TaskType == TaskType.Step && SimulationResult.IsValid)
+            if (task.TaskType == TaskType.ExecuteTask || task.TaskType == TaskType.SimulateAndExecuteTask || task.TaskType == TaskType.ExecuteOnSimulationSuccessTask && SimulationResult.IsValid)
             {
                 SimulationResult.Code = await GenerateRAPID(task, s, AxisOffset, Robot.Properties.ToolDictionary, Robot.Properties.ExternalAxes);
                 SimulationResult.Files = ABB_RAPID_Module.ProgramFiles(this.SimulationResult.Code, s.ProgramName, "IRC7/OmniCore");

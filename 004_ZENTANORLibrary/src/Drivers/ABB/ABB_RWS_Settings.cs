@@ -372,22 +372,22 @@ namespace ZENTANOR.Library.Drivers.ABB
                 // string for text, option and textarea).
                 FieldInfo variable_data = this.GetType().GetField(item.Field);
                 switch (item.GUIType) {
-                    case SettingsType.number:
+                    case SettingsType.Number:
                         variable_data.SetValue(this, ((ZENTANOR.Core.Settings.Number)item).Value);
                         break;
-                    case SettingsType.text:
+                    case SettingsType.Text:
                         variable_data.SetValue(this, ((ZENTANOR.Core.Settings.Text)item).Value);
                         break;
-                    case SettingsType.toggle:
+                    case SettingsType.Toggle:
                         variable_data.SetValue(this, ((ZENTANOR.Core.Settings.Toggle)item).Value);
                         break;
-                    case SettingsType.option:
+                    case SettingsType.Option:
                         variable_data.SetValue(this, ((ZENTANOR.Core.Settings.Option)item).Value);
                         break;
-                    case SettingsType.browsefile:
+                    case SettingsType.FileBrowser:
                         variable_data.SetValue(this, ((ZENTANOR.Core.Settings.FileBrowser)item).Value);
                         break;
-                    case SettingsType.textarea:
+                    case SettingsType.TextArea:
                         variable_data.SetValue(this, ((ZENTANOR.Core.Settings.TextArea)item).Value);
                         break;
                 };
@@ -407,22 +407,22 @@ namespace ZENTANOR.Library.Drivers.ABB
                 // below assume the field holds the type that the item's GUIType expects.
                 ISettingsItem item = this._settings.Find(e => e.Field == field_info.Name.ToString());
                 switch (item.GUIType) {
-                    case SettingsType.number:
+                    case SettingsType.Number:
                         ((ZENTANOR.Core.Settings.Number)item).Value = (float)info;
                         break;
-                    case SettingsType.text:
+                    case SettingsType.Text:
                         ((ZENTANOR.Core.Settings.Text)item).Value = (string)info;
                         break;
-                    case SettingsType.toggle:
+                    case SettingsType.Toggle:
                         ((ZENTANOR.Core.Settings.Toggle)item).Value = (bool)info;
                         break;
-                    case SettingsType.option:
+                    case SettingsType.Option:
                         ((ZENTANOR.Core.Settings.Option)item).Value = (string)info;
                         break;
-                    case SettingsType.browsefile:
+                    case SettingsType.FileBrowser:
                         ((ZENTANOR.Core.Settings.FileBrowser)item).Value = (string)info;
                         break;
-                    case SettingsType.textarea:
+                    case SettingsType.TextArea:
                         ((ZENTANOR.Core.Settings.TextArea)item).Value = (string)info;
                         break;
                 };

@@ -709,14 +709,14 @@ public class FANUCCodeGeneration : CodeGeneration
     {
         switch (variable.Type)
         {
-            case VariableType.Boolean:
+            case VariableType.Bool:
                 var literal = variable.GetStateBool() ? "ON" : "OFF";
                 // Assignments to F[<index>] flags get the parenthesised literal;
                 // every other Boolean target and every condition keeps the bare one.
                 if (flagParentheses && variable.Name.TrimStart().StartsWith("F[", StringComparison.OrdinalIgnoreCase))
                     return $"({literal})";
                 return literal;
-            case VariableType.Double:
+            case VariableType.Float:
                 // Up to three decimals with trailing zeros dropped: 0.5 gives "0.5" and 2.0 gives
                 // "2".
                 return variable.GetStateFloat().ToString("0.###", CultureInfo.InvariantCulture);
@@ -734,7 +734,7 @@ public class FANUCCodeGeneration : CodeGeneration
         var variable = setVariable.VariableToSet;
         var value = FanucValue(variable, flagParentheses: true);
         // Only numeric literals can start with '-', so only they are wrapped.
-        if (variable.Type == VariableType.Double || variable.Type == VariableType.Integer)
+        if (variable.Type == VariableType.Float || variable.Type == VariableType.Integer)
             value = AssignmentLiteral(value);
         return [FANUCCodeGeneration.LogicLine($"{variable.Name}={value}")];
     }
@@ -755,7 +755,7 @@ public class FANUCCodeGeneration : CodeGeneration
         var end = ++_label;
         var variable = whileCommand.Condition;
         // The loop runs while the variable holds its stored value.
-        var condition = variable.Type == VariableType.Boolean
+        var condition = variable.Type == VariableType.Bool
             ? $"{variable.Name}={(variable.GetStateBool() ? "OFF" : "ON")}"
             : $"{variable.Name}<>{FanucValue(variable, flagParentheses: false)}";
 

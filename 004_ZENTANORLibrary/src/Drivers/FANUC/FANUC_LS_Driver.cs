@@ -196,13 +196,13 @@ namespace ZENTANOR.Library.Drivers.FANUC
             SimulationResult? result = null;
             // Any other task type leaves result null, and the code step below would then
             // dereference it.
-            if (task.TaskType == TaskType.Simulate || task.TaskType == TaskType.ForceGenerate
-                || task.TaskType == TaskType.SimulateAndGenerate)
+            if (task.TaskType == TaskType.SimulateTask || task.TaskType == TaskType.SimulateAndExecuteTask
+                || task.TaskType == TaskType.ExecuteOnSimulationSuccessTask)
             {
                 simulationData = await solver.SimulateTask(task, SolverSettings);
                 result = SimulationDataContainer.ToSimulationResult(simulationData, AxisOffset);
             }
-            else if (task.TaskType == TaskType.Generate)
+            else if (task.TaskType == TaskType.ExecuteTask)
             {
                 result = new SimulationResult();
             }
@@ -222,11 +222,11 @@ namespace ZENTANOR.Library.Drivers.FANUC
 
             switch (task.TaskType)
             {
-                case TaskType.Generate:
-                case TaskType.ForceGenerate:
+                case TaskType.ExecuteTask:
+                case TaskType.SimulateAndExecuteTask:
                     result.Code = await GenerateLS(task, settings, AxisOffset, Robot.Properties.ToolDictionary);
                     break;
-                case TaskType.SimulateAndGenerate:
+                case TaskType.ExecuteOnSimulationSuccessTask:
                     // SimulateAndGenerate writes code only for a valid simulation; ForceGenerate
                     // writes it even when the simulation fails.
                     if (result.IsValid)
@@ -506,7 +506,7 @@ namespace ZENTANOR.Library.Drivers.FANUC
             if (command == null) yield break;
             switch (command.Category)
             {
-                case CommandCategory.MotionGroup:
+                case CommandCategory.Motion:
                     // A motion group is returned as a leaf; any commands nested inside it are not
                     // searched.
                     yield return (IMotionGroup)command;
@@ -514,7 +514,7 @@ namespace ZENTANOR.Library.Drivers.FANUC
                 case CommandCategory.Task:
                     foreach (IMotionGroup motionGroup in MotionGroups((Task)command)) yield return motionGroup;
                     break;
-                case CommandCategory.FlowControl:
+                case CommandCategory.Flow:
                     // Only While and IfElse are searched; motion groups in other flow-control
                     // commands are not yielded.
                     if (command.Type == CommandType.While)

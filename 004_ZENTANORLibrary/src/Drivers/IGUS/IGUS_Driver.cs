@@ -243,7 +243,7 @@ namespace ZENTANOR.Library.Drivers.IGUS
 		{
 			state = false;
 			// Only global variables map to channels; for anything else the state stays false.
-			if (variable?.Type != VariableType.Global)
+			if (variable?.Type != VariableType.Bool)
 				return null;
 
 			string? channel = Signal(variable.Name, "DOut");
@@ -257,7 +257,7 @@ namespace ZENTANOR.Library.Drivers.IGUS
 		/// <summary>A condition or wait: GSig<number> for global signals, DIn<number> for the rest.</summary>
 		public static string? Condition(Variable? variable, bool negate = false)
 		{
-			if (variable?.Type != VariableType.Global)
+			if (variable?.Type != VariableType.Bool)
 				return null;
 
 			string? signalVariable = Signal(variable.Name, "DIn");

@@ -506,14 +506,14 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
                 // Run IK simulation (command-only tasks skip it).
                 List<SimulationDataContainer> simResult = null;
                 SimulationResult result = null;
-                if (task.TaskType == TaskType.Motion || task.TaskType == TaskType.Both || task.TaskType == TaskType.Num)
+                if (task.TaskType == TaskType.ExecuteOnSimulationSuccessTask || task.TaskType == TaskType.SimulateTask || task.TaskType == TaskType.SimulateAndExecuteTask)
                 {
                     // Motion, Both and Num tasks are simulated. A command-only task gets an empty
                     // result and skips the solver.
                     simResult = await solver.SimulateTask(task, SolverSettings);
                     result = SimulationDataContainer.ToSimulationResult(simResult, AxisOffset);
                 }
-                else if (task.TaskType == TaskType.Command)
+                else if (task.TaskType == TaskType.ExecuteTask)
                 {
                     result = new SimulationResult();
                 }
@@ -536,12 +536,12 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
                 switch (task.TaskType)
                 {
 
-                    case TaskType.Command:
-                    case TaskType.Num:
+                    case TaskType.ExecuteTask:
+                    case TaskType.SimulateAndExecuteTask:
                         result.Code = await GenerateKRL(task, settings, AxisOffset);
                         break;
 
-                    case TaskType.Motion:
+                    case TaskType.ExecuteOnSimulationSuccessTask:
                         if (result.IsValid)
                         {
                             result.Code = await GenerateKRL(task, settings, AxisOffset);

@@ -538,27 +538,27 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
 
                 switch (item.GUIType)
                 {
-                    case Core.Primitives.Enums.SettingsType.NUM:
+                    case Core.Primitives.Enums.SettingsType.Number:
                         field.SetValue(this, ((Core.Settings.Number)item).Value);
                         break;
 
-                    case Core.Primitives.Enums.SettingsType.TEXT:
+                    case Core.Primitives.Enums.SettingsType.Text:
                         field.SetValue(this, ((Core.Settings.Text)item).Value);
                         break;
 
-                    case Core.Primitives.Enums.SettingsType.TOGGLE:
+                    case Core.Primitives.Enums.SettingsType.Toggle:
                         field.SetValue(this, ((Core.Settings.Toggle)item).Value);
                         break;
 
-                    case Core.Primitives.Enums.SettingsType.OPTION:
+                    case Core.Primitives.Enums.SettingsType.Option:
                         field.SetValue(this, ((Core.Settings.Option)item).Value);
                         break;
 
-                    case Core.Primitives.Enums.SettingsType.BROWSER:
+                    case Core.Primitives.Enums.SettingsType.FileBrowser:
                         field.SetValue(this, ((Core.Settings.FileBrowser)item).Value);
                         break;
 
-                    case Core.Primitives.Enums.SettingsType.TEXTAREA:
+                    case Core.Primitives.Enums.SettingsType.TextArea:
                         field.SetValue(this, ((Core.Settings.TextArea)item).Value);
                         break;
 
@@ -595,27 +595,27 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
                     // The unboxing casts require the field's runtime type to match the item type
                     // exactly; a float field bound to a Text item would throw
                     // InvalidCastException.
-                    case Core.Primitives.Enums.SettingsType.NUM:
+                    case Core.Primitives.Enums.SettingsType.Number:
                         ((Core.Settings.Number)settingsItem).Value = (float)value!;
                         break;
 
-                    case Core.Primitives.Enums.SettingsType.TEXT:
+                    case Core.Primitives.Enums.SettingsType.Text:
                         ((Core.Settings.Text)settingsItem).Value = (string)value!;
                         break;
 
-                    case Core.Primitives.Enums.SettingsType.TOGGLE:
+                    case Core.Primitives.Enums.SettingsType.Toggle:
                         ((Core.Settings.Toggle)settingsItem).Value = (bool)value!;
                         break;
 
-                    case Core.Primitives.Enums.SettingsType.OPTION:
+                    case Core.Primitives.Enums.SettingsType.Option:
                         ((Core.Settings.Option)settingsItem).Value = (string)value!;
                         break;
 
-                    case Core.Primitives.Enums.SettingsType.BROWSER:
+                    case Core.Primitives.Enums.SettingsType.FileBrowser:
                         ((Core.Settings.FileBrowser)settingsItem).Value = (string)value!;
                         break;
 
-                    case Core.Primitives.Enums.SettingsType.TEXTAREA:
+                    case Core.Primitives.Enums.SettingsType.TextArea:
                         ((Core.Settings.TextArea)settingsItem).Value = (string)value!;
                         break;
 

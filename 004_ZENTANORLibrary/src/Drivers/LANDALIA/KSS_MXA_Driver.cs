@@ -341,7 +341,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
 
             // A Field of Motion task whose simulation is invalid is never sent; other task types
             // are sent even when their simulation reports errors.
-            if (execute && !failed && !(task.TaskType == TaskType.FieldOfMotion && !SimulationResult.IsValid) && MXA_Core != null && MXA_Core.IsConnected)
+            if (execute && !failed && !(task.TaskType == TaskType.ExecuteOnSimulationSuccessTask && !SimulationResult.IsValid) && MXA_Core != null && MXA_Core.IsConnected)
             {
                 switch (mode)
                 {
@@ -522,11 +522,11 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
                 {
                     return command.Type switch
                     {
-                        CommandType.CPMotionGroup => "a CP group (LIN, CIRC)",
+                        CommandType.CPGroup => "a CP group (LIN, CIRC)",
                         CommandType.Hold => "a Hold",
                         CommandType.WaitForVariable => "a WaitForVariable",
                         CommandType.SetVariable => "an output (SetVariable)",
-                        CommandType.If => "an IF/ELSE",
+                        CommandType.IfElse => "an IF/ELSE",
                         CommandType.While => "a WHILE",
                         _ => "a " + command.Type,
                     };

@@ -220,7 +220,7 @@ public static class SunriseXml
         }
 
         number = n;
-        if (variable.Type == VariableType.Boolean)
+        if (variable.Type == VariableType.Bool)
         {
             isDigital = true;
             digitalValue = variable.GetStateBool();

@@ -99,8 +99,8 @@ public class LANDALIA_Sunrise_Driver : MInterfaces.IRobotDriver
                 Task replay = CurrentTasks[^1];
                 task = replay;
                 // With Run set, a replayed simulation task goes to the controller as an online task.
-                if (RunAllows(out bool runOn) && runOn && replay.TaskType == MEnums.TaskType.Simulation)
-                    task = new Task(replay.Commands, replay.Name) { TaskType = MEnums.TaskType.Online, Data = replay.Data };
+                if (RunAllows(out bool runOn) && runOn && replay.TaskType == MEnums.TaskType.SimulateTask)
+                    task = new Task(replay.Commands, replay.Name) { TaskType = MEnums.TaskType.SimulateAndExecuteTask, Data = replay.Data };
                 replayed = true;
             }
             else
@@ -273,7 +273,7 @@ public class LANDALIA_Sunrise_Driver : MInterfaces.IRobotDriver
             livePoseValid ? "None" : settings.StatusTurn,
             null,
             livePoseValid);
-        if (posProcResult.Status != Status.OK)
+        if (posProcResult.Status != Status.Success)
         {
             MDebug.Logging.WriteLine($"Post processing error: {posProcResult.Message}", "");
             return new SimulationResult { IsValid = false, Data = new MetaData("Error", $"Postprocessing: {posProcResult.Message}") };
@@ -281,7 +281,7 @@ public class LANDALIA_Sunrise_Driver : MInterfaces.IRobotDriver
 
         List<SimulationDataContainer>? simDatas = null;
         SimulationResult? simResult = null;
-        bool simulate = task.TaskType is MEnums.TaskType.Simulation or MEnums.TaskType.Online or MEnums.TaskType.Mixed;
+        bool simulate = task.TaskType is MEnums.TaskType.SimulateTask or MEnums.TaskType.SimulateAndExecuteTask or MEnums.TaskType.ExecuteOnSimulationSuccessTask;
         try
         {
             if (simulate)
@@ -305,11 +305,11 @@ public class LANDALIA_Sunrise_Driver : MInterfaces.IRobotDriver
             List<SimulationDataContainer>? terminalSimDatas = simDatas;
             // A File task normally skips simulation. In queue mode it is simulated anyway, only to
             // learn its end joints; these results are not stored as SimulationData.
-            if (terminalSimDatas is null && mode == "Online: Queue" && task.TaskType == MEnums.TaskType.File)
+            if (terminalSimDatas is null && mode == "Online: Queue" && task.TaskType == MEnums.TaskType.ExecuteTask)
                 terminalSimDatas = await solver.SimulateTask(task, SolverSettings);
             // A Mixed task gets a program only when its simulation is valid; File and Online tasks
             // get one regardless.
-            bool hasProgram = task.TaskType is MEnums.TaskType.File or MEnums.TaskType.Online || task.TaskType == MEnums.TaskType.Mixed && simResult.IsValid;
+            bool hasProgram = task.TaskType is MEnums.TaskType.ExecuteTask or MEnums.TaskType.SimulateAndExecuteTask || task.TaskType == MEnums.TaskType.ExecuteOnSimulationSuccessTask && simResult.IsValid;
             Tool protoTool = properties.ToolDictionary.TryGetValue(startToolId, out Tool? tool) && tool is not null ? tool : new Tool();
             string xml = "";
             if (hasProgram)

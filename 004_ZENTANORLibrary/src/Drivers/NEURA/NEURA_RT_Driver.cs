@@ -239,7 +239,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
 
             // Post process
             TaskFeedback processFeedback = Methods.PostProcessTask(ref task, Robot.Properties, Settings.CPSpeed, Settings.PTPSpeed, AxisOffset, null, tool);
-            if (processFeedback.Status != Status.OK)
+            if (processFeedback.Status != Status.Success)
             {
                 Logging.WriteLine("Post processing error: " + processFeedback.Message, "");
                 return new SimulationResult()
@@ -296,7 +296,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
             }
 
             // Stream the task only when it is run, its start pose is known and the result allows it
-            if (runChanged && !livePoseMissing && (task.TaskType != TaskType.Standard || SimulationResult.IsValid)
+            if (runChanged && !livePoseMissing && (task.TaskType != TaskType.ExecuteOnSimulationSuccessTask || SimulationResult.IsValid)
                 && NEURA_Core != null && NEURA_Core.IsConnected)
             {
                 await NEURA_Core.AddData(task, SimulationData, Settings);

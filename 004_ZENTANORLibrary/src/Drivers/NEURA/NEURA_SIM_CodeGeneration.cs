@@ -64,7 +64,7 @@ public class NEURA_SIM_CodeGeneration : ZENTANOR.Core.Classes.CodeGeneration
 
         switch (command.Type)
         {
-            case Core.Primitives.Enums.CommandType.CP:
+            case Core.Primitives.Enums.CommandType.CPGroup:
             {
                 // CP motions are emitted as `move_composite` commands whose children are linear and circular moves.
                 Core.Commands.Motion.Groups.CPMotionGroup cPMotion = (Core.Commands.Motion.Groups.CPMotionGroup)command;
@@ -596,8 +596,8 @@ public class NEURA_SIM_CodeGeneration : ZENTANOR.Core.Classes.CodeGeneration
         return variable.Type switch
         {
             Core.Primitives.Enums.VariableType.Bool => variable.GetStateBool() ? "True" : "False",
-            Core.Primitives.Enums.VariableType.Num => variable.GetStateFloat().ToString(CultureInfo.InvariantCulture),
-            Core.Primitives.Enums.VariableType.Int => variable.GetStateInteger().ToString(CultureInfo.InvariantCulture),
+            Core.Primitives.Enums.VariableType.Float => variable.GetStateFloat().ToString(CultureInfo.InvariantCulture),
+            Core.Primitives.Enums.VariableType.Integer => variable.GetStateInteger().ToString(CultureInfo.InvariantCulture),
             _ => "\"" + variable.GetStateString() + "\"",
         };
     }

@@ -118,7 +118,7 @@ public class NEURA_SIM_Driver : IRobotDriver
             switch (task.TaskType)
             {
                 // Trigger is to queue a simulation
-                case TaskType.Trigger:
+                case TaskType.SimulateTask:
                 {
                     SimulationData = await solver.SimulateTask(task, SolverSettings);
                     SimulationResult = SimulationDataContainer.ToSimulationResult(SimulationData, AxisOffset);
@@ -126,7 +126,7 @@ public class NEURA_SIM_Driver : IRobotDriver
                 }
 
                 // Manipulate result
-                case TaskType.ManipulateResult:
+                case TaskType.ExecuteTask:
                 {
                     // ManipulateResult skips the solver, so the returned result carries code but
                     // no simulation data.
@@ -137,7 +137,7 @@ public class NEURA_SIM_Driver : IRobotDriver
                 }
 
                 //Immediately simulate the program in the trigger to show it in the studio
-                case TaskType.Default:
+                case TaskType.SimulateAndExecuteTask:
                 {
                     SimulationData = await solver.SimulateTask(task, SolverSettings);
                     SimulationResult = SimulationDataContainer.ToSimulationResult(SimulationData, AxisOffset);
@@ -147,7 +147,7 @@ public class NEURA_SIM_Driver : IRobotDriver
                 }
 
                 // Trigger and manipulate result
-                case TaskType.Full:
+                case TaskType.ExecuteOnSimulationSuccessTask:
                 {
                     SimulationData = await solver.SimulateTask(task, SolverSettings);
                     SimulationResult = SimulationDataContainer.ToSimulationResult(SimulationData, AxisOffset);
@@ -256,7 +256,7 @@ public class NEURA_SIM_Driver : IRobotDriver
             Tools = Robot?.Properties?.ToolDictionary
         };
 
-        if (task.Commands.Any(command => command.Type is CommandType.If or CommandType.While))
+        if (task.Commands.Any(command => command.Type is CommandType.IfElse or CommandType.While))
             Logging.WriteLine("NEURA JSON output: While / If-Else commands cannot be represented in the JSON program; their bodies were skipped. Use the NeuraPy script output for flow control.", Robot?.ID ?? "");
 
         if (task.Commands.Any(command => command.Type is CommandType.InsertCode))

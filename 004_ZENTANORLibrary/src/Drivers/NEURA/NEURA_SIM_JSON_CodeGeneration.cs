@@ -92,7 +92,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
             var list = new List<string>();
             switch (command.Type)
             {
-                case CommandType.CP_MOTION_GROUP:
+                case CommandType.CPGroup:
                     {
                         var cPMotionGroup = (CPMotionGroup)command;
 
@@ -210,7 +210,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
                         list.Add(JsonSerializer.Serialize(cpMotionData));
                         break;
                     }
-                case CommandType.PTP_MOTION_GROUP:
+                case CommandType.PTPGroup:
                     {
                         var pTPMotionGroup = (PTPMotionGroup)command;
 
@@ -334,7 +334,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
 
                 // Spline motions get no container and no grouping. Each one is passed to
                 // splineToString, which here defers to the base implementation.
-                case CommandType.SPLINE_MOTION_GROUP:
+                case CommandType.SplineGroup:
                     var splineMotionGroup = (SplineMotionGroup)command;
                     // Tool change
                     var toolToStringSpline = base.ResolveToolRobotVariable(((SplineMotionGroup)command).ToolID);

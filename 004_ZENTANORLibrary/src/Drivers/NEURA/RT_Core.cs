@@ -1321,7 +1321,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
 		{
 			switch (variable.Type)
 			{
-				case VariableType.Boolean:
+				case VariableType.Bool:
 					return JsonValue.Create(variable.GetStateBool());
 				case VariableType.Float:
 					return FloatJson(variable.GetStateFloat());

@@ -938,7 +938,7 @@ namespace ZENTANOR.Library.Drivers.UR
             ZENTANOR.Core.Commands.Task truncated = new ZENTANOR.Core.Commands.Task { Name = task.Name, TaskType = task.TaskType };
             foreach (ICommand cmd in task.Commands)
             {
-                if (cmd.Type == CommandType.Task_End) { break; }
+                if (cmd.Type == CommandType.End) { break; }
                 truncated.Commands.Add(cmd);
             }
             return truncated;

@@ -228,7 +228,7 @@ namespace ZENTANOR.Library.Drivers.UR
             TaskFeedback postProcess = Methods.PostProcessTask(ref task, Robot.Properties, settings.CPSpeed, settings.PTPSpeed, AxisOffset, null, toolID, "", null, false);
             // Any status other than Message is treated as a failure, and the task list is left
             // untouched.
-            if (postProcess.Status != Status.Message)
+            if (postProcess.Status != Status.Success)
             {
                 Logging.WriteLine("Post processing error: " + postProcess.Message, "");
                 return new SimulationResult() { IsValid = false, Data = new MetaData("Error", "Postprocessing " + postProcess.Message) };
@@ -245,16 +245,16 @@ namespace ZENTANOR.Library.Drivers.UR
             {
                 switch (task.TaskType)
                 {
-                    case TaskType.Script:
+                    case TaskType.ExecuteTask:
                         SimulationResult = new SimulationResult();
                         SimulationResult.Code = await GenerateURScript(task, settings, AxisOffset, SolverSettings.Robot.Properties.ToolDictionary);
                         break;
-                    case TaskType.Both:
+                    case TaskType.SimulateAndExecuteTask:
                         SimulationData = await kinematicSolver.SimulateTask(task, SolverSettings);
                         SimulationResult = SimulationDataContainer.ToSimulationResult(SimulationData, AxisOffset);
                         SimulationResult.Code = await GenerateURScript(task, settings, AxisOffset, SolverSettings.Robot.Properties.ToolDictionary);
                         break;
-                    case TaskType.Simulation:
+                    case TaskType.ExecuteOnSimulationSuccessTask:
                         SimulationData = await kinematicSolver.SimulateTask(task, SolverSettings);
                         SimulationResult = SimulationDataContainer.ToSimulationResult(SimulationData, AxisOffset);
 
@@ -265,7 +265,7 @@ namespace ZENTANOR.Library.Drivers.UR
                             SimulationResult.Code = await GenerateURScript(task, settings, AxisOffset, SolverSettings.Robot.Properties.ToolDictionary);
                         }
                         break;
-                    case TaskType.SimulationOnly:
+                    case TaskType.SimulateTask:
                         SimulationData = await kinematicSolver.SimulateTask(task, SolverSettings);
                         SimulationResult = SimulationDataContainer.ToSimulationResult(SimulationData, AxisOffset);
                         break;

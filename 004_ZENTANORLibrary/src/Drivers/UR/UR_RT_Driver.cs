@@ -269,7 +269,7 @@ namespace ZENTANOR.Library.Drivers.UR
                 driverSettings.PTPSpeed,
                 AxisOffset,
                 initialTool: endFlangeToolID);
-            if (feedback.Status != ZENTANOR.Core.Classes.Status.OK)
+            if (feedback.Status != ZENTANOR.Core.Classes.Status.Success)
             {
                 Logging.WriteLine("Post processing error: " + feedback.Message);
                 return new SimulationResult()
@@ -305,7 +305,7 @@ namespace ZENTANOR.Library.Drivers.UR
             }
 
             // Send to robot.
-            if (executes && (task.TaskType != TaskType.Simulation || SimulationResult.IsValid)
+            if (executes && (task.TaskType != TaskType.ExecuteOnSimulationSuccessTask || SimulationResult.IsValid)
                 && notSent == false && UR_Core != null && UR_Core.IsConnected)
             {
                 // With no simulated joints the program is taken to end where it started.

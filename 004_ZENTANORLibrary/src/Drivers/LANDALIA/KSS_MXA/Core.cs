@@ -881,7 +881,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
                         await ProcessCommand(whileCommand.Body);
                     }
                     break;
-                case (CommandType.Break):
+                case (CommandType.End):
                     // Break cancels the whole walk, not just the nearest loop.
                     walkCts.Cancel();
                     break;
@@ -925,7 +925,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
 
             switch (cmd.Type)
             {
-                case (CommandType.CPMotionGroup):
+                case (CommandType.CPGroup):
                     var commandGroup = (CPMotionGroup)cmd;
                     foreach (var LIN in commandGroup.CPMotions)
                     {
@@ -934,7 +934,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
                         EnqueueCommand(linCommand);
                     }
                     break;
-                case (CommandType.PTPMotionGroup):
+                case (CommandType.PTPGroup):
                     var ptpGroup = (PTPMotionGroup)cmd;
                     for (int i = 0; i < ptpGroup.PTPMotions.Length; i++)
                     {

@@ -65,8 +65,8 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
                 int dof = Solver.GetDofCount(type);
                 // Only Axis3 and Axis4 types are rotational. Every other external slot is treated
                 // as linear and never wrapped.
-                bool rotary = type == ZENTANOR.Core.Primitives.Enums.ExternalAxisType.Axis3 ||
-                              type == ZENTANOR.Core.Primitives.Enums.ExternalAxisType.Axis4;
+                bool rotary = type == ZENTANOR.Core.Primitives.Enums.ExternalAxisType.RotarySingle ||
+                              type == ZENTANOR.Core.Primitives.Enums.ExternalAxisType.RotaryDouble;
                 // OnTool axes get no range, so Fit never changes or reports them.
                 bool ranged = type != ZENTANOR.Core.Primitives.Enums.ExternalAxisType.OnTool;
 
