@@ -15,6 +15,8 @@ namespace ZENTANOR.Core.Primitives.Enums
         /// <summary> Rotary table with 2 degrees of freedom. </summary>
         RotaryDouble,
         /// <summary> Combination of rotating device and a linear rail. </summary>
-        AGV
+        AGV,
+        /// <summary> Axis carried on the tool; it has no range of its own. </summary>
+        OnTool
     }
 }

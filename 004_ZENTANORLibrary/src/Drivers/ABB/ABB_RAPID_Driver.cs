@@ -10,10 +10,9 @@ using ZENTANOR.Core.Commands;
 using ZENTANOR.Core.Data;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
-using ZENTANOR.Library.External;
-using ZENTANOR.Library.External.ZENTANOR;
 using ZENTANOR.Library.Solvers.ABB;
 using Task = ZENTANOR.Core.Commands.Task;
+using Enums = ZENTANOR.Core.Primitives.Enums;
 
 namespace ZENTANOR.Library.Drivers.ABB {
     public class ABB_RAPID_Driver: IRobotDriver {

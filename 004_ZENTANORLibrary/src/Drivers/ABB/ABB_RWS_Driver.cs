@@ -1,4 +1,3 @@
-using ZENTANOR.Core.Attributes;
 using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Data;
 using ZENTANOR.Core.Interfaces;

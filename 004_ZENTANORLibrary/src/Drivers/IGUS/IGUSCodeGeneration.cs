@@ -9,7 +9,6 @@ using ZENTANOR.Core.Commands.Motion;
 using ZENTANOR.Core.Commands.Motion.Groups;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.Core.Settings;
-using ZENTANOR.Core.Attributes;
 using ZENTANOR.Library.Solvers.LANDALIA;
 
 namespace ZENTANOR.Library.Drivers.IGUS

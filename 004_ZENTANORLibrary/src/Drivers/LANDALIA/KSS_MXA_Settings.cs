@@ -1,10 +1,7 @@
 using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Interfaces;
-using ZENTANOR.Core.NativeAOTAttributes;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.Core.Settings;
-using ZENTANOR.Library.Drivers.LANDALIA.CommunicationsServices;
-using ZENTANOR.Library.Primitives;
 using Grpc.Core;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.Core.Settings;
-using ZENTANOR.Library.NEURA_RT.Controller;
 using ZENTANOR.Library.Solvers.Generic;
 using ZENTANOR.Library.Solvers.NEURA;
 using System;

@@ -15,12 +15,10 @@ using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Commands.Action;
 using ZENTANOR.Core.Commands.Motion;
 using ZENTANOR.Core.Commands.Motion.Groups;
-using ZENTANOR.Core.Commands.Trigger;
 using ZENTANOR.Core.Data;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.Core.Primitives.Enums;
-using ZENTANOR.Library.Drivers.NEURA.Generics;
 using ZENTANOR.Library.Solvers;
 
 using CommandType = ZENTANOR.Core.Primitives.Enums.CommandType;

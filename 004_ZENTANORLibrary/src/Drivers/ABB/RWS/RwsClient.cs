@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ZENTANOR.Core.Data;
-using ZENTANOR.Library.Drivers.ABB.RWS.Interfaces;
 using ZENTANOR.Library.Drivers.ABB.RWS.Internal;
 using ZENTANOR.Library.Drivers.ABB.RWS.Models;
 using ZENTANOR.Library.Drivers.ABB.RWS.Services;

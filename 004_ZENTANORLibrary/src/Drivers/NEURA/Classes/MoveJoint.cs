@@ -1,5 +1,4 @@
 using ZENTANOR.Core.Commands;
-using ZENTANOR.Core.Logging;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Text.Json;
