@@ -212,11 +212,11 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
             List<IMotion> motions = new List<IMotion>();
             foreach (ICommand command in task.Commands)
             {
-                if (command.Type == CommandType.PTP)
+                if (command.Type == CommandType.PTPGroup)
                 {
                     motions.AddRange(((PTPMotionGroup)command).PTPMotions);
                 }
-                else if (command.Type == CommandType.LIN)
+                else if (command.Type == CommandType.CPGroup)
                 {
                     motions.AddRange(((CPMotionGroup)command).CPMotions);
                 }

@@ -243,7 +243,7 @@ public class NEURA_SIM_CodeGeneration : ZENTANOR.Core.Classes.CodeGeneration
 
                 break;
             }
-            case Core.Primitives.Enums.CommandType.PTP:
+            case Core.Primitives.Enums.CommandType.PTPGroup:
             {
                 // PTPs are emitted as `move_joint` with a joint_property dictionary: speed, acceleration, blending and
                 // the joint targets. Consecutive PTPs that go at the same speed share the dictionary.
@@ -377,7 +377,7 @@ public class NEURA_SIM_CodeGeneration : ZENTANOR.Core.Classes.CodeGeneration
                 code.AddRange(ptpCode);
                 break;
             }
-            case Core.Primitives.Enums.CommandType.Spline:
+            case Core.Primitives.Enums.CommandType.SplineGroup:
             {
                 Core.Commands.Motion.Groups.SplineMotionGroup splineMotion = (Core.Commands.Motion.Groups.SplineMotionGroup)command;
 
