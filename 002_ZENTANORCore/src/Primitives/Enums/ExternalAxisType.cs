@@ -15,8 +15,6 @@ namespace ZENTANOR.Core.Primitives.Enums
         /// <summary> Rotary table with 2 degrees of freedom. </summary>
         RotaryDouble,
         /// <summary> Combination of rotating device and a linear rail. </summary>
-        AGV,
-        /// <summary> Axis carried on the tool; it has no range of its own. </summary>
-        OnTool
+        AGV
     }
 }

@@ -15,7 +15,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.DeviceManager;
 /// authenticate, resolve the instance, take the single point of control, create the target
 /// folder and write the program and its additional files, reporting progress on the way.
 /// </summary>
-public static class IiqkaUploader
+internal static class IiqkaUploader
 {
     private const int ChunkSize = 16 * 1024;
 

@@ -63,12 +63,13 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
 
                 var type = axis.AxisType;
                 int dof = Solver.GetDofCount(type);
-                // Only Axis3 and Axis4 types are rotational. Every other external slot is treated
+                // Only the two rotary types are rotational. Every other external slot is treated
                 // as linear and never wrapped.
                 bool rotary = type == ZENTANOR.Core.Primitives.Enums.ExternalAxisType.RotarySingle ||
                               type == ZENTANOR.Core.Primitives.Enums.ExternalAxisType.RotaryDouble;
-                // OnTool axes get no range, so Fit never changes or reports them.
-                bool ranged = type != ZENTANOR.Core.Primitives.Enums.ExternalAxisType.OnTool;
+                // Core has no axis type on the tool; an axis without RangeMin/RangeMax gets no
+                // range, so Fit never changes or reports it.
+                bool ranged = true;
 
                 for (int d = 0; d < dof && slot < SlotCount; d++, slot++)
                 {
