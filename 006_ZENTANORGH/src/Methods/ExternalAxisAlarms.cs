@@ -23,7 +23,7 @@ namespace ZENTANOR.GH.Methods
 			int value = ZENTANOR.Library.Solvers.Generic.Solver.GetValueSlot(axes, unit);
 			int dofs = ZENTANOR.Library.Solvers.Generic.Solver.GetDofCount(axes[unit].AxisType);
 
-			if (axes[unit].AxisType == ZENTANOR.Core.Primitives.Enums.ExternalAxisType.Custom2DOF && piece >= 1)
+			if (axes[unit].AxisType == ZENTANOR.Core.Primitives.Enums.ExternalAxisType.RotaryDouble && piece >= 1)
 				return new AlarmSlots(value + Math.Min(piece, dofs) - 1, 1);
 
 			return new AlarmSlots(value, dofs);

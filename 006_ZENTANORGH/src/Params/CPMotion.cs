@@ -44,7 +44,7 @@ namespace ZENTANOR.GH.Params
                 ZENTANOR.Core.Primitives.Euler pos = ((Core.Commands.Motion.LIN)(object)motion).Target.Position.GetEuler();
                 ToStringBuffer = $"LIN {{ X {pos.X:F3}, Y {pos.Y:F3}, Z {pos.Z:F3}, A {pos.A:F3}, B {pos.B:F3}, C {pos.C:F3}}}";
             }
-            else if (motion.Type == Core.Primitives.Enums.CommandType.CIRC)
+            else if (motion.Type == Core.Primitives.Enums.CommandType.Circular)
             {
                 Core.Commands.Motion.Circular circ = (Core.Commands.Motion.Circular)(object)motion;
                 // Targets[1] is read as the via point and Targets[2] as the end point, so the list

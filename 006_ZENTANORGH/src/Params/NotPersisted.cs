@@ -91,7 +91,7 @@ namespace ZENTANOR.GH.Params
 
             switch(command.Type)
             {
-                case Core.Primitives.Enums.CommandType.CP:
+                case Core.Primitives.Enums.CommandType.CPGroup:
                     // The cast through object relies on Type matching the concrete class. A
                     // mismatch throws InvalidCastException here.
                     Core.Commands.Motion.Groups.CPMotionGroup cpMotion = (Core.Commands.Motion.Groups.CPMotionGroup)(object)command;

@@ -1,5 +1,4 @@
 using ZENTANOR.Core.Classes;
-using ZENTANOR.GH.Classes;
 using System.Drawing;
 using System.Collections.Concurrent;
 using Grasshopper;

@@ -1,4 +1,3 @@
-using ZENTANOR.GH.Classes;
 using System.Drawing;
 using System.Collections.Concurrent;
 using Grasshopper;

@@ -20,6 +20,7 @@ namespace ZENTANOR.GH.Static
     {
         public static string ServerPath { get; set; } = "";
         public static bool LaunchServerOnStart { get; set; } = false;
+        public static string ActualAddress => "https://" + ServerDefaults.Loopback;
 
         /// <summary>
         /// Cached license state from the running server.

@@ -277,7 +277,7 @@ namespace ZENTANOR.GH.Components.Abstract
         /// <summary>
         /// The last status reported by the server
         /// </summary>
-        internal ZENTANOR.Core.Primitives.Enums.RobotStatus previousStatus = ZENTANOR.Core.Primitives.Enums.RobotStatus.Ready;
+        internal ZENTANOR.Core.Primitives.Enums.RobotStatus previousStatus = ZENTANOR.Core.Primitives.Enums.RobotStatus.Idle;
         private int fileWriteGeneration = -1;
         private string? fileNotWrittenMessage = null;
         internal bool FileNotSaved => fileNotWrittenMessage != null;
@@ -508,7 +508,7 @@ namespace ZENTANOR.GH.Components.Abstract
         {
             // ServerError makes CheckForceSetup return true once, so the next solve reconnects and
             // sets the robot up again.
-            previousStatus = ZENTANOR.Core.Primitives.Enums.RobotStatus.ServerError;
+            previousStatus = ZENTANOR.Core.Primitives.Enums.RobotStatus.Error;
             actualRuntimeMessage = new GH_RuntimeMessage("Server connection lost. Restart the ZENTANOR Server; the component reconnects on the next solve.", GH_RuntimeMessageLevel.Error);
             SetState(ComponentState.ServerDown, "Server connection lost.");
             MotionIssueAnnotator.MarkStale(this);
@@ -559,7 +559,7 @@ namespace ZENTANOR.GH.Components.Abstract
         {
             // This is a one-shot flag. It is reset to Idle, so the forced setup happens on one
             // solve only.
-            if (previousStatus == ZENTANOR.Core.Primitives.Enums.RobotStatus.ServerError)
+            if (previousStatus == ZENTANOR.Core.Primitives.Enums.RobotStatus.Error)
             {
                 previousStatus = ZENTANOR.Core.Primitives.Enums.RobotStatus.Idle;
                 return true;
@@ -1427,7 +1427,7 @@ namespace ZENTANOR.GH.Components.Abstract
                 UpdateMessage("No response from server. Ensure the ZENTANOR Server is running.");
                 return;
             }
-            if (robotState.Status == ZENTANOR.Core.Primitives.Enums.RobotStatus.ServerError)
+            if (robotState.Status == ZENTANOR.Core.Primitives.Enums.RobotStatus.Error)
             {
                 actualRuntimeMessage = new GH_RuntimeMessage("Server error: " + robotState.ConnectionFeedback, GH_RuntimeMessageLevel.Error);
                 UpdateMessage("Server error: " + robotState.ConnectionFeedback);

@@ -8,6 +8,7 @@ using CmdSetVariable = ZENTANOR.Core.Commands.Action.SetVariable;
 
 namespace ZENTANOR.GH.Components.Action
 {
+    using Core = ZENTANOR.Core;
     public class SetAnalogOutput_KSS : GH_Component
     {
         public SetAnalogOutput_KSS()

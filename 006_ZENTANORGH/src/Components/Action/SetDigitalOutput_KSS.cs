@@ -7,6 +7,7 @@ using CmdSetVariable = ZENTANOR.Core.Commands.Action.SetVariable;
 
 namespace ZENTANOR.GH.Components.Action
 {
+    using Core = ZENTANOR.Core;
     public class SetDigitalOutput_KSS : GH_Component
     {
         public SetDigitalOutput_KSS()

@@ -1,13 +1,13 @@
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using ZENTANOR.GH.Params;
-using ZENTANOR.Utility;
 using System;
 using System.Drawing;
 using CmdSetVariable = ZENTANOR.Core.Commands.Action.SetVariable;
 
 namespace ZENTANOR.GH.Components.Action
 {
+    using Core = ZENTANOR.Core;
     public class Variable : GH_Component
     {
         public Variable()

@@ -56,7 +56,7 @@ namespace ZENTANOR.GH.Components.Automation
             DA.GetDataList(1, jsonData);
 
             var task = new ZENTANOR.Core.Commands.Task();
-            task.TaskType = TaskType.StoreRobotCommands;
+            task.TaskType = TaskType.Container;
             ZENTANOR.GRPC.Task gRpcTask;
             if (jsonData != null && jsonData.Count > 0)
             {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using ZENTANOR.GH.Places.Enums;
 using ZENTANOR.GH.Static;
-using ZENTANOR.GH.Utilities;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
@@ -121,7 +119,7 @@ public class Core_NEURA : Abstract.Core
 
         // Setup is repeated only while the connection is OK and the address matches the connected
         // one. It also needs the robot/tool/collision hash to have changed, or a forced setup.
-        bool setupNeeded = connectFeedback.Status == ZENTANOR.Core.Classes.Status.OK && actIP == ipInput &&
+        bool setupNeeded = connectFeedback.Status == ZENTANOR.Core.Classes.Status.Success && actIP == ipInput &&
             (robotHash != robotHashBuffer || forceSetup);
 
         // Back-to-back setup requests are throttled. This solve ends without output and relies on
@@ -196,12 +194,12 @@ public class Core_NEURA : Abstract.Core
                     // index 0 gives "Cell_0001". Skipped empty branches still use up their number.
                     branchOverride["ProgramName"] = baseProgName + "_" + (branchIndex + 1).ToString("D4");
 
-                    var branchTask = new ZENTANOR.Core.Commands.Task { TaskType = TaskType.Normal };
+                    var branchTask = new ZENTANOR.Core.Commands.Task { TaskType = TaskType.ExecuteOnSimulationSuccessTask };
 
                     foreach (var command in branch)
                     {
                         if (command?.Value is null) continue;
-                        if (command.Value.Type == CommandType.Move)
+                        if (command.Value.Type == CommandType.PTPGroup)
                         {
                             // Only the DOF entry of a Move's data is compared. Moves without it
                             // pass.
@@ -220,7 +218,7 @@ public class Core_NEURA : Abstract.Core
 
                     branchTask.Name = "Mass-Customization branch " + (branchIndex + 1) + ": " + branchTask.Commands.Count + " commands.";
 
-                    SetState(ComponentState.Converting, "Processing branch " + (branchIndex + 1) + " of " + commandsInput.Branches.Count);
+                    SetState(ComponentState.Simulating, "Processing branch " + (branchIndex + 1) + " of " + commandsInput.Branches.Count);
 
                     var branchFeedback = await client.AddTask(branchTask, branchOverride, SolveToken);
                     if (IsSolveStale(solveGeneration)) return;
@@ -232,7 +230,7 @@ public class Core_NEURA : Abstract.Core
                     bool branchValid = branchFeedback.Result == null || branchFeedback.Result.IsValid;
                     if (!branchValid) allValid = false;
 
-                    if (branchFeedback.ConnectionFeedback.Status != ZENTANOR.Core.Classes.Status.OK)
+                    if (branchFeedback.ConnectionFeedback.Status != ZENTANOR.Core.Classes.Status.Success)
                         failedBranches.Add("Branch " + (branchIndex + 1) + ": " + branchFeedback.ConnectionFeedback.Message);
 
                     if (branchFeedback.Result?.Code is not null && branchFeedback.Result?.Code.Length > 0)
@@ -312,11 +310,11 @@ public class Core_NEURA : Abstract.Core
                 actualRuntimeMessage = null;
                 var task = new ZENTANOR.Core.Commands.Task();
 
-                task.TaskType = TaskType.Normal;
+                task.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
 
                 foreach (var command in flatCommands)
                 {
-                    if (command.Value.Type == CommandType.Move)
+                    if (command.Value.Type == CommandType.PTPGroup)
                     {
                         string dof = ((PTPMotionGroup)command.Value).Data.Data.GetValueOrDefault("DOF", ""); 
                         if (dof.Length > 0 && dof != robotDOF.ToString())
@@ -337,7 +335,7 @@ public class Core_NEURA : Abstract.Core
                 UpdateToolpath(simFeedback.Result);
                 PublishMotionIssues(solveGeneration, task, simFeedback.Result);
                 UpdateMessage("Simulation ready");
-                if (simFeedback.ConnectionFeedback.Status != ZENTANOR.Core.Classes.Status.OK)
+                if (simFeedback.ConnectionFeedback.Status != ZENTANOR.Core.Classes.Status.Success)
                     actualRuntimeMessage = new GH_RuntimeMessage("Error while adding task: " + simFeedback.ConnectionFeedback.Message, GH_RuntimeMessageLevel.Error, null);
                 isValid = simFeedback.Result == null || simFeedback.Result.IsValid;
 

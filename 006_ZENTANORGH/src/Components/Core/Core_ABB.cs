@@ -128,7 +128,7 @@ namespace ZENTANOR.GH.Components.Core
             CheckSettingsOverrideChanged();
 
             //**********ADD ROBOT
-            if (connectFeedback.Status == Status.Ok && actIP == ip && (robotHash != robotHashBuffer || forceSetup)) // if robot (definition) has changed or a debounce has requested a setup
+            if (connectFeedback.Status == Status.Success && actIP == ip && (robotHash != robotHashBuffer || forceSetup)) // if robot (definition) has changed or a debounce has requested a setup
             {
                 // Settle phase: see DebounceSetup. Skip sends while a
                 // storm is in progress; let the final nudge through.
@@ -206,7 +206,7 @@ namespace ZENTANOR.GH.Components.Core
                         mcSettings["ProgramName"] = originalProgramName + "_" + (bi + 1).ToString("D4");
 
                         var robotTask = new ZENTANOR.Core.Commands.Task();
-                        robotTask.TaskType = TaskType.Simulation;
+                        robotTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
 
                         foreach (var cmd in branch)
                         {
@@ -234,7 +234,7 @@ namespace ZENTANOR.GH.Components.Core
 
                         // Connection errors are collected so that all branches still run and one
                         // message reports them together.
-                        if (branchFeedback.ConnectionFeedback.Status != Status.Ok)
+                        if (branchFeedback.ConnectionFeedback.Status != Status.Success)
                             branchErrors.Add("Branch " + (bi + 1).ToString() + ": " + branchFeedback.ConnectionFeedback.Message);
 
                         if (branchFeedback.Result?.Code != null)
@@ -309,7 +309,7 @@ namespace ZENTANOR.GH.Components.Core
                 actualRuntimeMessage = null;
 
                 var robotTask = new ZENTANOR.Core.Commands.Task();
-                robotTask.TaskType = TaskType.Simulation;
+                robotTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
 
                 foreach (var cmd in cmds)
                 {
@@ -328,7 +328,7 @@ namespace ZENTANOR.GH.Components.Core
                 PublishMotionIssues(solveGen, robotTask, simFeedback.Result);
                 UpdateMessage("Simulation ready");
 
-                if (simFeedback.ConnectionFeedback.Status != Status.Ok)
+                if (simFeedback.ConnectionFeedback.Status != Status.Success)
                     actualRuntimeMessage = new Grasshopper.Kernel.GH_RuntimeMessage("Error while adding task: " + simFeedback.ConnectionFeedback.Message, Grasshopper.Kernel.GH_RuntimeMessageLevel.Error);
 
                 // A missing result counts as valid; only an explicit IsValid == false makes it

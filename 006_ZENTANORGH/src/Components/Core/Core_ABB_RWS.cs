@@ -174,7 +174,7 @@ namespace ZENTANOR.GH.Components.Core
             CheckSettingsOverrideChanged();
 
             //**********ADD ROBOT
-            if (connectFeedback.Status == Status.Ok && actIP == ip && (robotHash != robotHashBuffer || forceSetup)) // if robot (definition) has changed or a debounce has requested a setup
+            if (connectFeedback.Status == Status.Success && actIP == ip && (robotHash != robotHashBuffer || forceSetup)) // if robot (definition) has changed or a debounce has requested a setup
             {
                 // Settle phase: see DebounceSetup. Skip sends while a
                 // storm is in progress; let the final nudge through.
@@ -192,7 +192,7 @@ namespace ZENTANOR.GH.Components.Core
             var effectiveSettings = ApplySettingsOverride();
 
             //**********SEND OV VALUE
-            if (connectFeedback.Status == Status.Ok)
+            if (connectFeedback.Status == Status.Success)
             {
                 if (ovSpeed != ovSpeedBuffer)
                     SendOvSpeed(ovSpeed);
@@ -246,9 +246,9 @@ namespace ZENTANOR.GH.Components.Core
                 // The task type follows Run as written: true gives Simulation, false gives
                 // Realtime.
                 if (run)
-                    robotTask.TaskType = TaskType.Simulation;
+                    robotTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
                 else
-                    robotTask.TaskType = TaskType.Realtime;
+                    robotTask.TaskType = TaskType.SimulateAndExecuteTask;
 
                 foreach (var cmd in cmds)
                 {
@@ -267,7 +267,7 @@ namespace ZENTANOR.GH.Components.Core
                 PublishMotionIssues(solveGen, robotTask, simFeedback.Result);
                 UpdateMessage("Done");
 
-                if (simFeedback.ConnectionFeedback.Status != Status.Ok)
+                if (simFeedback.ConnectionFeedback.Status != Status.Success)
                     actualRuntimeMessage = new Grasshopper.Kernel.GH_RuntimeMessage("Error while adding task: " + simFeedback.ConnectionFeedback.Message, Grasshopper.Kernel.GH_RuntimeMessageLevel.Error);
 
                 isValid = simFeedback.Result == null || simFeedback.Result.IsValid;

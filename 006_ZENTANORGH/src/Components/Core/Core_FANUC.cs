@@ -10,7 +10,6 @@ using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.GH.Components.Abstract;
 using ZENTANOR.GH.Params;
 using ZENTANOR.GH.Static;
-using ZENTANOR.GH.Static.AppSettings;
 using ZENTANOR.GRPC.Client;
 using ZENTANOR.Library.Drivers.FANUC;
 
@@ -240,7 +239,7 @@ namespace ZENTANOR.GH.Components.Core
                         mcSettings["ProgramName"] = originalProgramName + "_" + (branchIdx + 1).ToString("D4");
 
                         var robotTask = new ZENTANOR.Core.Commands.Task();
-                        robotTask.TaskType = TaskType.MassCustomization;
+                        robotTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
 
                         foreach (var c in branch)
                             if (c != null && c.Value != null)
@@ -329,7 +328,7 @@ namespace ZENTANOR.GH.Components.Core
                     actualRuntimeMessage = null;
 
                     var robotTask = new ZENTANOR.Core.Commands.Task();
-                    robotTask.TaskType = TaskType.MassCustomization;
+                    robotTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
 
                     // No null check is done here, unlike the branch loop. This relies on
                     // ComputeCommandHash having rejected null entries.

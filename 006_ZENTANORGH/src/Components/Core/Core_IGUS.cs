@@ -10,7 +10,6 @@ using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.GH.Components.Abstract;
 using ZENTANOR.GH.Params;
 using ZENTANOR.GH.Static;
-using ZENTANOR.GH.Static.AppSettings;
 using ZENTANOR.GRPC.Client;
 
 // ReSharper disable CompareOfFloatsByEqualityOperator
@@ -219,7 +218,7 @@ namespace ZENTANOR.GH.Components.Core
                         mcSettings["ProgramName"] = originalProgramName + "_" + (branchIdx + 1).ToString("D4");
 
                         var robotTask = new ZENTANOR.Core.Commands.Task();
-                        robotTask.TaskType = TaskType.MassCustomization;
+                        robotTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
 
                         foreach (var c in branch)
                             if (c != null && c.Value != null)
@@ -300,7 +299,7 @@ namespace ZENTANOR.GH.Components.Core
                     actualRuntimeMessage = null;
 
                     var robotTask = new ZENTANOR.Core.Commands.Task();
-                    robotTask.TaskType = TaskType.MassCustomization;
+                    robotTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
 
                     // Values are added without a null check, relying on ComputeCommandHash having
                     // rejected null entries.

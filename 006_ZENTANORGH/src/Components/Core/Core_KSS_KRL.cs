@@ -125,7 +125,7 @@ namespace ZENTANOR.GH.Components.Core
             CheckSettingsOverrideChanged();
 
             //Check if setup is needed
-            bool newSetup = connectFeedback.Status == Status.OK && actIP == ip && (robotHash != robotHashBuffer || forceSetup);
+            bool newSetup = connectFeedback.Status == Status.Success && actIP == ip && (robotHash != robotHashBuffer || forceSetup);
             if (newSetup && DebounceSetup()) return;
 
             if (newSetup)
@@ -186,7 +186,7 @@ namespace ZENTANOR.GH.Components.Core
                         branchSettings["ProgramName"] = originalProgramName + "_" + (b + 1).ToString("D4");
 
                         var robotTask = new ZENTANOR.Core.Commands.Task();
-                        robotTask.TaskType = TaskType.movement_commands;
+                        robotTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
                         foreach (var cmd in branch) { if (cmd != null && cmd.Value != null) robotTask.Commands.Add(cmd.Value); }
                         robotTask.Name = "Mass-Customization branch " + (b + 1).ToString() + ": " + robotTask.Commands.Count.ToString() + " commands.";
 
@@ -202,7 +202,7 @@ namespace ZENTANOR.GH.Components.Core
                         bool isValid = (branchFeedback.Result == null || branchFeedback.Result.IsValid);
                         if (!isValid) allValid = false;
 
-                        if (branchFeedback.ConnectionFeedback.Status != Status.OK)
+                        if (branchFeedback.ConnectionFeedback.Status != Status.Success)
                             branchErrors.Add("Branch " + (b + 1).ToString() + ": " + branchFeedback.ConnectionFeedback.Message);
 
                         if (branchFeedback.Result?.Code != null && branchFeedback.Result?.Code.Length > 0)
@@ -217,7 +217,7 @@ namespace ZENTANOR.GH.Components.Core
                         {
                             simFeedback = branchFeedback;
                             UpdateToolpath(simFeedback.Result);
-                            UpdateVisualization(await client.UpdateRobot((float)simSlider, false, servoing: false));
+                            UpdateVisualization(await client.UpdateRobot((float)simSlider, false, includeVariables: false));
                         }
                     }
 
@@ -252,7 +252,7 @@ namespace ZENTANOR.GH.Components.Core
                 freshSettings = false;
                 actualRuntimeMessage = null; // reset at start of each recompute
                 ZENTANOR.Core.Commands.Task robotTask = new ZENTANOR.Core.Commands.Task();
-                robotTask.TaskType = TaskType.movement_commands;
+                robotTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
                 // Unlike the batch path, null commands are not filtered here; ComputeCommandHash
                 // above is relied on to stop first.
                 foreach (var cmd in cmds) { robotTask.Commands.Add(cmd.Value); }
@@ -266,14 +266,14 @@ namespace ZENTANOR.GH.Components.Core
 
                 UpdateMessage("Simulation ready");
 
-                if (simFeedback.ConnectionFeedback.Status != Status.OK)
+                if (simFeedback.ConnectionFeedback.Status != Status.Success)
                 { actualRuntimeMessage = new GH_RuntimeMessage("Error while adding task: " + simFeedback.ConnectionFeedback.Message, GH_RuntimeMessageLevel.Error, null); }
 
                 isValid = (simFeedback.Result == null || simFeedback.Result.IsValid);
                 if (simFeedback.Result?.Code != null && simFeedback.Result?.Code.Length > 0)
                     WriteToFile(simFeedback.Result, effectiveSettings, ".src");
 
-                UpdateVisualization(await client.UpdateRobot((float)simSlider, false, servoing: false));
+                UpdateVisualization(await client.UpdateRobot((float)simSlider, false, includeVariables: false));
                 cmdHashBuffer = normalCmdHash;
             }
             else

@@ -180,7 +180,7 @@ namespace ZENTANOR.GH.Components.Core
             CheckSettingsOverrideChanged();
 
             // --- 10. Robot setup when connected and the robot changed. ---
-            bool runFalling = connectFeedback.Status == Status.OK
+            bool runFalling = connectFeedback.Status == Status.Success
                            && actIP == ip
                            && (robotHash != robotHashBuffer || forceSetup);
             // While a setup is being debounced this solve stops; a later solve performs the setup.
@@ -202,7 +202,7 @@ namespace ZENTANOR.GH.Components.Core
             var settingsOverride = ApplySettingsOverride();
 
             // --- 12. Push OV, Reset, MoveEnable and Run state when connected. ---
-            if (connectFeedback.Status == Status.OK)
+            if (connectFeedback.Status == Status.Success)
             {
                 // Push OV only on change.
                 if (ovSpeed != ovSpeedBuffer)
@@ -292,7 +292,7 @@ namespace ZENTANOR.GH.Components.Core
                 // LicenseBlocked and ServerError are kept so an error colour is not overwritten by
                 // a status colour.
                 if (currentState != ComponentState.LicenseBlocked && currentState != ComponentState.ServerError)
-                    SetState(connectedByTcp ? liveStateBuffer.Value : ComponentState.StandingBy);
+                    SetState(connectedByTcp ? liveStateBuffer.Value : ComponentState.Disconnected);
                 UpdateMessage("Ready - connect ZENTANOR Commands to simulate");
                 if (IsSolveStale(solveGen)) return;
                 FinalizeAndExpire(false);
@@ -307,11 +307,11 @@ namespace ZENTANOR.GH.Components.Core
                 if (run == true)
                 {
                     // Synchronise with the controller.
-                    simTask.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.Synchronise;
+                    simTask.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.SimulateAndExecuteTask;
                 }
                 else
                 {
-                    simTask.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.Simulate;
+                    simTask.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.SimulateTask;
                 }
 
                 simTask.Name = "InitTest";
@@ -331,7 +331,7 @@ namespace ZENTANOR.GH.Components.Core
                 PublishMotionIssues(solveGen, simTask, simFeedback.Result);
                 UpdateMessage($"Finished adding task {simTask.Name}");
 
-                if (simFeedback.ConnectionFeedback.Status != Status.OK)
+                if (simFeedback.ConnectionFeedback.Status != Status.Success)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Adding task failed: {simFeedback.ConnectionFeedback.Message}");
                     SetState(ComponentState.ServerError, $"Adding task failed: {simFeedback.ConnectionFeedback.Message}");
@@ -514,8 +514,8 @@ namespace ZENTANOR.GH.Components.Core
                 case ComponentState.LicenseBlocked:
                 case ComponentState.ServerError:
                 case ComponentState.InvalidResult:
-                case ComponentState.GrpcUnavailable:
-                case ComponentState.Disconnecting:
+                case ComponentState.ServerDown:
+                case ComponentState.Disconnected:
                     return;
             }
 

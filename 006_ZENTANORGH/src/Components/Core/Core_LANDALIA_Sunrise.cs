@@ -7,13 +7,8 @@ using ZENTANOR.GH.Components.Abstract;
 using ZENTANOR.GH.Params;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
-using ZENTANOR.Core.Extensions;
-using ZENTANOR.Core.Commands.Logic;
 using ZENTANOR.Core.Commands.Motion.Groups;
-using ZENTANOR.Core.Commands.Motion.PathTypes;
-using ZENTANOR.Library.LANDALIA.Sunrise;
 using ZENTANOR.Core.Interfaces;
-using ZENTANOR.GH.Types;
 using Rhino.Geometry;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.Core.Commands;
@@ -285,7 +280,7 @@ public class Core_LANDALIA_Sunrise : Abstract.Core
 
                     var branchTask = new ZENTANOR.Core.Commands.Task
                     {
-                        TaskType = TaskType.Default
+                        TaskType = TaskType.ExecuteOnSimulationSuccessTask
                     };
                     foreach (var cmd in branch)
                     {
@@ -311,7 +306,7 @@ public class Core_LANDALIA_Sunrise : Abstract.Core
                     }
                     branchTask.Name = $"Mass-Customization branch {branchIndex + 1}: {branchTask.Commands.Count} commands.";
 
-                    SetState(ComponentState.Processing, $"Processing branch {branchIndex + 1} of {commands.Branches.Count}");
+                    SetState(ComponentState.Simulating, $"Processing branch {branchIndex + 1} of {commands.Branches.Count}");
 
                     var branchSimFeedback = await client.AddTask(branchTask, branchSettingsOverrides, SolveToken);
                     if (IsSolveStale(solveGeneration)) return;
@@ -399,7 +394,7 @@ public class Core_LANDALIA_Sunrise : Abstract.Core
                 actualRuntimeMessage = null;
                 var tempTask = new ZENTANOR.Core.Commands.Task
                 {
-                    TaskType = TaskType.Default
+                    TaskType = TaskType.ExecuteOnSimulationSuccessTask
                 };
                 foreach (var cmd in cmdList)
                 {

@@ -169,7 +169,7 @@ namespace ZENTANOR.GH.Components.Core
 
             CheckSettingsOverrideChanged();
 
-            bool needsSetup = connectFeedback.Status == ZENTANOR.Core.Classes.Status.OK && actIP == this.actIP
+            bool needsSetup = connectFeedback.Status == ZENTANOR.Core.Classes.Status.Success && actIP == this.actIP
                 && (robotHash != robotHashBuffer || forceSetup);
 
             // Setup is rate-limited; a debounced solve returns without sending anything and relies
@@ -193,7 +193,7 @@ namespace ZENTANOR.GH.Components.Core
 
             var popSettings = ApplySettingsOverride();
 
-            if (connectFeedback.Status == ZENTANOR.Core.Classes.Status.OK)
+            if (connectFeedback.Status == ZENTANOR.Core.Classes.Status.Success)
             {
                 if (ovSpeed != ovSpeedBuffer)
                 {
@@ -270,9 +270,9 @@ namespace ZENTANOR.GH.Components.Core
 
                 var task = new Task();
                 if (run)
-                    task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.ExecuteOnce;
+                    task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.SimulateAndExecuteTask;
                 else
-                    task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.Preview;
+                    task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.SimulateTask;
                 task.Name = "NEURA Realtime";
 
                 foreach (var command in commandList)
@@ -282,7 +282,7 @@ namespace ZENTANOR.GH.Components.Core
                     // PTPMotionGroup with IsAxis is a calibrated-axis motion for this component
                     // (PTPAxesMotionGroup is the calibrated-cartesian type despite the name).
                     // Guard the group that does not match, whichever robot is declared.
-                    if (command.Value.Type == ZENTANOR.Core.Primitives.Enums.CommandType.PTPMotion)
+                    if (command.Value.Type == ZENTANOR.Core.Primitives.Enums.CommandType.PTPGroup)
                     {
                         var dof = ((ZENTANOR.Core.Commands.Motion.Groups.PTPMotionGroup)(object)command.Value).Data.Data.GetValueOrDefault("DOF", "");
                         // A command with no DOF entry passes; one with a DOF that differs from the
@@ -306,7 +306,7 @@ namespace ZENTANOR.GH.Components.Core
                 PublishMotionIssues(generation, task, simFeedback.Result);
                 UpdateMessage("Finished adding task " + task.Name);
 
-                if (simFeedback.ConnectionFeedback.Status != ZENTANOR.Core.Classes.Status.OK)
+                if (simFeedback.ConnectionFeedback.Status != ZENTANOR.Core.Classes.Status.Success)
                 {
                     base.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Adding task failed: " + simFeedback.ConnectionFeedback.Message);
                     SetState(ComponentState.ServerError, "Adding task failed: " + simFeedback.ConnectionFeedback.Message);
@@ -427,7 +427,7 @@ namespace ZENTANOR.GH.Components.Core
             {
                 case ComponentState.LicenseBlocked:
                 case ComponentState.ServerError:
-                case ComponentState.Error:
+                case ComponentState.ServerDown:
                 case ComponentState.Simulating:
                 case ComponentState.Preview:
                 case ComponentState.InvalidResult:

@@ -87,7 +87,7 @@ namespace ZENTANOR.GH.Components.Core
 
       // Robot setup runs only if the connection is OK, the connection is to this same address, and
       // either the robot or tool hash changed or a setup was forced.
-      if (connectFeedback.Status == Status.OK && actIP == ip && (robotHash != robotHashBuffer || forceSetup))
+      if (connectFeedback.Status == Status.Success && actIP == ip && (robotHash != robotHashBuffer || forceSetup))
       {
         if (DebounceSetup()) return;
         if (!await PerformRobotSetup(robot, tools, collisionMesh, "UR.UR_Driver", robotHash, "ur")) return;
@@ -153,7 +153,7 @@ namespace ZENTANOR.GH.Components.Core
           // leave gaps in the numbering.
           mcSettings["ProgramName"] = originalProgramName + "_" + (b + 1).ToString("D4");
 
-          var branchTask = new ZENTANOR.Core.Commands.Task { TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.MotionGroup };
+          var branchTask = new ZENTANOR.Core.Commands.Task { TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.ExecuteOnSimulationSuccessTask };
           foreach (var cmd in branch)
             if (cmd?.Value != null) branchTask.Commands.Add(cmd.Value);
           branchTask.Name = "Mass-Customization branch " + (b + 1) + ": " + branchTask.Commands.Count + " commands.";
@@ -168,7 +168,7 @@ namespace ZENTANOR.GH.Components.Core
           // through branchErrors.
           bool branchValid = branchFeedback.Result == null || branchFeedback.Result.IsValid;
           if (!branchValid) allValid = false;
-          if (branchFeedback.ConnectionFeedback.Status != Status.OK)
+          if (branchFeedback.ConnectionFeedback.Status != Status.Success)
             branchErrors.Add("Branch " + (b + 1) + ": " + branchFeedback.ConnectionFeedback.Message);
 
           if (branchFeedback.Result?.Code?.Length > 0 && effectiveSettings.ContainsKey("PolyscopeVersion"))
@@ -220,7 +220,7 @@ namespace ZENTANOR.GH.Components.Core
         freshSettings = false;
         actualRuntimeMessage = null;
 
-        ZENTANOR.Core.Commands.Task robotTask = new ZENTANOR.Core.Commands.Task { TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.MotionGroup };
+        ZENTANOR.Core.Commands.Task robotTask = new ZENTANOR.Core.Commands.Task { TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.ExecuteOnSimulationSuccessTask };
         // Unlike the mass-customisation path, null values are not filtered out here.
         foreach (var cmd in cmds) robotTask.Commands.Add(cmd.Value);
         robotTask.Name = "Parametric Robot Control: " + robotTask.Commands.Count + " motion groups / commands.";
@@ -233,7 +233,7 @@ namespace ZENTANOR.GH.Components.Core
         PublishMotionIssues(solveGen, robotTask, simFeedback.Result);
         UpdateMessage("Simulation ready");
 
-        if (simFeedback.ConnectionFeedback.Status != Status.OK)
+        if (simFeedback.ConnectionFeedback.Status != Status.Success)
           actualRuntimeMessage = new GH_RuntimeMessage("Error while adding task: " + simFeedback.ConnectionFeedback.Message, GH_RuntimeMessageLevel.Error);
 
         // A missing result counts as valid, and the connection error above is reported through

@@ -347,7 +347,7 @@ namespace ZENTANOR.GH.Components.Core
                 ShowRealtimeWithoutCommands(_runVal, streaming);
                 // license and server errors are kept
                 if (currentState != ComponentState.LicenseBlocked && currentState != ComponentState.ServerError)
-                    SetState(streaming ? liveStateBuffer.Value : ComponentState.Idle);
+                    SetState(streaming ? liveStateBuffer.Value : ComponentState.Disconnected);
                 UpdateMessage("Ready - connect ZENTANOR Commands to simulate");
                 if (IsSolveStale(myGen)) return;
                 FinalizeAndExpire(false);
@@ -359,7 +359,7 @@ namespace ZENTANOR.GH.Components.Core
             {
                 freshSettings = false;
                 var ZENTANORTask = new ZENTANOR.Core.Commands.Task();
-                ZENTANORTask.TaskType = _runVal ? ZENTANOR.Core.Primitives.Enums.TaskType.AddAndExecute : ZENTANOR.Core.Primitives.Enums.TaskType.Simulation;
+                ZENTANORTask.TaskType = _runVal ? ZENTANOR.Core.Primitives.Enums.TaskType.SimulateAndExecuteTask : ZENTANOR.Core.Primitives.Enums.TaskType.SimulateTask;
                 ZENTANORTask.Name = "UR Realtime";
                 foreach (var c in commands)
                 {
@@ -367,7 +367,7 @@ namespace ZENTANOR.GH.Components.Core
                     if (c != null && c.Value != null)
                     {
                         // axis motions must match the robot's degrees of freedom
-                        if (c.Value.Type == ZENTANOR.Core.Primitives.Enums.CommandType.PTPMotionGroup)
+                        if (c.Value.Type == ZENTANOR.Core.Primitives.Enums.CommandType.PTPGroup)
                         {
                             var axGet = ((PTPMotionGroup)c.Value).Data.Data.GetValueOrDefault("DOF", "");
                             // A group without a "DOF" entry is accepted. A mismatch aborts the

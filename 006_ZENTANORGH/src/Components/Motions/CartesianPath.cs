@@ -10,6 +10,7 @@ using System.Linq;
 
 namespace ZENTANOR.GH.Components.Motions
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Defines a Cartesian Path.
     /// </summary>
@@ -81,7 +82,7 @@ namespace ZENTANOR.GH.Components.Motions
             {
                 // Only LIN and CIRC are accepted; null is tested first so that Value is never read
                 // from a null item.
-                if (t[i] != null && (t[i].Value.Type == Core.Primitives.Enums.CommandType.LIN || t[i].Value.Type == Core.Primitives.Enums.CommandType.CIRC))
+                if (t[i] != null && (t[i].Value.Type == Core.Primitives.Enums.CommandType.LIN || t[i].Value.Type == Core.Primitives.Enums.CommandType.Circular))
                 {
                     motions[i] = t[i].Value;
                 }

@@ -9,6 +9,7 @@ using System;
 
 namespace ZENTANOR.GH.Components.Motions
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Provides a way for defining a LIN motion.
     /// </summary>

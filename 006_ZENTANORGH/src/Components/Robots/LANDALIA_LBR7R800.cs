@@ -6,6 +6,7 @@ using System.Drawing;
 
 namespace ZENTANOR.GH.Components.Robots
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Grasshopper component that outputs a ready-made LANDALIA_LBR7R800 robot definition. It has no
     /// inputs.

@@ -5,6 +5,7 @@ using System;
 
 namespace ZENTANOR.GH.Components.Robots
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Grasshopper component that outputs a ready-made NEURA_MAIRA_M robot definition. It has no
     /// inputs and appears under Other Robots.

@@ -6,6 +6,7 @@ using System.Drawing;
 
 namespace ZENTANOR.GH.Components.Robots
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Attaches workcell geometry to a copy of a robot for display. The incoming robot is left as
     /// it is.

@@ -6,6 +6,7 @@ using System.Drawing;
 
 namespace ZENTANOR.GH.Components.Robots
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Grasshopper component that outputs a ready-made UR_20 robot definition. It has no inputs and
     /// appears under Other Robots.

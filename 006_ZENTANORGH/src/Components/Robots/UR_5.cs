@@ -4,6 +4,7 @@ using System;
 
 namespace ZENTANOR.GH.Components.Robots
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Provides a way of defining a robot, so that components may influence
     /// settings reflected on the controller.

@@ -8,6 +8,7 @@ using CSTool = ZENTANOR.Core.Classes.Tool;
 
 namespace ZENTANOR.GH.Components.Tools
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Custom Tool.
     /// </summary>
@@ -179,7 +180,7 @@ namespace ZENTANOR.GH.Components.Tools
                 TCP = tool_frame.Value,
                 ToolID = tool_identifier,
                 ToolRobotVariable = tool_frame.Value.Id,
-                ToolType = Core.Primitives.Enums.FrameType.TOOL,
+                ToolType = Core.Primitives.Enums.FrameType.Fixed,
                 ToolGeometry = tool_polymesh,
             };
             DA.SetData(0, new Tool(customTool));

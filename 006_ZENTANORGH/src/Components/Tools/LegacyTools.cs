@@ -98,7 +98,7 @@ namespace ZENTANOR.GH.Components.Tools
         TCP = frame.Value,
         ToolID = frame.Value.Id,
         ToolRobotVariable = frame.Value.Id,
-        ToolType = FrameType.EXTERNAL_TOOL,
+        ToolType = FrameType.External,
         ToolGeometry = polymesh,
       };
 
@@ -187,7 +187,7 @@ namespace ZENTANOR.GH.Components.Tools
         TCP = frame.Value,
         ToolID = frame.Value.Id,
         ToolRobotVariable = frame.Value.Id,
-        ToolType = FrameType.TOOL,
+        ToolType = FrameType.Fixed,
         ToolGeometry = polymesh,
       };
 

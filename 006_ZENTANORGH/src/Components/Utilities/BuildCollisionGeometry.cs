@@ -25,6 +25,7 @@ using Mesh = Rhino.Geometry.Mesh;
 using CollisionGeometry = ZENTANOR.GH.Params.CollisionGeometry;
 
 namespace ZENTANOR.GH.Components.Utilities;
+using Core = ZENTANOR.Core;
 
 /// <summary>
 /// Caches one conversion per component and writes its hulls into the saved document, so that an

@@ -8,6 +8,7 @@ using Rhino.Geometry;
 
 namespace ZENTANOR.GH.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Sets compliant Cartesian impedance control for a LIN or PTP motion (LANDALIA Sunrise only).
     /// </summary>

@@ -22,6 +22,7 @@ using grpcMotionCommand = ZENTANOR.GRPC.MotionCommand.CommandOneofCase;
 
 namespace ZENTANOR.GH.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// A timeline control for robot motions with two sub-modes.
     ///

@@ -14,6 +14,7 @@ using ZENTANOR.Core.Interfaces;
 
 namespace ZENTANOR.GH.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Grasshopper component that adds an approach move before the first LIN and a retract move
     /// after the last LIN, each shifted along the target's own coordinate-system normal.

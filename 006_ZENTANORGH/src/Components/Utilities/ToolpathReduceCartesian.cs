@@ -15,6 +15,7 @@ using ZENTANOR.Core.Interfaces;
 
 namespace ZENTANOR.GH.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Thins a Cartesian path: points are kept by positional segment reduction, and extra points
     /// are kept where the orientation drifts past an angle tolerance.

@@ -14,6 +14,7 @@ using ZENTANOR.Core.Interfaces;
 
 namespace ZENTANOR.GH.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Like Offset Normal, except the approach and retract copies are projected onto a safe plane
     /// instead of being shifted along the normal.

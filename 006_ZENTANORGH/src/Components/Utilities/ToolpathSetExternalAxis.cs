@@ -6,6 +6,7 @@ using System.Drawing;
 
 namespace ZENTANOR.GH.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Writes four external-axis values onto a copy of a PTP, AXIS or LIN motion. This only works
     /// with a full licence.

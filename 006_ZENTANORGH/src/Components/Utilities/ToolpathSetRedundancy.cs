@@ -10,6 +10,7 @@ using System.Windows.Forms;
 
 namespace ZENTANOR.GH.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Sets the redundancy value on a copy of a PTP or LIN motion. This requires a full licence.
     /// </summary>

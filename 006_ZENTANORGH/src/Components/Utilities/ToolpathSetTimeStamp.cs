@@ -12,7 +12,6 @@ using ZENTANOR.GH.Converters;
 using ZENTANOR.GH.Methods;
 using ZENTANOR.GH.Params;
 using ZENTANOR.GH.Static;
-using ZENTANOR.GH.Types;
 using Rhino.Geometry;
 
 namespace ZENTANOR.GH.Components.Utilities;
@@ -87,7 +86,7 @@ public class ToolpathSetTimeStamp : GH_Component
                 clone.Data.Data["TimeStamp"] = timeText;
                 result = new PTPMotion(clone);
             }
-            else if(ptp.Value.Type == CommandType.AXS)
+            else if(ptp.Value.Type == CommandType.Axis)
             {
                 Axis clone = (Axis)(object)MotionClone.Clone(ptp.Value);
                 clone.Data.Data["TimeStamp"] = timeText;

@@ -8,7 +8,6 @@ using Grasshopper.Kernel.Types;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.GH.Converters;
 using ZENTANOR.GH.Methods;
-using ZENTANOR.GH.Types;
 using ZENTANOR.GRPC.Client;
 using Rhino;
 using Rhino.Geometry;
@@ -19,7 +18,6 @@ using GH_IO.Serialization;
 using Google.Protobuf.WellKnownTypes;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.GH.Params;
-using ZENTANOR.GH.Traits;
 
 namespace ZENTANOR.GH.Components.Utilities;
 
