@@ -2,7 +2,6 @@ using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Geometry.Collision;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Special;
 using Rhino;
 using Rhino.Geometry;
 using System;
@@ -11,6 +10,8 @@ using System.Drawing;
 using System.Numerics;
 using System.Threading;
 using Mesh = Rhino.Geometry.Mesh;
+using Plane = Rhino.Geometry.Plane;
+using Transform = Rhino.Geometry.Transform;
 
 namespace ZENTANOR.GH.Converters
 {

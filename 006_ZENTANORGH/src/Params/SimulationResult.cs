@@ -4,9 +4,7 @@ using Grasshopper;
 using Grasshopper.Kernel;
 using Rhino.DocObjects;
 using Grasshopper.Kernel.Attributes;
-using Grasshopper.Kernel.Expressions;
 using Grasshopper.Kernel.Types;
-using Grasshopper.Documentation;
 using System;
 
 namespace ZENTANOR.GH.Params

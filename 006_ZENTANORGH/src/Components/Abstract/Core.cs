@@ -26,6 +26,7 @@ using Eto.Forms;
 using Rhino.UI;
 
 using ZENTANOR.Core.Classes;
+using Tool = ZENTANOR.Core.Classes.Tool;
 using ZENTANOR.GRPC.Client;
 
 using System.IO;

@@ -9,7 +9,6 @@ using ZENTANOR.GRPC.Converters;
 using ZENTANOR.GH.Static;
 using ZENTANOR.GH.Properties;
 using Rhino.Geometry;
-using Grasshopper.Rhinoceros.Model;
 
 namespace ZENTANOR.GH.Components.Automation
 {

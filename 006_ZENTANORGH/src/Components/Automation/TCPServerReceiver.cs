@@ -1,6 +1,5 @@
 using Grasshopper;
 using Grasshopper.Kernel;
-using Grasshopper.Rhinoceros.Model;
 using ZENTANOR.GH.Static;
 using ZENTANOR.Core.Primitives.Enums;
 using System;

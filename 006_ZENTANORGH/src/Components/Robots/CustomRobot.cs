@@ -17,6 +17,7 @@ using ZENTANOR.GH.Properties;
 using ZENTANOR.GH.Static;
 using ZENTANOR.Library.Robots.Supervisor;
 using Rhino.Geometry;
+using Mesh = Rhino.Geometry.Mesh;
 // ReSharper disable PossibleMultipleEnumeration
 
 namespace ZENTANOR.GH.Components.Robots;

@@ -2,7 +2,6 @@ using Google.Protobuf;
 using GH_IO.Serialization;
 using Grasshopper;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
 using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Interfaces;

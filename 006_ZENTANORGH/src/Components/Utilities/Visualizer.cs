@@ -11,7 +11,7 @@ using ZENTANOR.GH.Methods;
 using ZENTANOR.GRPC.Client;
 using Rhino;
 using Rhino.Geometry;
-using Rhino.Render.ChangeQueue;
+using Mesh = Rhino.Geometry.Mesh;
 using System.Linq;
 using System.Threading;
 using GH_IO.Serialization;
