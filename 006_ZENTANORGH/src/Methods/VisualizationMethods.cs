@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using Mesh = Rhino.Geometry.Mesh;
+using Transform = Rhino.Geometry.Transform;
 
 namespace ZENTANOR.GH.Methods
 {

@@ -33,6 +33,9 @@ using System.IO;
 using ZENTANOR.GH.Static;
 using ZENTANOR.GH.Methods;
 using ZENTANOR.GH.Converters;
+using Clipboard = Eto.Forms.Clipboard;
+using DialogResult = Eto.Forms.DialogResult;
+using Environment = System.Environment;
 
 
 

@@ -11,6 +11,7 @@ using ZENTANOR.GRPC.Converters;
 using ZENTANOR.GH.Static;
 using ZENTANOR.GH.Properties;
 using Google.Protobuf;
+using TaskType = ZENTANOR.Core.Primitives.Enums.TaskType;
 
 namespace ZENTANOR.GH.Components.Automation
 {

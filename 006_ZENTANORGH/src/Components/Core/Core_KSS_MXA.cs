@@ -14,6 +14,8 @@ using System.Threading;
 using Rhino;
 using ZENTANOR.GH.Properties;
 using System.Drawing;
+using Robot = ZENTANOR.GH.Params.Robot;
+using Variable = ZENTANOR.Core.Classes.Variable;
 
 namespace ZENTANOR.GH.Components.Core
 {

@@ -21,6 +21,7 @@ using Command = ZENTANOR.GH.Params.Command;
 using Robot = ZENTANOR.GH.Params.Robot;
 using Tool = ZENTANOR.GH.Params.Tool;
 using SimulationResult = ZENTANOR.GH.Params.SimulationResult;
+using Variable = ZENTANOR.Core.Classes.Variable;
 
 namespace ZENTANOR.GH.Components.Core;
 

@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 
 using ZENTANOR.GH.Components.Abstract;
+using Robot = ZENTANOR.GH.Params.Robot;
 
 namespace ZENTANOR.GH.Components.Core
 {

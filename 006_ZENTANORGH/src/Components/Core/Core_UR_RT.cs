@@ -13,6 +13,7 @@ using ZENTANOR.GRPC.Client;
 using ZENTANOR.GH.Components.Abstract;
 using ZENTANOR.GH.Params;
 using ZENTANOR.GH.Static;
+using Variable = ZENTANOR.Core.Classes.Variable;
 
 namespace ZENTANOR.GH.Components.Core
 {

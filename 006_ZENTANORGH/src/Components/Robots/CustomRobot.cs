@@ -18,6 +18,8 @@ using ZENTANOR.GH.Static;
 using ZENTANOR.Library.Robots.Supervisor;
 using Rhino.Geometry;
 using Mesh = Rhino.Geometry.Mesh;
+using Plane = Rhino.Geometry.Plane;
+using Tool = ZENTANOR.Core.Classes.Tool;
 // ReSharper disable PossibleMultipleEnumeration
 
 namespace ZENTANOR.GH.Components.Robots;

@@ -11,6 +11,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Numerics;
+using Plane = Rhino.Geometry.Plane;
+using Robot = ZENTANOR.GH.Params.Robot;
 
 namespace ZENTANOR.GH.Components.Robots
 {

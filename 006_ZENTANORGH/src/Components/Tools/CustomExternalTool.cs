@@ -11,6 +11,7 @@ using ZENTANOR.GH.Converters;
 using ZENTANOR.GH.Methods;
 using ZENTANOR.GH.Params;
 using Rhino.Geometry;
+using Mesh = Rhino.Geometry.Mesh;
 
 namespace ZENTANOR.GH.Components.Tools;
 

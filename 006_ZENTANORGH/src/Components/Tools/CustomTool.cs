@@ -5,6 +5,7 @@ using Rhino.Geometry;
 using ZENTANOR.GH.Converters;
 using ZENTANOR.GH.Params;
 using CSTool = ZENTANOR.Core.Classes.Tool;
+using Mesh = Rhino.Geometry.Mesh;
 
 namespace ZENTANOR.GH.Components.Tools
 {

@@ -8,6 +8,7 @@ using Rhino.Geometry;
 using ZENTANOR.Core.Geometry.Collision;
 using ZENTANOR.GH.Converters;
 using ZENTANOR.GH.Params;
+using Mesh = Rhino.Geometry.Mesh;
 
 namespace ZENTANOR.GH.Components.Tools
 {

@@ -13,6 +13,7 @@ namespace ZENTANOR.GH.Components.Tools
   using ZENTANOR.GH.Properties;
 
   using Rhino.Geometry;
+  using Mesh = Rhino.Geometry.Mesh;
 
   /// <summary>
   /// Hidden legacy component that builds an externally mounted tool (ToolType EXTERNAL_TOOL) from a

@@ -18,6 +18,8 @@ using System.Text.Json;
 using System.Windows.Forms;
 using grpcMotion = ZENTANOR.GRPC.MotionCommand;
 using grpcMotionCommand = ZENTANOR.GRPC.MotionCommand.CommandOneofCase;
+using MetaData = ZENTANOR.Core.Classes.MetaData;
+using PTPMotion = ZENTANOR.GH.Params.PTPMotion;
 
 namespace ZENTANOR.GH.Components.Utilities
 {

@@ -18,6 +18,7 @@ using GH_IO.Serialization;
 using Google.Protobuf.WellKnownTypes;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.GH.Params;
+using Transform = Rhino.Geometry.Transform;
 
 namespace ZENTANOR.GH.Components.Utilities;
 

@@ -11,6 +11,8 @@ using ZENTANOR.GH.Params;
 using ZENTANOR.GH.Static;
 using ZENTANOR.Core.Primitives;
 using Rhino.Geometry;
+using Mesh = Rhino.Geometry.Mesh;
+using Robot = ZENTANOR.GH.Params.Robot;
 
 namespace ZENTANOR.GH.ExternalAxes.Tools
 {

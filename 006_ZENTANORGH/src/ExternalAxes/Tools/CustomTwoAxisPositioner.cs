@@ -13,6 +13,7 @@ using ZENTANOR.GH.Properties;
 using ZENTANOR.GH.Static;
 using Rhino.Geometry;
 using System;
+using Robot = ZENTANOR.GH.Params.Robot;
 
 namespace ZENTANOR.GH.ExternalAxes.Tools;
 

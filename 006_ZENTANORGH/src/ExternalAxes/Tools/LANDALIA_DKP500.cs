@@ -11,6 +11,7 @@ using ZENTANOR.GH.Static;
 using ZENTANOR.Library.ExternalAxes.LANDALIA;
 using Rhino.Geometry;
 using System;
+using Robot = ZENTANOR.GH.Params.Robot;
 
 namespace ZENTANOR.GH.ExternalAxes.Tools;
 

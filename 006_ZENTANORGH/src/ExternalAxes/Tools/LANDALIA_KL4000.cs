@@ -9,6 +9,7 @@ using ZENTANOR.GH.Static;
 using ZENTANOR.Library.ExternalAxes.LANDALIA;
 using System;
 using System.Linq;
+using Robot = ZENTANOR.GH.Params.Robot;
 
 namespace ZENTANOR.GH.ExternalAxes.Tools;
 

@@ -16,6 +16,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
+using Robot = ZENTANOR.GH.Params.Robot;
 
 
 namespace ZENTANOR.GH.ExternalAxes.Tools

@@ -16,6 +16,8 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
+using Mesh = Rhino.Geometry.Mesh;
+using Robot = ZENTANOR.GH.Params.Robot;
 
 
 namespace ZENTANOR.GH.ExternalAxes.Tools

@@ -14,6 +14,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
+using Robot = ZENTANOR.GH.Params.Robot;
 
 
 namespace ZENTANOR.GH.ExternalAxes.Tools
