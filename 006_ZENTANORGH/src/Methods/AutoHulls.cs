@@ -116,6 +116,8 @@ namespace ZENTANOR.GH.Methods
         /// One remark when any tool of this run carried its collision hulls in from the file instead of building
         /// them.
         /// </summary>
+        internal static void ReportFromFile(GH_Component component, AutoHullOutcome outcome) => ReportFromFile(component, new[] { outcome });
+
         internal static void ReportFromFile(GH_Component component, IEnumerable<AutoHullOutcome> outcomes)
         {
             // A null outcome counts as not from the file.
@@ -143,7 +145,7 @@ namespace ZENTANOR.GH.Methods
 
         internal static string TimeLimitWarning(string what, AutoHullOutcome outcome)
         {
-            return FormattableString.Invariant(
+            return string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{what}: building the collision hulls stopped after 10 s. " +
                 $"They cover the meshes, but {outcome.Unfinished} of them reach farther than " +
                 $"{outcome.Tolerance:0.##} mm. Lighter meshes finish in time, or connect hulls from the " +
@@ -152,7 +154,7 @@ namespace ZENTANOR.GH.Methods
 
         internal static string RaisedRemark(string what, AutoHullOutcome outcome)
         {
-            return FormattableString.Invariant(
+            return string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{what}: the collision hulls reach up to {outcome.Tolerance:0.##} mm beyond the meshes " +
                 $"instead of {outcome.RequestedTolerance:0.##} mm, to stay within 64 " +
                 $"hulls. The Collision Geometry Builder sets both.");

@@ -42,6 +42,7 @@ using Environment = System.Environment;
 
 namespace ZENTANOR.GH.Components.Abstract
 {
+    using Action = System.Action;
     /// <summary>
     /// This class is the core ZENTANOR component
     /// </summary>

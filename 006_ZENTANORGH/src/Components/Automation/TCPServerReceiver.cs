@@ -10,6 +10,7 @@ using Rhino.UI;
 
 namespace ZENTANOR.GH.Components.Automation
 {
+    using Action = System.Action;
     /// <summary>
     /// The Class defines the behavior of the TCP Server Receiver Component.
     /// </summary>

@@ -19,6 +19,7 @@ using Variable = ZENTANOR.Core.Classes.Variable;
 
 namespace ZENTANOR.GH.Components.Core
 {
+    using Action = System.Action;
     public class Core_KSS_MXA : ZENTANOR.GH.Components.Abstract.Core
     {
         /// <summary>

@@ -12,6 +12,7 @@ using Rhino.Geometry;
 
 namespace ZENTANOR.GH.Components.Core
 {
+    using Action = System.Action;
     public class Core_NEURA_RT : ZENTANOR.GH.Components.Abstract.Core
     {
 

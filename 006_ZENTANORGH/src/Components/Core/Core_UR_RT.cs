@@ -17,6 +17,7 @@ using Variable = ZENTANOR.Core.Classes.Variable;
 
 namespace ZENTANOR.GH.Components.Core
 {
+    using Action = System.Action;
     /// <summary>
     /// UR realtime core component.
     /// Streams URScript to the controller over the secondary interface (port 30002) with

@@ -66,7 +66,7 @@ namespace ZENTANOR.GH.Components.Utilities
                 // The cast assumes every list item is a Params.Command; any other wrapper throws
                 // here.
                 Params.Command target = (Params.Command)CPPaths[0];
-                if (target.Value.Type == Core.Primitives.Enums.CommandType.MJ)
+                if (target.Value.Type == Core.Primitives.Enums.CommandType.CPGroup)
                 {
                     // Serialising to gRPC and reading back yields a separate group, so inserting
                     // into it never changes the group upstream components still hold.
@@ -116,7 +116,7 @@ namespace ZENTANOR.GH.Components.Utilities
             if (OffsetEnd != 0)
             {
                 Params.Command target = (Params.Command)CPPaths[CPPaths.Count - 1];
-                if (target.Value.Type == Core.Primitives.Enums.CommandType.MJ)
+                if (target.Value.Type == Core.Primitives.Enums.CommandType.CPGroup)
                 {
                     CPMotionGroup clone = (CPMotionGroup)GRPC.Converters.FromGRPCConverter.MotionGroupFromGRPC(ToGRPCConverter.ToGRPC((CPMotionGroup)target.Value));
                     if (clone.CPMotions.Length > 0 && clone.CPMotions[clone.CPMotions.Length - 1].Type == Core.Primitives.Enums.CommandType.LIN)

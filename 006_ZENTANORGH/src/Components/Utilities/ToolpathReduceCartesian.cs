@@ -56,7 +56,7 @@ namespace ZENTANOR.GH.Components.Utilities
             Params.Command target = path;
             // Only motion groups are handled; any other command type produces a warning and no
             // output.
-            if (target.Value.Type == Core.Primitives.Enums.CommandType.MJ)
+            if (target.Value.Type == Core.Primitives.Enums.CommandType.CPGroup)
             {
                 CPMotionGroup clone = (CPMotionGroup)GRPC.Converters.FromGRPCConverter.MotionGroupFromGRPC(ToGRPCConverter.ToGRPC((CPMotionGroup)target.Value));
                 List<bool> reduceParts = new List<bool>();

@@ -60,7 +60,7 @@ namespace ZENTANOR.GH.Components.Utilities
             if (offsetStart)
             {
                 Params.Command target = (Params.Command)CPPaths[0];
-                if (target.Value.Type == Core.Primitives.Enums.CommandType.MJ)
+                if (target.Value.Type == Core.Primitives.Enums.CommandType.CPGroup)
                 {
                     // The gRPC round-trip gives a separate group, so upstream data is never
                     // changed.
@@ -107,7 +107,7 @@ namespace ZENTANOR.GH.Components.Utilities
             if (offsetEnd)
             {
                 Params.Command target = (Params.Command)CPPaths[CPPaths.Count - 1];
-                if (target.Value.Type == Core.Primitives.Enums.CommandType.MJ)
+                if (target.Value.Type == Core.Primitives.Enums.CommandType.CPGroup)
                 {
                     CPMotionGroup clone = (CPMotionGroup)GRPC.Converters.FromGRPCConverter.MotionGroupFromGRPC(ToGRPCConverter.ToGRPC((CPMotionGroup)target.Value));
                     if (clone.CPMotions.Length > 0 && clone.CPMotions[clone.CPMotions.Length - 1].Type == Core.Primitives.Enums.CommandType.LIN)

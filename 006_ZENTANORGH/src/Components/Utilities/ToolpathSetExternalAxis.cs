@@ -78,7 +78,7 @@ namespace ZENTANOR.GH.Components.Utilities
                     ptp1.Target.ExternalAxisValues = externalAxis;
                     output = new PTPMotion(ptp1);
                 }
-                else if (PTPMot.Value.Type == Core.Primitives.Enums.CommandType.AXIS)
+                else if (PTPMot.Value.Type == Core.Primitives.Enums.CommandType.Axis)
                 {
                     Axis ax1 = (Axis)Methods.MotionClone.Clone(PTPMot.Value);
                     ax1.Target.ExternalAxisValues = externalAxis;

@@ -59,7 +59,7 @@ namespace ZENTANOR.GH.Components.Utilities
                     ptp1.Target.Redundancy = Convert.ToSingle(e1);
                     output = new PTPMotion(ptp1);
                 }
-                else if (PTPMot.Value.Type == Core.Primitives.Enums.CommandType.AXIS)
+                else if (PTPMot.Value.Type == Core.Primitives.Enums.CommandType.Axis)
                 {
                     // AXIS motions are rejected with an error but still passed through. The output
                     // is the bare Axis value, not a PTPMotion wrapper, and it is the same instance

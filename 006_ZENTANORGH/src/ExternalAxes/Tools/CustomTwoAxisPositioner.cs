@@ -189,15 +189,15 @@ public class CustomTwoAxisPositioner : AutoHullComponent
             name2,
             name2,
             basePosition,
-            planeOrigin: Geometry.ToVector3(tiltAxisPlane.Origin),
-            firstAxis: Geometry.ToVector3(tiltAxisPlane.ZAxis),
-            secondPlaneOrigin: Geometry.ToVector3(rotAxisPlane.Origin),
-            secondAxis: Geometry.ToVector3(rotAxisPlane.ZAxis),
-            minRot: axisMin,
-            maxRot: axisMax,
+            tiltOrigin: Geometry.ToVector3(tiltAxisPlane.Origin),
+            tiltDirection: Geometry.ToVector3(tiltAxisPlane.ZAxis),
+            rotationOrigin: Geometry.ToVector3(rotAxisPlane.Origin),
+            rotationDirection: Geometry.ToVector3(rotAxisPlane.ZAxis),
+            rangeMin: axisMin,
+            rangeMax: axisMax,
             speed: new[] { (float)speeds[0], (float)speeds[1] },
-            static_part: staticPart,
-            moving_part: tiltPart,
+            stationary: staticPart,
+            tilting: tiltPart,
             table: tablePart);
 
         // Attached after the axis is built so the workpiece moves with the table; without
