@@ -14,7 +14,7 @@ namespace ZENTANOR.GH.Static
         /// The "N" format gives 32 lowercase hex digits without hyphens, so this keeps the first
         /// eight.
         /// </summary>
-        internal static string Short(Guid instanceGuid)
+        internal static string Short(this Guid instanceGuid)
             => instanceGuid.ToString("N").Substring(0, Length);
     }
 }
