@@ -1,0 +1,119 @@
+// Does Grasshopper's part for the ZENTANOR.GH plug-in: loads the plug-in as Grasshopper does (its GH_AssemblyInfo
+// first), builds the definition file given (definition format: components by class name, literal input values,
+// wires) in a GH_Document, solves it and prints each component's outputs and runtime messages.
+//   dotnet run --project examples/ZENTANOR.GH.Run -- <definition.json>
+using System.Globalization;
+using System.Reflection;
+using System.Text.Json;
+using Grasshopper.Kernel;
+using Rhino.Geometry;
+
+if (args.Length != 1)
+{
+    Console.Error.WriteLine("usage: dotnet run --project examples/ZENTANOR.GH.Run -- <definition.json>");
+    return 2;
+}
+CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+
+Assembly plugin = Assembly.Load("ZENTANOR.GH");
+Type[] types;
+try { types = plugin.GetTypes(); }
+catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray()!; }
+foreach (Type info in types.Where(t => typeof(GH_AssemblyInfo).IsAssignableFrom(t) && !t.IsAbstract))
+{
+    Activator.CreateInstance(info);
+}
+var componentTypes = types.Where(t => typeof(GH_Component).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
+
+using JsonDocument definition = JsonDocument.Parse(File.ReadAllText(args[0]));
+var document = new GH_Document { FilePath = Path.ChangeExtension(Path.GetFullPath(args[0]), ".gh") };
+var components = new List<(string Id, GH_Component Component)>();
+
+foreach (JsonElement entry in definition.RootElement.GetProperty("components").EnumerateArray())
+{
+    string id = entry.GetProperty("id").GetString()!;
+    string typeName = entry.GetProperty("type").GetString()!;
+    var matches = componentTypes.Where(t => t.FullName == typeName || t.Name == typeName).ToList();
+    if (matches.Count != 1)
+    {
+        Console.Error.WriteLine($"{id}: {(matches.Count == 0 ? "no" : "more than one")} component named {typeName}");
+        return 1;
+    }
+    var component = (GH_Component)Activator.CreateInstance(matches[0])!;
+    document.AddObject(component, false);
+    components.Add((id, component));
+    if (!entry.TryGetProperty("inputs", out JsonElement inputs)) continue;
+    foreach (JsonProperty input in inputs.EnumerateObject())
+    {
+        var param = (IGH_PersistentParam)Find(component.Params.Input, input.Name, id);
+        param.SetPersistentData(input.Value.ValueKind == JsonValueKind.Array
+            ? input.Value.EnumerateArray().Select(Literal).ToArray()
+            : new[] { Literal(input.Value) });
+    }
+}
+
+if (definition.RootElement.TryGetProperty("wires", out JsonElement wires))
+{
+    foreach (JsonElement wire in wires.EnumerateArray())
+    {
+        IGH_Param from = End(wire.GetProperty("from").GetString()!, output: true);
+        IGH_Param to = End(wire.GetProperty("to").GetString()!, output: false);
+        to.AddSource(from);
+    }
+}
+
+bool settled = document.Solve();
+
+foreach (var (id, component) in components)
+{
+    Console.WriteLine($"== {id} ({component.GetType().Name})");
+    foreach (IGH_Param output in component.Params.Output)
+    {
+        IGH_Structure data = output.VolatileData;
+        Console.WriteLine($"  {output.Name}:");
+        for (int b = 0; b < data.PathCount; b++)
+        {
+            if (data.PathCount > 1) Console.WriteLine($"    {data.Paths[b]}");
+            foreach (object? item in data.get_Branch(b)) Console.WriteLine($"    {item?.ToString() ?? "<null>"}");
+        }
+    }
+    foreach (GH_RuntimeMessageLevel level in new[] { GH_RuntimeMessageLevel.Error, GH_RuntimeMessageLevel.Warning, GH_RuntimeMessageLevel.Remark })
+    {
+        foreach (string message in component.RuntimeMessages(level)) Console.WriteLine($"  [{level}] {message}");
+    }
+}
+if (!settled) Console.WriteLine("(the document did not settle)");
+return 0;
+
+// "componentId.paramName" -> that component's output (or input).
+IGH_Param End(string reference, bool output)
+{
+    int dot = reference.IndexOf('.');
+    string id = reference[..dot];
+    var component = components.Single(c => c.Id == id).Component;
+    return Find(output ? component.Params.Output : component.Params.Input, reference[(dot + 1)..], id);
+}
+
+static IGH_Param Find(IEnumerable<IGH_Param> parameters, string name, string id) =>
+    parameters.FirstOrDefault(p => p.Name == name) ?? parameters.FirstOrDefault(p => p.NickName == name)
+    ?? throw new ArgumentException($"{id} has no parameter {name}");
+
+static object Literal(JsonElement value)
+{
+    switch (value.ValueKind)
+    {
+        case JsonValueKind.Number: return value.GetDouble();
+        case JsonValueKind.True: return true;
+        case JsonValueKind.False: return false;
+        case JsonValueKind.String: return value.GetString()!;
+    }
+    if (value.TryGetProperty("point", out JsonElement p)) return new Point3d(Vector(p));
+    if (value.TryGetProperty("vector", out JsonElement v)) return Vector(v);
+    if (value.TryGetProperty("plane", out JsonElement plane))
+    {
+        return new Plane(new Point3d(Vector(plane.GetProperty("origin"))), Vector(plane.GetProperty("x")), Vector(plane.GetProperty("y")));
+    }
+    throw new ArgumentException($"not a literal: {value}");
+}
+
+static Vector3d Vector(JsonElement xyz) => new(xyz[0].GetDouble(), xyz[1].GetDouble(), xyz[2].GetDouble());
