@@ -1,6 +1,5 @@
 using Grasshopper;
 using Grasshopper.Kernel;
-using Grasshopper.Rhinoceros.Model;
 using ZENTANOR.GH.Static;
 using ZENTANOR.Core.Primitives.Enums;
 using System;
@@ -11,6 +10,7 @@ using Rhino.UI;
 
 namespace ZENTANOR.GH.Components.Automation
 {
+    using Action = System.Action;
     /// <summary>
     /// The Class defines the behavior of the TCP Server Receiver Component.
     /// </summary>

@@ -13,9 +13,11 @@ using ZENTANOR.GRPC.Client;
 using ZENTANOR.GH.Components.Abstract;
 using ZENTANOR.GH.Params;
 using ZENTANOR.GH.Static;
+using Variable = ZENTANOR.Core.Classes.Variable;
 
 namespace ZENTANOR.GH.Components.Core
 {
+    using Action = System.Action;
     /// <summary>
     /// UR realtime core component.
     /// Streams URScript to the controller over the secondary interface (port 30002) with
@@ -347,7 +349,7 @@ namespace ZENTANOR.GH.Components.Core
                 ShowRealtimeWithoutCommands(_runVal, streaming);
                 // license and server errors are kept
                 if (currentState != ComponentState.LicenseBlocked && currentState != ComponentState.ServerError)
-                    SetState(streaming ? liveStateBuffer.Value : ComponentState.Idle);
+                    SetState(streaming ? liveStateBuffer.Value : ComponentState.Disconnected);
                 UpdateMessage("Ready - connect ZENTANOR Commands to simulate");
                 if (IsSolveStale(myGen)) return;
                 FinalizeAndExpire(false);
@@ -359,7 +361,7 @@ namespace ZENTANOR.GH.Components.Core
             {
                 freshSettings = false;
                 var ZENTANORTask = new ZENTANOR.Core.Commands.Task();
-                ZENTANORTask.TaskType = _runVal ? ZENTANOR.Core.Primitives.Enums.TaskType.AddAndExecute : ZENTANOR.Core.Primitives.Enums.TaskType.Simulation;
+                ZENTANORTask.TaskType = _runVal ? ZENTANOR.Core.Primitives.Enums.TaskType.SimulateAndExecuteTask : ZENTANOR.Core.Primitives.Enums.TaskType.SimulateTask;
                 ZENTANORTask.Name = "UR Realtime";
                 foreach (var c in commands)
                 {
@@ -367,7 +369,7 @@ namespace ZENTANOR.GH.Components.Core
                     if (c != null && c.Value != null)
                     {
                         // axis motions must match the robot's degrees of freedom
-                        if (c.Value.Type == ZENTANOR.Core.Primitives.Enums.CommandType.PTPMotionGroup)
+                        if (c.Value.Type == ZENTANOR.Core.Primitives.Enums.CommandType.PTPGroup)
                         {
                             var axGet = ((PTPMotionGroup)c.Value).Data.Data.GetValueOrDefault("DOF", "");
                             // A group without a "DOF" entry is accepted. A mismatch aborts the

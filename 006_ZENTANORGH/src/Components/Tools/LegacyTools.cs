@@ -13,6 +13,7 @@ namespace ZENTANOR.GH.Components.Tools
   using ZENTANOR.GH.Properties;
 
   using Rhino.Geometry;
+  using Mesh = Rhino.Geometry.Mesh;
 
   /// <summary>
   /// Hidden legacy component that builds an externally mounted tool (ToolType EXTERNAL_TOOL) from a
@@ -98,7 +99,7 @@ namespace ZENTANOR.GH.Components.Tools
         TCP = frame.Value,
         ToolID = frame.Value.Id,
         ToolRobotVariable = frame.Value.Id,
-        ToolType = FrameType.EXTERNAL_TOOL,
+        ToolType = FrameType.External,
         ToolGeometry = polymesh,
       };
 
@@ -187,7 +188,7 @@ namespace ZENTANOR.GH.Components.Tools
         TCP = frame.Value,
         ToolID = frame.Value.Id,
         ToolRobotVariable = frame.Value.Id,
-        ToolType = FrameType.TOOL,
+        ToolType = FrameType.Fixed,
         ToolGeometry = polymesh,
       };
 

@@ -2,7 +2,6 @@ using Google.Protobuf;
 using GH_IO.Serialization;
 using Grasshopper;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
 using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Interfaces;
@@ -19,9 +18,12 @@ using System.Text.Json;
 using System.Windows.Forms;
 using grpcMotion = ZENTANOR.GRPC.MotionCommand;
 using grpcMotionCommand = ZENTANOR.GRPC.MotionCommand.CommandOneofCase;
+using MetaData = ZENTANOR.Core.Classes.MetaData;
+using PTPMotion = ZENTANOR.GH.Params.PTPMotion;
 
 namespace ZENTANOR.GH.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// A timeline control for robot motions with two sub-modes.
     ///

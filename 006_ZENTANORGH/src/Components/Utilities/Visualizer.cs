@@ -8,18 +8,17 @@ using Grasshopper.Kernel.Types;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.GH.Converters;
 using ZENTANOR.GH.Methods;
-using ZENTANOR.GH.Types;
 using ZENTANOR.GRPC.Client;
 using Rhino;
 using Rhino.Geometry;
-using Rhino.Render.ChangeQueue;
+using Mesh = Rhino.Geometry.Mesh;
 using System.Linq;
 using System.Threading;
 using GH_IO.Serialization;
 using Google.Protobuf.WellKnownTypes;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.GH.Params;
-using ZENTANOR.GH.Traits;
+using Transform = Rhino.Geometry.Transform;
 
 namespace ZENTANOR.GH.Components.Utilities;
 
