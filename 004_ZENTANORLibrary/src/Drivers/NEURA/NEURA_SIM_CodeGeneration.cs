@@ -64,7 +64,7 @@ public class NEURA_SIM_CodeGeneration : ZENTANOR.Core.Classes.CodeGeneration
 
         switch (command.Type)
         {
-            case Core.Primitives.Enums.CommandType.CP:
+            case Core.Primitives.Enums.CommandType.CPGroup:
             {
                 // CP motions are emitted as `move_composite` commands whose children are linear and circular moves.
                 Core.Commands.Motion.Groups.CPMotionGroup cPMotion = (Core.Commands.Motion.Groups.CPMotionGroup)command;
@@ -243,7 +243,7 @@ public class NEURA_SIM_CodeGeneration : ZENTANOR.Core.Classes.CodeGeneration
 
                 break;
             }
-            case Core.Primitives.Enums.CommandType.PTP:
+            case Core.Primitives.Enums.CommandType.PTPGroup:
             {
                 // PTPs are emitted as `move_joint` with a joint_property dictionary: speed, acceleration, blending and
                 // the joint targets. Consecutive PTPs that go at the same speed share the dictionary.
@@ -377,7 +377,7 @@ public class NEURA_SIM_CodeGeneration : ZENTANOR.Core.Classes.CodeGeneration
                 code.AddRange(ptpCode);
                 break;
             }
-            case Core.Primitives.Enums.CommandType.Spline:
+            case Core.Primitives.Enums.CommandType.SplineGroup:
             {
                 Core.Commands.Motion.Groups.SplineMotionGroup splineMotion = (Core.Commands.Motion.Groups.SplineMotionGroup)command;
 
@@ -596,8 +596,8 @@ public class NEURA_SIM_CodeGeneration : ZENTANOR.Core.Classes.CodeGeneration
         return variable.Type switch
         {
             Core.Primitives.Enums.VariableType.Bool => variable.GetStateBool() ? "True" : "False",
-            Core.Primitives.Enums.VariableType.Num => variable.GetStateFloat().ToString(CultureInfo.InvariantCulture),
-            Core.Primitives.Enums.VariableType.Int => variable.GetStateInteger().ToString(CultureInfo.InvariantCulture),
+            Core.Primitives.Enums.VariableType.Float => variable.GetStateFloat().ToString(CultureInfo.InvariantCulture),
+            Core.Primitives.Enums.VariableType.Integer => variable.GetStateInteger().ToString(CultureInfo.InvariantCulture),
             _ => "\"" + variable.GetStateString() + "\"",
         };
     }

@@ -11,6 +11,7 @@ using ZENTANOR.GRPC.Converters;
 using ZENTANOR.GH.Static;
 using ZENTANOR.GH.Properties;
 using Google.Protobuf;
+using TaskType = ZENTANOR.Core.Primitives.Enums.TaskType;
 
 namespace ZENTANOR.GH.Components.Automation
 {
@@ -56,7 +57,7 @@ namespace ZENTANOR.GH.Components.Automation
             DA.GetDataList(1, jsonData);
 
             var task = new ZENTANOR.Core.Commands.Task();
-            task.TaskType = TaskType.StoreRobotCommands;
+            task.TaskType = TaskType.Container;
             ZENTANOR.GRPC.Task gRpcTask;
             if (jsonData != null && jsonData.Count > 0)
             {

@@ -5,9 +5,11 @@ using Rhino.Geometry;
 using ZENTANOR.GH.Converters;
 using ZENTANOR.GH.Params;
 using CSTool = ZENTANOR.Core.Classes.Tool;
+using Mesh = Rhino.Geometry.Mesh;
 
 namespace ZENTANOR.GH.Components.Tools
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Custom Tool.
     /// </summary>
@@ -179,7 +181,7 @@ namespace ZENTANOR.GH.Components.Tools
                 TCP = tool_frame.Value,
                 ToolID = tool_identifier,
                 ToolRobotVariable = tool_frame.Value.Id,
-                ToolType = Core.Primitives.Enums.FrameType.TOOL,
+                ToolType = Core.Primitives.Enums.FrameType.Fixed,
                 ToolGeometry = tool_polymesh,
             };
             DA.SetData(0, new Tool(customTool));
