@@ -42,9 +42,14 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
         return client;
     }
 
-    private static CartesianTarget Target(float x, float y, float z) => new(new CartesianPosition(x, y, z, 0f, 90f, 0f), 0.15f);
+    // A reachable flange-down pose of the KR10 R1100-3, y mm to the side.
+    private static CartesianTarget Target(float y, float speed) => new(new CartesianPosition(540f, y, 805f, 180f, 0f, 180f), speed);
 
-    private static void Near(float[] expected, float[] actual) => Assert.All(expected.Zip(actual), pair => Assert.Equal(pair.First, pair.Second, 0.01f));
+    private static void Near(float[] expected, float[] actual)
+    {
+        Assert.Equal(6, actual.Length);
+        Assert.All(expected.Zip(actual), pair => Assert.Equal(pair.First, pair.Second, 0.01f));
+    }
 
     [Fact]
     public async Task AKrlRobotSimulatesAPtpAndALinAndAnswersItsStatesItsProgramAndHeartbeats()
@@ -55,12 +60,12 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.False(setup.LicenseState.IsValid);
         Assert.Contains("AxisStartA1", setup.Settings.Keys);
 
-        ZENTANOR.Core.Commands.Task task = new();
-        task.Commands.Add(new PTPMotionGroup([new PTP(Target(500f, 0f, 600f))], "") { ToolID = "0" });
-        task.Commands.Add(new CPMotionGroup([new LIN(Target(500f, 200f, 600f))], "") { ToolID = "0" });
+        ZENTANOR.Core.Commands.Task task = new() { TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.ExecuteOnSimulationSuccessTask };
+        task.Commands.Add(new PTPMotionGroup([new PTP(Target(0f, 50f))], "") { ToolID = "0" });
+        task.Commands.Add(new CPMotionGroup([new LIN(Target(50f, 0.2f))], "") { ToolID = "0" });
         SimulationFeedback feedback = await client.AddTask(task, setup.Settings);
         Assert.Equal(Status.Success, feedback.ConnectionFeedback.Status);
-        Assert.True(feedback.Result.IsValid);
+        Assert.True(feedback.Result.IsValid, string.Join("; ", feedback.Result.Data.Data));
         string program = Assert.Single(feedback.Result.Files, file => file.Name.EndsWith(".src")).Content;
         Assert.Contains("PTP ", program);
         Assert.Contains("LIN ", program);
@@ -85,6 +90,23 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
         SetupFeedback setup = await client.SetupRobot("server_test_ur", new Library.Robots.UR.UR_5(), "UR.UR_Driver");
         Assert.Equal(Status.Error, setup.TaskFeedback.Status);
         Assert.Contains("requires a license", setup.TaskFeedback.Message);
+    }
+
+    [Fact]
+    public async Task TheSupervisorSeesAVariableAppliedToAMachineAndItsData()
+    {
+        using Client machine = await Connected();
+        Assert.Equal(Status.Success, (await machine.SetupRobot("server_test_machine", new Library.Robots.LANDALIA.LANDALIA_KR10R11003(), "LANDALIA.KSS_KRL_Driver")).TaskFeedback.Status);
+        Client.VariableUpdateResult update = await machine.UpdateVariableChecked(new Variable("Gripper", true));
+        Assert.True(update.Success, update.Message);
+        Assert.Contains(update.Variables["server_test_machine"], variable => variable.Name == "Gripper");
+
+        using Client supervisor = await Connected();
+        Assert.Equal(Status.Success, (await supervisor.SetupRobot("server_test_supervisor", new Library.Robots.Supervisor.Supervisor_Device(), "Supervisor.Supervisor_Driver")).TaskFeedback.Status);
+        Assert.Contains("server_test_machine", (await supervisor.UpdateRobot(0f))!.Data["Machines"]);
+        Robot? robot = await supervisor.GetMachineData("server_test_machine");
+        Assert.Equal("KSS_KRL", robot!.Driver!.Name);
+        Assert.True(robot.VariableDirectory.ContainsKey("Gripper"));
     }
 
     [Fact]
