@@ -15,6 +15,7 @@ using ZENTANOR.Core.Interfaces;
 
 namespace ZENTANOR.GH.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Thins a Cartesian path: points are kept by positional segment reduction, and extra points
     /// are kept where the orientation drifts past an angle tolerance.
@@ -55,7 +56,7 @@ namespace ZENTANOR.GH.Components.Utilities
             Params.Command target = path;
             // Only motion groups are handled; any other command type produces a warning and no
             // output.
-            if (target.Value.Type == Core.Primitives.Enums.CommandType.MJ)
+            if (target.Value.Type == Core.Primitives.Enums.CommandType.CPGroup)
             {
                 CPMotionGroup clone = (CPMotionGroup)GRPC.Converters.FromGRPCConverter.MotionGroupFromGRPC(ToGRPCConverter.ToGRPC((CPMotionGroup)target.Value));
                 List<bool> reduceParts = new List<bool>();

@@ -6,6 +6,7 @@ using System.Drawing;
 
 namespace ZENTANOR.GH.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Writes four external-axis values onto a copy of a PTP, AXIS or LIN motion. This only works
     /// with a full licence.
@@ -77,7 +78,7 @@ namespace ZENTANOR.GH.Components.Utilities
                     ptp1.Target.ExternalAxisValues = externalAxis;
                     output = new PTPMotion(ptp1);
                 }
-                else if (PTPMot.Value.Type == Core.Primitives.Enums.CommandType.AXIS)
+                else if (PTPMot.Value.Type == Core.Primitives.Enums.CommandType.Axis)
                 {
                     Axis ax1 = (Axis)Methods.MotionClone.Clone(PTPMot.Value);
                     ax1.Target.ExternalAxisValues = externalAxis;

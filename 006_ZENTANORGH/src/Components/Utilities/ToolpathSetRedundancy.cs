@@ -10,6 +10,7 @@ using System.Windows.Forms;
 
 namespace ZENTANOR.GH.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
     /// <summary>
     /// Sets the redundancy value on a copy of a PTP or LIN motion. This requires a full licence.
     /// </summary>
@@ -58,7 +59,7 @@ namespace ZENTANOR.GH.Components.Utilities
                     ptp1.Target.Redundancy = Convert.ToSingle(e1);
                     output = new PTPMotion(ptp1);
                 }
-                else if (PTPMot.Value.Type == Core.Primitives.Enums.CommandType.AXIS)
+                else if (PTPMot.Value.Type == Core.Primitives.Enums.CommandType.Axis)
                 {
                     // AXIS motions are rejected with an error but still passed through. The output
                     // is the bare Axis value, not a PTPMotion wrapper, and it is the same instance
