@@ -1,7 +1,12 @@
+#if ZENTANOR_GH2
+using GH_IReader = ZENTANOR.GH2.Methods.ChunkReader;
+using GH_IWriter = ZENTANOR.GH2.Methods.ChunkWriter;
+#else
 using GH_IO.Serialization;
+using Grasshopper.Kernel;
+#endif
 using Google.Protobuf;
 using GRPC = global::ZENTANOR.GRPC;
-using Grasshopper.Kernel;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Geometry.Collision;
 using ZENTANOR.GRPC.Converters;
@@ -9,7 +14,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+#if ZENTANOR_GH2
+namespace ZENTANOR.GH2.Methods
+#else
 namespace ZENTANOR.GH.Methods
+#endif
 {
     /// <summary>
     /// Keeps Connect Collisions' auto-built collision hulls between solves while its meshes do not change,

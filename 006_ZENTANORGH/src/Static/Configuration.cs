@@ -12,9 +12,15 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using ZENTANOR.Core.Classes;
+#if ZENTANOR_GH2
+using ZENTANOR.GH2.Components.Core;
+
+namespace ZENTANOR.GH2.Static
+#else
 using ZENTANOR.GH.Components.Core;
 
 namespace ZENTANOR.GH.Static
+#endif
 {
     public class Configuration
     {

@@ -22,7 +22,7 @@ internal static class ExternalAxisAlarms
         int start = GenericSolver.GetValueSlot(axes, unit);
         int dofs = GenericSolver.GetDofCount(axes[unit].AxisType);
         // Piece k > 0 of a rail owns the k-th of the unit's slots, capped at its last.
-        if (axes[unit].AxisType == ExternalAxisType.Rail && piece > 0)
+        if (axes[unit].AxisType == ExternalAxisType.LinearRail && piece > 0)
             return new AlarmSlots(start + System.Math.Min(piece, dofs) - 1, 1);
         // Piece 0 and every non-rail piece cover the whole range of the unit.
         return new AlarmSlots(start, dofs);

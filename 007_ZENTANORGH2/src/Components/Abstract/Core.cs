@@ -49,6 +49,8 @@ using Button = Eto.Forms.Button;
 
 namespace ZENTANOR.GH2.Components.Abstract
 {
+    using Action = System.Action;
+
     public abstract class Core : Grasshopper2.Components.Component, IRemovalAware
     {
         protected Core(Grasshopper2.UI.Nomen nomen)
@@ -347,7 +349,7 @@ namespace ZENTANOR.GH2.Components.Abstract
 
         internal bool isValid = true;
 
-        internal RobotStatus previousStatus = RobotStatus.Ready;
+        internal RobotStatus previousStatus = RobotStatus.Idle;
 
         internal string lastErrorMessage = null;
 

@@ -100,7 +100,7 @@ internal static class MotionIssueAnnotator
       repaintQueued = true;
     }
 
-    RhinoApp.InvokeOnUiThread(new Action(Repaint));
+    RhinoApp.InvokeOnUiThread(new System.Action(Repaint));
   }
 
   private static void Repaint()

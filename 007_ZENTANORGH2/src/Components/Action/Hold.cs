@@ -43,7 +43,7 @@ namespace ZENTANOR.GH2.Components.Action
         {
             access.GetItem(0, out double time);
 
-            var cmd = new Core.Commands.Action.Hold();
+            var cmd = new ZENTANOR.Core.Commands.Action.Hold();
             cmd.Time = (float)time;
             access.SetItem(0, cmd);
         }

@@ -41,7 +41,7 @@ namespace ZENTANOR.GH2.Components.Action
         {
             access.GetItemArray(0, out string[] code);
 
-            var cmd = new Core.Commands.Action.InsertCode();
+            var cmd = new ZENTANOR.Core.Commands.Action.InsertCode();
             cmd.Code = code.ToList();
             access.SetItem(0, cmd);
         }

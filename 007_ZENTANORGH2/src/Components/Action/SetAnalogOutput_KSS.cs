@@ -47,7 +47,7 @@ namespace ZENTANOR.GH2.Components.Action
             access.GetItem(0, out int _id);
             access.GetItem(1, out double _val);
 
-            var cmd = new Core.Commands.Action.SetVariable();
+            var cmd = new ZENTANOR.Core.Commands.Action.SetVariable();
             cmd.VariableToSet = new Variable("$ANOUT[" + _id.ToString() + "]", _val.ToString(CultureInfo.InvariantCulture));
             access.SetItem(0, cmd);
         }

@@ -46,7 +46,7 @@ namespace ZENTANOR.GH2.Components.Action
             access.GetItem(0, out int _id);
             access.GetItem(1, out bool _val);
 
-            var cmd = new Core.Commands.Action.SetVariable();
+            var cmd = new ZENTANOR.Core.Commands.Action.SetVariable();
             cmd.VariableToSet = new Variable("$OUT[" + _id.ToString() + "]",_val);
             access.SetItem(0, cmd);
         }

@@ -8,6 +8,7 @@ using ZENTANOR.Core.Commands.Action;
 using ZENTANOR.Core.Classes;
 
 namespace ZENTANOR.GH2.Components.Action;
+using Core = ZENTANOR.Core;
 
 /// <summary>
 /// SetVariable Command.

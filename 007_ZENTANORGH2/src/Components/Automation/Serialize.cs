@@ -81,7 +81,7 @@ namespace ZENTANOR.GH2.Components.Automation
 
 			// Create task
 			ZENTANOR.Core.Commands.Task task = new ZENTANOR.Core.Commands.Task();
-			task.TaskType = TaskType.Toolpath;
+			task.TaskType = TaskType.Container;
 
 			// Data
 			if (dataArray != null)

@@ -10,7 +10,6 @@ using ZENTANOR.Core.Commands;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives.Enums;
-using ZENTANOR.GH2.Conduits;
 using ZENTANOR.GH2.Static;
 using ZENTANOR.GRPC.Client;
 using Task = ZENTANOR.Core.Commands.Task;
@@ -150,7 +149,7 @@ namespace ZENTANOR.GH2.Components.Core
             CheckSettingsOverrideChanged(access);
             
             // Set up the robot again if connected to the same address and the robot changed or a setup is forced
-            bool needsSetup = connectFeedback is { Status: Status.OK } & actIP == ipInput &
+            bool needsSetup = connectFeedback is { Status: Status.Success } & actIP == ipInput &
                               (robotHash != robotHashBuffer || forceSetupBool);
             // If setup fails, the method returns before any task is sent, so the simulation never
             // runs against a robot definition that may be out of date.
@@ -215,7 +214,7 @@ namespace ZENTANOR.GH2.Components.Core
                         // four-digit, one-based index, e.g. base "Part" and branch index 2 give
                         // "Part_0003". Empty branches are skipped but still use up their index.
                         programSettings["ProgramName"] = $"{baseProgram}_{i + 1:D4}";
-                        var task = new Task { TaskType = TaskType.PointToPoint };
+                        var task = new Task { TaskType = TaskType.ExecuteOnSimulationSuccessTask };
                         foreach (var cmd in branch) if (cmd != null) task.Commands.Add(cmd);
                         task.Name = $"Mass-Customization branch {i + 1}: {task.Commands.Count} commands.";
                         UpdateMessage($"Processing branch {i + 1} of {branches.Length}");
@@ -226,7 +225,7 @@ namespace ZENTANOR.GH2.Components.Core
                         // clears the overall flag.
                         bool valid = fb.Result == null || fb.Result.IsValid;
                         if (!valid) allValid = false;
-                        if (fb.ConnectionFeedback.Status != Status.OK)
+                        if (fb.ConnectionFeedback.Status != Status.Success)
                         {
                             lastErrorMessage = $"Error in branch {i + 1}: {fb.ConnectionFeedback.Message}";
                             access.AddError(lastErrorMessage);
@@ -275,7 +274,7 @@ namespace ZENTANOR.GH2.Components.Core
                     freshSettings = false;
                     lastErrorMessage = null;
                     // Add a task
-                    Task task = new() { TaskType = TaskType.PointToPoint };
+                    Task task = new() { TaskType = TaskType.ExecuteOnSimulationSuccessTask };
                     foreach (var cmd in commands)
                         task.Commands.Add(cmd);
                     task.Name = $"Parametric Robot Control: {task.Commands.Count} motion groups / commands.";
@@ -284,7 +283,7 @@ namespace ZENTANOR.GH2.Components.Core
                     UpdateToolpath(simFeedback.Result);
                     PublishMotionIssues(task, simFeedback.Result);
                     UpdateMessage("Simulation ready");
-                    if (simFeedback.ConnectionFeedback.Status != Status.OK)
+                    if (simFeedback.ConnectionFeedback.Status != Status.Success)
                     {
                         lastErrorMessage = $"Error while adding task: {simFeedback.ConnectionFeedback.Message}";
                         access.AddError(lastErrorMessage);

@@ -207,7 +207,7 @@ namespace ZENTANOR.GH2.Components.Core
                         perProgramOverride["ProgramName"] = baseName + "_" + (s + 1).ToString("D4");
 
                         var task = new ZENTANOR.Core.Commands.Task();
-                        task.TaskType = TaskType.KRL_CartesianLin;
+                        task.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
                         foreach (var cmd in group)
                         {
                             if (cmd is null) continue;
@@ -276,7 +276,7 @@ namespace ZENTANOR.GH2.Components.Core
                 freshSettings = false;
                 lastErrorMessage = null;
                 var task = new ZENTANOR.Core.Commands.Task();
-                task.TaskType = TaskType.KRL_CartesianLin;
+                task.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
                 foreach (var command in commandList)
                     task.Commands.Add(command);
                 task.Name = $"Parametric Robot Control: {task.Commands.Count} motion groups / commands.";

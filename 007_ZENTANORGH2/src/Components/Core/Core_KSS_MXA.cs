@@ -308,8 +308,8 @@ namespace ZENTANOR.GH2.Components.Core
 
                 // With Run off the task is sent as GetPositionFromJointTorque instead of
                 // KRL_CartesianLin, for the preview.
-                if (runCmd) task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.KRL_CartesianLin;
-                else task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.GetPositionFromJointTorque;
+                if (runCmd) task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.ExecuteOnSimulationSuccessTask;
+                else task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.SimulateTask;
 
                 task.Name = "InitTest";
 

@@ -169,7 +169,7 @@ namespace ZENTANOR.GH2.Components.Core
 
             // Setup is only repeated when the connection is in SETUP state for the same address
             // and the robot hash changed or a forced setup is pending.
-            var inputChange = connectFeedback.Status == ZENTANOR.Core.Classes.Status.SETUP
+            var inputChange = connectFeedback.Status == ZENTANOR.Core.Classes.Status.Success
                               && actIP == address
                               && (robotHash != robotHashBuffer || forceSetup);
 
@@ -266,7 +266,7 @@ namespace ZENTANOR.GH2.Components.Core
 
                         var branchTask = new Task
                         {
-                            TaskType = TaskType.ROBOT_TASK,
+                            TaskType = TaskType.ExecuteOnSimulationSuccessTask,
                         };
                         foreach (var c in branchCmds)
                         {
@@ -290,7 +290,7 @@ namespace ZENTANOR.GH2.Components.Core
                         bool branchValid = branchFb.Result == null || branchFb.Result.IsValid;
                         if (!branchValid) multiIsValid = false;
 
-                        if (branchFb.ConnectionFeedback.Status != Status.RESPONSE_SUCCESS)
+                        if (branchFb.ConnectionFeedback.Status != Status.Success)
                         {
                             lastErrorMessage = $"Error in branch {branchIndex + 1}: {branchFb.ConnectionFeedback.Message}";
                             access.AddError(lastErrorMessage);
@@ -349,7 +349,7 @@ namespace ZENTANOR.GH2.Components.Core
 
                 var task = new Task
                 {
-                    TaskType = TaskType.ROBOT_TASK,
+                    TaskType = TaskType.ExecuteOnSimulationSuccessTask,
                 };
                 foreach (var c in commandList)
                 {
@@ -364,7 +364,7 @@ namespace ZENTANOR.GH2.Components.Core
                 PublishMotionIssues(task, simFeedback.Result);
                 UpdateMessage("Simulation ready");
 
-                if (simFeedback.ConnectionFeedback.Status != Status.RESPONSE_SUCCESS)
+                if (simFeedback.ConnectionFeedback.Status != Status.Success)
                 {
                     lastErrorMessage = $"Error while adding task: {simFeedback.ConnectionFeedback.Message}";
                     access.AddError(lastErrorMessage);
@@ -400,7 +400,7 @@ namespace ZENTANOR.GH2.Components.Core
         /// </summary>
         private static bool ValidateMotionDof(ICommand cmd, int robotDof, IDataAccess access)
         {
-            if (cmd.Type == CommandType.PTPMOTIONGROUP)
+            if (cmd.Type == CommandType.PTPGroup)
             {
                 var dof = ((PTPMotionGroup)cmd).Data.Data
                     .GetValueOrDefault("DOF", "");

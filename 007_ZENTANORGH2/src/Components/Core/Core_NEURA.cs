@@ -132,7 +132,7 @@ namespace ZENTANOR.GH2.Components.Core
 
             // Robot setup is redone only when connected in SETUP state at the same address and the
             // robot hash changed or a forced setup is pending.
-            var inputChange = connectFeedback.Status == ZENTANOR.Core.Classes.Status.SETUP
+            var inputChange = connectFeedback.Status == ZENTANOR.Core.Classes.Status.Success
                               && actIP == address
                               && (robotHash != robotHashBuffer || forceSetup);
 
@@ -202,7 +202,7 @@ namespace ZENTANOR.GH2.Components.Core
 
                         var branchTask = new Task
                         {
-                            TaskType = TaskType.ROBOT_TASK,
+                            TaskType = TaskType.ExecuteOnSimulationSuccessTask,
                         };
                         foreach (var c in branchCmds)
                         {
@@ -223,7 +223,7 @@ namespace ZENTANOR.GH2.Components.Core
                         bool branchValid = branchFb.Result == null || branchFb.Result.IsValid;
                         if (!branchValid) multiIsValid = false;
 
-                        if (branchFb.ConnectionFeedback.Status != Status.RESPONSE_SUCCESS)
+                        if (branchFb.ConnectionFeedback.Status != Status.Success)
                         {
                             lastErrorMessage = $"Error in branch {branchIndex + 1}: {branchFb.ConnectionFeedback.Message}";
                             access.AddError(lastErrorMessage);
@@ -284,7 +284,7 @@ namespace ZENTANOR.GH2.Components.Core
 
                 var task = new Task
                 {
-                    TaskType = TaskType.ROBOT_TASK,
+                    TaskType = TaskType.ExecuteOnSimulationSuccessTask,
                 };
                 foreach (var c in commandList)
                 {
@@ -299,7 +299,7 @@ namespace ZENTANOR.GH2.Components.Core
                 PublishMotionIssues(task, simFeedback.Result);
                 UpdateMessage("Simulation ready");
 
-                if (simFeedback.ConnectionFeedback.Status != Status.RESPONSE_SUCCESS)
+                if (simFeedback.ConnectionFeedback.Status != Status.Success)
                 {
                     lastErrorMessage = $"Error while adding task: {simFeedback.ConnectionFeedback.Message}";
                     access.AddError(lastErrorMessage);
@@ -341,7 +341,7 @@ namespace ZENTANOR.GH2.Components.Core
         /// </summary>
         private static bool ValidateMotionDof(ICommand cmd, int robotDof, IDataAccess access)
         {
-            if (cmd.Type == CommandType.PTPMOTIONGROUP)
+            if (cmd.Type == CommandType.PTPGroup)
             {
                 var dof = ((PTPMotionGroup)cmd).Data.Data
                     .GetValueOrDefault("DOF", "");

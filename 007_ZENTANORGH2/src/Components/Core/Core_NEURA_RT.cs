@@ -172,7 +172,7 @@ public sealed class Core_NEURA_RT : ZENTANOR.GH2.Components.Abstract.Core
         // The non-short-circuit & still evaluates both sides; setup runs only when the connection
         // is Ok, the server address matches the connected one, and the robot hash changed or a
         // forced setup was requested.
-        var newRobot = connectFeedback.Status == Status.Ok & actIP == serverIP && (robotHash != robotHashBuffer || forceSetup);
+        var newRobot = connectFeedback.Status == Status.Success & actIP == serverIP && (robotHash != robotHashBuffer || forceSetup);
 
         if (newRobot)
         {
@@ -191,7 +191,7 @@ public sealed class Core_NEURA_RT : ZENTANOR.GH2.Components.Abstract.Core
         var settingsOverride = ApplySettingsOverride(access);
 
         // Live variable updates (Reset / OV / Run)
-        if (connectFeedback.Status == Status.Ok)
+        if (connectFeedback.Status == Status.Success)
         {
             if (ovSpeed != ovSpeedBuffer)
             {
@@ -280,8 +280,8 @@ public sealed class Core_NEURA_RT : ZENTANOR.GH2.Components.Abstract.Core
             var newTask = new ZENTANOR.Core.Commands.Task();
             // While streaming, commands are appended to the live trajectory; in preview, the
             // simulated task replaces the previous one.
-            if (run) newTask.TaskType = TaskType.AddToTrajectory;
-            else newTask.TaskType = TaskType.Replace;
+            if (run) newTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
+            else newTask.TaskType = TaskType.SimulateTask;
             newTask.Name = "NEURA Realtime";
 
             foreach (var cmd in cmds)
@@ -300,7 +300,7 @@ public sealed class Core_NEURA_RT : ZENTANOR.GH2.Components.Abstract.Core
             PublishMotionIssues(newTask, simFeedback.Result);
             UpdateMessage("Finished adding task " + newTask.Name);
 
-            if (simFeedback.ConnectionFeedback.Status != Status.Ok)
+            if (simFeedback.ConnectionFeedback.Status != Status.Success)
             {
                 lastErrorMessage = $"Adding task failed: {simFeedback.ConnectionFeedback.Message}";
                 access.AddError(lastErrorMessage);
@@ -345,7 +345,7 @@ public sealed class Core_NEURA_RT : ZENTANOR.GH2.Components.Abstract.Core
 
     private static bool ValidateMotionDof(ICommand cmd, int robotDof, Grasshopper2.Components.IDataAccess access)
     {
-        if (cmd.Type == CommandType.PTPMotionGroup)
+        if (cmd.Type == CommandType.PTPGroup)
         {
             var ptp = (PTPMotionGroup)cmd;
             var dof = ptp.Data.Data.GetValueOrDefault("DOF", "");

@@ -124,7 +124,7 @@ public sealed class Core_UR : ZENTANOR.GH2.Components.Abstract.Core
 
         CheckSettingsOverrideChanged(access);
 
-        var newRobot = connectFeedback.Status == Status.Ok & actIP == serverIP && (robotHash != robotHashBuffer || forceSetup);
+        var newRobot = connectFeedback.Status == Status.Success & actIP == serverIP && (robotHash != robotHashBuffer || forceSetup);
 
         if (newRobot)
         {
@@ -193,7 +193,7 @@ public sealed class Core_UR : ZENTANOR.GH2.Components.Abstract.Core
                     divisionSettings["ProgramName"] = baseProgramName + "_" + (d + 1).ToString("D4");
 
                     var newTask = new ZENTANOR.Core.Commands.Task();
-                    newTask.TaskType = TaskType.AddToTrajectory;
+                    newTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
                     foreach (var cmd in cmdArr)
                         if (cmd is not null)
                             newTask.Commands.Add(cmd);
@@ -208,7 +208,7 @@ public sealed class Core_UR : ZENTANOR.GH2.Components.Abstract.Core
                     var divValid = feedback.Result is null || feedback.Result.IsValid;
                     if (!divValid) allDivisionsValid = false;
 
-                    if (feedback.ConnectionFeedback.Status != Status.Ok)
+                    if (feedback.ConnectionFeedback.Status != Status.Success)
                     {
                         lastErrorMessage = "Error in branch " + (d + 1) + ": " +
                                            feedback.ConnectionFeedback.Message;
@@ -263,7 +263,7 @@ public sealed class Core_UR : ZENTANOR.GH2.Components.Abstract.Core
             freshSettings = false;
             lastErrorMessage = null;
             var newTask = new ZENTANOR.Core.Commands.Task();
-            newTask.TaskType = TaskType.AddToTrajectory;
+            newTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
             foreach (var cmd in cmds) newTask.Commands.Add(cmd);
             newTask.Name = "Parametric Robot Control: " + newTask.Commands.Count + " motion groups / commands.";
 
@@ -274,7 +274,7 @@ public sealed class Core_UR : ZENTANOR.GH2.Components.Abstract.Core
             PublishMotionIssues(newTask, simFeedback.Result);
             UpdateMessage("Simulation ready");
 
-            if (simFeedback.ConnectionFeedback.Status != Status.Ok)
+            if (simFeedback.ConnectionFeedback.Status != Status.Success)
             {
                 lastErrorMessage = "Error while adding task: " + simFeedback.ConnectionFeedback.Message;
                 access.AddError(lastErrorMessage);

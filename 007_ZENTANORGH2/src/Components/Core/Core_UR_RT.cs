@@ -238,7 +238,7 @@ namespace ZENTANOR.GH2.Components.Core
 
 			// Realtime monitoring starts when the driver was set up for the current robot,
 			// not once per run (RUN false leaves the driver's recovery loop running).
-			bool freshSetup = connectFeedback.Status == ZENTANOR.Core.Classes.Status.OK && actIP == strAct && (robotHash != robotHashBuffer || forceSetup);
+			bool freshSetup = connectFeedback.Status == ZENTANOR.Core.Classes.Status.Success && actIP == strAct && (robotHash != robotHashBuffer || forceSetup);
 			if (freshSetup)
 			{
 				if (!PerformRobotSetup(rPropsIn!, generatedTools, env, "UR.UR_RT_Driver", robotHash, access, "ur_rt"))
@@ -256,7 +256,7 @@ namespace ZENTANOR.GH2.Components.Core
 			var overrideSettings = ApplySettingsOverride(access);
 
 			// Channel updates while the driver is monitoring.
-			if (connectFeedback.Status == ZENTANOR.Core.Classes.Status.OK)
+			if (connectFeedback.Status == ZENTANOR.Core.Classes.Status.Success)
 			{
 				if (ovSpeed != ovSpeedBuffer)
 				{
@@ -312,7 +312,7 @@ namespace ZENTANOR.GH2.Components.Core
 				{
 					// The live state is used only while RUN is TRUE and a state update has arrived
 					// since the last run change; otherwise this falls back to ReadyToConnect.
-					SetState(liveState ? liveStateBuffer!.Value : ComponentState.ReadyToConnect,
+					SetState(liveState ? liveStateBuffer!.Value : ComponentState.Ready,
 						"Ready - connect ZENTANOR Commands to simulate");
 				}
 
@@ -327,9 +327,9 @@ namespace ZENTANOR.GH2.Components.Core
 					freshSettings = false;
 					ZENTANOR.Core.Commands.Task task = new ZENTANOR.Core.Commands.Task();
 					if (run == true)
-						task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.Toolpath;
+						task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.ExecuteOnSimulationSuccessTask;
 					else
-						task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.Clear;
+						task.TaskType = ZENTANOR.Core.Primitives.Enums.TaskType.SimulateTask;
 
 					task.Name = "UR Realtime";
 					foreach (ICommand cmd in orderedCommands)
@@ -346,7 +346,7 @@ namespace ZENTANOR.GH2.Components.Core
 					UpdateToolpath(simFeedback.Result);
 					PublishMotionIssues(task, simFeedback.Result);
 					UpdateMessage($"Finished adding task {task.Name}");
-					if (simFeedback.ConnectionFeedback.Status != ZENTANOR.Core.Classes.Status.OK)
+					if (simFeedback.ConnectionFeedback.Status != ZENTANOR.Core.Classes.Status.Success)
 					{
 						lastErrorMessage = $"Adding task failed: {simFeedback.ConnectionFeedback.Message}";
 						access.AddError(lastErrorMessage);
@@ -392,7 +392,7 @@ namespace ZENTANOR.GH2.Components.Core
 
 		private static bool ValidateMotionDof(ICommand cmd, int robotDof, IDataAccess access)
 		{
-			if (cmd.Type == ZENTANOR.Core.Primitives.Enums.CommandType.Motion_PTP)
+			if (cmd.Type == ZENTANOR.Core.Primitives.Enums.CommandType.PTPGroup)
 			{
 				var motion = (ZENTANOR.Core.Commands.Motion.Groups.PTPMotionGroup)cmd;
 				// PTP commands without a DOF entry pass the check; only an explicit count that
@@ -485,7 +485,7 @@ namespace ZENTANOR.GH2.Components.Core
 				case ComponentState.RobotConnecting:
 				case ComponentState.RobotConnected:
 				case ComponentState.RobotMoving:
-				case ComponentState.ReadyToConnect:
+				case ComponentState.Ready:
 				case ComponentState.Preview:
 					break;
 				default:

@@ -166,7 +166,7 @@ namespace ZENTANOR.GH2.Components.Core
 
 			// Parameter changes are made on the UI thread, and the re-solve is delayed rather than
 			// started inside the current solution.
-			Rhino.RhinoApp.InvokeOnUiThread(new Action(() =>
+			Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() =>
 			{
 				RebuildInputs(settings);
 				Document?.Solution.DelayedExpire(this);

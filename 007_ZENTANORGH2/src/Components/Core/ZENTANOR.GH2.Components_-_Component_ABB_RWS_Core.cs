@@ -198,7 +198,7 @@ namespace ZENTANOR.GH2.Components.Core
 
             // Robot setup is repeated only on a live connection to the same address, and only when
             // the robot hash changed or a forced setup was requested.
-            bool forceRecompute = connectFeedback.Status == ZENTANOR.Core.Classes.Status.Ok
+            bool forceRecompute = connectFeedback.Status == ZENTANOR.Core.Classes.Status.Success
                                && actIP == serverAddress
                                && ( robotHash != robotHashBuffer || force );
 
@@ -216,7 +216,7 @@ namespace ZENTANOR.GH2.Components.Core
 
             // Express the requested override speed and the Run state on the robot
             // while connected.
-            if( connectFeedback.Status == ZENTANOR.Core.Classes.Status.Ok )
+            if( connectFeedback.Status == ZENTANOR.Core.Classes.Status.Success )
             {
                 if( ovSpeed != ovSpeedBuffer )
                 {
@@ -280,9 +280,9 @@ namespace ZENTANOR.GH2.Components.Core
                 Task newTask = new Task();
 
                 if( run )
-                    newTask.TaskType = TaskType.SimAndRun;
+                    newTask.TaskType = TaskType.SimulateAndExecuteTask;
                 else
-                    newTask.TaskType = TaskType.Sim;
+                    newTask.TaskType = TaskType.SimulateTask;
 
                 foreach( var command in commands )
                     newTask.Commands.Add( command );
@@ -298,7 +298,7 @@ namespace ZENTANOR.GH2.Components.Core
 
                 UpdateMessage( "Simulation ready" );
 
-                if( simFeedback.ConnectionFeedback.Status != ZENTANOR.Core.Classes.Status.Ok )
+                if( simFeedback.ConnectionFeedback.Status != ZENTANOR.Core.Classes.Status.Success )
                 {
                     lastErrorMessage = "Error while adding task: " + simFeedback.ConnectionFeedback.Message;
                     access.AddError( lastErrorMessage );

@@ -8,7 +8,6 @@ using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
-using ZENTANOR.Core.Utils;
 using ZENTANOR.GH2.Components.Abstract;
 using ZENTANOR.GH2.Converters;
 using ZENTANOR.GH2.Methods;

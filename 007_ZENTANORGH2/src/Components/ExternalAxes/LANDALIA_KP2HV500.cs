@@ -10,6 +10,7 @@ using ZENTANOR.GH2.Methods;
 using ZENTANOR.GRPC;
 
 namespace ZENTANOR.GH2.Components.ExternalAxes;
+using Core = ZENTANOR.Core;
 
 /// <summary>
 /// Grasshopper component that appends a LANDALIA KP2 HV500 two-axis positioner to a LANDALIA robot,

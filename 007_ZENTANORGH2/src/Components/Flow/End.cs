@@ -34,7 +34,7 @@ public sealed class End : Component
     /// </summary>
     protected override void Process(IDataAccess access)
     {
-        var endCommand = new Core.Commands.Flow.End();
+        var endCommand = new ZENTANOR.Core.Commands.Flow.End();
         access.SetItem(0, endCommand);
     }
 }

@@ -8,6 +8,7 @@ using ZENTANOR.Core.Commands.Flow;
 using System.Linq;
 
 namespace ZENTANOR.GH2.Components.Flow;
+using Core = ZENTANOR.Core;
 
 [IoId("8cf195f4-da05-48ca-8991-acd73912ddf4")]
 public sealed class IfElse : Component

@@ -8,6 +8,7 @@ using ZENTANOR.Core.Commands.Flow;
 using System.Linq;
 
 namespace ZENTANOR.GH2.Components.Flow;
+using Core = ZENTANOR.Core;
 
 [IoId("47ef8133-95a2-4324-89f2-b98cd8161c79")]
 public sealed class While : Component

@@ -77,7 +77,7 @@ public sealed class AXIS_6DOF : MotionComponent
         access.GetItem(6, out double speed);
         // Angles are narrowed from double to float, so values keep only about seven significant
         // digits. For example, 12.3456789 becomes 12.345679.
-        var move = new Core.Commands.Motion.Axis(new Core.Primitives.JointTarget()
+        var move = new ZENTANOR.Core.Commands.Motion.Axis(new ZENTANOR.Core.Primitives.JointTarget()
         {
             AxisValues = [(float)A01, (float)A02, (float)A03, (float)A04, (float)A05, (float)A06],
             Speed = [(float)speed]

@@ -74,7 +74,7 @@ public sealed class AXIS_7DOF : MotionComponent
         access.GetItem(5, out double A06);
         access.GetItem(6, out double A07);
         access.GetItem(7, out double speed);
-        var move = new Core.Commands.Motion.Axis(new Core.Primitives.JointTarget()
+        var move = new ZENTANOR.Core.Commands.Motion.Axis(new ZENTANOR.Core.Primitives.JointTarget()
         {
             AxisValues = [(float)A01, (float)A02, (float)A03, (float)A04, (float)A05, (float)A06, (float)A07],
             Speed = [(float)speed]

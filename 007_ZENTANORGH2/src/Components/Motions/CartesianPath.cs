@@ -8,6 +8,7 @@ using GrasshopperIO;
 using Eto.Drawing;
 
 namespace ZENTANOR.GH2.Components.Motions;
+using Core = ZENTANOR.Core;
 
 /// <summary>Groups cartesian motions into a motion group.</summary>
 [IoId("8695CCC4-8C80-457C-828B-66D81F8D312A")]
@@ -79,8 +80,8 @@ public sealed class CartesianPath : MotionComponent
         {
             // Only MOT_LIN and MOT_CIR pass. Any PTP or AXIS move fails the whole group instead of
             // being skipped.
-            if (motions[i] is not null && (motions[i].Type == Core.Primitives.Enums.CommandType.MOT_LIN ||
-                                            motions[i].Type == Core.Primitives.Enums.CommandType.MOT_CIR))
+            if (motions[i] is not null && (motions[i].Type == Core.Primitives.Enums.CommandType.LIN ||
+                                            motions[i].Type == Core.Primitives.Enums.CommandType.Circular))
             {
                 motions_[i] = motions[i];
         

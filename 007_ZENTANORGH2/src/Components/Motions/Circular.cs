@@ -7,6 +7,7 @@ using Eto.Drawing;
 using ZENTANOR.GH2.Converters;
 
 namespace ZENTANOR.GH2.Components.Motions;
+using Core = ZENTANOR.Core;
 
 /// <summary>Defines a circular motion.</summary>
 [IoId("c447bba0-bf3a-43bc-adec-0d9331f5c4e4")]

@@ -7,6 +7,7 @@ using Eto.Drawing;
 using ZENTANOR.GH2.Converters;
 
 namespace ZENTANOR.GH2.Components.Motions;
+using Core = ZENTANOR.Core;
 
 /// <summary>Defines a linear motion.</summary>
 [IoId("79d86398-576c-4045-af23-cd3bd4f58a22")]

@@ -7,6 +7,7 @@ using Eto.Drawing;
 using ZENTANOR.GH2.Converters;
 
 namespace ZENTANOR.GH2.Components.Motions;
+using Core = ZENTANOR.Core;
 
 /// <summary>Defines a PTP motion.</summary>
 [IoId("3dfe1eae-a1bb-4e77-958a-30c46a989394")]

@@ -4,10 +4,10 @@ using Grasshopper2.Parameters;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 using GrasshopperIO;
-using ZENTANOR.GH2.Types.Motion;
 using Eto.Drawing;
 
 namespace ZENTANOR.GH2.Components.Motions;
+using Core = ZENTANOR.Core;
 
 /// <summary>Groups PTP motions into a motion group.</summary>
 [IoId("2f63e15a-742a-4418-9cc6-3acd680b6860")]
@@ -73,11 +73,11 @@ public sealed class PTPPath : MotionComponent
         {
             // Only MOT_PTP and MOT_AXIS pass. A null or any other type stops the group with an
             // error, and nothing is output.
-            if (motions[i] is not null && (motions[i].Type == Core.Primitives.Enums.CommandType.MOT_PTP ||
-                                            motions[i].Type == Core.Primitives.Enums.CommandType.MOT_AXIS))
+            if (motions[i] is not null && (motions[i].Type == Core.Primitives.Enums.CommandType.PTP ||
+                                            motions[i].Type == Core.Primitives.Enums.CommandType.Axis))
             {
                 motions_[i] = motions[i];
-                if (motions[i].Type == Core.Primitives.Enums.CommandType.MOT_AXIS)
+                if (motions[i].Type == Core.Primitives.Enums.CommandType.Axis)
                 {
                     // Each AXIS move overwrites dof, so the last AXIS move in the list decides the
                     // group's tag. A move without a "DOF" entry resets it to "".

@@ -193,9 +193,9 @@ public sealed class SmartPath : MotionComponent
                 // branch behave identically.
                 switch (cmd.Type)
                 {
-                    case CommandType.DigitalOut:
-                    case CommandType.AnalogOut:
-                    case CommandType.Wait:
+                    case CommandType.SetVariable:
+                    case CommandType.Action:
+                    case CommandType.Hold:
                         entries.Add(new Entry(EntryKind.PassThrough, command: cmd));
                         return true;
 
@@ -209,13 +209,13 @@ public sealed class SmartPath : MotionComponent
                 // Preset motions are grouped with Cartesian motions, and PTPAxis with PTP motions.
                 switch (motion.Type)
                 {
-                    case CommandType.CP:
-                    case CommandType.Preset:
+                    case CommandType.LIN:
+                    case CommandType.Circular:
                         entries.Add(new Entry(EntryKind.CPMotion, motion: motion));
                         return true;
 
                     case CommandType.PTP:
-                    case CommandType.PTPAxis:
+                    case CommandType.Axis:
                         entries.Add(new Entry(EntryKind.PTPMotion, motion: motion));
                         return true;
 

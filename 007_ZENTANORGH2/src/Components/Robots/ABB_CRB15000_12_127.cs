@@ -6,7 +6,6 @@ using Grasshopper2.UI.Icon;
 
 using GrasshopperIO;
 
-using ZENTANOR.Core.Enumerations;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Interfaces;
 

@@ -17,7 +17,6 @@ using ZENTANOR.GH2.Components.Abstract;
 using ZENTANOR.GH2.Converters;
 using ZENTANOR.GH2.Methods;
 using ZENTANOR.GH2.Params;
-using ZENTANOR.GH2.Types;
 using ZENTANOR.GRPC.Client;
 using System;
 using System.Collections.Generic;
@@ -166,7 +165,7 @@ public sealed class CustomTool : AutoHullComponent
             TCP = input,
             ToolID = toolId,
             ToolRobotVariable = input.Id,
-            ToolType = FrameType.TCP,
+            ToolType = FrameType.Fixed,
             ToolGeometry = pm
         };
 

@@ -10,7 +10,6 @@ using GrasshopperIO;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.GH2.Converters;
-using ZENTANOR.GH2.Types;
 
 namespace ZENTANOR.GH2.Components.Tools;
 

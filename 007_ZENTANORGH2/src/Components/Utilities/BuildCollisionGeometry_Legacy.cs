@@ -7,7 +7,6 @@ using Grasshopper2.Parameters;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 using ZENTANOR.GH2.Converters;
-using ZENTANOR.GH2.OldVersion_Support;
 using Eto.Drawing;
 using GrasshopperIO;
 using ZENTANOR.Core.Geometry;

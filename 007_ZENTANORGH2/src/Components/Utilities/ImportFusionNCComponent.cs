@@ -11,7 +11,6 @@ using Grasshopper2.UI.Icon;
 using Grasshopper2.UI.InputPanel;
 using Grasshopper2.UI.Toolbar;
 using GrasshopperIO;
-using ZENTANOR.Core.Enums;
 using ZENTANOR.GH2.Converters;
 using ZENTANOR.GH2.Static;
 using ZENTANOR.Library.Utility;

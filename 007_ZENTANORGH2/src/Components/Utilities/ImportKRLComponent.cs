@@ -10,7 +10,6 @@ using ZENTANOR.GH2.Static;
 using ZENTANOR.Library.Utility;
 using Eto.Drawing;
 using Rhino.Geometry;
-using ZENTANOR.GH2.OldVersion_Support;
 
 namespace ZENTANOR.GH2.Components.Utilities
 {

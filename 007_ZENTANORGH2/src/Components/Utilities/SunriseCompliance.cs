@@ -12,7 +12,6 @@ using ZENTANOR.GH2.Methods;
 using ZENTANOR.GH2.Static;
 using Eto.Drawing;
 using Rhino.Geometry;
-using ZENTANOR.GH2.OldVersion_Support;
 
 namespace ZENTANOR.GH2.Components.Utilities
 {

@@ -10,19 +10,18 @@ using Grasshopper2.UI.Icon;
 
 using GrasshopperIO;
 
-using ZENTANOR.Core.Checks;
 using ZENTANOR.Core.Commands.Motion;
 using ZENTANOR.Core.Geometry.Extensions;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
-using ZENTANOR.GH2.Lookup;
-using ZENTANOR.GH2.Constructs;
 using ZENTANOR.GRPC;
 using ZENTANOR.GRPC.Converters;
 using Grpc.Core.Interceptors;
 
 namespace ZENTANOR.GH2.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
+
     /// <summary>
     /// Offsets the first and last motion of Cartesian toolpaths along the normal of the coordinate system.
     /// </summary>
@@ -88,7 +87,7 @@ namespace ZENTANOR.GH2.Components.Utilities
                 // With an empty twig, index 0 is out of range, so at least one path must be
                 // present.
                 ICommand path = pathList[0];
-                if (path.Type == Core.Primitives.Enums.CommandType.CPMotionGroup)
+                if (path.Type == Core.Primitives.Enums.CommandType.CPGroup)
                 {
                     //Convert path (back and forth) to overwrite any user modifications in the toolpath
                     Core.Commands.Motion.Groups.CPMotionGroup pathCP = (Core.Commands.Motion.Groups.CPMotionGroup)path;
@@ -153,7 +152,7 @@ namespace ZENTANOR.GH2.Components.Utilities
                 ICommand path = pathList[pathList.Count - 1];
                 // If the start step already ran on this path, it is already a rebuilt group, and
                 // it is round-tripped once more here.
-                if (path.Type == Core.Primitives.Enums.CommandType.CPMotionGroup)
+                if (path.Type == Core.Primitives.Enums.CommandType.CPGroup)
                 {
                     //Convert path (back and forth) to overwrite any user modifications in the toolpath
                     Core.Commands.Motion.Groups.CPMotionGroup pathCP = (Core.Commands.Motion.Groups.CPMotionGroup)path;

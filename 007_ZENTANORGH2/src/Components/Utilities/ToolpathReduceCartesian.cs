@@ -13,17 +13,12 @@ using Grasshopper2.UI.Icon;
 
 using GrasshopperIO;
 
-using ZENTANOR.Core.Checks;
 using ZENTANOR.Core.Commands.Motion;
 using ZENTANOR.Core.Commands.Motion.Groups;
 using ZENTANOR.Core.Geometry.Extensions;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
-using ZENTANOR.GH2.Lookup;
 using ZENTANOR.GH2.Static;
-using ZENTANOR.Robots;
-using ZENTANOR.Serialization;
-using ZENTANOR.GH2.Constructs;
 using ZENTANOR.GRPC;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.GRPC.Converters;
@@ -35,6 +30,8 @@ using System;
 
 namespace ZENTANOR.GH2.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
+
     /// <summary>
     /// Reduces a Cartesian toolpath according to position and angle tolerances.
     /// </summary>
@@ -92,7 +89,7 @@ namespace ZENTANOR.GH2.Components.Utilities
             access.GetItem(2, out double reduceAng);
 
 
-            if (segment.Type == CommandType.CPMotionGroup)
+            if (segment.Type == CommandType.CPGroup)
             {
                 //Convert path (back and forth) to overwrite any user modifications in the toolpath
                 Core.Commands.Motion.Groups.CPMotionGroup pathCP = (Core.Commands.Motion.Groups.CPMotionGroup)segment;

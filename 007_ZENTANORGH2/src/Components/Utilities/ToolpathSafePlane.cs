@@ -10,19 +10,18 @@ using Grasshopper2.UI.Icon;
 
 using GrasshopperIO;
 
-using ZENTANOR.Core.Checks;
 using ZENTANOR.Core.Commands.Motion;
 using ZENTANOR.Core.Geometry.Extensions;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
-using ZENTANOR.GH2.Lookup;
-using ZENTANOR.GH2.Constructs;
 using ZENTANOR.GRPC;
 using ZENTANOR.GRPC.Converters;
 using Grpc.Core.Interceptors;
 
 namespace ZENTANOR.GH2.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
+
     /// <summary>
     /// Moves the first and last motion of Cartesian toolpaths to the closest point on a safe plane.
     /// </summary>
@@ -86,7 +85,7 @@ namespace ZENTANOR.GH2.Components.Utilities
             {
                 // With an empty twig, index 0 is out of range.
                 ICommand path = pathList[0];
-                if (path.Type == Core.Primitives.Enums.CommandType.CPMotionGroup)
+                if (path.Type == Core.Primitives.Enums.CommandType.CPGroup)
                 {
                     //Convert path (back and forth) to overwrite any user modifications in the toolpath
                     Core.Commands.Motion.Groups.CPMotionGroup pathCP = (Core.Commands.Motion.Groups.CPMotionGroup)path;
@@ -144,7 +143,7 @@ namespace ZENTANOR.GH2.Components.Utilities
             {
                 //Check last motions in last path
                 ICommand path = pathList[pathList.Count - 1];
-                if (path.Type == Core.Primitives.Enums.CommandType.CPMotionGroup)
+                if (path.Type == Core.Primitives.Enums.CommandType.CPGroup)
                 {
                     //Convert path (back and forth) to overwrite any user modifications in the toolpath
                     Core.Commands.Motion.Groups.CPMotionGroup pathCP = (Core.Commands.Motion.Groups.CPMotionGroup)path;

@@ -12,13 +12,13 @@ using GrasshopperIO;
 
 using ZENTANOR.Core.Commands.Motion;
 using ZENTANOR.Core.Interfaces;
-using ZENTANOR.GH2.Constructs;
-using ZENTANOR.GH2.Lookup;
 using ZENTANOR.GH2.Methods;
 using ZENTANOR.GH2.Static;
 
 namespace ZENTANOR.GH2.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
+
     /// <summary>
     /// Sets the external axis values of a motion (requires license).
     /// </summary>
