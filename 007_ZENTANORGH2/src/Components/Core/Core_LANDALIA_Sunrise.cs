@@ -310,7 +310,7 @@ namespace ZENTANOR.GH2.Components.Core
                             simFeedback = branchFb;
                             UpdateToolpath(simFeedback.Result);
                             var branchVizToken = client.UpdateRobot(
-                                (float)simulationSlider, returnMesh: false)
+                                (float)simulationSlider, includeVariables: false)
                                 .GetAwaiter().GetResult();
                             UpdateVisualization(branchVizToken);
                         }
@@ -378,7 +378,7 @@ namespace ZENTANOR.GH2.Components.Core
                 }
 
                 var vizToken = client.UpdateRobot(
-                    (float)simulationSlider, returnMesh: false)
+                    (float)simulationSlider, includeVariables: false)
                     .GetAwaiter().GetResult();
                 UpdateVisualization(vizToken);
                 // The hash is stored only after a full run, so an early return on a DOF error

@@ -249,7 +249,7 @@ namespace ZENTANOR.GH2.Components.Core
                             simFeedback = branchFb;
                             UpdateToolpath(simFeedback.Result);
                             var branchVizToken = client.UpdateRobot(
-                                (float)simulationSlider, returnMesh: false)
+                                (float)simulationSlider, includeVariables: false)
                                 .GetAwaiter().GetResult();
                             UpdateVisualization(branchVizToken);
                         }
@@ -319,7 +319,7 @@ namespace ZENTANOR.GH2.Components.Core
                 }
 
                 var vizToken = client.UpdateRobot(
-                    (float)simulationSlider, returnMesh: false)
+                    (float)simulationSlider, includeVariables: false)
                     .GetAwaiter().GetResult();
                 UpdateVisualization(vizToken);
                 // The hash is stored last, so any early return before this point causes the task
