@@ -1,3 +1,5 @@
+using Eto.Forms;
+
 namespace ZENTANOR.GH2;
 
 ///<summary> Grasshopper assembly plugin.</summary>

@@ -7,6 +7,7 @@ using System.Threading;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Geometry.Collision;
 using Mesh = Rhino.Geometry.Mesh;
+using Transform = Rhino.Geometry.Transform;
 
 namespace ZENTANOR.GH2.Converters
 {
@@ -396,7 +397,7 @@ namespace ZENTANOR.GH2.Converters
                     List<ZENTANOR.Core.Geometry.Mesh> hulls = null;
                     // Hull building uses the ZENTANOR copies of the visual meshes just added, so null
                     // inputs skipped above are left out of it.
-                    CollisionHullBuilder.Build(plyMesh.Meshes, vhacdParameters, ref hulls);
+                    CollisionHullBuilder.Build(plyMesh.Meshes, vhacdParameters, out hulls);
                     plyMesh.CollisionConvexHull.AddRange(hulls);
                 }
                 else

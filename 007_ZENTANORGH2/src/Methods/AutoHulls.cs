@@ -106,7 +106,7 @@ internal static class AutoHulls
     /// <param name="outcomes">What each tool or axis cost, hits included; null stands for
     /// one whose meshes carried their own.</param>
     internal static void ReportFromFile(IDataAccess access,
-        IEnumerable<AutoHullOutcome?> outcomes)
+        params IEnumerable<AutoHullOutcome?> outcomes)
     {
         // One remark for all parts, however many were read from the file.
         if (outcomes.Any(o => o?.FromFile == true))

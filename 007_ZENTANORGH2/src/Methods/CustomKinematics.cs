@@ -122,8 +122,8 @@ internal static class CustomKinematics
     internal static PolyMesh BuildPart(
         System.Collections.Generic.IEnumerable<Mesh> meshes,
         PolyMesh? collision,
-        System.Func<int, System.Drawing.Color?>? colourAt,
-        bool autoHulls,
+        System.Func<int, System.Drawing.Color?>? colourAt = null,
+        bool autoHulls = false,
         AutoHullStore? store = null,
         string? slot = null)
         => BuildParts([new PartInput(meshes, collision, colourAt, autoHulls, slot)], store)[0];

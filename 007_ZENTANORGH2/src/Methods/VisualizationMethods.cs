@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading;
 using Mesh = Rhino.Geometry.Mesh;
+using Transform = Rhino.Geometry.Transform;
 
 namespace ZENTANOR.GH2.Methods
 {

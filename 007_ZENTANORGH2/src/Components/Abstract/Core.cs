@@ -19,7 +19,6 @@ using Grasshopper2.Data;
 using Grasshopper2.Display;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Toolbar;
-using Grasshopper2.Display.Conduit;
 using Grasshopper2.Parameters;
 using Grasshopper2.Parameters.Standard;
 using ZENTANOR.GH2.Static;
@@ -35,13 +34,14 @@ using static ZENTANOR.GRPC.Client.Client;
 using Eto.Forms;
 using Eto.Drawing;
 using Rhino.DocObjects;
-using Grasshopper2.Graphics;
 using Grpc.Core;
 using GrasshopperIO;
 using ZENTANOR.GH2.Params;
 using ZENTANOR.Core.Interfaces;
 using ICommand = ZENTANOR.Core.Interfaces.ICommand;
 using Tool = ZENTANOR.Core.Classes.Tool;
+using Mesh = Rhino.Geometry.Mesh;
+using Environment = System.Environment;
 using Point3d = Rhino.Geometry.Point3d;
 using Control = Eto.Forms.Control;
 using Color = System.Drawing.Color;
@@ -1044,7 +1044,7 @@ namespace ZENTANOR.GH2.Components.Abstract
             return hash;
         }
 
-        protected void ShowRealtimeWithoutCommands(bool run, bool livePose)
+        protected void ShowRealtimeWithoutCommands(bool run, bool livePose = false)
         {
             UpdateToolpath(null);
             if (!livePose)

@@ -48,7 +48,7 @@ namespace ZENTANOR.GH2.Components.Action
             access.GetItem(1, out double _val);
 
             var cmd = new ZENTANOR.Core.Commands.Action.SetVariable();
-            cmd.VariableToSet = new Variable("$ANOUT[" + _id.ToString() + "]", _val.ToString(CultureInfo.InvariantCulture));
+            cmd.VariableToSet = new ZENTANOR.Core.Classes.Variable("$ANOUT[" + _id.ToString() + "]", _val.ToString(CultureInfo.InvariantCulture));
             access.SetItem(0, cmd);
         }
     }

@@ -47,7 +47,7 @@ namespace ZENTANOR.GH2.Components.Action
             access.GetItem(1, out bool _val);
 
             var cmd = new ZENTANOR.Core.Commands.Action.SetVariable();
-            cmd.VariableToSet = new Variable("$OUT[" + _id.ToString() + "]",_val);
+            cmd.VariableToSet = new ZENTANOR.Core.Classes.Variable("$OUT[" + _id.ToString() + "]",_val);
             access.SetItem(0, cmd);
         }
     }

@@ -118,7 +118,7 @@ namespace ZENTANOR.GH2.Components.Core
             
             // Without a robot the component stays silent and its outputs are not set.
             if (robot == null) return;
-            if (!ValidateRobotBrand(robot, brandName: "IGUS", access: access)) return;
+            if (!ValidateRobotBrand(robot, expectedBrandPrefix: "IGUS", access: access)) return;
             
             // --------------------------------------
             // --- OPERATION ---
@@ -153,7 +153,7 @@ namespace ZENTANOR.GH2.Components.Core
                               (robotHash != robotHashBuffer || forceSetupBool);
             // If setup fails, the method returns before any task is sent, so the simulation never
             // runs against a robot definition that may be out of date.
-            if (needsSetup && !PerformRobotSetup(robot, tools, collisionGeometry, "IGUS.IGUS_Driver", robotHash, access, displayDefault: "igus"))
+            if (needsSetup && !PerformRobotSetup(robot, tools, collisionGeometry, "IGUS.IGUS_Driver", robotHash, access, setupPrefix: "igus"))
                 return;
             
             // --------------------------------------

@@ -16,6 +16,7 @@ using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.GH2.Components.Abstract;
 using ZENTANOR.GH2.Static;
+using Task = ZENTANOR.Core.Commands.Task;
 
 namespace ZENTANOR.GH2.Components.Core
 {

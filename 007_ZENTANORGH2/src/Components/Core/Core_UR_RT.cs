@@ -202,7 +202,7 @@ namespace ZENTANOR.GH2.Components.Core
 				access.AddWarning("RUN was true at load. Set RUN to FALSE, then back to TRUE to execute on the robot.");
 			}
 
-			if (!ValidateRobotInput(rPropsIn, access)) return;
+			if (rPropsIn is null) return;
 			if (!ValidateRobotBrand(rPropsIn!, "UR", access)) return;
 			// A robot without axis centers is treated as 6-DOF; this count is what PTP motions are
 			// checked against.

@@ -14,6 +14,7 @@ using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.GH2.Components.Abstract;
 using ZENTANOR.GRPC.Client;
 using Eto.Drawing;
+using Task = ZENTANOR.Core.Commands.Task;
 
 namespace ZENTANOR.GH2.Components.Core
 {

@@ -1,6 +1,5 @@
 using Eto.Drawing;
 using Grasshopper2.Components;
-using Grasshopper2.Data.Meta;
 using Grasshopper2.Parameters;
 using Grasshopper2.Parameters.Standard;
 using Grasshopper2.UI;
@@ -16,6 +15,7 @@ using static ZENTANOR.GH2.Methods.CustomKinematics;
 using ZENTANOR.GH2.Params;
 using ZENTANOR.GH2.Static;
 using Rhino.Geometry;
+using Mesh = Rhino.Geometry.Mesh;
 
 namespace ZENTANOR.GH2.Components.ExternalAxes;
 
@@ -172,11 +172,11 @@ public sealed class CustomLinearAxis : ZENTANOR.GH2.Components.Abstract.AutoHull
         // either one invalidates the cache.
         PolyMesh carriageGeometry = _carriageCache.Get(
             CustomKinematics.Fingerprint(carriageList, new[] { carriageCollision is null ? 0 : ContentHash.OfPolyMesh(carriageCollision) }),
-            () => CustomKinematics.BuildPart(carriageList, carriageCollision, null, autoHull: true, store: HullStore, cacheKeyPrefix: "carriage"));
+            () => CustomKinematics.BuildPart(carriageList, carriageCollision, null, autoHulls: true, store: HullStore, slot: "carriage"));
         // The static rail is visual only, so it is built without auto hulls or a hull store.
         PolyMesh staticGeometry = _staticCache.Get(
             CustomKinematics.Fingerprint(staticList),
-            () => CustomKinematics.BuildPart(staticList, collision: null, null, autoHull: false, store: null, cacheKeyPrefix: null));
+            () => CustomKinematics.BuildPart(staticList, collision: null, null, autoHulls: false, store: null, slot: null));
 
         AutoHulls.ReportFromFile(access, CustomKinematics.OutcomeOf(carriageGeometry));
         AutoHulls.Report(access, "The carriage", carriageGeometry, CustomKinematics.OutcomeOf(carriageGeometry));

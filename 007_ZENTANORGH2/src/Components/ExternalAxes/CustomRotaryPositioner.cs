@@ -13,6 +13,7 @@ using ZENTANOR.GH2.Methods;
 using ZENTANOR.GH2.Params;
 using ZENTANOR.GH2.Static;
 using Rhino.Geometry;
+using Mesh = Rhino.Geometry.Mesh;
 
 namespace ZENTANOR.GH2.Components.ExternalAxes;
 
@@ -176,8 +177,8 @@ public sealed class CustomRotaryPositioner : AutoHullComponent
         // collision input still rebuilds the part; 0 marks no collision input.
         PolyMesh table = _tableCache.Get(
             CustomKinematics.Fingerprint(visualList, tableCollision != null ? ContentHash.OfPolyMesh(tableCollision) : 0),
-            () => CustomKinematics.BuildPart(visualList, tableCollision, decomposeIfEmpty: true,
-                                             hullStore: HullStore, hullClassKey: "table"));
+            () => CustomKinematics.BuildPart(visualList, tableCollision, autoHulls: true,
+                                             store: HullStore, slot: "table"));
         PolyMesh structure = _staticCache.Get(
             CustomKinematics.Fingerprint(staticList),
             () => CustomKinematics.BuildPart(staticList, null));

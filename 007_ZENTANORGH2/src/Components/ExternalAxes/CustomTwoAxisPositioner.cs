@@ -14,6 +14,7 @@ using ZENTANOR.GH2.Methods;
 using ZENTANOR.GH2.Params;
 using ZENTANOR.GH2.Static;
 using Rhino.Geometry;
+using Mesh = Rhino.Geometry.Mesh;
 
 namespace ZENTANOR.GH2.Components.ExternalAxes;
 
@@ -208,8 +209,8 @@ public sealed class CustomTwoAxisPositioner : AutoHullComponent
         // collision input still rebuilds the part; 0 marks no collision input.
         PolyMesh table = _tableCache.Get(
             CustomKinematics.Fingerprint(tableList, tableCollision != null ? ContentHash.OfPolyMesh(tableCollision) : 0),
-            () => CustomKinematics.BuildPart(tableList, tableCollision, decomposeIfEmpty: true,
-                                             hullStore: HullStore, hullClassKey: "table"));
+            () => CustomKinematics.BuildPart(tableList, tableCollision, autoHulls: true,
+                                             store: HullStore, slot: "table"));
 
         // Only the table gets hull reports, since the static and tilt parts are built without
         // collision geometry.

@@ -13,6 +13,7 @@ using ZENTANOR.GH2.Params;
 using ZENTANOR.GH2.Static;
 using ZENTANOR.Library.ExternalAxes.LANDALIA;
 using Rhino.Geometry;
+using Mesh = Rhino.Geometry.Mesh;
 
 namespace ZENTANOR.GH2.Components.ExternalAxes;
 

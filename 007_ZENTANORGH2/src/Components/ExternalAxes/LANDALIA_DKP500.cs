@@ -8,7 +8,6 @@ using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.GH2.Methods;
-using ZENTANOR.GRPC;
 
 namespace ZENTANOR.GH2.Components.ExternalAxes;
 

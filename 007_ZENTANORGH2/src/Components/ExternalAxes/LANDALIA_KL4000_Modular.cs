@@ -9,7 +9,6 @@ using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.GH2.Converters;
 using ZENTANOR.GH2.Methods;
-using ZENTANOR.GRPC;
 using Rhino.Geometry;
 
 namespace ZENTANOR.GH2.Components.ExternalAxes;

@@ -7,7 +7,6 @@ using Grasshopper2.UI.Icon;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.GH2.Methods;
-using ZENTANOR.GRPC;
 
 namespace ZENTANOR.GH2.Components.ExternalAxes;
 using Core = ZENTANOR.Core;

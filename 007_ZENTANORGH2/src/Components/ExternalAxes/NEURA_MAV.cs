@@ -8,7 +8,6 @@ using Grasshopper2.UI.Icon;
 using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.GH2.Methods;
-using ZENTANOR.GRPC;
 
 namespace ZENTANOR.GH2.Components.ExternalAxes;
 

@@ -1,6 +1,5 @@
 using Eto.Drawing;
 using Grasshopper2.Components;
-using Grasshopper2.Data.Meta;
 using Grasshopper2.Parameters;
 using Grasshopper2.Parameters.Standard;
 using Grasshopper2.UI;

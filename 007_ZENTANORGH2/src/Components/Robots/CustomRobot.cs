@@ -20,6 +20,8 @@ using ZENTANOR.GH2.Params;
 using ZENTANOR.Library.Robots.Supervisor;
 using Rhino.Geometry;
 using Color = System.Drawing.Color;
+using Mesh = Rhino.Geometry.Mesh;
+using Plane = Rhino.Geometry.Plane;
 namespace ZENTANOR.GH2.Components.Robots;
 
 /// <summary>

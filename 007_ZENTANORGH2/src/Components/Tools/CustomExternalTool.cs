@@ -1,7 +1,6 @@
 using Rhino.Geometry;
 using Eto.Drawing;
 using Grasshopper2.Components;
-using Grasshopper2.Data.Meta;
 using Grasshopper2.Doc;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI;
@@ -20,6 +19,7 @@ using ZENTANOR.GH2.Params;
 using ZENTANOR.GRPC.Client;
 using System;
 using System.Collections.Generic;
+using Mesh = Rhino.Geometry.Mesh;
 
 namespace ZENTANOR.GH2.Components.Tools;
 

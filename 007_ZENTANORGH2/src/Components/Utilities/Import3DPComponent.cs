@@ -3,7 +3,6 @@ using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Interfaces;
 using Grasshopper2.Components;
 using Grasshopper2.Data;
-using Grasshopper2.Data.Meta;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;

@@ -4,7 +4,6 @@ using ZENTANOR.Core.Interfaces;
 using Eto.Forms;
 using Grasshopper2.Components;
 using Grasshopper2.Data;
-using Grasshopper2.Data.Meta;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
@@ -92,7 +91,7 @@ public sealed class ImportFusionNCComponent : Component
         panel.AddBar(false, new PushButton(null, new Nomen(
             "Save Post-Processor (.cps)",
             "Save the LANDALIA|zentanor Fusion 360 post-processor to disk for use in Fusion 360 CAM"),
-            () => RhinoApp.InvokeOnUiThread((Action)SavePostProcessor)));
+            () => RhinoApp.InvokeOnUiThread((System.Action)SavePostProcessor)));
     }
 
     private static void SavePostProcessor()

@@ -5,9 +5,7 @@ using Google.Protobuf;
 
 using Grasshopper2.Components;
 using Grasshopper2.Data;
-using Grasshopper2.Data.Meta;
 using Grasshopper2.Parameters;
-using Grasshopper2.Serialization;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 
@@ -19,7 +17,6 @@ using ZENTANOR.Core.Geometry.Extensions;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.GH2.Static;
-using ZENTANOR.GRPC;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.GRPC.Converters;
 using Grpc.Core.Interceptors;

@@ -3,7 +3,6 @@ using System;
 using Eto.Drawing;
 
 using Grasshopper2.Components;
-using Grasshopper2.Graphics;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
@@ -15,6 +14,7 @@ using ZENTANOR.Core.Geometry.Extensions;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.GRPC;
+using CartesianTarget = ZENTANOR.Core.Primitives.CartesianTarget;
 using ZENTANOR.GRPC.Converters;
 using Grpc.Core.Interceptors;
 

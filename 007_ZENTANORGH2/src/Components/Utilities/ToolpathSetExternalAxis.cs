@@ -3,7 +3,6 @@ using System;
 using Eto.Drawing;
 
 using Grasshopper2.Components;
-using Grasshopper2.Graphics;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;

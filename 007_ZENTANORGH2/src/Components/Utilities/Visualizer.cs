@@ -11,7 +11,6 @@ using ZENTANOR.GRPC.Client;
 using Grasshopper2.Components;
 using Grasshopper2.Doc;
 using Grasshopper2.Parameters;
-using Grasshopper2.Data.Meta;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 using Grasshopper2.Undo;
