@@ -34,10 +34,10 @@ namespace ZENTANOR.GH2.Components.Core
 		/// </summary>
 		internal const string MarkerKey = "__zentanorSettingsOverride";
 
-		private static readonly IIcon _icon = AbstractIcon.FromBitmap(
-			Eto.Drawing.Bitmap.FromResource("ZENTANOR.GH2.Resources.variable.png", typeof(SettingsOverrideBuilder)));
+		private static IIcon _icon;
 
-		protected override IIcon IconInternal => _icon;
+		protected override IIcon IconInternal => _icon ??= AbstractIcon.FromBitmap(
+			Eto.Drawing.Bitmap.FromResource("ZENTANOR.GH2.Resources.variable.png", typeof(SettingsOverrideBuilder)));
 
 		public SettingsOverrideBuilder()
 			: base(new Nomen(
