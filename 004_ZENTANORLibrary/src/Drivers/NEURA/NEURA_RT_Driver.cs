@@ -7,7 +7,6 @@ using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.Core.Settings;
-using ZENTANOR.Library.NEURA_RT.Controller;
 using ZENTANOR.Library.Solvers.Generic;
 using ZENTANOR.Library.Solvers.NEURA;
 using System;
@@ -239,7 +238,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
 
             // Post process
             TaskFeedback processFeedback = Methods.PostProcessTask(ref task, Robot.Properties, Settings.CPSpeed, Settings.PTPSpeed, AxisOffset, null, tool);
-            if (processFeedback.Status != Status.OK)
+            if (processFeedback.Status != Status.Success)
             {
                 Logging.WriteLine("Post processing error: " + processFeedback.Message, "");
                 return new SimulationResult()
@@ -296,7 +295,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
             }
 
             // Stream the task only when it is run, its start pose is known and the result allows it
-            if (runChanged && !livePoseMissing && (task.TaskType != TaskType.Standard || SimulationResult.IsValid)
+            if (runChanged && !livePoseMissing && (task.TaskType != TaskType.ExecuteOnSimulationSuccessTask || SimulationResult.IsValid)
                 && NEURA_Core != null && NEURA_Core.IsConnected)
             {
                 await NEURA_Core.AddData(task, SimulationData, Settings);
