@@ -1,13 +1,10 @@
-using ZENTANOR.GH.Classes;
 using System.Drawing;
 using System.Collections.Concurrent;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Rhino.DocObjects;
 using Grasshopper.Kernel.Attributes;
-using Grasshopper.Kernel.Expressions;
 using Grasshopper.Kernel.Types;
-using Grasshopper.Documentation;
 using System;
 
 namespace ZENTANOR.GH.Params

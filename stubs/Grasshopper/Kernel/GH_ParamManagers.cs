@@ -30,6 +30,10 @@ namespace Grasshopper.Kernel
                 return List.IndexOf(parameter);
             }
 
+            /// <summary>Adds a parameter with the access it already has.</summary>
+            public int AddParameter(IGH_Param parameter, string name, string nickname, string description)
+                => AddParameter(parameter, name, nickname, description, parameter.Access);
+
             /// <summary>Adds a standard parameter; on inputs a default becomes its persistent data.</summary>
             private protected int Add(IGH_PersistentParam parameter, string name, string nickname, string description, GH_ParamAccess access, object[] defaults)
             {
@@ -58,6 +62,7 @@ namespace Grasshopper.Kernel
             private protected override bool Register(IGH_Param param) => owner.Params.RegisterInputParam(param);
 
             public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => Add(new Param_Number(), name, nickname, description, access, new object[] { @default });
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, IEnumerable<double> @default) => Add(new Param_Number(), name, nickname, description, access, @default.Cast<object>().ToArray());
             public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) => Add(new Param_Integer(), name, nickname, description, access, new object[] { @default });
             public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) => Add(new Param_Boolean(), name, nickname, description, access, new object[] { @default });
             public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) => Add(new Param_String(), name, nickname, description, access, new object[] { @default });
