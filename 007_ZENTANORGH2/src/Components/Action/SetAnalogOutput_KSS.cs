@@ -47,8 +47,8 @@ namespace ZENTANOR.GH2.Components.Action
             access.GetItem(0, out int _id);
             access.GetItem(1, out double _val);
 
-            var cmd = new Core.Commands.Action.SetVariable();
-            cmd.VariableToSet = new Variable("$ANOUT[" + _id.ToString() + "]", _val.ToString(CultureInfo.InvariantCulture));
+            var cmd = new ZENTANOR.Core.Commands.Action.SetVariable();
+            cmd.VariableToSet = new ZENTANOR.Core.Classes.Variable("$ANOUT[" + _id.ToString() + "]", _val.ToString(CultureInfo.InvariantCulture));
             access.SetItem(0, cmd);
         }
     }

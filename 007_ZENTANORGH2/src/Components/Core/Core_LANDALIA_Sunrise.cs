@@ -16,6 +16,7 @@ using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.GH2.Components.Abstract;
 using ZENTANOR.GH2.Static;
+using Task = ZENTANOR.Core.Commands.Task;
 
 namespace ZENTANOR.GH2.Components.Core
 {
@@ -169,7 +170,7 @@ namespace ZENTANOR.GH2.Components.Core
 
             // Setup is only repeated when the connection is in SETUP state for the same address
             // and the robot hash changed or a forced setup is pending.
-            var inputChange = connectFeedback.Status == ZENTANOR.Core.Classes.Status.SETUP
+            var inputChange = connectFeedback.Status == ZENTANOR.Core.Classes.Status.Success
                               && actIP == address
                               && (robotHash != robotHashBuffer || forceSetup);
 
@@ -266,7 +267,7 @@ namespace ZENTANOR.GH2.Components.Core
 
                         var branchTask = new Task
                         {
-                            TaskType = TaskType.ROBOT_TASK,
+                            TaskType = TaskType.ExecuteOnSimulationSuccessTask,
                         };
                         foreach (var c in branchCmds)
                         {
@@ -290,7 +291,7 @@ namespace ZENTANOR.GH2.Components.Core
                         bool branchValid = branchFb.Result == null || branchFb.Result.IsValid;
                         if (!branchValid) multiIsValid = false;
 
-                        if (branchFb.ConnectionFeedback.Status != Status.RESPONSE_SUCCESS)
+                        if (branchFb.ConnectionFeedback.Status != Status.Success)
                         {
                             lastErrorMessage = $"Error in branch {branchIndex + 1}: {branchFb.ConnectionFeedback.Message}";
                             access.AddError(lastErrorMessage);
@@ -310,7 +311,7 @@ namespace ZENTANOR.GH2.Components.Core
                             simFeedback = branchFb;
                             UpdateToolpath(simFeedback.Result);
                             var branchVizToken = client.UpdateRobot(
-                                (float)simulationSlider, returnMesh: false)
+                                (float)simulationSlider, includeVariables: false)
                                 .GetAwaiter().GetResult();
                             UpdateVisualization(branchVizToken);
                         }
@@ -349,7 +350,7 @@ namespace ZENTANOR.GH2.Components.Core
 
                 var task = new Task
                 {
-                    TaskType = TaskType.ROBOT_TASK,
+                    TaskType = TaskType.ExecuteOnSimulationSuccessTask,
                 };
                 foreach (var c in commandList)
                 {
@@ -364,7 +365,7 @@ namespace ZENTANOR.GH2.Components.Core
                 PublishMotionIssues(task, simFeedback.Result);
                 UpdateMessage("Simulation ready");
 
-                if (simFeedback.ConnectionFeedback.Status != Status.RESPONSE_SUCCESS)
+                if (simFeedback.ConnectionFeedback.Status != Status.Success)
                 {
                     lastErrorMessage = $"Error while adding task: {simFeedback.ConnectionFeedback.Message}";
                     access.AddError(lastErrorMessage);
@@ -378,7 +379,7 @@ namespace ZENTANOR.GH2.Components.Core
                 }
 
                 var vizToken = client.UpdateRobot(
-                    (float)simulationSlider, returnMesh: false)
+                    (float)simulationSlider, includeVariables: false)
                     .GetAwaiter().GetResult();
                 UpdateVisualization(vizToken);
                 // The hash is stored only after a full run, so an early return on a DOF error
@@ -400,7 +401,7 @@ namespace ZENTANOR.GH2.Components.Core
         /// </summary>
         private static bool ValidateMotionDof(ICommand cmd, int robotDof, IDataAccess access)
         {
-            if (cmd.Type == CommandType.PTPMOTIONGROUP)
+            if (cmd.Type == CommandType.PTPGroup)
             {
                 var dof = ((PTPMotionGroup)cmd).Data.Data
                     .GetValueOrDefault("DOF", "");

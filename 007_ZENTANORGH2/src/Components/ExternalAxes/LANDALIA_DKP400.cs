@@ -7,13 +7,13 @@ using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
-using ZENTANOR.Core.Utils;
 using ZENTANOR.GH2.Converters;
 using ZENTANOR.GH2.Methods;
 using ZENTANOR.GH2.Params;
 using ZENTANOR.GH2.Static;
 using ZENTANOR.Library.ExternalAxes.LANDALIA;
 using Rhino.Geometry;
+using Mesh = Rhino.Geometry.Mesh;
 
 namespace ZENTANOR.GH2.Components.ExternalAxes;
 

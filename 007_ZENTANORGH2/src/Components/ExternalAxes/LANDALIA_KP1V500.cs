@@ -7,9 +7,9 @@ using Grasshopper2.UI.Icon;
 using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.GH2.Methods;
-using ZENTANOR.GRPC;
 
 namespace ZENTANOR.GH2.Components.ExternalAxes;
+using Core = ZENTANOR.Core;
 
 /// <summary>
 /// Grasshopper component that appends a LANDALIA KP1V500 single-axis positioner to a LANDALIA robot,

@@ -1,7 +1,6 @@
 using Rhino.Geometry;
 using Eto.Drawing;
 using Grasshopper2.Components;
-using Grasshopper2.Data.Meta;
 using Grasshopper2.Doc;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI;
@@ -17,10 +16,10 @@ using ZENTANOR.GH2.Components.Abstract;
 using ZENTANOR.GH2.Converters;
 using ZENTANOR.GH2.Methods;
 using ZENTANOR.GH2.Params;
-using ZENTANOR.GH2.Types;
 using ZENTANOR.GRPC.Client;
 using System;
 using System.Collections.Generic;
+using Mesh = Rhino.Geometry.Mesh;
 
 namespace ZENTANOR.GH2.Components.Tools;
 
@@ -166,7 +165,7 @@ public sealed class CustomTool : AutoHullComponent
             TCP = input,
             ToolID = toolId,
             ToolRobotVariable = input.Id,
-            ToolType = FrameType.TCP,
+            ToolType = FrameType.Fixed,
             ToolGeometry = pm
         };
 

@@ -1,6 +1,5 @@
 using Eto.Drawing;
 using Grasshopper2.Components;
-using Grasshopper2.Data.Meta;
 using Grasshopper2.Doc;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI;
@@ -13,7 +12,6 @@ using ZENTANOR.Core.Geometry;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.GH2.Converters;
-using ZENTANOR.GH2.Types;
 
 namespace ZENTANOR.GH2.Components.Tools;
 

@@ -4,14 +4,12 @@ using ZENTANOR.Core.Interfaces;
 using Eto.Forms;
 using Grasshopper2.Components;
 using Grasshopper2.Data;
-using Grasshopper2.Data.Meta;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 using Grasshopper2.UI.InputPanel;
 using Grasshopper2.UI.Toolbar;
 using GrasshopperIO;
-using ZENTANOR.Core.Enums;
 using ZENTANOR.GH2.Converters;
 using ZENTANOR.GH2.Static;
 using ZENTANOR.Library.Utility;
@@ -93,7 +91,7 @@ public sealed class ImportFusionNCComponent : Component
         panel.AddBar(false, new PushButton(null, new Nomen(
             "Save Post-Processor (.cps)",
             "Save the LANDALIA|zentanor Fusion 360 post-processor to disk for use in Fusion 360 CAM"),
-            () => RhinoApp.InvokeOnUiThread((Action)SavePostProcessor)));
+            () => RhinoApp.InvokeOnUiThread((System.Action)SavePostProcessor)));
     }
 
     private static void SavePostProcessor()

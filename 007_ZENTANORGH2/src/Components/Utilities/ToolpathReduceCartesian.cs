@@ -5,26 +5,18 @@ using Google.Protobuf;
 
 using Grasshopper2.Components;
 using Grasshopper2.Data;
-using Grasshopper2.Data.Meta;
 using Grasshopper2.Parameters;
-using Grasshopper2.Serialization;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 
 using GrasshopperIO;
 
-using ZENTANOR.Core.Checks;
 using ZENTANOR.Core.Commands.Motion;
 using ZENTANOR.Core.Commands.Motion.Groups;
 using ZENTANOR.Core.Geometry.Extensions;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
-using ZENTANOR.GH2.Lookup;
 using ZENTANOR.GH2.Static;
-using ZENTANOR.Robots;
-using ZENTANOR.Serialization;
-using ZENTANOR.GH2.Constructs;
-using ZENTANOR.GRPC;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.GRPC.Converters;
 using Grpc.Core.Interceptors;
@@ -35,6 +27,8 @@ using System;
 
 namespace ZENTANOR.GH2.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
+
     /// <summary>
     /// Reduces a Cartesian toolpath according to position and angle tolerances.
     /// </summary>
@@ -92,7 +86,7 @@ namespace ZENTANOR.GH2.Components.Utilities
             access.GetItem(2, out double reduceAng);
 
 
-            if (segment.Type == CommandType.CPMotionGroup)
+            if (segment.Type == CommandType.CPGroup)
             {
                 //Convert path (back and forth) to overwrite any user modifications in the toolpath
                 Core.Commands.Motion.Groups.CPMotionGroup pathCP = (Core.Commands.Motion.Groups.CPMotionGroup)segment;

@@ -3,7 +3,6 @@ using System;
 using Eto.Drawing;
 
 using Grasshopper2.Components;
-using Grasshopper2.Graphics;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
@@ -12,13 +11,13 @@ using GrasshopperIO;
 
 using ZENTANOR.Core.Commands.Motion;
 using ZENTANOR.Core.Interfaces;
-using ZENTANOR.GH2.Constructs;
-using ZENTANOR.GH2.Lookup;
 using ZENTANOR.GH2.Methods;
 using ZENTANOR.GH2.Static;
 
 namespace ZENTANOR.GH2.Components.Utilities
 {
+    using Core = ZENTANOR.Core;
+
     /// <summary>
     /// Sets the external axis values of a motion (requires license).
     /// </summary>
