@@ -72,7 +72,13 @@ public static class Definition
             text.Append("  " + output.Nomen.Name + ":\n");
             for (int t = 0; t < output.Data.PathCount; t++)
                 foreach (var item in output.Data.Twig(t))
+                {
                     text.Append("    " + (output.Data.PathCount > 1 ? output.Data.Paths[t] + " " : "") + (item?.ToString() ?? "<null>") + "\n");
+                    // A simulation result's program is what a Core component is for: print it under its result.
+                    if (item is ZENTANOR.Core.Classes.SimulationResult { Code.Length: > 0 } result)
+                        foreach (var line in result.Code.Split('\n'))
+                            text.Append("      | " + line.TrimEnd('\r') + "\n");
+                }
         }
         foreach (var message in component.Messages)
             text.Append("  " + message.Level + ": " + message.Text + "\n");

@@ -1,0 +1,69 @@
+using System.Net;
+using System.Net.Sockets;
+using Grasshopper2.Components;
+using Rhino.Geometry;
+using ZENTANOR.Core.Classes;
+
+namespace ZENTANOR.GH2.Tests;
+
+/// <summary>ZENTANOR.Server started in this process on a free loopback port, as `--urls https://127.0.0.1:&lt;port&gt;` starts it.</summary>
+public sealed class ServerFixture
+{
+    public string Url { get; }
+
+    public ServerFixture()
+    {
+        TcpListener listener = new(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        new Thread(() => typeof(Server.RobotControlService).Assembly.EntryPoint!.Invoke(null, [new[] { "--urls", Url }])) { IsBackground = true }.Start();
+        using HttpClient http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
+        for (int i = 0; i < 150; i++)
+        {
+            try { http.GetAsync(Url + "/license").Wait(); return; }
+            catch (AggregateException) { Thread.Sleep(200); }
+        }
+    }
+}
+
+/// <summary>The README's definition against the server, with a tool for the Visualizer to show.</summary>
+public class CoreTests(ServerFixture server) : IClassFixture<ServerFixture>
+{
+    [Fact]
+    public void CoreKssKrlSimulatesTheMotionsWritesTheirProgramAndTheVisualizerShowsTheEndPose()
+    {
+        string json = File.ReadAllText("kss_krl.json").Replace("https://127.0.0.1:5001", server.Url)
+            .Replace("\"components\": [", """
+                "components": [ { "id": "viz", "type": "Visualizer" }, { "id": "frame", "type": "FrameFromEuler" },
+                                { "id": "tool", "type": "CustomTool", "inputs": { "NAME": "gripper" } },
+                """)
+            .Replace("\"wires\": [", """
+                "wires": [ { "from": "core.VIZ", "to": "viz.VIZ" }, { "from": "frame.FRAME", "to": "tool.TOOL FRAME" }, { "from": "tool.TOOL", "to": "core.TOOLS" },
+                """)
+            .Replace("""{ "id": "path", "type": "SmartPath" }""", """{ "id": "path", "type": "SmartPath", "inputs": { "TOOL ID": "gripper" } }""");
+        var document = Definition.Load(json, out var components);
+        var c = components.ToDictionary(c => c.Id, c => c.Component);
+        var box = new Mesh();
+        foreach (var corner in new BoundingBox(-10, -10, 0, 10, 10, 50).GetCorners())
+            box.Vertices.Add(corner);
+        foreach (var (a, b, d, e) in new[] { (0, 3, 2, 1), (4, 5, 6, 7), (0, 1, 5, 4), (1, 2, 6, 5), (2, 3, 7, 6), (3, 0, 4, 7) })
+            box.Faces.AddFace(a, b, d, e);
+        document.SetValue(c["tool"], 1, box);
+        Assert.True(document.Solve(1000));
+
+        var core = c["core"];
+        Assert.DoesNotContain(core.Messages, m => m.Level == MessageLevel.Error);
+        Assert.Equal(true, core.Parameters.Output(0).Data.AllItems.Single());
+        var result = Assert.IsType<SimulationResult>(core.Parameters.Output(1).Data.AllItems.Single());
+        string program = Assert.Single(result.Files, file => file.Name.EndsWith(".src")).Content;
+        Assert.Contains("PTP {X 180.000, Y 0.000, Z 150.000", program);
+        Assert.Contains("LIN {X 180.000, Y 40.000, Z 120.000", program);
+        Assert.Contains("LIN {X 180.000, Y -40.000, Z 120.000", program);
+
+        // The slider stands at 1: the tool hangs from the flange at the last LIN's target.
+        var mesh = Assert.IsType<Mesh>(c["viz"].Parameters.Output(0).Data.AllItems.Single());
+        var center = mesh.GetBoundingBox(true).Center;
+        Assert.True(center.DistanceTo(new Point3d(180, -40, 95)) < 0.5, center.ToString());
+    }
+}
