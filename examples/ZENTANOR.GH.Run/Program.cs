@@ -1,6 +1,7 @@
 // Does Grasshopper's part for the ZENTANOR.GH plug-in: loads the plug-in as Grasshopper does (its GH_AssemblyInfo
 // first), builds the definition file given (definition format: components by class name, literal input values,
-// wires) in a GH_Document, solves it and prints each component's outputs and runtime messages.
+// wires) in a GH_Document, solves it and prints each component's outputs (a simulation result with its program)
+// and runtime messages.
 //   dotnet run --project examples/ZENTANOR.GH.Run -- <definition.json>
 using System.Globalization;
 using System.Reflection;
@@ -75,7 +76,15 @@ foreach (var (id, component) in components)
         for (int b = 0; b < data.PathCount; b++)
         {
             if (data.PathCount > 1) Console.WriteLine($"    {data.Paths[b]}");
-            foreach (object? item in data.get_Branch(b)) Console.WriteLine($"    {item?.ToString() ?? "<null>"}");
+            foreach (object? item in data.get_Branch(b))
+            {
+                Console.WriteLine($"    {item?.ToString() ?? "<null>"}");
+                // A simulation result also shows the robot program it carries.
+                if (item is ZENTANOR.GH.Params.SimulationResult { Value.Code.Length: > 0 } result)
+                {
+                    foreach (string line in result.Value.Code.Split('\n')) Console.WriteLine($"      | {line.TrimEnd('\r')}");
+                }
+            }
         }
     }
     foreach (GH_RuntimeMessageLevel level in new[] { GH_RuntimeMessageLevel.Error, GH_RuntimeMessageLevel.Warning, GH_RuntimeMessageLevel.Remark })

@@ -151,10 +151,10 @@ namespace ZENTANOR.GRPC.Client
                         }
                         else
                         {
-                            customMessageHandler = new HttpClientHandler
+                            // A SocketsHttpHandler, as the channel's connectivity state needs one.
+                            customMessageHandler = new SocketsHttpHandler
                             {
-                                ServerCertificateCustomValidationCallback =
-                                    HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
+                                SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true }
                             };
                         }
                     }
