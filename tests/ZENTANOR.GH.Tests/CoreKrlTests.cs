@@ -1,0 +1,78 @@
+using System.Net;
+using System.Net.Sockets;
+using Grasshopper.Kernel;
+using Rhino.Geometry;
+using ZENTANOR.GH.Components.Tools;
+using Components = ZENTANOR.GH.Components;
+using SimulationResult = ZENTANOR.Core.Classes.SimulationResult;
+
+namespace ZENTANOR.GH.Tests;
+
+/// <summary>ZENTANOR.Server started in this process on a free loopback port, as `--urls https://127.0.0.1:&lt;port&gt;` starts it.</summary>
+public sealed class ServerFixture
+{
+    public string Url { get; }
+
+    public ServerFixture()
+    {
+        TcpListener listener = new(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        new Thread(() => typeof(Server.RobotControlService).Assembly.EntryPoint!.Invoke(null, [new[] { "--urls", Url }])) { IsBackground = true }.Start();
+        using HttpClient http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
+        for (int i = 0; i < 150; i++)
+        {
+            try { http.GetAsync(Url + "/license").Wait(); return; }
+            catch (AggregateException) { Thread.Sleep(200); }
+        }
+    }
+}
+
+public class CoreKrlTests(ServerFixture server) : IClassFixture<ServerFixture>
+{
+    [Fact]
+    public void CoreKssKrlSimulatesTheMotionsIntoAValidProgramThatTheVisualizerAndAnalysisRead()
+    {
+        using var canvas = new Canvas();
+        var robot = canvas.Add<Components.Robots.LANDALIA_KR10R11003>();
+        // A tool 100 mm long whose mesh is a 20 mm cube around its tip.
+        var toolFrame = canvas.Add<FrameFromEuler>(("Z", 100.0));
+        var cube = new Mesh();
+        foreach (var corner in new BoundingBox(-10, -10, 90, 10, 10, 110).GetCorners()) cube.Vertices.Add(corner);
+        foreach (var (a, b, c, d) in new[] { (0, 3, 2, 1), (4, 5, 6, 7), (0, 1, 5, 4), (1, 2, 6, 5), (2, 3, 7, 6), (3, 0, 4, 7) }) cube.Faces.AddFace(a, b, c, d);
+        var tool = canvas.Add<CustomTool>(("MESH", cube), ("NAME", "pen"));
+        var ptp = canvas.Add<Components.Motions.PTP>(("PLN", Canvas.Pose(500, 0, 600, Vector3d.XAxis, -Vector3d.YAxis)), ("VEL", 1.0));
+        var lin1 = canvas.Add<Components.Motions.LIN>(("PLN", Canvas.Pose(500, 150, 500, Vector3d.XAxis, -Vector3d.YAxis)), ("VEL", 0.25));
+        var lin2 = canvas.Add<Components.Motions.LIN>(("PLN", Canvas.Pose(600, 150, 500, Vector3d.XAxis, -Vector3d.YAxis)), ("VEL", 0.25));
+        var ptpPath = canvas.Add<Components.Motions.PTPPath>(("TOOL ID", "pen"));
+        var linPath = canvas.Add<Components.Motions.CartesianPath>(("TOOL ID", "pen"));
+        var core = canvas.Add<Components.Core.Core_KSS_KRL>(("IP:PORT", server.Url));
+        var visualizer = canvas.Add<Components.Utilities.Visualizer>();
+        var analysis = canvas.Add<Components.Utilities.Analysis>();
+        Canvas.Wire(toolFrame, "FRAME", tool, "TOOL FRAME");
+        Canvas.Wire(ptp, "PTP", ptpPath, "PTP MOTIONS");
+        Canvas.Wire(lin1, "LIN", linPath, "CP MOTIONS");
+        Canvas.Wire(lin2, "LIN", linPath, "CP MOTIONS");
+        Canvas.Wire(robot, "KR10 R1100-3", core, "ROBOT");
+        Canvas.Wire(tool, "TOOL", core, "TOOLS");
+        Canvas.Wire(ptpPath, "CMD", core, "CMDS");
+        Canvas.Wire(linPath, "CMD", core, "CMDS");
+        Canvas.Wire(core, "VIZ", visualizer, "VIZ");
+        Canvas.Wire(core, "SIM", analysis, "SIM");
+        canvas.Solve();
+
+        Assert.Empty(core.RuntimeMessages(GH_RuntimeMessageLevel.Error));
+        Assert.Equal(true, Assert.Single(Canvas.Out(core, "VALID")));
+        string program = Assert.IsType<SimulationResult>(Assert.Single(Canvas.Out(core, "SIM"))).Code;
+        Assert.Contains("PTP {X 500.000, Y 0.000, Z 600.000", program);
+        Assert.Contains("LIN {X 500.000, Y 150.000, Z 500.000", program);
+        Assert.Contains("LIN {X 600.000, Y 150.000, Z 500.000", program);
+
+        // At the end of the simulation (SIM 1) the tool's tip, and so its cube, is at the last target.
+        var shown = Assert.IsType<Mesh>(Assert.Single(Canvas.Out(visualizer, "MESH"))).GetBoundingBox(false).Center;
+        Assert.True(shown.DistanceTo(new Point3d(600, 150, 500)) < 0.1, shown.ToString());
+        // Analysis reads results only with a full licence, which the server never has.
+        Assert.Equal("This component requires a full ZENTANOR license.", Assert.Single(analysis.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
+    }
+}
