@@ -75,4 +75,22 @@ public class CoreKrlTests(ServerFixture server) : IClassFixture<ServerFixture>
         // Analysis reads results only with a full licence, which the server never has.
         Assert.Equal("This component requires a full ZENTANOR license.", Assert.Single(analysis.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
     }
+
+    [Fact]
+    public void CoreWithoutAServerReportsTheFailedConnectionAndGivesNoResult()
+    {
+        TcpListener listener = new(IPAddress.Loopback, 0);
+        listener.Start();
+        string closed = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var canvas = new Canvas();
+        var robot = canvas.Add<Components.Robots.LANDALIA_KR10R11003>();
+        var core = canvas.Add<Components.Core.Core_KSS_KRL>(("IP:PORT", closed));
+        Canvas.Wire(robot, "KR10 R1100-3", core, "ROBOT");
+        canvas.Solve();
+
+        Assert.StartsWith("Connection failed", Assert.Single(core.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
+        Assert.Empty(Canvas.Out(core, "VALID"));
+        Assert.Empty(Canvas.Out(core, "SIM"));
+    }
 }
