@@ -16,6 +16,7 @@ using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.GH2.Components.Abstract;
 using ZENTANOR.GH2.Static;
+using Task = ZENTANOR.Core.Commands.Task;
 
 namespace ZENTANOR.GH2.Components.Core
 {
@@ -132,7 +133,7 @@ namespace ZENTANOR.GH2.Components.Core
 
             // Robot setup is redone only when connected in SETUP state at the same address and the
             // robot hash changed or a forced setup is pending.
-            var inputChange = connectFeedback.Status == ZENTANOR.Core.Classes.Status.SETUP
+            var inputChange = connectFeedback.Status == ZENTANOR.Core.Classes.Status.Success
                               && actIP == address
                               && (robotHash != robotHashBuffer || forceSetup);
 
@@ -202,7 +203,7 @@ namespace ZENTANOR.GH2.Components.Core
 
                         var branchTask = new Task
                         {
-                            TaskType = TaskType.ROBOT_TASK,
+                            TaskType = TaskType.ExecuteOnSimulationSuccessTask,
                         };
                         foreach (var c in branchCmds)
                         {
@@ -223,7 +224,7 @@ namespace ZENTANOR.GH2.Components.Core
                         bool branchValid = branchFb.Result == null || branchFb.Result.IsValid;
                         if (!branchValid) multiIsValid = false;
 
-                        if (branchFb.ConnectionFeedback.Status != Status.RESPONSE_SUCCESS)
+                        if (branchFb.ConnectionFeedback.Status != Status.Success)
                         {
                             lastErrorMessage = $"Error in branch {branchIndex + 1}: {branchFb.ConnectionFeedback.Message}";
                             access.AddError(lastErrorMessage);
@@ -249,7 +250,7 @@ namespace ZENTANOR.GH2.Components.Core
                             simFeedback = branchFb;
                             UpdateToolpath(simFeedback.Result);
                             var branchVizToken = client.UpdateRobot(
-                                (float)simulationSlider, returnMesh: false)
+                                (float)simulationSlider, includeVariables: false)
                                 .GetAwaiter().GetResult();
                             UpdateVisualization(branchVizToken);
                         }
@@ -284,7 +285,7 @@ namespace ZENTANOR.GH2.Components.Core
 
                 var task = new Task
                 {
-                    TaskType = TaskType.ROBOT_TASK,
+                    TaskType = TaskType.ExecuteOnSimulationSuccessTask,
                 };
                 foreach (var c in commandList)
                 {
@@ -299,7 +300,7 @@ namespace ZENTANOR.GH2.Components.Core
                 PublishMotionIssues(task, simFeedback.Result);
                 UpdateMessage("Simulation ready");
 
-                if (simFeedback.ConnectionFeedback.Status != Status.RESPONSE_SUCCESS)
+                if (simFeedback.ConnectionFeedback.Status != Status.Success)
                 {
                     lastErrorMessage = $"Error while adding task: {simFeedback.ConnectionFeedback.Message}";
                     access.AddError(lastErrorMessage);
@@ -319,7 +320,7 @@ namespace ZENTANOR.GH2.Components.Core
                 }
 
                 var vizToken = client.UpdateRobot(
-                    (float)simulationSlider, returnMesh: false)
+                    (float)simulationSlider, includeVariables: false)
                     .GetAwaiter().GetResult();
                 UpdateVisualization(vizToken);
                 // The hash is stored last, so any early return before this point causes the task
@@ -341,7 +342,7 @@ namespace ZENTANOR.GH2.Components.Core
         /// </summary>
         private static bool ValidateMotionDof(ICommand cmd, int robotDof, IDataAccess access)
         {
-            if (cmd.Type == CommandType.PTPMOTIONGROUP)
+            if (cmd.Type == CommandType.PTPGroup)
             {
                 var dof = ((PTPMotionGroup)cmd).Data.Data
                     .GetValueOrDefault("DOF", "");
