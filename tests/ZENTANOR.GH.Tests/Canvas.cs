@@ -1,6 +1,9 @@
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 
+// Rhino's UI thread, which every document's solution runs on, is one for the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZENTANOR.GH.Tests;
 
 /// <summary>A GH_Document built and solved the way examples/ZENTANOR.GH.Run does it.</summary>
@@ -35,5 +38,10 @@ internal sealed class Canvas : IDisposable
     private static IGH_Param Find(IEnumerable<IGH_Param> parameters, string name) =>
         parameters.First(p => p.Name == name || p.NickName == name);
 
-    public void Dispose() => document.Dispose();
+    /// <summary>Takes the components off the document (the Core components disconnect) and closes it.</summary>
+    public void Dispose()
+    {
+        foreach (var obj in document.Objects.ToList()) document.RemoveObject(obj, false);
+        document.Dispose();
+    }
 }
