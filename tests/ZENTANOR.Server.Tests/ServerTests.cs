@@ -79,6 +79,34 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
     }
 
     [Fact]
+    public async Task AToolDrivenThroughCollisionGeometryFlagsTheLastAxis()
+    {
+        using Client client = await Connected();
+        var robot = new Library.Robots.LANDALIA.LANDALIA_KR10R11003();
+        // A 100 mm tool modelled about the flange, and a block beside the start that the LIN drives it through.
+        robot.ToolDictionary["1"] = new Tool { ToolID = "1", TCP = new CartesianPosition(0f, 0f, 100f), ToolGeometry = Box(new(-20f, -20f, 0f), new(20f, 20f, 100f)) };
+        robot.CollisionGeometry = [Box(new(500f, 30f, 820f), new(600f, 80f, 880f))];
+        SetupFeedback setup = await client.SetupRobot("server_test_collision", robot, "LANDALIA.KSS_KRL_Driver");
+        setup.Settings["CollisionChecking"] = "Check Programmed and Interpolated";
+
+        ZENTANOR.Core.Commands.Task task = new();
+        task.Commands.Add(new PTPMotionGroup([new PTP(Target(0f, 50f))], "") { ToolID = "1" });
+        task.Commands.Add(new CPMotionGroup([new LIN(Target(100f, 0.2f))], "") { ToolID = "1" });
+        SimulationResult result = (await client.AddTask(task, setup.Settings)).Result;
+        Assert.False(result.IsValid);
+        Assert.False(result.SimulationResultData[0].IsColliding[5]);
+        Assert.Contains(result.SimulationResultData, unit => unit.IsColliding[5]);
+    }
+
+    private static ZENTANOR.Core.Geometry.PolyMesh Box(System.Numerics.Vector3 from, System.Numerics.Vector3 to)
+    {
+        var hull = new ZENTANOR.Core.Geometry.Mesh();
+        for (int i = 0; i < 8; i++)
+            hull.Vertices.Add(new((i & 1) == 0 ? from.X : to.X, (i & 2) == 0 ? from.Y : to.Y, (i & 4) == 0 ? from.Z : to.Z));
+        return new ZENTANOR.Core.Geometry.PolyMesh { CollisionConvexHull = [hull] };
+    }
+
+    [Fact]
     public async Task ADriverThatRequiresALicenseIsRefusedAndNoLicenseIsEverValid()
     {
         using HttpClient http = ServerFixture.Http();
