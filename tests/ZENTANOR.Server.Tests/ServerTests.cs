@@ -79,6 +79,19 @@ public class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
     }
 
     [Fact]
+    public async Task ACustomRobotWithoutAPresetSimulatesOnItsOwnAxesAndSolver()
+    {
+        using Client client = await Connected();
+        // As the CustomRobot component hands it on: no preset instance, axes and solver of its own.
+        var robot = new CustomRobotProperties(new Library.Robots.LANDALIA.LANDALIA_KR10R11003()) { Instance = "", Name = "Custom" };
+        Assert.Equal(Status.Success, (await client.SetupRobot("server_test_custom", robot, "LANDALIA.KSS_KRL_Driver")).TaskFeedback.Status);
+        ZENTANOR.Core.Commands.Task task = new();
+        task.Commands.Add(new PTPMotionGroup([new PTP(Target(0f, 50f))], "") { ToolID = "0" });
+        SimulationFeedback feedback = await client.AddTask(task);
+        Assert.True(feedback.Result.IsValid, feedback.ConnectionFeedback.Message);
+    }
+
+    [Fact]
     public async Task AToolDrivenThroughCollisionGeometryFlagsTheLastAxis()
     {
         using Client client = await Connected();
