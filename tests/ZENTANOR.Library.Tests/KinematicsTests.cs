@@ -91,6 +91,13 @@ public class KinematicsTests
         props.KinematicsSolver.CollisionCheck.CheckCollision(ref robot, ref sample, Group());
         Assert.Equal([false, false, true, false, false, false], sample.IsColliding);
 
+        // The tool, modelled about the world origin, sits on the flange and flags the last axis.
+        props.ToolDictionary["0"] = new Tool { ToolGeometry = Box(new Vector3(-10f, 0f, 60f), new Vector3(10f, 0f, 80f)) };
+        var tip = Vector3.Transform(new Vector3(0f, 0f, 60f), props.FlangeCS);
+        props.CollisionGeometry = [Box(tip - Vector3.UnitX, tip + Vector3.UnitX)];
+        props.KinematicsSolver.CollisionCheck.CheckCollision(ref robot, ref sample, Group());
+        Assert.Equal([false, false, false, false, false, true], sample.IsColliding);
+
         // Turning A1 half round takes the forearm away.
         sample.JointData.AxisValues[0] = 180f;
         props.KinematicsSolver.CollisionCheck.CheckCollision(ref robot, ref sample, Group());

@@ -242,7 +242,7 @@ namespace ZENTANOR.Library.Drivers.IGUS
 		public static string? OutputChannel(Variable? variable, out bool state)
 		{
 			state = false;
-			// Only global variables map to channels; for anything else the state stays false.
+			// Only boolean variables map to channels; for anything else the state stays false.
 			if (variable?.Type != VariableType.Bool)
 				return null;
 

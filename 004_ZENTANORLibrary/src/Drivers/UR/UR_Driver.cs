@@ -226,7 +226,7 @@ namespace ZENTANOR.Library.Drivers.UR
 
             // Post Process Task
             TaskFeedback postProcess = Methods.PostProcessTask(ref task, Robot.Properties, settings.CPSpeed, settings.PTPSpeed, AxisOffset, null, toolID, "", null, false);
-            // Any status other than Message is treated as a failure, and the task list is left
+            // Any status other than Success is treated as a failure, and the task list is left
             // untouched.
             if (postProcess.Status != Status.Success)
             {

@@ -119,7 +119,7 @@ namespace ZENTANOR.Library.Solvers.Collision
             var colliding = new bool[axisCount];
             var bodies = new List<Body>();
 
-            // Robot links, then the tool at the flange frame.
+            // Robot links, then the tool, modelled about the world origin, on the flange as the simulation shows it.
             int links = Math.Min(props.Geometry.Length, GetFrameCount(0, ref source));
             for (int k = 0; k < links; k++)
             {
@@ -130,7 +130,7 @@ namespace ZENTANOR.Library.Solvers.Collision
                 && toolData?.ToolGeometry != null && axisCount < GetFrameCount(0, ref source))
             {
                 tool = bodies.Count;
-                bodies.Add(Body.Moving(toolData.ToolGeometry, GetFrame(0, axisCount, ref source), axisCount - 1));
+                bodies.Add(Body.Moving(toolData.ToolGeometry, props.FlangeCS * GetFrame(0, axisCount, ref source), axisCount - 1));
             }
             int robotBodies = bodies.Count;
 

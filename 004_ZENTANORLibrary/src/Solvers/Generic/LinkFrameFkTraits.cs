@@ -85,7 +85,7 @@ namespace ZENTANOR.Library.Solvers.Generic
 
 						framesList.Add(groupFrames[index]);
 						groupsList.Add(group);
-						// The first frame after an empty group or a tool-length command starts at
+						// The first frame after an empty group or a hold or wait starts at
 						// rest.
 						dwellList.Add(firstInGroup);
 						bool synchronousMotion = groupFrames[index].Motion != null
@@ -123,7 +123,7 @@ namespace ZENTANOR.Library.Solvers.Generic
 				else if (command.Type == ZENTANOR.Core.Primitives.Enums.CommandType.Hold
 				         || command.Type == ZENTANOR.Core.Primitives.Enums.CommandType.WaitForVariable)
 				{
-					// A tool-length change ends the preceding motion at rest and restarts at rest.
+					// A hold or a wait ends the preceding motion at rest and restarts at rest.
 					if (dwellList.Count > 0)
 					{
 						dwellList[dwellList.Count - 1] = true;
