@@ -66,6 +66,30 @@ public class ComponentTests
     }
 
     [Fact]
+    public void TimelineInPathModeSpreadsItsMotionsAndKeepsEachForItsPath()
+    {
+        using var canvas = new Canvas();
+        var timeline = canvas.Add<Components.Utilities.Timeline>(("LENGTH", 4.0));
+        // A timeline read from a document saved in Path mode.
+        var saved = new GH_IO.Serialization.GH_LooseChunk("Timeline");
+        saved.SetString("zentanorTimelineLive", "{\"Mode\":1}");
+        timeline.Read(saved);
+        var axis = canvas.Add<Components.Motions.AXIS_6DOF>();
+        var circ = canvas.Add<Components.Motions.Circular>(("START", Target), ("MIDDLE", Canvas.Pose(550, 150, 600, Vector3d.XAxis, -Vector3d.YAxis)),
+            ("END", Canvas.Pose(600, 100, 600, Vector3d.XAxis, -Vector3d.YAxis)), ("VEL", 0.1));
+        var smartPath = canvas.Add<Components.Motions.SmartPath>();
+        Canvas.Wire(axis, "AXIS", timeline, "MOTIONS");
+        Canvas.Wire(circ, "CIRC", timeline, "MOTIONS");
+        Canvas.Wire(timeline, "MOTIONS", smartPath, "D1");
+        canvas.Solve();
+
+        Assert.Equal(new object[] { 0.0, 4.0 }, Canvas.Out(timeline, "TIMES"));
+        var groups = Canvas.Out(smartPath, "CMD");
+        Assert.IsType<Axis>(Assert.Single(Assert.IsType<PTPMotionGroup>(groups[0]).PTPMotions));
+        Assert.IsType<Circular>(Assert.Single(Assert.IsType<CPMotionGroup>(groups[1]).CPMotions));
+    }
+
+    [Fact]
     public void FlowAndActionComponentsGiveTheirCommands()
     {
         using var canvas = new Canvas();

@@ -295,7 +295,7 @@ namespace ZENTANOR.GH.Components.Core
                 // LicenseBlocked and ServerError are kept so an error colour is not overwritten by
                 // a status colour.
                 if (currentState != ComponentState.LicenseBlocked && currentState != ComponentState.ServerError)
-                    SetState(connectedByTcp ? liveStateBuffer.Value : ComponentState.Disconnected);
+                    SetState(connectedByTcp ? liveStateBuffer.Value : ComponentState.Ready);
                 UpdateMessage("Ready - connect ZENTANOR Commands to simulate");
                 if (IsSolveStale(solveGen)) return;
                 FinalizeAndExpire(false);

@@ -646,11 +646,11 @@ namespace ZENTANOR.GH.Components.Utilities
             switch (motion.Type)
             {
                 case CommandType.LIN:
-                case CommandType.Axis:
+                case CommandType.Circular:
                     return new CPMotion(motion);
 
                 case CommandType.PTP:
-                case CommandType.Circular:
+                case CommandType.Axis:
                     return new PTPMotion(motion);
 
                 default:
