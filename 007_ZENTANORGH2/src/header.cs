@@ -17,6 +17,7 @@ using Grasshopper2.Capabilities;
 using Grasshopper2.Diagnostic;
 using Grasshopper2.Documentation;
 using Grasshopper2.Framework;
+using Grasshopper2.Graphics;
 using Grasshopper2.Language;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Canvas;

@@ -681,6 +681,10 @@ namespace ZENTANOR.GH2.Components.Abstract
                         // keeps the robot from jumping back to an older pose.
                         if (!hasNewer)
                             UpdateVisualization(state);
+                        // Solving again hands the answered pose on to the components downstream,
+                        // such as the Visualizer, which read the client's state when they solve.
+                        if (!hasNewer && state != null)
+                            Document?.Solution.DelayedExpire(this);
                     }
                     catch (Exception ex)
                     {

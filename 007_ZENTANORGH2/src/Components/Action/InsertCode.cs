@@ -29,7 +29,7 @@ namespace ZENTANOR.GH2.Components.Action
 
         protected override void AddInputs(InputAdder inputs)
         {
-            inputs.AddText("Code", "CODE", "Code to insert into the robot program.", Access.List);
+            inputs.AddText("Code", "CODE", "Code to insert into the robot program.", Access.List, Requirement.MustExist);
         }
 
         protected override void AddOutputs(OutputAdder outputs)

@@ -52,7 +52,7 @@ namespace ZENTANOR.GH2.Components.Automation
 				nickname: "CMDS",
 				description: "ZENTANOR Commands to be serialized.",
 				access: Grasshopper2.Parameters.Access.List,
-				requirement: Grasshopper2.Parameters.Requirement.Required);
+				requirement: Grasshopper2.Parameters.Requirement.MustExist);
 			inputs.AddText(
 				name: "Optional Data",
 				nickname: "DATA",

@@ -67,7 +67,7 @@ public sealed class CartesianPath : MotionComponent
         access.GetItem(2, out string toolId);
         toolId ??= "";
         // An empty list gives a warning and no output, rather than an error.
-        if (motions.Length==0)
+        if (motions is not { Length: > 0 })
         {
             access.AddWarning("No Cartesian motions were collected; no motion group is output.");
             return;

@@ -59,7 +59,7 @@ public sealed class PTPPath : MotionComponent
         access.GetItem(1, out string interpolation);
         access.GetItem(2, out string toolId);
         toolId ??= "";
-        if (motions.Length == 0)
+        if (motions is not { Length: > 0 })
         {
             access.AddWarning("No PTP motions were collected; no motion group is output.");
             return;

@@ -68,7 +68,7 @@ public sealed class CustomExternalTool : AutoHullComponent
     {
         inputs.AddGeneric("Tool Frame", "TOOL FRAME",
             "Frame defining the XYZABC values of a tool.",
-            Access.Item, Requirement.Optional);
+            Access.Item, Requirement.MustExist);
         inputs.AddMesh("Mesh", "MESH",
             "What the flange carries (the gripper with its workpiece), drawn and "
             + "collision-checked on the flange. Model the stationary tool itself as the "

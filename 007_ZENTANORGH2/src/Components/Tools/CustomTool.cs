@@ -68,7 +68,7 @@ public sealed class CustomTool : AutoHullComponent
     {
         inputs.AddGeneric("Tool Frame", "TOOL FRAME",
             "Frame defining the XYZABC values of a tool.",
-            Access.Item, Requirement.Optional);
+            Access.Item, Requirement.MustExist);
         inputs.AddMesh("Mesh", "MESH",
             "Mesh.",
             Access.List, Requirement.Required);

@@ -67,7 +67,7 @@ public sealed class BuildCollisionGeometry : Component
         inputs.AddMesh("Meshes", "MESHES",
             "Rhino meshes to build the collision hulls from. Open, leaky or " +
             "inconsistently oriented meshes are fine.",
-            Access.Twig);
+            Access.Twig, Requirement.MustExist);
 
         ((Parameter<double>)inputs.AddNumber("Tolerance", "TOLERANCE",
             "How far the hulls may reach beyond the meshes, in the model's " +

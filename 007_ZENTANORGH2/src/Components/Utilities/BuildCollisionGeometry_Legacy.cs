@@ -51,7 +51,7 @@ namespace ZENTANOR.GH2.Components.Utilities
 		{
 			inputs.AddMesh("Meshes", "MESHES",
 						   "Rhino meshes to build collision geometry with.",
-						   Access.List, Requirement.Optional);
+						   Access.List, Requirement.MustExist);
 
 			inputs.AddNumber("Quality", "QUALITY",
 							 "Sets the mesh quality between 0 and 1.",

@@ -55,7 +55,7 @@ namespace ZENTANOR.GH2.Components.Utilities
         {
             // Twig access lets several paths arrive together; only the first path gets the start
             // move and only the last path gets the end move.
-            inputs.AddGeneric("Cartesian Path", "CP PATH", "List of Cartesian paths.", Access.Twig);
+            inputs.AddGeneric("Cartesian Path", "CP PATH", "List of Cartesian paths.", Access.Twig, Requirement.MustExist);
             // The offset is a length along the normal, so a negative value moves the new pose the
             // other way along the same normal.
             inputs.AddNumber("Offset Start", "OFFSET START", "Offset at the start of the path. Set to 0 to skip the start offset.", Access.Item).Set(25);
@@ -71,8 +71,6 @@ namespace ZENTANOR.GH2.Components.Utilities
         /// <inheritdoc />
         protected override void Process(IDataAccess access)
         {
-            // When nothing is connected, paths can be null, and the ToList call below would then
-            // throw before any error is reported.
             access.GetItemArray(0, out ICommand[]? paths);
             access.GetItem(1, out double offsetStart);
             access.GetItem(2, out double offsetEnd);

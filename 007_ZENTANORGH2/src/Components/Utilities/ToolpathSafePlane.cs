@@ -53,7 +53,7 @@ namespace ZENTANOR.GH2.Components.Utilities
         /// <inheritdoc />
         protected override void AddInputs(InputAdder inputs)
         {
-            inputs.AddGeneric("Cartesian Path", "CP PATH", "List of Cartesian paths.", Access.Twig);
+            inputs.AddGeneric("Cartesian Path", "CP PATH", "List of Cartesian paths.", Access.Twig, Requirement.MustExist);
             // This input gives no access level, unlike the path input.
             inputs.AddPlane("Safe Plane", "SAFE PLANE", "Plane to move the first and last motion to.");
             inputs.AddBoolean("Offset Start", "OFFSET START", "Offset at the start of the path. Set to false to skip the start offset.").Set(true);
@@ -69,8 +69,6 @@ namespace ZENTANOR.GH2.Components.Utilities
         /// <inheritdoc />
         protected override void Process(IDataAccess access)
         {
-            // When nothing is connected, paths can be null, and the ToList call below would then
-            // throw.
             access.GetItemArray(0, out ICommand[]? paths);
             access.GetItem(1, out Rhino.Geometry.Plane plane);
             access.GetItem(2, out bool safePlaneStart);
