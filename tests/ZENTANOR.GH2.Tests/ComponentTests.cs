@@ -123,10 +123,41 @@ public class ComponentTests
     [Fact]
     public void MissingRequiredInputIsAWarningNotACrash()
     {
-        var c = Solve("""{ "components": [ { "id": "if", "type": "IfElse" } ] }""");
+        var c = Solve("""{ "components": [ { "id": "if", "type": "IfElse" }, { "id": "tool", "type": "CustomTool" }, { "id": "safe", "type": "ToolpathSafePlane" } ] }""");
 
         Assert.Equal(3, c["if"].Messages.Count(m => m.Level == MessageLevel.Warning && m.Text.EndsWith("failed to collect data.")));
         Assert.True(c["if"].Parameters.Output(0).Data.IsEmpty);
+        Assert.Equal((MessageLevel.Warning, "Input 'Tool Frame' failed to collect data."), (Assert.Single(c["tool"].Messages).Level, c["tool"].Messages[0].Text));
+        Assert.Equal(MessageLevel.Warning, Assert.Single(c["safe"].Messages).Level);
+    }
+
+    [Fact]
+    public void ToolpathEditsChangeACartesianPathAndSerializeWritesIt()
+    {
+        var c = Solve("""
+        { "components": [
+            { "id": "lin1", "type": "LIN", "inputs": { "Plane": {"plane": {"origin": [400,100,400], "x": [0,1,0], "y": [1,0,0]}} } },
+            { "id": "lin2", "type": "LIN", "inputs": { "Plane": {"plane": {"origin": [400,0,400], "x": [0,1,0], "y": [1,0,0]}} } },
+            { "id": "lin3", "type": "LIN", "inputs": { "Plane": {"plane": {"origin": [400,-100,400], "x": [0,1,0], "y": [1,0,0]}} } },
+            { "id": "cp", "type": "CartesianPath" },
+            { "id": "reduce", "type": "ToolpathReduceCartesian", "inputs": { "REDUCE PT": 1, "REDUCE ANG": 1 } },
+            { "id": "safe", "type": "ToolpathSafePlane", "inputs": { "SAFE PLANE": {"plane": {"origin": [0,0,500], "x": [1,0,0], "y": [0,1,0]}} } },
+            { "id": "offset", "type": "ToolpathOffsetNormal", "inputs": { "OFFSET START": 20, "OFFSET END": 0 } },
+            { "id": "json", "type": "Serialize", "inputs": { "DATA": "valid" } } ],
+          "wires": [ { "from": "lin1.LIN", "to": "cp.CP MOTIONS" }, { "from": "lin2.LIN", "to": "cp.CP MOTIONS" }, { "from": "lin3.LIN", "to": "cp.CP MOTIONS" },
+                     { "from": "cp.CMD", "to": "reduce.CP PATH" }, { "from": "cp.CMD", "to": "safe.CP PATH" }, { "from": "cp.CMD", "to": "offset.CP PATH" },
+                     { "from": "reduce.PATH", "to": "json.CMDS" } ] }
+        """);
+
+        float[] Z(string id) => ((CPMotionGroup)Item(c[id])!).CPMotions.Select(m => ((LIN)m).Target.Position.GetOrigin().Z).ToArray();
+        Assert.Equal([100f, -100f], ((CPMotionGroup)Item(c["reduce"])!).CPMotions.Select(m => ((LIN)m).Target.Position.GetOrigin().Y));
+        Assert.Equal([500f, 400f, 400f, 400f, 500f], Z("safe"));
+        // The plane's normal points down (-Z): the offset motion lies 20 mm along it.
+        Assert.Equal([380f, 400f, 400f, 400f], Z("offset"));
+        string json = Assert.IsType<string>(Item(c["json"]));
+        Assert.Contains("\"type\": \"CONTAINER\"", json);
+        Assert.Equal(2, json.Split("linMotion").Length - 1);
+        Assert.Contains("\"0\": \"valid\"", json);
     }
 
     [Fact]

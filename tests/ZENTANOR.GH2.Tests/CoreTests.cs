@@ -31,7 +31,7 @@ public sealed class ServerFixture
 public class CoreTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]
-    public void CoreKssKrlSimulatesTheMotionsWritesTheirProgramAndTheVisualizerShowsTheEndPose()
+    public void CoreKssKrlSimulatesTheMotionsWritesTheirProgramAndTheVisualizerFollowsTheSlider()
     {
         string json = File.ReadAllText("kss_krl.json").Replace("https://127.0.0.1:5001", server.Url)
             .Replace("\"components\": [", """
@@ -65,5 +65,11 @@ public class CoreTests(ServerFixture server) : IClassFixture<ServerFixture>
         var mesh = Assert.IsType<Mesh>(c["viz"].Parameters.Output(0).Data.AllItems.Single());
         var center = mesh.GetBoundingBox(true).Center;
         Assert.True(center.DistanceTo(new Point3d(180, -40, 95)) < 0.5, center.ToString());
+
+        // Scrubbing the slider back to the start moves the Visualizer's tool away from the last target.
+        document.SetValue(core, 0, 0.0);
+        Assert.True(document.Solve(1000));
+        mesh = Assert.IsType<Mesh>(c["viz"].Parameters.Output(0).Data.AllItems.Single());
+        Assert.True(mesh.GetBoundingBox(true).Center.DistanceTo(center) > 10);
     }
 }
