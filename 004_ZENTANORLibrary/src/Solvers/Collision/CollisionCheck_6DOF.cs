@@ -119,7 +119,7 @@ namespace ZENTANOR.Library.Solvers.Collision
             var colliding = new bool[axisCount];
             var bodies = new List<Body>();
 
-            // Robot links, then the tool: modelled about the flange, placed at the flange of the zero pose and moved with it.
+            // Robot links, then the tool, modelled about the world origin, on the flange as the simulation shows it.
             int links = Math.Min(props.Geometry.Length, GetFrameCount(0, ref source));
             for (int k = 0; k < links; k++)
             {
