@@ -5,29 +5,9 @@ using Rhino.Geometry;
 using ZENTANOR.GH.Components.Tools;
 using Components = ZENTANOR.GH.Components;
 using SimulationResult = ZENTANOR.Core.Classes.SimulationResult;
+using ZENTANOR.Server.Tests;
 
 namespace ZENTANOR.GH.Tests;
-
-/// <summary>ZENTANOR.Server started in this process on a free loopback port, as `--urls https://127.0.0.1:&lt;port&gt;` starts it.</summary>
-public sealed class ServerFixture
-{
-    public string Url { get; }
-
-    public ServerFixture()
-    {
-        TcpListener listener = new(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        new Thread(() => typeof(Server.RobotControlService).Assembly.EntryPoint!.Invoke(null, [new[] { "--urls", Url }])) { IsBackground = true }.Start();
-        using HttpClient http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
-        for (int i = 0; i < 150; i++)
-        {
-            try { http.GetAsync(Url + "/license").Wait(); return; }
-            catch (AggregateException) { Thread.Sleep(200); }
-        }
-    }
-}
 
 public class CoreKrlTests(ServerFixture server) : IClassFixture<ServerFixture>
 {

@@ -1,31 +1,9 @@
-using System.Net;
-using System.Net.Sockets;
 using Grasshopper2.Components;
 using Rhino.Geometry;
 using ZENTANOR.Core.Classes;
+using ZENTANOR.Server.Tests;
 
 namespace ZENTANOR.GH2.Tests;
-
-/// <summary>ZENTANOR.Server started in this process on a free loopback port, as `--urls https://127.0.0.1:&lt;port&gt;` starts it.</summary>
-public sealed class ServerFixture
-{
-    public string Url { get; }
-
-    public ServerFixture()
-    {
-        TcpListener listener = new(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        new Thread(() => typeof(Server.RobotControlService).Assembly.EntryPoint!.Invoke(null, [new[] { "--urls", Url }])) { IsBackground = true }.Start();
-        using HttpClient http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
-        for (int i = 0; i < 150; i++)
-        {
-            try { http.GetAsync(Url + "/license").Wait(); return; }
-            catch (AggregateException) { Thread.Sleep(200); }
-        }
-    }
-}
 
 /// <summary>The README's definition against the server, with a tool for the Visualizer to show.</summary>
 public class CoreTests(ServerFixture server) : IClassFixture<ServerFixture>
