@@ -95,7 +95,7 @@ public class LANDALIA_6DOF : Solver
         }
         data.JointData = new JointTarget
         {
-            AxisValues = ConvertToDegreesAndNormalize(axisRadians, robotData, isOutsideRange),
+            AxisValues = LANDALIA_6DOF_Offset.ConvertToDegreesAndNormalize(axisRadians, robotData, isOutsideRange),
             Speed = target.Speed,
             ExternalAxisValues = target.ExternalAxisValues
         };
@@ -426,36 +426,6 @@ public class LANDALIA_6DOF : Solver
         float a06Rotation = statusbit2 == 1 ? -alpha : MathF.PI - alpha;
 
         return new[] { a01Rotation, a02Rotation, a03Rotation, -a04Rotation, a05Rotation, a06Rotation };
-    }
-
-    // Radians to controller degrees, wound into the axis ranges where a turn allows it.
-    private static float[] ConvertToDegreesAndNormalize(float[] jointsRad, IRobotProperties robotData, bool outsiderange)
-    {
-        const float toDegrees = 180f / MathF.PI;
-        float a01Degree = jointsRad[0] * toDegrees * -1f;
-        float a02Degree = jointsRad[1] * toDegrees * -1f - 90f;
-        float a03Degree = jointsRad[2] * toDegrees * -1f + 90f;
-        float a04Degree = jointsRad[3] * toDegrees;
-        float a05Degree = jointsRad[4] * toDegrees * -1f;
-        float a06Degree = jointsRad[5] * toDegrees * -1f;
-
-        // A1 winds by a turn only when it is past its limit and past ±180°.
-        if (a01Degree > robotData.AxisRangeMax[0]) { if (a01Degree > 180f) { a01Degree -= 360f; } }
-        else if (a01Degree < robotData.AxisRangeMin[0]) { if (a01Degree < -180f) { a01Degree += 360f; } }
-
-        if (a02Degree < -270f) { a02Degree += 360f; }
-        else if (a02Degree > 270f) { a02Degree -= 360f; }
-
-        if (a04Degree > 180f) { a04Degree -= 360f; }
-        else if (a04Degree < -180f) { a04Degree += 360f; }
-
-        if (a06Degree > robotData.AxisRangeMax[5]) { a06Degree -= 360f; }
-        else if (a06Degree < robotData.AxisRangeMin[5]) { a06Degree += 360f; }
-
-        // Out of reach the pose is held fixed; A5 of 1e-8 marks it as unsolved.
-        if (outsiderange) { a02Degree = 0f; a03Degree = 0f; a04Degree = 0f; a05Degree = 1e-8f; a06Degree = 0f; }
-
-        return new[] { a01Degree, a02Degree, a03Degree, a04Degree, a05Degree, a06Degree };
     }
 
     // visualizationXForms[0] holds the robot's link frames (axis count + 1), then one list per external axis with a

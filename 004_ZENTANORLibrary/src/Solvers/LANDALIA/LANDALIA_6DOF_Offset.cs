@@ -1186,7 +1186,7 @@ public class LANDALIA_6DOF_Offset : Solver
     }
 
     // Converts raw radians to degrees and applies axis-direction sign conventions and range normalization.
-    private static float[] ConvertToDegreesAndNormalize(float[] jointsRad, IRobotProperties robotData, bool outsiderange)
+    internal static float[] ConvertToDegreesAndNormalize(float[] jointsRad, IRobotProperties robotData, bool outsiderange)
     {
         float a01Degree = jointsRad[0];
         float a02Degree = jointsRad[1];
