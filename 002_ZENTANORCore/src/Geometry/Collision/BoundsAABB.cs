@@ -15,18 +15,14 @@ internal struct BoundsAABB
     }
 
     /// <summary>
-    /// The box around the points. With no points it stays inverted (Min at float.MaxValue), so it
-    /// meets no other box.
+    /// The box around the points, as <see cref="BoundingBox.FromPoints(Vector3[])"/> gives it: with
+    /// no points it stays inverted (Min at float.MaxValue), so it meets no other box.
     /// </summary>
     public BoundsAABB(Vector3[] points)
     {
-        Min = new Vector3(float.MaxValue);
-        Max = new Vector3(float.MinValue);
-        foreach (var p in points)
-        {
-            Min = Vector3.Min(Min, p);
-            Max = Vector3.Max(Max, p);
-        }
+        BoundingBox box = BoundingBox.FromPoints(points);
+        Min = box.Minimum;
+        Max = box.Maximum;
     }
 
     public readonly Vector3 GetSize() => Max - Min;
