@@ -86,7 +86,7 @@ internal sealed class AABBTree
         while (top > 0)
         {
             var n = _nodes[stack[--top]];
-            if (BoxDistanceSquared(point, n.Min, n.Max) > best) continue;
+            if (SurfaceQuery.BoxDistanceSquared(point, n.Min, n.Max) > best) continue;
             if (n.Left < 0)
             {
                 for (int i = n.Start; i < n.Start + n.Count; i++)
@@ -179,9 +179,6 @@ internal sealed class AABBTree
         _nodes[index] = _nodes[index] with { Left = left, Right = right };
         return index;
     }
-
-    private static float BoxDistanceSquared(Vector3 p, Vector3 min, Vector3 max) =>
-        Vector3.Max(Vector3.Max(min - p, p - max), Vector3.Zero).LengthSquared();
 
     // Slab test against [0, maxDistance]; an infinite inverse (axis-parallel ray) gives an
     // unbounded slab when the origin lies between the planes and an empty one otherwise.

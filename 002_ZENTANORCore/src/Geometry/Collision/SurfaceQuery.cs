@@ -140,7 +140,7 @@ internal sealed class SurfaceQuery
     /// <summary>
     /// The squared distance from a point to a box, zero inside it.
     /// </summary>
-    private static float BoxDistanceSquared(Vector3 p, Vector3 min, Vector3 max)
+    internal static float BoxDistanceSquared(Vector3 p, Vector3 min, Vector3 max)
     {
         var d = Vector3.Max(Vector3.Max(min - p, p - max), Vector3.Zero);
         return d.LengthSquared();
