@@ -8,6 +8,7 @@ using ZENTANOR.Core.Primitives.Enums;
 using ZENTANOR.Library.Solvers.Collision;
 using ZENTANOR.Library.Solvers.Generic;
 using System.Numerics;
+using ArmDimensions = ZENTANOR.Library.Solvers.LANDALIA.LANDALIA_6DOF_Offset.ArmDimensions;
 
 namespace ZENTANOR.Library.Solvers.LANDALIA;
 
@@ -24,17 +25,6 @@ public class LANDALIA_6DOF : Solver
 
     // Below this sine of the A5 bend the wrist counts as aligned, and A4 and A6 are split from their sum.
     private const float AlignedWristSinBeta = 0.01f;
-
-    // Arm dimensions derived from the robot's axis centers, in mm.
-    private readonly struct ArmDimensions(IRobotProperties robotData)
-    {
-        public readonly float A01Length = robotData.AxisCenter[1].Z;                                     // A1 to A2 in Z
-        public readonly float A01Offset = robotData.AxisCenter[1].X * -1f;                               // A1 to A2 offset in X
-        public readonly float A02Length = robotData.AxisCenter[2].Z - robotData.AxisCenter[1].Z;         // A2 to A3 in Z
-        public readonly float A03Length = robotData.AxisCenter[4].X - robotData.AxisCenter[3].X;         // A3 to A5 in X
-        public readonly float A03Offset = (robotData.AxisCenter[3].Z - robotData.AxisCenter[2].Z) * -1f; // A3 to A4 offset in Z
-        public readonly float A04Length = robotData.AxisCenter[5].X - robotData.AxisCenter[4].X;         // A5 to A6 in X
-    }
 
     /// <inheritdoc/>
     public override string Name { get => "LANDALIA_6DOF"; }

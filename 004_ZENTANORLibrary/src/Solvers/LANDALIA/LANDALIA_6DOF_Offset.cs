@@ -21,7 +21,7 @@ public class LANDALIA_6DOF_Offset : Solver
     private bool _integerJointSpeed;
 
     // Arm dimensions derived from the robot's axis centers, in mm.
-    private readonly struct ArmDimensions(IRobotProperties robotData)
+    internal readonly struct ArmDimensions(IRobotProperties robotData)
     {
         /// <summary>
         /// Lengths are differences between axis centers. Signs are flipped where the solver's frame
