@@ -768,7 +768,7 @@ namespace ZENTANOR.Library.Solvers.ABB {
             return cs;
         }
 
-        private static void InitializeVisualizationXForms(List<List<CoordinateSystem>> visualizationXForms, JointTarget target, IRobotProperties robotData) {
+        internal static void InitializeVisualizationXForms(List<List<CoordinateSystem>> visualizationXForms, JointTarget target, IRobotProperties robotData) {
             if (visualizationXForms == null)
                 return;
 
@@ -798,7 +798,7 @@ namespace ZENTANOR.Library.Solvers.ABB {
                 visualizationXForms.Add(new List<CoordinateSystem> { new CoordinateSystem() });
         }
 
-        private static void ApplyExternalAxesFk(
+        internal static void ApplyExternalAxesFk(
             IRobotProperties robotData,
             JointTarget target,
             CoordinateSystem baseCs,

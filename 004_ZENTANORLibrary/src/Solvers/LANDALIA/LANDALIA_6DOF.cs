@@ -5,6 +5,7 @@ using ZENTANOR.Core.Geometry.Extensions;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.Core.Primitives.Enums;
+using ZENTANOR.Library.Solvers.ABB;
 using ZENTANOR.Library.Solvers.Collision;
 using ZENTANOR.Library.Solvers.Generic;
 using System.Numerics;
@@ -161,11 +162,12 @@ public class LANDALIA_6DOF : Solver
         Transform invertedBaseShift = Transform.CSToCS(baseFrame, CoordinateSystem.WorldXY);
         Vector3 wristPt = new(dims.A01Offset * -1f + dims.A03Length, 0f, dims.A01Length + dims.A02Length + dims.A03Offset * -1f);
 
-        InitializeVisualizationXForms(visualizationXForms, target, robotData);
+        // The link frames are laid out, and the external axes applied, as for ABB_6DOF.
+        ABB_6DOF.InitializeVisualizationXForms(visualizationXForms, target, robotData);
 
         bool hasPositioner = false;
         CoordinateSystem positionerWorldFrame = CoordinateSystem.WorldXY;
-        ApplyExternalAxesFk(robotData, target, baseFrame, originalBaseFrame, positionerWorldFrame, ref invertedBaseShift, ref hasPositioner, visualizationXForms);
+        ABB_6DOF.ApplyExternalAxesFk(robotData, target, baseFrame, originalBaseFrame, positionerWorldFrame, ref invertedBaseShift, ref hasPositioner, visualizationXForms);
 
         CoordinateSystem axisCSmank1 = CoordinateSystem.WorldXY;
 
@@ -416,112 +418,6 @@ public class LANDALIA_6DOF : Solver
         float a06Rotation = statusbit2 == 1 ? -alpha : MathF.PI - alpha;
 
         return new[] { a01Rotation, a02Rotation, a03Rotation, -a04Rotation, a05Rotation, a06Rotation };
-    }
-
-    // visualizationXForms[0] holds the robot's link frames (axis count + 1), then one list per external axis with a
-    // frame per geometry entry, and last one frame for the cell when it has meshes.
-    private static void InitializeVisualizationXForms(List<List<CoordinateSystem>>? visualizationXForms, JointTarget target, IRobotProperties robotData)
-    {
-        if (visualizationXForms == null) return;
-        visualizationXForms.Clear();
-
-        var axisFrames = new List<CoordinateSystem>();
-        for (int i = 0; i < target.AxisValues.Length + 1; i++)
-            axisFrames.Add(new CoordinateSystem());
-        visualizationXForms.Add(axisFrames);
-
-        foreach (var ext in robotData.ExternalAxes ?? Array.Empty<ExternalAxis>())
-        {
-            var extFrames = new List<CoordinateSystem>();
-            for (int k = 0; k < ext.Geometry.Length; k++)
-                extFrames.Add(new CoordinateSystem());
-            visualizationXForms.Add(extFrames);
-        }
-
-        if (robotData.CellGeometry != null && robotData.CellGeometry.Meshes.Count > 0)
-            visualizationXForms.Add(new List<CoordinateSystem> { new CoordinateSystem() });
-    }
-
-    // Moves the robot root along rails and turns the positioner frame with positioners, filling their link frames.
-    private static void ApplyExternalAxesFk(IRobotProperties robotData, JointTarget target, CoordinateSystem baseCs, CoordinateSystem robotRootCs,
-        CoordinateSystem positionerWorldFrame, ref Transform invertedBaseShift, ref bool hasPositioner, List<List<CoordinateSystem>>? visualizationXForms)
-    {
-        bool hasCell = robotData.CellGeometry != null && robotData.CellGeometry.Meshes.Count > 0;
-        int slot = 0;
-        ExternalAxis[] axes = robotData.ExternalAxes ?? Array.Empty<ExternalAxis>();
-        for (int i = 0; i < axes.Length; i++)
-        {
-            ExternalAxis ext = axes[i];
-            if (ext.AxisType == ExternalAxisType.LinearRail)
-            {
-                // The forward path moves the root by +value along the rail.
-                Vector3 direction = Vector3.Normalize(new CoordinateSystem(ext.Orientation[0]).Normal);
-                Transform travel = Transform.Translation(direction * GetExternalAxisValue(target.ExternalAxisValues, slot));
-                robotRootCs.Transform(Transform.ChangeBasis(new CoordinateSystem(ext.Position.Matrix), new CoordinateSystem()));
-                robotRootCs.Transform(travel);
-
-                if (visualizationXForms != null)
-                {
-                    var carriage = new CoordinateSystem();
-                    carriage.Transform(travel);
-                    visualizationXForms[i + 1][0] = carriage;
-                    visualizationXForms[i + 1][1] = new CoordinateSystem();
-                    if (hasCell)
-                        visualizationXForms[visualizationXForms.Count - 1][0] = new CoordinateSystem();
-                }
-            }
-            else if (ext.AxisType == ExternalAxisType.RotarySingle || ext.AxisType == ExternalAxisType.RotaryDouble)
-            {
-                bool two = ext.AxisType == ExternalAxisType.RotaryDouble;
-                Transform toWorld = Transform.CSToCS(new CoordinateSystem(baseCs), CoordinateSystem.WorldXY);
-                var stand = new CoordinateSystem();
-                stand.Transform(toWorld);
-
-                // The first axis turns the second one before the second turns.
-                var first = new CoordinateSystem(ext.Orientation[0]);
-                first.Transform(toWorld);
-                Transform turn1 = Transform.Rotation(GetExternalAxisValue(target.ExternalAxisValues, slot) / 180f * MathF.PI, first.Normal, first.Origin);
-                positionerWorldFrame.Transform(turn1);
-                var tilted = new CoordinateSystem(stand);
-                tilted.Transform(turn1);
-                if (two)
-                {
-                    var second = new CoordinateSystem(ext.Orientation[1]);
-                    second.Transform(toWorld);
-                    second.Transform(turn1);
-                    Transform turn2 = Transform.Rotation(GetExternalAxisValue(target.ExternalAxisValues, slot + 1) / 180f * MathF.PI, second.Normal, second.Origin);
-                    positionerWorldFrame.Transform(turn2);
-                    var table = new CoordinateSystem(tilted);
-                    table.Transform(turn2);
-                    if (visualizationXForms != null)
-                    {
-                        visualizationXForms[i + 1][0] = stand;
-                        visualizationXForms[i + 1][1] = tilted;
-                        visualizationXForms[i + 1][2] = table;
-                    }
-                }
-                else if (visualizationXForms != null)
-                {
-                    visualizationXForms[i + 1][0] = tilted;
-                    visualizationXForms[i + 1][1] = stand;
-                }
-                hasPositioner = true;
-
-                Transform placement = Transform.CSToCS(new CoordinateSystem(ext.Position.Matrix), CoordinateSystem.WorldXY);
-                robotRootCs.Transform(placement);
-                robotRootCs.Transform(invertedBaseShift);
-                // The frames of an earlier axis are carried into the positioner's world as well.
-                if (i > 0 && visualizationXForms != null)
-                    foreach (var cs in visualizationXForms[i]) cs.Transform(placement);
-                // The base shift is used once, so a later positioner does not apply it again.
-                invertedBaseShift = Transform.CSToCS(CoordinateSystem.WorldXY, CoordinateSystem.WorldXY);
-
-                if (visualizationXForms != null && hasCell)
-                    visualizationXForms[visualizationXForms.Count - 1][0] = stand;
-            }
-
-            slot += GetDofCount(ext.AxisType);
-        }
     }
 
     /// <summary>
