@@ -5,10 +5,9 @@
 //   dotnet run --project examples/ZENTANOR.GH.Run -- <definition.json>
 using System.Globalization;
 using System.Reflection;
-using System.Text.Json;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
-using Rhino.Geometry;
+using ZENTANOR.Examples;
 
 if (args.Length != 1)
 {
@@ -27,41 +26,32 @@ foreach (Type info in types.Where(t => typeof(GH_AssemblyInfo).IsAssignableFrom(
 }
 var componentTypes = types.Where(t => typeof(GH_Component).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
 
-using JsonDocument definition = JsonDocument.Parse(File.ReadAllText(args[0]));
+DefinitionFile definition = DefinitionFile.Parse(File.ReadAllText(args[0]));
 var document = new GH_Document { FilePath = Path.ChangeExtension(Path.GetFullPath(args[0]), ".gh") };
 var components = new List<(string Id, GH_Component Component)>();
 
-foreach (JsonElement entry in definition.RootElement.GetProperty("components").EnumerateArray())
+foreach (DefinitionFile.Component entry in definition.Components)
 {
-    string id = entry.GetProperty("id").GetString()!;
-    string typeName = entry.GetProperty("type").GetString()!;
-    var matches = componentTypes.Where(t => t.FullName == typeName || t.Name == typeName).ToList();
+    var matches = componentTypes.Where(t => t.FullName == entry.Type || t.Name == entry.Type).ToList();
     if (matches.Count != 1)
     {
-        Console.Error.WriteLine($"{id}: {(matches.Count == 0 ? "no" : "more than one")} component named {typeName}");
+        Console.Error.WriteLine($"{entry.Id}: {(matches.Count == 0 ? "no" : "more than one")} component named {entry.Type}");
         return 1;
     }
     var component = (GH_Component)Activator.CreateInstance(matches[0])!;
     document.AddObject(component, false);
-    components.Add((id, component));
-    if (!entry.TryGetProperty("inputs", out JsonElement inputs)) continue;
-    foreach (JsonProperty input in inputs.EnumerateObject())
+    components.Add((entry.Id, component));
+    foreach (var (input, values) in entry.Inputs)
     {
-        var param = (IGH_PersistentParam)Find(component.Params.Input, input.Name, id);
-        param.SetPersistentData(input.Value.ValueKind == JsonValueKind.Array
-            ? input.Value.EnumerateArray().Select(Literal).ToArray()
-            : new[] { Literal(input.Value) });
+        ((IGH_PersistentParam)Find(component.Params.Input, input, entry.Id)).SetPersistentData(values);
     }
 }
 
-if (definition.RootElement.TryGetProperty("wires", out JsonElement wires))
+foreach (var wire in definition.Wires)
 {
-    foreach (JsonElement wire in wires.EnumerateArray())
-    {
-        IGH_Param from = End(wire.GetProperty("from").GetString()!, output: true);
-        IGH_Param to = End(wire.GetProperty("to").GetString()!, output: false);
-        to.AddSource(from);
-    }
+    IGH_Param from = End(wire.From, output: true);
+    IGH_Param to = End(wire.To, output: false);
+    to.AddSource(from);
 }
 
 bool settled = document.Solve();
@@ -95,35 +85,13 @@ foreach (var (id, component) in components)
 if (!settled) Console.WriteLine("(the document did not settle)");
 return 0;
 
-// "componentId.paramName" -> that component's output (or input).
-IGH_Param End(string reference, bool output)
+// A wire's end -> that component's output (or input).
+IGH_Param End(DefinitionFile.End end, bool output)
 {
-    int dot = reference.IndexOf('.');
-    string id = reference[..dot];
-    var component = components.Single(c => c.Id == id).Component;
-    return Find(output ? component.Params.Output : component.Params.Input, reference[(dot + 1)..], id);
+    var component = components.Single(c => c.Id == end.Id).Component;
+    return Find(output ? component.Params.Output : component.Params.Input, end.Parameter, end.Id);
 }
 
 static IGH_Param Find(IEnumerable<IGH_Param> parameters, string name, string id) =>
     parameters.FirstOrDefault(p => p.Name == name) ?? parameters.FirstOrDefault(p => p.NickName == name)
     ?? throw new ArgumentException($"{id} has no parameter {name}");
-
-static object Literal(JsonElement value)
-{
-    switch (value.ValueKind)
-    {
-        case JsonValueKind.Number: return value.GetDouble();
-        case JsonValueKind.True: return true;
-        case JsonValueKind.False: return false;
-        case JsonValueKind.String: return value.GetString()!;
-    }
-    if (value.TryGetProperty("point", out JsonElement p)) return new Point3d(Vector(p));
-    if (value.TryGetProperty("vector", out JsonElement v)) return Vector(v);
-    if (value.TryGetProperty("plane", out JsonElement plane))
-    {
-        return new Plane(new Point3d(Vector(plane.GetProperty("origin"))), Vector(plane.GetProperty("x")), Vector(plane.GetProperty("y")));
-    }
-    throw new ArgumentException($"not a literal: {value}");
-}
-
-static Vector3d Vector(JsonElement xyz) => new(xyz[0].GetDouble(), xyz[1].GetDouble(), xyz[2].GetDouble());

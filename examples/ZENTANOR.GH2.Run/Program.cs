@@ -2,10 +2,9 @@
 // on load, reads a definition file (components by class name, literal inputs, wires), solves it in the
 // Grasshopper 2 stand-in's document and prints each component's outputs and messages.
 // Usage: dotnet run --project examples/ZENTANOR.GH2.Run -- <definition.json>
-using System.Text.Json;
 using Grasshopper2.Components;
 using Grasshopper2.Doc;
-using Rhino.Geometry;
+using ZENTANOR.Examples;
 using ZENTANOR.GH2;
 
 if (args.Length != 1)
@@ -34,31 +33,27 @@ public static class Definition
             .Where(t => t.IsSubclassOf(typeof(Component)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
             .ToList();
 
-        using var definition = JsonDocument.Parse(json);
+        var definition = DefinitionFile.Parse(json);
         var document = new Document();
         var byId = new Dictionary<string, Component>();
         components = new();
-        foreach (var entry in definition.RootElement.GetProperty("components").EnumerateArray())
+        foreach (var entry in definition.Components)
         {
-            string id = entry.GetProperty("id").GetString()!, type = entry.GetProperty("type").GetString()!;
-            var matches = types.Where(t => t.FullName == type || t.Name == type).ToList();
+            var matches = types.Where(t => t.FullName == entry.Type || t.Name == entry.Type).ToList();
             if (matches.Count != 1)
-                throw new ArgumentException($"{id}: {(matches.Count == 0 ? "no" : "more than one")} component type named {type}");
+                throw new ArgumentException($"{entry.Id}: {(matches.Count == 0 ? "no" : "more than one")} component type named {entry.Type}");
             var component = document.Add((Component)Activator.CreateInstance(matches[0])!);
-            if (entry.TryGetProperty("inputs", out var inputs))
-                foreach (var input in inputs.EnumerateObject())
-                    document.SetValue(component, Index(component, Side.Input, input.Name),
-                        input.Value.ValueKind == JsonValueKind.Array ? input.Value.EnumerateArray().Select(Literal).ToArray() : [Literal(input.Value)]);
-            byId[id] = component;
-            components.Add((id, component));
+            foreach (var (input, values) in entry.Inputs)
+                document.SetValue(component, Index(component, Side.Input, input), values);
+            byId[entry.Id] = component;
+            components.Add((entry.Id, component));
         }
-        if (definition.RootElement.TryGetProperty("wires", out var wires))
-            foreach (var wire in wires.EnumerateArray())
-            {
-                var (source, output) = End(byId, wire.GetProperty("from").GetString()!, Side.Output);
-                var (target, input) = End(byId, wire.GetProperty("to").GetString()!, Side.Input);
-                document.Wire(source, output, target, input);
-            }
+        foreach (var wire in definition.Wires)
+        {
+            var (source, output) = End(byId, wire.From, Side.Output);
+            var (target, input) = End(byId, wire.To, Side.Input);
+            document.Wire(source, output, target, input);
+        }
         return document;
     }
 
@@ -85,11 +80,10 @@ public static class Definition
         return text.ToString();
     }
 
-    private static (Component, int) End(Dictionary<string, Component> byId, string end, Side side)
+    private static (Component, int) End(Dictionary<string, Component> byId, DefinitionFile.End end, Side side)
     {
-        int dot = end.IndexOf('.');
-        var component = byId[end[..dot]];
-        return (component, Index(component, side, end[(dot + 1)..]));
+        var component = byId[end.Id];
+        return (component, Index(component, side, end.Parameter));
     }
 
     /// <summary>An input's or output's index by its Name or NickName.</summary>
@@ -104,24 +98,5 @@ public static class Definition
                 return i;
         }
         throw new ArgumentException($"{component.GetType().Name} has no {side.ToString().ToLowerInvariant()} named {name}");
-    }
-
-    /// <summary>A JSON literal as a value: number, bool, string, point, vector or plane.</summary>
-    private static object? Literal(JsonElement value)
-    {
-        static Point3d Xyz(JsonElement e) => new(e[0].GetDouble(), e[1].GetDouble(), e[2].GetDouble());
-        switch (value.ValueKind)
-        {
-            case JsonValueKind.Number: return value.GetDouble();
-            case JsonValueKind.True: return true;
-            case JsonValueKind.False: return false;
-            case JsonValueKind.String: return value.GetString();
-            case JsonValueKind.Null: return null;
-        }
-        if (value.TryGetProperty("point", out var point)) return Xyz(point);
-        if (value.TryGetProperty("vector", out var vector)) return new Vector3d(Xyz(vector));
-        if (value.TryGetProperty("plane", out var plane))
-            return new Plane(Xyz(plane.GetProperty("origin")), new Vector3d(Xyz(plane.GetProperty("x"))), new Vector3d(Xyz(plane.GetProperty("y"))));
-        throw new ArgumentException("unknown literal " + value);
     }
 }
