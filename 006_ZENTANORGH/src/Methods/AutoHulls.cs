@@ -116,9 +116,7 @@ namespace ZENTANOR.GH.Methods
         /// One remark when any tool of this run carried its collision hulls in from the file instead of building
         /// them.
         /// </summary>
-        internal static void ReportFromFile(GH_Component component, AutoHullOutcome outcome) => ReportFromFile(component, new[] { outcome });
-
-        internal static void ReportFromFile(GH_Component component, IEnumerable<AutoHullOutcome> outcomes)
+        internal static void ReportFromFile(GH_Component component, params IEnumerable<AutoHullOutcome> outcomes)
         {
             // A null outcome counts as not from the file.
             if (outcomes.Any(o => o?.FromFile ?? false))
