@@ -24,6 +24,17 @@ public class ComponentTests
     private static object? Item(Component component, int output = 0) =>
         component.Parameters.Output(output).Data.AllItems.Single();
 
+    /// <summary>A closed mesh of six quads over the box, as a tool's mesh.</summary>
+    internal static Mesh Box(BoundingBox bounds)
+    {
+        var box = new Mesh();
+        foreach (var corner in bounds.GetCorners())
+            box.Vertices.Add(corner);
+        foreach (var (a, b, c, d) in new[] { (0, 3, 2, 1), (4, 5, 6, 7), (0, 1, 5, 4), (1, 2, 6, 5), (2, 3, 7, 6), (3, 0, 4, 7) })
+            box.Faces.AddFace(a, b, c, d);
+        return box;
+    }
+
     [Fact]
     public void RobotPresetGivesItsRobot()
     {
@@ -168,11 +179,7 @@ public class ComponentTests
               "wires": [ { "from": "frame.FRAME", "to": "tool.TOOL FRAME" } ] }
             """, out var components);
         var (frame, tool) = (components[0].Component, (CustomTool)components[1].Component);
-        var box = new Mesh();
-        foreach (var corner in new BoundingBox(0, 0, 0, 50, 50, 100).GetCorners())
-            box.Vertices.Add(corner);
-        foreach (var (a, b, c, d) in new[] { (0, 3, 2, 1), (4, 5, 6, 7), (0, 1, 5, 4), (1, 2, 6, 5), (2, 3, 7, 6), (3, 0, 4, 7) })
-            box.Faces.AddFace(a, b, c, d);
+        var box = Box(new BoundingBox(0, 0, 0, 50, 50, 100));
         document.SetValue(tool, 1, box);
         document.Solve();
         Assert.NotEmpty(Assert.IsType<Tool>(Item(tool)).ToolGeometry.CollisionConvexHull);

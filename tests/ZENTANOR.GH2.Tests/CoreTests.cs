@@ -22,12 +22,7 @@ public class CoreTests(ServerFixture server) : IClassFixture<ServerFixture>
             .Replace("""{ "id": "path", "type": "SmartPath" }""", """{ "id": "path", "type": "SmartPath", "inputs": { "TOOL ID": "gripper" } }""");
         var document = Definition.Load(json, out var components);
         var c = components.ToDictionary(c => c.Id, c => c.Component);
-        var box = new Mesh();
-        foreach (var corner in new BoundingBox(-10, -10, 0, 10, 10, 50).GetCorners())
-            box.Vertices.Add(corner);
-        foreach (var (a, b, d, e) in new[] { (0, 3, 2, 1), (4, 5, 6, 7), (0, 1, 5, 4), (1, 2, 6, 5), (2, 3, 7, 6), (3, 0, 4, 7) })
-            box.Faces.AddFace(a, b, d, e);
-        document.SetValue(c["tool"], 1, box);
+        document.SetValue(c["tool"], 1, ComponentTests.Box(new BoundingBox(-10, -10, 0, 10, 10, 50)));
         Assert.True(document.Solve(1000));
 
         var core = c["core"];
