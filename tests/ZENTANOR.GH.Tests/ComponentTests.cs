@@ -164,4 +164,12 @@ public class ComponentTests
         Assert.Empty(ptp.RuntimeMessages(GH_RuntimeMessageLevel.Error));
         Assert.Empty(Canvas.Out(ptp, "PTP"));
     }
+
+    [Fact]
+    public void FrameworkCheckerOnRhino8AndNet8OpensNoWarning()
+    {
+        // The check runs when Grasshopper creates the component. Rhino (the stand-in) is 8 and .NET is 8 or later, so no
+        // warning: its Eto dialog has no platform here and would throw, and it would look for its suppress marker.
+        Assert.Null(Record.Exception(() => new ZENTANOR.FrameworkChecker.FrameworkCheckerComponent()));
+    }
 }
