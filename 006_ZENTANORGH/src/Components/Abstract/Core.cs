@@ -1588,6 +1588,8 @@ namespace ZENTANOR.GH.Components.Abstract
             // The 300 ms window is measured from the last actual write, not from the last call.
             if ((DateTime.Now - lastMessageUpdate).TotalMilliseconds > 300)
             {
+                // What is queued is older than this message: the delayed writer must not write it over this one.
+                messageQueue.Clear();
                 WriteMessage(message);
                 return;
             }

@@ -329,9 +329,8 @@ public class Core_NEURA : Abstract.Core
                 task.Name = "Parametric Robot Control: " + task.Commands.Count + " motion groups / commands.";
                 SetState(ComponentState.Simulating, "Adding task " + task.Name);
                 var feedback = await client.AddTask(task, settingsOverride, SolveToken);
-
-                simFeedback = feedback;
                 if (IsSolveStale(solveGeneration)) return;
+                simFeedback = feedback;
                 UpdateToolpath(simFeedback.Result);
                 PublishMotionIssues(solveGeneration, task, simFeedback.Result);
                 UpdateMessage("Simulation ready");

@@ -259,9 +259,9 @@ namespace ZENTANOR.GH.Components.Core
                 SetState(ComponentState.Simulating, "Adding task " + robotTask.Name);
 
                 var feedback = await client.AddTask(robotTask, effectiveSettings, SolveToken);
-                simFeedback = feedback;
                 if (IsSolveStale(solveGen))
                     return;
+                simFeedback = feedback;
 
                 UpdateToolpath(simFeedback.Result);
                 PublishMotionIssues(solveGen, robotTask, simFeedback.Result);

@@ -338,10 +338,11 @@ namespace ZENTANOR.GH.Components.Core
                     robotTask.Name = "Parametric Robot Control: " + robotTask.Commands.Count + " motion groups / commands.";
                     SetState(ComponentState.Simulating, "Adding task " + robotTask.Name);
 
-                    simFeedback = await client.AddTask(robotTask, effectiveSettings, SolveToken);
+                    var feedback = await client.AddTask(robotTask, effectiveSettings, SolveToken);
 
                     if (IsSolveStale(solveGen))
                         return;
+                    simFeedback = feedback;
 
                     UpdateToolpath(simFeedback.Result);
                     PublishMotionIssues(solveGen, robotTask, simFeedback.Result);

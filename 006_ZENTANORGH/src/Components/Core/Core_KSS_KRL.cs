@@ -259,8 +259,9 @@ namespace ZENTANOR.GH.Components.Core
                 robotTask.Name = "Parametric Robot Control: " + robotTask.Commands.Count.ToString() + " motion groups / commands.";
 
                 SetState(Abstract.Core.ComponentState.Simulating, "Adding task " + robotTask.Name);
-                simFeedback = await client.AddTask(robotTask, effectiveSettings, SolveToken);
+                var feedback = await client.AddTask(robotTask, effectiveSettings, SolveToken);
                 if (IsSolveStale(solveGen)) return;  // drop stale task result
+                simFeedback = feedback;
                 UpdateToolpath(simFeedback.Result);
                 PublishMotionIssues(solveGen, robotTask, simFeedback.Result);
 

@@ -325,10 +325,11 @@ namespace ZENTANOR.GH.Components.Core
                 }
 
                 SetState(ComponentState.Simulating, $"Adding task {simTask.Name}");
-                simFeedback = await client.AddTask(simTask, settingsOverride, SolveToken);
+                var feedback = await client.AddTask(simTask, settingsOverride, SolveToken);
 
                 // Discard results that belong to a superseded input set.
                 if (IsSolveStale(solveGen)) return;
+                simFeedback = feedback;
 
                 UpdateToolpath(simFeedback.Result);
                 PublishMotionIssues(solveGen, simTask, simFeedback.Result);

@@ -417,8 +417,9 @@ public class Core_LANDALIA_Sunrise : Abstract.Core
                 tempTask.Name = $"Parametric Robot Control: {tempTask.Commands.Count} motion groups / commands.";
                 SetState(ComponentState.Simulating, $"Adding task {tempTask.Name}");
 
-                simFeedback = await client.AddTask(tempTask, settingsOverrides, SolveToken);
+                var feedback = await client.AddTask(tempTask, settingsOverrides, SolveToken);
                 if (IsSolveStale(solveGeneration)) return;
+                simFeedback = feedback;
 
                 UpdateToolpath(simFeedback.Result);
 

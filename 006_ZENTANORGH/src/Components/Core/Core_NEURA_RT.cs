@@ -299,9 +299,10 @@ namespace ZENTANOR.GH.Components.Core
                 }
 
                 SetState(ComponentState.Simulating, "Adding task " + task.Name);
-                simFeedback = await client.AddTask(task, popSettings, SolveToken);
+                var feedback = await client.AddTask(task, popSettings, SolveToken);
 
                 if (IsSolveStale(generation)) return;
+                simFeedback = feedback;
 
                 UpdateToolpath(simFeedback.Result);
                 PublishMotionIssues(generation, task, simFeedback.Result);

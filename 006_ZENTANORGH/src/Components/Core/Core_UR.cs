@@ -229,8 +229,8 @@ namespace ZENTANOR.GH.Components.Core
 
         SetState(ComponentState.Simulating, "Adding task " + robotTask.Name);
         ZENTANOR.GRPC.Client.SimulationFeedback fb = await client.AddTask(robotTask, effectiveSettings, SolveToken);
-        simFeedback = fb;
         if (IsSolveStale(solveGen)) return;
+        simFeedback = fb;
         UpdateToolpath(simFeedback.Result);
         PublishMotionIssues(solveGen, robotTask, simFeedback.Result);
         UpdateMessage("Simulation ready");

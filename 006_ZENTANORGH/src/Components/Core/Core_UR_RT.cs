@@ -385,10 +385,11 @@ namespace ZENTANOR.GH.Components.Core
                 }
 
                 SetState(ComponentState.Simulating, "Adding task " + ZENTANORTask.Name);
-                simFeedback = await client.AddTask(ZENTANORTask, overrideHeaders, SolveToken);
+                var feedback = await client.AddTask(ZENTANORTask, overrideHeaders, SolveToken);
                 // A newer solve owns the outputs, and applying this result would overwrite fresher
                 // data.
                 if (IsSolveStale(myGen)) return; // superseded mid-flight - do not emit
+                simFeedback = feedback;
                 UpdateToolpath(simFeedback.Result);
                 PublishMotionIssues(myGen, ZENTANORTask, simFeedback.Result);
                 UpdateMessage("Finished adding task " + ZENTANORTask.Name);

@@ -439,6 +439,8 @@ namespace ZENTANOR.GH2.Components.Abstract
             // only the newest of them, so at most one write per window reaches the label.
             if ((DateTime.Now - lastMessageUpdate).TotalMilliseconds > 300)
             {
+                // What is queued is older than this message: the delayed writer must not write it over this one.
+                messageQueue.Clear();
                 WriteMessage(message);
             }
             else
