@@ -3,6 +3,8 @@
   It writes the toolpath as the NC XML that the component reads (postVersion 2.0): per section a
   <group> with the operation's comment, rapid5d and linear5d moves ("to" and tool axis "normal"),
   arcs ("to", "center", "dir"), dwells; drilling cycles are expanded into moves.
+  Only flat arcs in the XY plane are written, as the importer reads each arc about Z at its start's
+  height; every other arc and every helix comes in from the CAM host as linear moves.
   Feeds are written as given (mm/min with metric setups).
 */
 
@@ -18,8 +20,8 @@ minimumCircularRadius = spatial(0.01, MM);
 maximumCircularRadius = spatial(1000, MM);
 minimumCircularSweep = toRad(0.01);
 maximumCircularSweep = toRad(180);
-allowHelicalMoves = true;
-allowedCircularPlanes = undefined; // arcs in any plane
+allowHelicalMoves = false;
+allowedCircularPlanes = 1 << PLANE_XY; // XY-plane arcs only
 
 var toolAxis = "0 0 1";
 

@@ -11,9 +11,10 @@ namespace ZENTANOR.Server
 
     /// <summary>
     /// ParametricRobotControlService on the Library's drivers: each setup builds a robot with its driver
-    /// and keeps it in Core's robot directory under the id the reply hands back.
+    /// and keeps it in Core's robot directory under the id the reply hands back. Its feedback streams end when the client
+    /// cancels or the server stops.
     /// </summary>
-    public class RobotControlService : ParametricRobotControlService.ParametricRobotControlServiceBase
+    public class RobotControlService(IHostApplicationLifetime lifetime) : ParametricRobotControlService.ParametricRobotControlServiceBase
     {
         private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(1);
 
@@ -146,18 +147,19 @@ namespace ZENTANOR.Server
             Channel<RobotFeedback> channel = Channel.CreateUnbounded<RobotFeedback>();
             ConcurrentDictionary<Channel<RobotFeedback>, byte> channels = Subscribers.GetOrAdd(request.Id, _ => new());
             channels[channel] = 0;
+            using CancellationTokenSource ended = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken, lifetime.ApplicationStopping);
             try
             {
                 while (true)
                 {
-                    using CancellationTokenSource beat = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
+                    using CancellationTokenSource beat = CancellationTokenSource.CreateLinkedTokenSource(ended.Token);
                     beat.CancelAfter(HeartbeatInterval);
                     RobotFeedback feedback;
                     try
                     {
                         feedback = await channel.Reader.ReadAsync(beat.Token);
                     }
-                    catch (OperationCanceledException) when (!context.CancellationToken.IsCancellationRequested)
+                    catch (OperationCanceledException) when (!ended.IsCancellationRequested)
                     {
                         Core.Static.Data.RobotDirectory.TryGetValue(request.Id, out Core.Classes.Robot? robot);
                         double progress = robot?.Properties?.KinematicsSolver?.SimulationProgress ?? 0;
@@ -166,9 +168,9 @@ namespace ZENTANOR.Server
                     await responseStream.WriteAsync(feedback);
                 }
             }
-            catch (Exception) when (context.CancellationToken.IsCancellationRequested)
+            catch (Exception) when (ended.IsCancellationRequested)
             {
-                // the client cancelled the stream
+                // the client cancelled the stream, or the server is stopping
             }
             finally
             {
