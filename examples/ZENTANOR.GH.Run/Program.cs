@@ -24,12 +24,10 @@ foreach (Type info in types.Where(t => typeof(GH_AssemblyInfo).IsAssignableFrom(
 {
     Activator.CreateInstance(info);
 }
-// Grasshopper loads the framework checker beside it: its GH_AssemblyInfo, then its component, whose constructor checks
-// Rhino and .NET.
-foreach (Type type in Assembly.Load("ZENTANOR.FrameworkChecker").GetTypes().Where(t => !t.IsAbstract).OrderBy(t => !typeof(GH_AssemblyInfo).IsAssignableFrom(t)))
-{
-    if (typeof(GH_AssemblyInfo).IsAssignableFrom(type) || typeof(GH_Component).IsAssignableFrom(type)) Activator.CreateInstance(type);
-}
+// Grasshopper loads the framework checker beside it: its GH_AssemblyInfo, then its one component, whose constructor
+// checks Rhino and .NET.
+_ = new ZENTANOR.FrameworkChecker.ZENTANOR_FrameworkCheckerInfo();
+_ = new ZENTANOR.FrameworkChecker.FrameworkCheckerComponent();
 var componentTypes = types.Where(t => typeof(GH_Component).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
 
 DefinitionFile definition = DefinitionFile.Parse(File.ReadAllText(args[0]));
