@@ -66,6 +66,15 @@ public class CollisionTests
     }
 
     [Fact]
+    public void ExactHullKeepsThePerHullVertexLimit()
+    {
+        // A prism over a 12-gon has 24 corners, more than the 16 allowed for one hull.
+        var outline = Enumerable.Range(0, 12).Select(i => new Vector2(MathF.Cos(i * MathF.PI / 6), MathF.Sin(i * MathF.PI / 6))).ToArray();
+        Assert.True(CollisionHullBuilder.Build(new[] { Prism(outline) }, new VHACDParameters { MaxNumVerticesPerConvexHull = 16 }, out var hulls));
+        Assert.All(hulls, hull => Assert.True(hull.Vertices.Count <= 16));
+    }
+
+    [Fact]
     public void LShapeDecomposesIntoConvexPartsCoveringIt()
     {
         var shape = LShape();

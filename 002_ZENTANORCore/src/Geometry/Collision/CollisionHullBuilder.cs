@@ -23,11 +23,11 @@ public static class CollisionHullBuilder
         if (valid.Count == 0)
             return false;
 
-        // The product is computed in long and clamped to int.MaxValue, so it cannot overflow.
-        // MaxConvexHulls of zero counts as one, so the budget is zero only when the per-hull
+        // The per-hull limit is computed in long and clamped to int.MaxValue, so it cannot overflow.
+        // Each exact part is a single hull, so the budget is zero only when the per-hull
         // vertex count is zero.
         int pointLimit = (int)Math.Min(int.MaxValue,
-            (long)parameters.MaxNumVerticesPerConvexHull * Math.Max(1u, parameters.MaxConvexHulls));
+            (long)parameters.MaxNumVerticesPerConvexHull);
         var fallbackBoundaries = new List<(Mesh Mesh, List<int> Faces)>();
         bool exactPart = false;
 
