@@ -83,6 +83,7 @@ internal sealed class VHACDImpl
         _voxelHulls.Clear();
         _pendingHulls.Clear();
         _hulls.Clear();
+        _hullPairQueue.Clear();
     }
 
     /// <summary>
