@@ -51,8 +51,8 @@ public class SettingsTests
 
         Assert.Equal(new[] { "Connection", "Output" }, tabs.Select(t => ((SettingsContainer)t).ReferenceItem!.Label));
         var connection = ((SettingsContainer)tabs[0]).Items;
-        // The tab marker itself, the text, then the group holding number and toggle.
-        var group = Assert.IsType<SettingsContainer>(connection[2]);
+        // The text, then the group holding number and toggle; the tab marker only opens the tab.
+        var group = Assert.IsType<SettingsContainer>(connection[1]);
         Assert.Equal("Motion", group.ReferenceItem!.Label);
         Assert.Equal(new[] { "speed", "blend" }, group.Items.Select(i => i.Field));
         // Containers nested two deep are opened when flattening.

@@ -34,8 +34,8 @@ namespace ZENTANOR.Core.Interfaces
             for (int i = 0; i < Settings.Count; i++)
             {
                 ISettingsItem item = Settings[i];
-                // The Tab item also reaches the switch below and falls to the default branch. A
-                // clone of it is added to the new tab's items, or to a group still open.
+                // The Tab item only opens the new tab and does not reach the switch below, so it
+                // is not added to the new tab's items or to a group still open.
                 if (item.GUIType == SettingsType.Tab)
                 {
                     if (tabContainer.IsOpen)
@@ -53,6 +53,7 @@ namespace ZENTANOR.Core.Interfaces
                         IsOpen = true,
                         Items = new List<ISettingsItem>()
                     };
+                    continue;
                 }
 
                 switch (item.GUIType)
