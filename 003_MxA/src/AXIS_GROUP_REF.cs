@@ -76,8 +76,7 @@ namespace MxA
         }
 
         /// <summary>
-        /// Copies scalars first, then nested blocks in place. DEF_ACC_CP, VEL_MAX_CP, ACC_MAX_CP
-        /// and JOG_ADVANCED are not copied here, so the target keeps its own values for them.
+        /// Copies scalars first, then nested blocks in place.
         /// </summary>
         public void CopyFrom(AXIS_GROUP_REF rhs)
         {
@@ -94,12 +93,16 @@ namespace MxA
             PLC_MAJOR = rhs.PLC_MAJOR;
             PLC_MINOR = rhs.PLC_MINOR;
             DEF_VEL_CP = rhs.DEF_VEL_CP;
+            DEF_ACC_CP = rhs.DEF_ACC_CP;
+            VEL_MAX_CP = rhs.VEL_MAX_CP;
+            ACC_MAX_CP = rhs.ACC_MAX_CP;
             COMMAND.CopyFrom(rhs.COMMAND);
             CMDSTATE.CopyFrom(rhs.CMDSTATE);
             AUTEXTCONTROL.CopyFrom(rhs.AUTEXTCONTROL);
             AUTEXTSTATE.CopyFrom(rhs.AUTEXTSTATE);
             KRCSTATE.CopyFrom(rhs.KRCSTATE);
             KRCCONTROL.CopyFrom(rhs.KRCCONTROL);
+            JOG_ADVANCED.CopyFrom(rhs.JOG_ADVANCED);
         }
     }
 }
