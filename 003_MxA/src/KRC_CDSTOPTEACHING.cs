@@ -4,7 +4,7 @@ namespace MxA
 {
     /// <summary>
     /// Stops teaching with queued command 76 and reads the teaching result with direct command 77;
-    /// both are driven by the same EXECUTECMD each cycle.
+    /// the result read is driven by EXECUTECMD once the stop command is done.
     /// </summary>
     public class KRC_CDSTOPTEACHING
     {
@@ -89,7 +89,7 @@ namespace MxA
                 this.ERRORID = this.MXA_EXECUTECOMMAND_1.ERRORID;
             }
             this.MXA_EXECUTECOMMAND_2.AXISGROUPIDX = this.AXISGROUPIDX;
-            this.MXA_EXECUTECOMMAND_2.EXECUTE = this.EXECUTECMD;
+            this.MXA_EXECUTECOMMAND_2.EXECUTE = this.EXECUTECMD && this.MXA_EXECUTECOMMAND_1.DONE;
             this.MXA_EXECUTECOMMAND_2.CMDID = 77;
             // The result read runs directly, so its buffer mode is fixed at 0 regardless of
             // BUFFERMODE.
