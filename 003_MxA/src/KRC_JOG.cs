@@ -380,7 +380,8 @@ public class KRC_JOG
         // completion even if a button is pressed again meanwhile.
         if ( M_CMDINPUTACTIVECHANGED && !M_CMDINPUTACTIVE )
         {
-            M_EXECUTEABORT = true;
+            M_EXECUTEABORT       = true;
+            EXECUTE_CMD_FINISHED = true;
         }
 
         // This flag is set if any single direction input differs from its previous-cycle value,
@@ -1030,9 +1031,12 @@ public class KRC_JOG
             M_EXECUTEABORT = false;
         }
 
-        // ERRORID is overwritten again with the abort block's value. ERROR is not recomputed here
-        // and still reflects the move block's result.
-        ERRORID = KRC_ABORT_1.ERRORID;
+        // ERRORID is overwritten with the abort block's value when that block reports an error.
+        // ERROR is not recomputed here and still reflects the move block's result.
+        if ( KRC_ABORT_1.ERRORID != 0 )
+        {
+            ERRORID = KRC_ABORT_1.ERRORID;
+        }
 
         // BUSY and finish tracking change only when there is no abort error and no abort pending.
         // While an abort is outstanding, BUSY keeps its previous value.
@@ -1048,8 +1052,8 @@ public class KRC_JOG
             // Execute currently, but not required anymore!
             if ( M_CMDINPUTACTIVECHANGED && !M_CMDINPUTACTIVE )
             {
-                // The finish is only noted here. BUSY stays true until the axis group reports the
-                // robot as stopped.
+                // The finish is also noted when the abort is armed. BUSY stays true until the axis
+                // group reports the robot as stopped.
                 EXECUTE_CMD_FINISHED = true;
             }
         }

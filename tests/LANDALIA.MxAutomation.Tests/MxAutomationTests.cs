@@ -113,6 +113,22 @@ public class MxAutomationTests
     }
 
     [Fact]
+    public void JogIsNoLongerBusyOnceReleasedAndStopped()
+    {
+        var link = new Link(4);
+        link.Start(4);
+        var jog = new KRC_JOG { AXISGROUPIDX = 4, VELOCITY = 10, ACCELERATION = 10, A1_X_P = true };
+        link.Cycle(jog.OnCycle);
+        Assert.True(jog.BUSY);
+
+        jog.A1_X_P = false;
+        link.Cycle(jog.OnCycle);
+        link.Input[2] = 1; // ROB_STOPPED
+        link.Cycle(jog.OnCycle);
+        Assert.False(jog.BUSY);
+    }
+
+    [Fact]
     public void DigitalOutputWritesNumberAndValue()
     {
         var link = new Link(3);
