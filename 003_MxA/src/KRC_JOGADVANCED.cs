@@ -353,7 +353,7 @@ namespace MxA
             this.KRC_MOVE_1.OnCycle();
             this.ACTIVE = this.KRC_MOVE_1.ACTIVE;
             // Move error replaces the error from this cycle's checks, then is itself overwritten
-            // by the abort block's error below.
+            // by a nonzero abort block error below.
             this.ERRORID = this.KRC_MOVE_1.ERRORID;
             this.ERROR = (this.ERRORID != 0);
             this.KRC_ABORT_1.AXISGROUPIDX = this.AXISGROUPIDX;
@@ -365,7 +365,7 @@ namespace MxA
             {
                 this.M_EXECUTEABORT = false;
             }
-            this.ERRORID = this.KRC_ABORT_1.ERRORID;
+            this.ERRORID = ((this.KRC_ABORT_1.ERRORID != 0) ? this.KRC_ABORT_1.ERRORID : this.ERRORID);
             // BUSY keeps its previous value when jogging is off, since neither branch runs then.
             if ((this.JOGADVANCED && !this.KRC_MOVE_1.ABORTED))
             {
