@@ -172,6 +172,11 @@ namespace MxA
                     }
                 }
 
+                if (MXA_EXECUTECOMMAND_1.ERRORID != 0)
+                {
+                    ERRORID = MXA_EXECUTECOMMAND_1.ERRORID;
+                }
+
                 BUSY = MXA_EXECUTECOMMAND_1.BUSY;
                 // DONE needs both the command finishing and the status having been latched, so it
                 // cannot go high before the error mapping has run.

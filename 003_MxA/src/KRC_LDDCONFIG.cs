@@ -144,6 +144,10 @@ namespace MxA
                         break;
                 }
             }
+            if ((this.MXA_EXECUTECOMMAND_1.ERRORID != 0))
+            {
+                this.ERRORID = this.MXA_EXECUTECOMMAND_1.ERRORID;
+            }
             this.BUSY = this.MXA_EXECUTECOMMAND_1.BUSY;
             // DONE needs both the handshake's done and a read status, so it is not reported before
             // the status arrives.

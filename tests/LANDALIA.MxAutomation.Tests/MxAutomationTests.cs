@@ -183,4 +183,18 @@ public class MxAutomationTests
         Assert.True(bothVelocities.ERROR);
         Assert.Equal(520, bothVelocities.ERRORID);
     }
+
+    [Fact]
+    public void LoadDataBlocksReportHandshakeErrors()
+    {
+        // Group 5 is never read, so the handshake fails with 508 (init data missing).
+        var config = new KRC_LDDCONFIG { AXISGROUPIDX = 5, EXECUTECMD = true };
+        config.OnCycle();
+        Assert.True(config.ERROR);
+        Assert.Equal(508, config.ERRORID);
+        var check = new KRCLDD_CHECKPOS { AXISGROUPIDX = 5, EXECUTECMD = true };
+        check.Oncycle();
+        Assert.True(check.ERROR);
+        Assert.Equal(508, check.ERRORID);
+    }
 }
