@@ -95,7 +95,7 @@ public class MxAutomationTests
         Assert.Equal(10f, BitConverter.ToSingle(link.Output, 136));
         Assert.Equal(-90f, BitConverter.ToSingle(link.Output, 156));
         Assert.Equal(250f, BitConverter.ToSingle(link.Output, 160));
-        Assert.False(move.BUSY);
+        Assert.True(move.BUSY);
 
         link.Answer();
         link.Cycle(move.OnCycle);
@@ -109,6 +109,7 @@ public class MxAutomationTests
         link.OrderState(move.ORDERID, 6);
         link.Cycle(move.OnCycle);
         Assert.True(move.DONE);
+        Assert.False(move.BUSY);
         Assert.False(move.ERROR);
     }
 
