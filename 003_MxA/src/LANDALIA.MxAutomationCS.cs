@@ -179,9 +179,9 @@ namespace MxA
 			if (ERRORID != 0)
 			{
 				// The error is stored negated in M_STATE so that ERROR follows from M_STATE < 0.
-				// It is also copied to INTFBERRORID, where KRC_READMXAERROR can read it.
+				// For a valid group it is also copied to INTFBERRORID, where KRC_READMXAERROR can read it.
 				M_STATE = (short) (GLOBAL.DINT_TO_INT(ERRORID) * -1);
-				GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].INTFBERRORID = ERRORID;
+				if (AXISGROUPIDX >= 1 && AXISGROUPIDX <= 5) { GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].INTFBERRORID = ERRORID; }
 			}
 
 			BUSY = M_STATE > 0 && M_STATE < 15;

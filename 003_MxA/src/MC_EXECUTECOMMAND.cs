@@ -282,7 +282,10 @@ public class MC_EXECUTECOMMAND
             // Negative state encodes the error, e.g. 509 gives state -509, which keeps BUSY and
             // DONE false.
             M_STATE = (short)(GLOBAL.DINT_TO_INT(M_INTERRORID) * -1);
-            GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].INTFBERRORID = M_INTERRORID;
+            if (AXISGROUPIDX >= 1 && AXISGROUPIDX <= 5)
+            {
+                GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].INTFBERRORID = M_INTERRORID;
+            }
         }
 
         //get error id

@@ -183,6 +183,13 @@ public class MxAutomationTests
         bothVelocities.OnCycle();
         Assert.True(bothVelocities.ERROR);
         Assert.Equal(520, bothVelocities.ERRORID);
+
+        var command = new MC_EXECUTECOMMAND { AXISGROUPIDX = 6, EXECUTE = true };
+        command.OnCycle();
+        Assert.Equal(506, command.ERRORID);
+        var handshake = new MXA_EXECUTECOMMAND { AXISGROUPIDX = 6, EXECUTE = true };
+        handshake.OnCycle();
+        Assert.Equal(506, handshake.ERRORID);
     }
 
     [Fact]
