@@ -24,6 +24,7 @@ public sealed class RwsClient : IAsyncDisposable
 
     private CancellationTokenSource? _rapidCts;
     private TaskCompletionSource<bool>? _executionCompletedTcs;
+    private volatile bool _executionSeenRunning;
 
     public bool IsConnected;
     private bool _disposed;
@@ -107,8 +108,8 @@ public sealed class RwsClient : IAsyncDisposable
     public async Task DisconnectAsync(CancellationToken ct = default)
     {
         if (!IsConnected) return;
-        IsConnected = false;
         try { await StopRapidAsync(ct); } catch { }
+        IsConnected = false;
         if (_panelService != null)
         {
             try { await _panelService.MotorsOffAsync(ct); } catch { }
@@ -129,6 +130,7 @@ public sealed class RwsClient : IAsyncDisposable
         // completion waiters.
         await StopRapidAsync(ct).WaitAsync(OperationTimeout);
         _rapidCts = new CancellationTokenSource();
+        _executionSeenRunning = false;
         // Continuations run asynchronously, so waiters are not resumed inline on the subscription
         // callback that completes the task.
         _executionCompletedTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -185,12 +187,14 @@ public sealed class RwsClient : IAsyncDisposable
     {
         EnsureConnected();
         // With no run in progress, the wait completes at once.
-        if (_executionCompletedTcs == null) return Task.CompletedTask;
+        var tcs = _executionCompletedTcs;
+        if (tcs == null) return Task.CompletedTask;
 
         // The task is cancelled when the caller's token fires, even though it is shared with other
         // waiters of the same run.
-        ct.Register(() => _executionCompletedTcs?.TrySetCanceled(ct));
-        return _executionCompletedTcs.Task;
+        var registration = ct.Register(() => tcs.TrySetCanceled(ct));
+        _ = tcs.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
+        return tcs.Task;
     }
 
     public Task<ExecutionState> GetExecutionStateAsync(CancellationToken ct = default)
@@ -250,7 +254,7 @@ public sealed class RwsClient : IAsyncDisposable
                 $"Request mastership failed with HTTP {(int)response.StatusCode}.");
         }
 
-        return new MastershipScope(this, ct);
+        return new MastershipScope(this, CancellationToken.None);
     }
 
     private async Task ReleaseMastershipAsync(CancellationToken ct)
@@ -268,9 +272,10 @@ public sealed class RwsClient : IAsyncDisposable
 
     private void OnExecutionStateChanged(object? sender, ExecutionState state)
     {
-        // The first Stopped after a run completes the wait; later Stopped events find the task
-        // already completed.
-        if (state == ExecutionState.Stopped) _executionCompletedTcs?.TrySetResult(true);
+        // The first Stopped after the run has been seen executing completes the wait; earlier Stopped
+        // events are ignored, and later ones find the task already completed.
+        if (state != ExecutionState.Stopped) _executionSeenRunning = true;
+        else if (_executionSeenRunning) _executionCompletedTcs?.TrySetResult(true);
     }
 
     private void EnsureConnected()
