@@ -103,7 +103,7 @@ internal sealed class MotionService : IAsyncDisposable
                 // handler exception is swallowed by the catch below.
                 RobotUpdated?.Invoke(this, state);
             }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch
             {
                 // Keep polling on transient errors.
