@@ -165,7 +165,10 @@ internal sealed class RapidService
     {
         try
         {
-            string? v = JsonNode.Parse(json)?["state"]?[0]?["ctrlexecstate"]?.GetValue<string>()?.ToLowerInvariant();
+            JsonNode? root = JsonNode.Parse(json);
+            // Reads the state from _embedded._state first and falls back to a top-level state
+            // array, as the op-mode reader does.
+            string? v = (root?["_embedded"]?["_state"]?[0] ?? root?["state"]?[0])?["ctrlexecstate"]?.GetValue<string>()?.ToLowerInvariant();
             return v switch
             {
                 "running" => ExecutionState.Running,
