@@ -86,7 +86,15 @@ internal sealed class SubscriptionService : IAsyncDisposable
 
         this._ws.Options.SetRequestHeader("Cookie", cookieHeader);
 
-        await this._ws.ConnectAsync(wsUri, ct);
+        try
+        {
+            await this._ws.ConnectAsync(wsUri, ct);
+        }
+        catch
+        {
+            await this.StopAsync();
+            throw;
+        }
         this._cts = new CancellationTokenSource();
         this._receiveTask = this.ReceiveLoopAsync(this._cts.Token);
     }
