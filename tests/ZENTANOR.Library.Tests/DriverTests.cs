@@ -94,6 +94,16 @@ public class DriverTests
     }
 
     [Fact]
+    public void TheMoveToACircleStartTakesTheStartsExternalAxes()
+    {
+        CartesianTarget At(float y) => new() { Position = new CartesianPosition(500, y, 600, 0, 0, 0), Speed = new[] { 0.2f }, ExternalAxisValues = new[] { 200 + y } };
+
+        List<string> lines = new KRLCodeGeneration().circularToString(new Circular(new[] { At(0), At(50), At(100) }), new CPMotionGroup());
+
+        Assert.Equal("LIN {X 500.000, Y 0.000, Z 600.000, A 0.000, B 0.000, C 0.000, E1 200.000} ", lines[1]);
+    }
+
+    [Fact]
     public async System.Threading.Tasks.Task SupervisorReportsAndTakesNoTask()
     {
         Supervisor_Driver driver = new();

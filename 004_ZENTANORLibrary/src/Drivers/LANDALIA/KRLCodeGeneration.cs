@@ -162,7 +162,7 @@ public class KRLCodeGeneration : CodeGeneration
         // when the last move ended at the same world pose.
         if (_previousCartesian == null || !CodeGeneration.SamePose(_previousCartesian.Value, startPose))
         {
-            lines.Add($"{(UseSplineMotions ? "SLIN" : "LIN")} {{{FormatFrame(start)}}} {GetInterpolation(motionGroup.Interpolation, true)}");
+            lines.Add($"{(UseSplineMotions ? "SLIN" : "LIN")} {{{FormatFrame(start)}{FormatExternalAxes(circular.Targets[0].ExternalAxisValues, circular.Targets[0].ExternalAxisValuesUndefined)}}} {GetInterpolation(motionGroup.Interpolation, true)}");
         }
         // The orientation type is written once per emit state and stays in force; restoring or
         // invalidating state decides whether it is written again.
