@@ -874,6 +874,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
                     while (true)
                     {
                         await WaitForAvailable();
+                        if (walkCts.IsCancellationRequested) break;
                         Driver.Robot.VariableDirectory.TryGetValue(whileCommand.Condition.Name, out var whileVar);
                         // The loop re-checks the condition only after the body's orders have all
                         // finished, so the condition is read against the robot at rest.
