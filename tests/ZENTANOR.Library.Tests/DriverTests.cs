@@ -4,6 +4,7 @@ using ZENTANOR.Core.Commands.Motion.Groups;
 using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.Core.Primitives.Enums;
+using ZENTANOR.Library.Drivers;
 using ZENTANOR.Library.Drivers.ABB;
 using ZENTANOR.Library.Drivers.FANUC;
 using ZENTANOR.Library.Drivers.IGUS;
@@ -101,6 +102,16 @@ public class DriverTests
         List<string> lines = new KRLCodeGeneration().circularToString(new Circular(new[] { At(0), At(50), At(100) }), new CPMotionGroup());
 
         Assert.Equal("LIN {X 500.000, Y 0.000, Z 600.000, A 0.000, B 0.000, C 0.000, E1 200.000} ", lines[1]);
+    }
+
+    [Fact]
+    public void ALegacyQueueExecutionModeStaysAQueue()
+    {
+        LANDALIA_Sunrise_Settings settings = new() { ExecutionMode = LANDALIA_Sunrise_Settings.ModeQueueProgram };
+
+        Assert.True(settings.NormalizeLegacyExecutionMode());
+        Assert.Equal(LANDALIA_Sunrise_Settings.ModeOnline, settings.ExecutionMode);
+        Assert.Equal(StreamingModes.Queue, settings.StreamingMode);
     }
 
     [Fact]

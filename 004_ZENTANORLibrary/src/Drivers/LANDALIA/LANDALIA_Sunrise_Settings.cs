@@ -57,6 +57,8 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
                 return ModeFollowTarget;
             if (executionMode.Contains("Run Program", System.StringComparison.OrdinalIgnoreCase))
                 return ModeRunProgram;
+            if (executionMode.Contains("Queue", System.StringComparison.OrdinalIgnoreCase))
+                return ModeQueueProgram;
             // Anything the parser does not map to Queue or Servoing, Aborting included, ends as
             // Run Program.
             ZENTANOR.Library.Drivers.StreamingMode parsed = StreamingModes.Parse(streamingMode, true, true);
