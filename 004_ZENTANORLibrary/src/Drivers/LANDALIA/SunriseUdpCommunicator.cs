@@ -109,6 +109,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
 
             // Queued datagrams are discarded rather than sent later to a new endpoint.
             while (_queue.TryDequeue(out _)) { /* drop queued datagrams */ }
+            lock (_sendLock) _sendTask = null;
             Endpoint = "";
         }
 
@@ -165,8 +166,14 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
             {
                 // Dequeues one at a time, so datagrams added while the loop runs are still sent in
                 // order, each 33 ms apart.
-                while (!token.IsCancellationRequested && _queue.TryDequeue(out var datagram))
+                while (!token.IsCancellationRequested)
                 {
+                    string? datagram;
+                    lock (_sendLock)
+                    {
+                        if (token.IsCancellationRequested) return;
+                        if (!_queue.TryDequeue(out datagram)) { _sendTask = null; return; }
+                    }
                     var bytes = Encoding.ASCII.GetBytes(datagram);
                     await client.SendAsync(bytes, bytes.Length, target);
                     Interlocked.Increment(ref _sent);
@@ -191,7 +198,9 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
                 {
                     // Each telegram is tried as feedback first and as a log message only if that
                     // parse returns null; unparseable text is ignored.
-                    var result = await client.ReceiveAsync(token);
+                    UdpReceiveResult result;
+                    try { result = await client.ReceiveAsync(token); }
+                    catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { continue; }
                     var text = Encoding.ASCII.GetString(result.Buffer);
                     var feedback = SunriseFeedback.Parse(text);
                     if (feedback != null)
