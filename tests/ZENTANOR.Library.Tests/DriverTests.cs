@@ -115,6 +115,17 @@ public class DriverTests
     }
 
     [Fact]
+    public async System.Threading.Tasks.Task AGroupWithoutAToolIdTakesTheToolBeforeIt()
+    {
+        Task task = PtpLinLin(new float[] { 540, 0, 805, 180, 0, 180 });
+        ((IMotionGroup)task.Commands[1]).ToolID = null!;
+
+        SimulationResult result = await GeneratorCell("KSS_KRL").Driver.AddTask(task);
+
+        Assert.True(result.IsValid, string.Join("; ", result.Data.Data));
+    }
+
+    [Fact]
     public async System.Threading.Tasks.Task SupervisorReportsAndTakesNoTask()
     {
         Supervisor_Driver driver = new();

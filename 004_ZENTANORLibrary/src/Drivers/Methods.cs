@@ -398,9 +398,9 @@ public class Methods
         if (cmd.Category == CommandCategory.Motion)
         {
             // The tool ID is recorded before the fill-in below. An unset ID is stored as it is
-            // given, and only explicit IDs are checked later. Inherited IDs were already recorded
-            // when they first appeared.
-            toolDictionary[((IMotionGroup)cmd).ToolID] = ""; // Store tool ID
+            // given (a null ID as an empty key), and only explicit IDs are checked later. Inherited
+            // IDs were already recorded when they first appeared.
+            toolDictionary[((IMotionGroup)cmd).ToolID ?? ""] = ""; // Store tool ID
 
 
             //Assign previous value if nothing is set (only in the task)
