@@ -126,6 +126,14 @@ public class DriverTests
     }
 
     [Fact]
+    public void ANewLinRunThatDoesNotFitStartsTheNextNeuraChunk()
+    {
+        LIN Lin(float speed) => new(new CartesianTarget { Position = new CartesianPosition(), Speed = [speed] });
+        // Three LINs of one run fill four of five poses; the new run's two poses go to the next chunk.
+        Assert.Equal([false, false, true, false], NEURA_BlendRule.ChunkSeams([Lin(1), Lin(1), Lin(1), Lin(2)], 5));
+    }
+
+    [Fact]
     public async System.Threading.Tasks.Task SupervisorReportsAndTakesNoTask()
     {
         Supervisor_Driver driver = new();

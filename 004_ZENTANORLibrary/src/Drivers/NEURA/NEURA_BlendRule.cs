@@ -114,6 +114,10 @@ namespace ZENTANOR.Library.Drivers.NEURA
 
                     if (!linearOpen)
                     {
+                        // close the current chunk BEFORE the LIN when a new run would not fit into it
+                        if (posesInChunk > 0 && posesInChunk + 2 > limit)
+                            Seam(i - 1);
+
                         linearOpen = true;
                         runSpeed = speed;
                         posesInChunk++;

@@ -114,6 +114,12 @@ public class NEURA_SIM_CodeGeneration : ZENTANOR.Core.Classes.CodeGeneration
                         // A linear group starts at the previous end pose, or at the current TCP pose
                         if (linearPoses.Count == 0)
                         {
+                            // A new group adds two poses; the command is ended first when they
+                            // would not fit.
+                            if (posesInChunk > 0 && posesInChunk + 2 > maxPosesPerCall)
+                            {
+                                FlushChunk();
+                            }
                             // The first linear group of a program has no earlier end pose, so it
                             // starts at the live TCP pose read at run time. Later groups reuse the
                             // last emitted pose string, which keeps them continuous across speed
@@ -133,7 +139,7 @@ public class NEURA_SIM_CodeGeneration : ZENTANOR.Core.Classes.CodeGeneration
                         }
 
                         // A long linear run is only split at a LIN boundary. One LIN adds one
-                        // pose, so a chunk overshoots the limit by at most one pose.
+                        // pose, so a chunk never overshoots the limit.
                         if (posesInChunk >= maxPosesPerCall)
                         {
                             FlushChunk();

@@ -1195,6 +1195,11 @@ namespace ZENTANOR.Library.Drivers.NEURA
 					}
 					if (linearPoses == null)
 					{
+						// A new segment adds two poses; the chunk is emitted first when they would not fit.
+						if (posesInChunk > 0 && posesInChunk + 2 > chunkLimit)
+						{
+							EmitChunk();
+						}
 						linearPoses = new JsonArray();
 						linearSpeed = speed;
 						// Each new linear segment repeats the previous segment's last pose as its
