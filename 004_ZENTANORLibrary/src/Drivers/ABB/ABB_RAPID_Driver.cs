@@ -242,9 +242,12 @@ namespace ZENTANOR.Library.Drivers.ABB {
             }
 
             // Only one task is kept at a time. A later empty call replays this post-processed
-            // task.
-            CurrentTasks.Clear();
-            CurrentTasks.Add(task);
+            // task. Its simulation data is cleared with it, so UpdateSimulation never pairs this
+            // task with the data of an earlier one.
+            lock (robotLock) {
+                CurrentTasks = new List<Task> { task };
+                SimulationData = null;
+            }
             // Cleared so that an unmatched TaskType returns null and no files are built.
             SimulationResult = null;
             switch (task.TaskType) {
@@ -295,7 +298,10 @@ namespace ZENTANOR.Library.Drivers.ABB {
             }
 
             // normalizedState runs from 0 at the start to 1 at the end of the current tasks.
-            var state = ((ABB_6DOF)robotProperties.KinematicsSolver).StateFromSimulationData(SimulationData, SolverSettings, CurrentTasks, normalizedState, includeVariables);
+            RobotState state;
+            lock (robotLock) {
+                state = SimulationData is { } data ? ((ABB_6DOF)robotProperties.KinematicsSolver).StateFromSimulationData(data, SolverSettings, CurrentTasks, normalizedState, includeVariables) : null;
+            }
             if (state == null) {
                 return new RobotState { RobotID = Robot.ID ?? "" };
             }

@@ -107,8 +107,11 @@ public class NEURA_SIM_Driver : IRobotDriver
 
         // Only the post-processed task is kept, so UpdateSimulation always reads state against the
         // task that produced SimulationData.
-        CurrentTasks.Clear();
-        CurrentTasks.Add(task);
+        lock (robotLock)
+        {
+            CurrentTasks = new List<ZENTANOR.Core.Commands.Task> { task };
+            SimulationData = null;
+        }
         // Cleared before the switch so a failure below cannot return the result of an earlier
         // task.
         SimulationResult = null;      // invalidate any cached simulation
@@ -206,8 +209,10 @@ public class NEURA_SIM_Driver : IRobotDriver
         RobotState? robotState;
         lock (robotLock)
         {
-            robotState = ((Solver)properties.KinematicsSolver).StateFromSimulationData(
-                SimulationData, SolverSettings, CurrentTasks, normalizedState, includeVariables);
+            robotState = SimulationData is { } data
+                ? ((Solver)properties.KinematicsSolver).StateFromSimulationData(
+                    data, SolverSettings, CurrentTasks, normalizedState, includeVariables)
+                : null;
 
             if (robotState != null)
             {

@@ -235,8 +235,13 @@ namespace ZENTANOR.Library.Drivers.UR
             }
             // Cleared only after post-processing succeeds, so a failed task leaves the previous
             // one in place for playback.
-            CurrentTasks.Clear();
-            CurrentTasks.Add(task);
+            // Its simulation data is cleared with it, so UpdateSimulation never pairs this task
+            // with the data of an earlier one.
+            lock (robotLock)
+            {
+                CurrentTasks = new List<Task> { task };
+                SimulationData = null;
+            }
             // Reset so the catch block can tell whether a result existed before the failure.
             SimulationResult = null;
 
@@ -317,7 +322,11 @@ namespace ZENTANOR.Library.Drivers.UR
                 return new RobotState { RobotID = Robot?.ID ?? "" };
             }
 
-            RobotState state = ((UR_6DOF)Robot.Properties.KinematicsSolver).StateFromSimulationData(SimulationData, SolverSettings, CurrentTasks, normalizedState, includeVariables);
+            RobotState state;
+            lock (robotLock)
+            {
+                state = SimulationData is { } data ? ((UR_6DOF)Robot.Properties.KinematicsSolver).StateFromSimulationData(data, SolverSettings, CurrentTasks, normalizedState, includeVariables) : null;
+            }
             if (state == null)
             {
                 return new RobotState { RobotID = Robot?.ID ?? "" };
