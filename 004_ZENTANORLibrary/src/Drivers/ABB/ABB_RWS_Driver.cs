@@ -218,6 +218,8 @@ namespace ZENTANOR.Library.Drivers.ABB
                 }
                 Logging.WriteLine($"RWS connected to {s.IPAddress} .");
                 connectedEndpoint = endpoint;
+                // A new connection may find the controller at its default speed ratio, so OV is sent again.
+                ovBuffer = int.MinValue;
                 client.RobotUpdated += OnRobotUpdated;
             }
 
@@ -264,6 +266,8 @@ namespace ZENTANOR.Library.Drivers.ABB
                 }
                 Logging.WriteLine($"RWS connected to {s.IPAddress} .");
                 connectedEndpoint = endpoint;
+                // A new connection may find the controller at its default speed ratio, so OV is sent again.
+                ovBuffer = int.MinValue;
                 client.RobotUpdated += OnRobotUpdated;
             }
 

@@ -276,6 +276,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
 					// everything is re-sent after reconnecting.
 					attributesRead = false;
 					autoModeSent = false;
+					ovBuffer = int.MinValue;
 					currentToolName = "";
 					// A servo interface that was active before the failure is marked as possibly
 					// still active. The next activation or move then tears it down first.
