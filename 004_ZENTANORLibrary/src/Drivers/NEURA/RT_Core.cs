@@ -36,6 +36,8 @@ namespace ZENTANOR.Library.Drivers.NEURA
 		// The command that was active when StopMotion() ran, so the exception its controller
 		// call raises is recognized as an abort instead of being reported as a controller error.
 		private volatile NeuraCommand abortedCommand;
+		// Bumped by StopMotion(), so a command dequeued before the stop is not sent after it.
+		private int stopGeneration;
 		// The most recent target pose for the online-trajectory follow mode. Only ever replaced,
 		// never queued — the interpolator should always chase where the TCP is commanded to go now.
 		private NeuraCommand onlineTarget;
@@ -120,6 +122,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
 			// it to log an abort instead of an error, and the wait-for-IO loop uses it to exit.
 			abortedCommand = activeCommand;
 			commandQueue.Clear();
+			Interlocked.Increment(ref stopGeneration);
 			autoModeSent = false;
 			currentToolName = "";
 			primedPosture = null;
@@ -546,6 +549,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
 			bool streamed = false;
 			while (!ct.IsCancellationRequested)
 			{
+				int generation = Volatile.Read(ref stopGeneration);
 				if (!commandQueue.TryDequeue(out NeuraCommand command))
 				{
 					// The follow target is only sent while the command queue is empty, so priming
@@ -675,6 +679,11 @@ namespace ZENTANOR.Library.Drivers.NEURA
 						if (command.NeedsStartPose)
 						{
 							await FillStartPoseAsync(command, ct);
+						}
+						// A stop after the dequeue means this command must not be sent.
+						if (generation != Volatile.Read(ref stopGeneration))
+						{
+							continue;
 						}
 						// Motions get no client-side timeout (-1) unless the command sets its own.
 						int? timeout = command.TimeoutMs ?? (command.IsMotion ? -1 : (int?)null);

@@ -156,7 +156,7 @@ namespace ZENTANOR.Library.Drivers.UR
         public void StopMotion()
         {
             // This is set before the lock so tracking loops polling Stopping or stopRequested exit
-            // promptly. CommandLoop clears it again when the next command starts streaming.
+            // promptly. NextCommand clears it again when it dequeues the next command.
             stopRequested = true;
             lock (queueLock)
             {
@@ -644,9 +644,14 @@ namespace ZENTANOR.Library.Drivers.UR
                     continue;
                 }
 
+                // A stop or clear after the dequeue means this program must not be sent.
+                if (Stopping(generation))
+                {
+                    lock (queueLock) { if (ReferenceEquals(inFlight, command)) { inFlight = null; } }
+                    continue;
+                }
+
                 DriverState = "Streaming: " + command.Label;
-                // Each stream clears any earlier stop so a new program is tracked normally.
-                stopRequested = false;
                 // Only queued programs move currentToolID here. AddData sets it directly for
                 // non-queued submissions.
                 if (command.Queued) { currentToolID = command.ToolID; }
@@ -740,6 +745,8 @@ namespace ZENTANOR.Library.Drivers.UR
                 // checked.
                 commandQueue.TryDequeue(out URCommand command);
                 inFlight = command;
+                // Each dequeue clears any earlier stop so a new program is tracked normally.
+                stopRequested = false;
                 queueIdleSince = 0;
                 return command;
             }
