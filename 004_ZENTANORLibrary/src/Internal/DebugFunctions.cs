@@ -2,6 +2,7 @@ using ZENTANOR.Core.Classes;
 using ZENTANOR.Core.Geometry;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -43,7 +44,7 @@ namespace ZENTANOR.Library.Internal
                     foreach (SimulationData interpolated in data.InterpolatedData)
                     {
                         CoordinateSystem coordinateSystem = new(interpolated.CartesianData.Position.Matrix);
-                        csv += coordinateSystem.OriginX.ToString() + "," + coordinateSystem.OriginY.ToString() + "," + coordinateSystem.OriginZ.ToString() + Environment.NewLine;
+                        csv += coordinateSystem.OriginX.ToString(CultureInfo.InvariantCulture) + "," + coordinateSystem.OriginY.ToString(CultureInfo.InvariantCulture) + "," + coordinateSystem.OriginZ.ToString(CultureInfo.InvariantCulture) + Environment.NewLine;
                     }
                 }
 
@@ -60,9 +61,9 @@ namespace ZENTANOR.Library.Internal
                         string line = "";
                         foreach(float axisValue in interpolated.JointData.AxisValues) 
                         {
-                            // Values use the current culture's number format, and every joint line
+                            // Values use the invariant culture's number format, and every joint line
                             // ends with a trailing comma.
-                            line += axisValue.ToString() + ",";
+                            line += axisValue.ToString(CultureInfo.InvariantCulture) + ",";
                         }
 
                         line += Environment.NewLine;
