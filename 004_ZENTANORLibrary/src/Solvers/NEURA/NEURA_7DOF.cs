@@ -35,7 +35,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
 
             float l_B = robotData.AxisCenter[1].Z;
             float l_D = robotData.AxisCenter[3].Z - robotData.AxisCenter[1].Z;
-            float l_rod = robotData.AxisCenter[5].Z - robotData.AxisCenter[4].Z;
+            float l_rod = robotData.AxisCenter[5].Z - robotData.AxisCenter[3].Z;
             float l_E = robotData.AxisCenter[6].Z - robotData.AxisCenter[5].Z;
 
             float p = target.Redundancy * MathF.PI / 180;
