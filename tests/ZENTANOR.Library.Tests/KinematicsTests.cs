@@ -79,6 +79,31 @@ public class KinematicsTests
     }
 
     [Fact]
+    public void AnExternalToolGivesTheSamePostureAsTheFlange()
+    {
+        var props = Preset("UR.UR_5");
+        props.ToolDictionary["9"] = new Tool { ToolID = "9", TCP = new CartesianPosition(600, 200, 300, 30, 0, 90), ToolType = ZENTANOR.Core.Primitives.Enums.FrameType.External };
+        var robot = new Robot { Properties = props };
+        var joints = new JointTarget { AxisValues = [92f, -33f, -114f, 165f, -133f, -66f], Speed = [50f], ExternalAxisValues = new float[6] };
+        var external = Group();
+        external.ToolID = "9";
+        Assert.Equal(props.KinematicsSolver.ForwardKinematics(joints, robot, Group(), null).CartesianData.Posture,
+            props.KinematicsSolver.ForwardKinematics(joints, robot, external, null).CartesianData.Posture);
+    }
+
+    [Theory]
+    [InlineData("UR.UR_5")]
+    [InlineData("FANUC.FANUC_LRMate200iD")]
+    [InlineData("LANDALIA.LANDALIA_LBR12R1260")]
+    public void AMissingPostureSolvesWithTheDefaultPosture(string preset)
+    {
+        var props = Preset(preset);
+        var robot = new Robot { Properties = props };
+        var pose = props.KinematicsSolver.ForwardKinematics(new JointTarget { AxisValues = Joints(props), Speed = [50f], ExternalAxisValues = new float[6] }, robot, Group(), null).CartesianData;
+        Assert.NotNull(props.KinematicsSolver.InverseKinematics(new CartesianTarget(pose) { Speed = [50f], Posture = null! }, robot, Group(), null).JointData);
+    }
+
+    [Fact]
     public void ALinkInsideCollisionGeometryFlagsTheAxisThatMovesIt()
     {
         var props = Preset("LANDALIA.LANDALIA_KR6R7002");

@@ -555,7 +555,7 @@ public class FANUC_6DOF : Generic.Solver
 		var turn     = 0;
 		var wrist    = 1;
 		var toolType = 0;
-		if (posture.Length == 3) {
+		if (posture?.Length == 3) {
 			turn     = posture[2] - '0';
 			wrist    = posture[1] - '0';
 			toolType = posture[0] - '0';

@@ -587,9 +587,9 @@ public class LANDALIA_6DOF_Offset : Solver
         int statusbit1 = 1;
         int statusbit2 = 0;
         // Posture is read as three characters, first character first ("orientation branch2
-        // branch1"). Any other length falls back to bits 0, 1, 0. Non-digit characters give values
-        // the branches do not match.
-        if (posture.Length == 3){
+        // branch1"). A null posture or any other length falls back to bits 0, 1, 0. Non-digit
+        // characters give values the branches do not match.
+        if (posture?.Length == 3){
             statusbit0 = posture[2] - '0';
             statusbit1 = posture[1] - '0';
             statusbit2 = posture[0] - '0';

@@ -295,9 +295,12 @@ public class UR_6DOF : Generic.Solver
 
         // Calculate status.
         var wp = CoordinateSystem.WorldXY;
-        // The status check needs the flange pose, not the TCP pose, so the tool offset is removed
+        // The status check needs the flange pose, not the TCP pose, so a carried tool's offset is removed
         // before deriving the posture.
-        wp.Transform(Transform.CSToCS(new CoordinateSystem(tool.TCP.Matrix), new CoordinateSystem(tcpPlane)));
+        wp.Transform(Transform.CSToCS(
+            tool.ToolType == ZENTANOR.Core.Primitives.Enums.FrameType.External
+                ? CoordinateSystem.WorldXY
+                : new CoordinateSystem(tool.TCP.Matrix), new CoordinateSystem(tcpPlane)));
         var status = GetStatusfromAxis(robot, wp, target);
 
         // When a positioner was applied, the reported parent is the flange frame carried back through
@@ -786,7 +789,7 @@ public class UR_6DOF : Generic.Solver
             "110" => "100",
             "011" => "011",
             "111" => "010",
-            _ => posture,
+            _ => posture ?? "",
         };
 
         var a = 0;
