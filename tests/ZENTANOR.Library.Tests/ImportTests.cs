@@ -36,4 +36,13 @@ public class ImportTests
         // mm/min to m/s: 600 mm/min is 0.01 m/s.
         Assert.Equal([50000f / 60000f, 0.01f, -1f], moves.Select(m => m.Target.Speed[0]));
     }
+
+    [Fact]
+    public void AFusionDrillGoesDownToItsDepthAndBack()
+    {
+        var result = Imports.ImportFusionNC("<program postVersion=\"2.0\"><rapid5d to=\"0 0 20\" normal=\"0 0 1\"/><drill to=\"10 10 -5\" normal=\"0 0 1\"/></program>", new Vector3(0f, 0f, 1000f));
+        var moves = result.BuildCommands("0").OfType<CPMotionGroup>().SelectMany(g => g.CPMotions).Cast<LIN>();
+
+        Assert.Equal([new Vector3(0f, 0f, 20f), new Vector3(10f, 10f, 20f), new Vector3(10f, 10f, -5f), new Vector3(10f, 10f, 20f)], moves.Select(m => m.Target.Position.Matrix.Translation));
+    }
 }

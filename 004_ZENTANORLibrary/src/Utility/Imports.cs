@@ -909,8 +909,9 @@ public class Imports
                         float inFeed = feedRate, outFeed = feedRate;
                         Vector3 retractPt = Vector3.Zero;
 
+                        var drillDepthZ = z;
                         var drillNoLowAng =
-                            ParseFusionPosition(element, ref x, ref y, ref z, ref a, ref b, ref c, angleTolerance);
+                            ParseFusionPosition(element, ref x, ref y, ref drillDepthZ, ref a, ref b, ref c, angleTolerance);
                         var toAttr = element.Attribute("to")?.Value;
                         if (toAttr != null)
                         {
@@ -918,7 +919,7 @@ public class Imports
                             if (xyzP != null)
                             {
                                 retractPt = xyzP.Value;
-                                // Only X and Y come from "to"; Z stays from ParseFusionPosition.
+                                // Only X and Y come from "to"; Z keeps the height from before this element.
                                 // The three moves go to the hole position, down to retractPt.Z,
                                 // and back.
                                 x = retractPt.X;
