@@ -116,7 +116,15 @@ namespace ZENTANOR.GRPC.Client
 
                 if (grpcWeb)
                 {
-                    if (!certificateExists)
+                    if (customMessageHandler is GrpcWebHandler)
+                    {
+                        // a grpc-web handler supplied by the caller is used as is
+                    }
+                    else if (customMessageHandler is not null)
+                    {
+                        customMessageHandler = new GrpcWebHandler(customMessageHandler);
+                    }
+                    else if (!certificateExists)
                     {
                         // without an installed certificate, the server's certificate is accepted as is
                         customMessageHandler = new GrpcWebHandler(new HttpClientHandler
