@@ -315,17 +315,17 @@ namespace ZENTANOR.GH.Components.Core
             // The continuation checks the value captured here, not the field, which a later call
             // may have changed.
             var sent = ovSpeed;
+            // Set before the call starts, because the call is not awaited; a failure later sets
+            // the buffer back to -1.
+            System.Threading.Interlocked.Exchange(ref ovSpeedBuffer, sent);
             client.UpdateVariableChecked(new Variable("OV", sent))
                 .ContinueWith(t =>
                 {
                     // Reset only if no newer value was sent since; otherwise a late failure would
                     // clear a newer buffer. This runs on a thread-pool thread.
-                    if (!t.Result.Success && ovSpeedBuffer == sent)
-                        ovSpeedBuffer = -1;
+                    if (!t.Result.Success)
+                        System.Threading.Interlocked.CompareExchange(ref ovSpeedBuffer, -1, sent);
                 }, TaskScheduler.Default);
-            // Set before the ack arrives, because the call is not awaited; a failure later sets
-            // the buffer back to -1.
-            ovSpeedBuffer = sent;
         }
 
         /// <summary>
