@@ -218,10 +218,15 @@ namespace ZENTANOR.GH.Components.Core
             //When disabled (default), the existing single-path behavior is used unchanged.
             if (massCustomization && cmdsTree.Branches.Count > 0)
             {
-                // Batch hash folds every non-null command in flattened order, e.g. hashes 5 then 7
-                // give (0*23+5)*23+7 = 122. It can overflow and wrap silently in unchecked int
-                // arithmetic; branch boundaries do not enter the hash.
-                int cmdHash = 0; foreach (var cmd in cmds) { if (cmd != null && cmd.Value != null) cmdHash = cmdHash * 23 + cmd.Hash; }
+                // Batch hash folds each branch's path and size, then its non-null commands in order,
+                // e.g. hashes 5 then 7 give (h*23+5)*23+7 after the branch's h. It can overflow and
+                // wrap silently in unchecked int arithmetic.
+                int cmdHash = 0;
+                for (int b = 0; b < cmdsTree.Branches.Count; b++)
+                {
+                    cmdHash = (cmdHash * 23 + cmdsTree.Paths[b].ToString().GetHashCode()) * 23 + cmdsTree.Branches[b].Count;
+                    foreach (var cmd in cmdsTree.Branches[b]) { if (cmd != null && cmd.Value != null) cmdHash = cmdHash * 23 + cmd.Hash; }
+                }
 
                 if (cmdHash != cmdHashBuffer || freshSettings)
                 {
