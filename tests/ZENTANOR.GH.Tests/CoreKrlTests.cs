@@ -1,9 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
+using GH_IO.Serialization;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
 using Rhino.Geometry;
 using ZENTANOR.GH.Components.Tools;
 using Components = ZENTANOR.GH.Components;
+using Params = ZENTANOR.GH.Params;
 using SimulationResult = ZENTANOR.Core.Classes.SimulationResult;
 using ZENTANOR.Server.Tests;
 
@@ -54,6 +57,42 @@ public class CoreKrlTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.True(shown.DistanceTo(new Point3d(600, 150, 500)) < 0.1, shown.ToString());
         // Analysis reads results only with a full licence, which the server never has.
         Assert.Equal("This component requires a full ZENTANOR license.", Assert.Single(analysis.RuntimeMessages(GH_RuntimeMessageLevel.Error)));
+    }
+
+    [Fact]
+    public void MassCustomizationSimulatesAgainWhenTheSameCommandsAreRegrouped()
+    {
+        using var canvas = new Canvas();
+        var robot = canvas.Add<Components.Robots.LANDALIA_KR10R11003>();
+        var ptp = canvas.Add<Components.Motions.PTP>(("PLN", Canvas.Pose(500, 0, 600, Vector3d.XAxis, -Vector3d.YAxis)), ("VEL", 1.0));
+        var lin = canvas.Add<Components.Motions.LIN>(("PLN", Canvas.Pose(500, 150, 500, Vector3d.XAxis, -Vector3d.YAxis)), ("VEL", 0.25));
+        var ptpPath = canvas.Add<Components.Motions.PTPPath>();
+        var linPath = canvas.Add<Components.Motions.CartesianPath>();
+        var core = canvas.Add<Components.Core.Core_KSS_KRL>(("IP:PORT", server.Url));
+        Canvas.Wire(ptp, "PTP", ptpPath, "PTP MOTIONS");
+        Canvas.Wire(lin, "LIN", linPath, "CP MOTIONS");
+        Canvas.Wire(robot, "KR10 R1100-3", core, "ROBOT");
+        // As a definition saved with Mass-Customization on.
+        var file = new GH_LooseChunk("Core_KSS_KRL");
+        core.Write(file);
+        file.SetBoolean("massCustomization", true);
+        core.Read(file);
+        canvas.Solve();
+        var commands = (Params.CommandParam)core.Params.Input.First(p => p.NickName == "CMDS");
+        var ptpCommand = (Params.Command)ptpPath.Params.Output[0].VolatileData.AllData(true).Single();
+        var linCommand = (Params.Command)linPath.Params.Output[0].VolatileData.AllData(true).Single();
+        List<string> Programs(params Params.Command[][] branches)
+        {
+            commands.PersistentData.Clear();
+            for (int b = 0; b < branches.Length; b++) commands.PersistentData.AppendRange(branches[b], new GH_Path(b));
+            commands.ExpireSolution(false);
+            canvas.Solve();
+            return Canvas.Out(core, "SIM").Select(result => ((SimulationResult)result).Code).ToList();
+        }
+
+        Assert.Equal(2, Programs([ptpCommand], [linCommand]).Count);
+        // The same two commands in one branch give one program with both motions.
+        Assert.Contains("LIN {X 500.000, Y 150.000, Z 500.000", Assert.Single(Programs([ptpCommand, linCommand])));
     }
 
     [Fact]

@@ -153,10 +153,10 @@ public class Core_NEURA : Abstract.Core
         if (massCustomization && commandsInput.Branches.Count > 0)
         {
             int totalHash = 0;
-            // The hash depends on order, and null commands are skipped. Hashes 5 then 7 give
-            // 0*23+5=5, then 5*23+7=122. Integer overflow wraps silently, since C# arithmetic is
-            // unchecked by default.
-            foreach (var cmd in flatCommands) if (cmd?.Value is not null) totalHash = totalHash * 23 + cmd.Hash;
+            // The hash depends on order and on each branch's size, and null commands are skipped.
+            // Hashes 5 then 7 in one branch give 0*31+2=2, then 2*23+5=51, then 51*23+7=1180.
+            // Integer overflow wraps silently, since C# arithmetic is unchecked by default.
+            foreach (var branch in commandsInput.Branches) { totalHash = totalHash * 31 + branch.Count; foreach (var cmd in branch) if (cmd?.Value is not null) totalHash = totalHash * 23 + cmd.Hash; }
 
             // The same commands and unchanged settings mean only the slider can have moved. In
             // that case the server is asked for a new robot state rather than re-simulating every

@@ -177,13 +177,17 @@ namespace ZENTANOR.GH.Components.Core
 
             if (massCustomization && cmdsTree.Branches.Count > 0)
             {
-                // This is an order-sensitive rolling hash of non-null commands, with wraparound on
-                // overflow. For example, 5 then 7 gives 122. It ignores how commands are split
-                // across branches.
+                // This is an order-sensitive rolling hash of each branch's size and its non-null
+                // commands, with wraparound on overflow. For example, 5 then 7 in one branch gives
+                // 1180. Moving commands between branches changes it.
                 var cmdHash = 0;
-                foreach (var f in cmds)
-                    if (f != null && f.Value != null)
-                        cmdHash = cmdHash * 23 + f.Hash;
+                foreach (var branch in cmdsTree.Branches)
+                {
+                    cmdHash = cmdHash * 31 + branch.Count;
+                    foreach (var f in branch)
+                        if (f != null && f.Value != null)
+                            cmdHash = cmdHash * 23 + f.Hash;
+                }
 
                 if (cmdHash != cmdHashBuffer || freshSettings)
                 {

@@ -156,10 +156,9 @@ namespace ZENTANOR.GH.Components.Core
             //When disabled (default), the existing single-path behavior is used unchanged.
             if (massCustomization && cmdsTree.Branches.Count > 0)
             {
-                // Hash folds every non-null command in flattened order, e.g. 5 then 7 gives 5*23+7
-                // = 122; it may wrap on overflow, and moving commands between branches without
-                // reordering keeps it unchanged.
-                int cmdHash = 0; foreach (var cmd in cmds) { if (cmd != null && cmd.Value != null) cmdHash = cmdHash * 23 + cmd.Hash; }
+                // Hash folds each branch size and every non-null command in branch order; it may
+                // wrap on overflow, and moving commands between branches changes it.
+                int cmdHash = 0; foreach (var br in cmdsTree.Branches) { cmdHash = cmdHash * 31 + br.Count; foreach (var cmd in br) { if (cmd != null && cmd.Value != null) cmdHash = cmdHash * 23 + cmd.Hash; } }
 
                 if (cmdHash != cmdHashBuffer || freshSettings)
                 {

@@ -238,14 +238,19 @@ public class Core_LANDALIA_Sunrise : Abstract.Core
 
         if (massCustomization && commands.Branches.Count > 0)
         {
-            // Order-dependent hash over all branches flattened: with hashes 5 then 7 the result is
-            // (0*23+5)*23+7 = 122, while 7 then 5 gives 166. Null commands are skipped, so adding
-            // or removing nulls does not change it. unchecked lets the value wrap on overflow.
+            // Order-dependent hash over each branch's size and its commands: with hashes 5 then 7
+            // in one branch the result is ((0*31+2)*23+5)*23+7 = 1180, while 7 then 5 gives 1224,
+            // and moving commands between branches changes it. Null commands are skipped but
+            // counted in the branch size. unchecked lets the value wrap on overflow.
             var cmdHash = 0;
-            foreach (var cmd in cmdList)
+            foreach (var branch in commands.Branches)
             {
-                if (cmd is not null && cmd.Value is not null)
-                    cmdHash = unchecked((cmdHash * 23) + cmd.Hash);
+                cmdHash = unchecked((cmdHash * 31) + branch.Count);
+                foreach (var cmd in branch)
+                {
+                    if (cmd is not null && cmd.Value is not null)
+                        cmdHash = unchecked((cmdHash * 23) + cmd.Hash);
+                }
             }
 
             if (cmdHash != cmdHashBuffer || this.freshSettings)

@@ -114,12 +114,17 @@ namespace ZENTANOR.GH.Components.Core
       // ── Mass-customisation branch ───────────────────────────────────────────
       if (massCustomization && cmdsTree.Branches.Count > 0)
       {
-        // The hash skips null commands and folds hashes in order with factor 23, so reordering
-        // branches or commands changes it. For example, hashes 5 then 7 give (0*23+5)*23+7 = 122.
-        // Overflow wraps silently, which is harmless for a change check.
+        // The hash folds each branch's size, then its non-null command hashes in order with factor
+        // 23, so regrouping or reordering commands changes it. For example, hashes 5 then 7 in one
+        // branch give ((0*31+2)*23+5)*23+7 = 1180. Overflow wraps silently, which is harmless for
+        // a change check.
         int cmdHash = 0;
-        foreach (var cmd in cmds)
-          if (cmd?.Value != null) cmdHash = cmdHash * 23 + cmd.Hash;
+        foreach (var branch in cmdsTree.Branches)
+        {
+          cmdHash = cmdHash * 31 + branch.Count;
+          foreach (var cmd in branch)
+            if (cmd?.Value != null) cmdHash = cmdHash * 23 + cmd.Hash;
+        }
         // A setting change must force a re-run even when the command hash is unchanged, so
         // freshSettings is checked alongside the hash.
         if (cmdHash == cmdHashBuffer && !freshSettings)
