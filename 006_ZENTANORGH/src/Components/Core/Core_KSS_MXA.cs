@@ -422,6 +422,9 @@ namespace ZENTANOR.GH.Components.Core
         private void SendOvSpeed(int ovSpeed)
         {
             var sent = ovSpeed;
+            // The buffer is set before the reply arrives, so repeated solves with the same OV do
+            // not queue duplicate sends.
+            ovSpeedBuffer = sent;
             _ = client.UpdateVariableChecked(new Variable("OV", sent))
                 .ContinueWith(t =>
                 {
@@ -430,9 +433,6 @@ namespace ZENTANOR.GH.Components.Core
                     // not overwritten. -1 never equals a valid 0–100 override.
                     if (!t.Result.Success && ovSpeedBuffer == sent) ovSpeedBuffer = -1;
                 }, System.Threading.Tasks.TaskScheduler.Default);
-            // The buffer is set before the reply arrives, so repeated solves with the same OV do
-            // not queue duplicate sends.
-            ovSpeedBuffer = sent;
         }
 
         private void MxARobotStateUpdated(object sender, Client.RobotStateUpdatedEventArgs e)

@@ -375,6 +375,10 @@ namespace ZENTANOR.GH.Components.Core
         private void SendOvSpeed(int ovSpeed)
         {
             int sent = ovSpeed;
+            // The buffer is set before the send starts, so the next solve does not resend the
+            // same value while the first call is still in flight; a failed call resets it to -1,
+            // which no 0-100 input equals, forcing a resend.
+            ovSpeedBuffer = sent;
             client.UpdateVariableChecked(new ZENTANOR.Core.Classes.Variable("OV", sent)).ContinueWith(t =>
             {
                 // The check against the buffer keeps a late failure of an older send from undoing
@@ -382,11 +386,6 @@ namespace ZENTANOR.GH.Components.Core
                 // buffered, the buffer stays 30.
                 if (!t.Result.Success && ovSpeedBuffer == sent) ovSpeedBuffer = -1;
             }, System.Threading.Tasks.TaskScheduler.Default);
-
-            // The buffer is set before the send completes, so the next solve does not resend the
-            // same value while the first call is still in flight; a failed call resets it to -1,
-            // which no 0-100 input equals, forcing a resend.
-            ovSpeedBuffer = sent;
         }
 
         // Event for updating robot state: surfaces runtime errors and the driver activity

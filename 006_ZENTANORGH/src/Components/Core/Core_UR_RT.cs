@@ -164,15 +164,15 @@ namespace ZENTANOR.GH.Components.Core
         private void SendOvSpeed(int ovSpeed)
         {
             var sent = ovSpeed;
+            // The buffer is set before the send starts, so a second solve with the same value
+            // does not resend. The continuation resets it to -1 only if no newer value was
+            // buffered meanwhile. That reset forces a retry on the next solve.
+            ovSpeedBuffer = sent;
             // The captured copy lets the continuation compare against the exact value it sent. It
             // runs on the default scheduler, not the UI thread.
             client.UpdateVariableChecked(new ZENTANOR.Core.Classes.Variable("OV", sent)).ContinueWith(
                 t => { if (!t.Result.Success && ovSpeedBuffer == sent) ovSpeedBuffer = -1; },
                 System.Threading.Tasks.TaskScheduler.Default);
-            // The buffer is set before the send completes, so a second solve with the same value
-            // does not resend. The continuation resets it to -1 only if no newer value was
-            // buffered meanwhile. That reset forces a retry on the next solve.
-            ovSpeedBuffer = sent;
         }
         /// <summary>
         /// Emits the stored results once new data is ready. Returns true when the

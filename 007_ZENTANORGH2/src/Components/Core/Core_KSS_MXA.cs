@@ -380,6 +380,7 @@ namespace ZENTANOR.GH2.Components.Core
         private void SendOvSpeed(int ovSpeed)
         {
             int sent = ovSpeed;
+            ovSpeedBuffer = sent;
 
             client!.UpdateVariableChecked(new ZENTANOR.Core.Classes.Variable("OV", sent)).ContinueWith(t =>
             {
@@ -387,8 +388,6 @@ namespace ZENTANOR.GH2.Components.Core
                 // not be fully initialised yet, esp. on first Run toggle)
                 if (!t.Result.Success && ovSpeedBuffer == sent) ovSpeedBuffer = -1;
             }, TaskScheduler.Default);
-
-            ovSpeedBuffer = sent;
         }
 
         /// <summary>

@@ -382,11 +382,11 @@ public sealed class Core_NEURA_RT : ZENTANOR.GH2.Components.Abstract.Core
     private void SendOvSpeed(int ovSpeed)
     {
         var sent = ovSpeed;
+        ovSpeedBuffer = sent;
         client.UpdateVariableChecked(new Variable("OV", sent)).ContinueWith(t =>
         {
             if (!t.Result.Success && ovSpeedBuffer == sent) ovSpeedBuffer = -1;
         }, System.Threading.Tasks.TaskScheduler.Default);
-        ovSpeedBuffer = sent;
     }
 
     // ----- Live state (event handlers) -----

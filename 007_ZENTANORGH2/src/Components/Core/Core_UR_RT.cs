@@ -428,12 +428,12 @@ namespace ZENTANOR.GH2.Components.Core
 		private void SendOvSpeed(int ovSpeed)
 		{
 			int sent = ovSpeed;
-			// The callback runs on a thread-pool thread, after this method has already set the
-			// buffer below.
+			// The buffer is set before the call starts, so the callback, which runs on a
+			// thread-pool thread, always finds it set.
+			ovSpeedBuffer = sent;
 			client.UpdateVariableChecked(new Variable("OV", sent))
 				.ContinueWith(t => { if (!t.Result.Success && ovSpeedBuffer == sent) ovSpeedBuffer = -1; },
 				TaskScheduler.Default);
-			ovSpeedBuffer = sent;
 		}
 
 		private void URRobotStateUpdated(object? sender, ZENTANOR.GRPC.Client.Client.RobotStateUpdatedEventArgs e)

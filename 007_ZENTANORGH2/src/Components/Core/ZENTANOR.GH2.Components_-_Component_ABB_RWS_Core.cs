@@ -329,6 +329,9 @@ namespace ZENTANOR.GH2.Components.Core
             // The value is captured so the callback compares against this send and not against a
             // later one.
             int sent = ovSpeed;
+            // Set before the call starts, so repeated solutions with the same value do not send
+            // again and a quick failure still finds it to reset.
+            ovSpeedBuffer = sent;
             client.UpdateVariableChecked( new Variable( "OV", sent ) ).ContinueWith( t =>
             {
                 // The buffer is reset only if it still holds this value. A newer send made
@@ -336,9 +339,6 @@ namespace ZENTANOR.GH2.Components.Core
                 if (!t.Result.Success && ovSpeedBuffer == sent)
                     ovSpeedBuffer = -1;
             }, System.Threading.Tasks.TaskScheduler.Default );
-            // Set synchronously before the server answers, so repeated solutions with the same
-            // value do not send again.
-            ovSpeedBuffer = sent;
         }
         #endregion
     }
