@@ -167,6 +167,17 @@ public class Visualizer : GH_Component
         base.RemovedFromDocument(document);
     }
 
+    public override void AddedToDocument(GH_Document document)
+    {
+        lock(_stateLock)
+        {
+            // Re-added (e.g. by undo): rebuilds may run again and the timer is recreated on demand.
+            _removed = false;
+            _trailingArmed = false;
+        }
+        base.AddedToDocument(document);
+    }
+
     private static BasePart MakeBasePart(Mesh source, int group, int axis)
     {
         Mesh mesh = source.DuplicateMesh();
