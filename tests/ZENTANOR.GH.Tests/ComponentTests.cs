@@ -9,6 +9,7 @@ using ZENTANOR.Core.Interfaces;
 using ZENTANOR.Core.Primitives;
 using ZENTANOR.GH.Components.Tools;
 using Components = ZENTANOR.GH.Components;
+using Params = ZENTANOR.GH.Params;
 using Vector3 = System.Numerics.Vector3;
 
 namespace ZENTANOR.GH.Tests;
@@ -63,6 +64,14 @@ public class ComponentTests
         Assert.Equal(new[] { typeof(PTP), typeof(Axis) }, ptpGroup.PTPMotions.Select(m => m.GetType()));
         var cpGroup = Assert.IsType<CPMotionGroup>(Assert.Single(Canvas.Out(cartesianPath, "CMD")));
         Assert.Equal(new[] { typeof(LIN), typeof(Circular) }, cpGroup.CPMotions.Select(m => m.GetType()));
+    }
+
+    [Fact]
+    public void EmptyMotionWrappersDuplicateIntoEmptyCopies()
+    {
+        // As Grasshopper duplicates a motion read back from a file, whose value is not saved.
+        Assert.Null(Assert.IsType<Params.PTPMotion>(new Params.PTPMotion().Duplicate()).Value);
+        Assert.Null(Assert.IsType<Params.CPMotion>(new Params.CPMotion().Duplicate()).Value);
     }
 
     [Fact]

@@ -76,9 +76,9 @@ namespace ZENTANOR.GH.Params
         /// </summary>
         public override IGH_Goo Duplicate()
         {
-            // Goes through the value constructor, which rebuilds the summary and draws a new hash,
-            // instead of using the copy constructor.
-            return new CPMotion(Value);
+            // An empty wrapper gives an empty copy; otherwise this goes through the value
+            // constructor, which rebuilds the summary and draws a new hash.
+            return Value == null ? new CPMotion() : new CPMotion(Value);
         }
 
         /// <summary>
