@@ -77,9 +77,9 @@ namespace ZENTANOR.GH.Params
         /// </summary>
         public override IGH_Goo Duplicate()
         {
-            // Rebuilds through the value constructor, so the summary is recomputed and a new hash
+            // Copies through the copy constructor, so the summary is kept and a new hash
             // is drawn.
-            return new PTPMotion(Value);
+            return new PTPMotion(this);
         }
 
         /// <summary>
