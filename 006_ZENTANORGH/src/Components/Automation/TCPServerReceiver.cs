@@ -159,9 +159,14 @@ namespace ZENTANOR.GH.Components.Automation
                 // only after the old server stops.
                 if (server == null || !server.GetStatus().IsRunning)
                 {
+                    if (server != null)
+                    {
+                        server.DataReceived -= OnServerDataReceived;
+                        server.Stop();
+                        server.Dispose();
+                    }
                     server = new TcpJsonServer(port);
-                    // This handler is removed in RemovedFromDocument; servers replaced here keep
-                    // their subscription.
+                    // This handler is removed in RemovedFromDocument or when the server is replaced.
                     server.DataReceived += OnServerDataReceived;
                 }
                 else if (reset)

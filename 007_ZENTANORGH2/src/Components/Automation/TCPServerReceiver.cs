@@ -109,6 +109,12 @@ namespace ZENTANOR.GH2.Components.Automation
                 // If the server is not running, create a new server instance.
                 if (this.server == null || !server.GetStatus().IsRunning)
                 {
+                    if (this.server != null)
+                    {
+                        this.server.DataReceived -= OnDataReceived;
+                        this.server.Stop();
+                        this.server.Dispose();
+                    }
                     this.server = new TcpJsonServer(port);
                     // Subscribe to the DataReceived event to catch incoming messages.
                     this.server.DataReceived += OnDataReceived;
