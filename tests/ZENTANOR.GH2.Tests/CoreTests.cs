@@ -1,6 +1,12 @@
 using Grasshopper2.Components;
+using Grasshopper2.Data;
+using Grasshopper2.Parameters;
+using Grasshopper2.UI;
+using GrasshopperIO;
 using Rhino.Geometry;
 using ZENTANOR.Core.Classes;
+using ZENTANOR.Core.Interfaces;
+using ZENTANOR.GH2.Components.Core;
 using ZENTANOR.Server.Tests;
 
 namespace ZENTANOR.GH2.Tests;
@@ -44,5 +50,57 @@ public class CoreTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.True(document.Solve(1000));
         mesh = Assert.IsType<Mesh>(c["viz"].Parameters.Output(0).Data.AllItems.Single());
         Assert.True(mesh.GetBoundingBox(true).Center.DistanceTo(center) > 10);
+    }
+
+    /// <summary>Splits the commands it gets into two branches at SPLIT, keeping the command objects.</summary>
+    private sealed class Split() : Component(new Nomen("Split", "", "", ""))
+    {
+        protected override void AddInputs(InputAdder inputs)
+        {
+            inputs.AddGeneric("Commands", "CMDS", "", Access.Tree);
+            inputs.AddInteger("Split", "SPLIT", "", Access.Item);
+        }
+
+        protected override void AddOutputs(OutputAdder outputs) => outputs.AddGeneric("Branches", "CMDS", "", Access.Tree);
+
+        protected override void Process(IDataAccess access)
+        {
+            access.GetTree(0, out Tree<ICommand> commands);
+            access.GetItem(1, out int split);
+            var all = commands.AllItems.ToArray();
+            access.SetTree(0, Garden.TreeFromArrays([all[..split], all[split..]]));
+        }
+    }
+
+    [Fact]
+    public void MassCustomizationRunsAgainWhenTheSameCommandsAreRegrouped()
+    {
+        string json = File.ReadAllText("kss_krl.json").Replace("https://127.0.0.1:5001", server.Url);
+        var document = Definition.Load(json, out var components);
+        var c = components.ToDictionary(c => c.Id, c => c.Component);
+        document.Remove(c["core"]);
+        var stored = new Chunk();
+        new Core_KSS_KRL().Store(stored);
+        stored.Boolean("massCustomization", true);
+        var core = document.Add(new Core_KSS_KRL(stored));
+        var split = document.Add(new Split());
+        document.Wire(c["path"], 0, split, 0);
+        document.Wire(split, 0, core, 2);
+        document.Wire(c["robot"], 0, core, 3);
+        document.SetValue(core, 1, server.Url);
+
+        string FirstProgram()
+        {
+            var result = Assert.IsType<SimulationResult>(core.Parameters.Output(1).Data.Twig(0).Single());
+            return Assert.Single(result.Files, file => file.Name.EndsWith(".src")).Content;
+        }
+        document.SetValue(split, 1, 1);
+        Assert.True(document.Solve(1000));
+        Assert.DoesNotContain("LIN {", FirstProgram());
+
+        // The same PTP and LIN groups, now both in the first branch.
+        document.SetValue(split, 1, 2);
+        Assert.True(document.Solve(1000));
+        Assert.Contains("LIN {X 180.000, Y 40.000, Z 120.000", FirstProgram());
     }
 }

@@ -182,13 +182,18 @@ namespace ZENTANOR.GH2.Components.Core
                 // --- MASS CUSTOMIZATION MODE: process each branch separately ---
                 cmdTree.ToArrays(out ICommand?[][] branches);
                 int hash = 0;
-                foreach (var cmd in commands)
+                for (int b = 0; b < branches.Length; b++)
                 {
-                    if (cmd == null) continue;
-                    // Identity hash, so the same command objects give the same key and rebuilt
-                    // command objects give a new one even when their contents are equal. Null
-                    // entries are skipped, so they never change the hash.
-                    hash = hash * 23 + RuntimeHelpers.GetHashCode(cmd);
+                    foreach (var cmd in branches[b] ?? [])
+                    {
+                        if (cmd == null) continue;
+                        // Identity hash, so the same command objects in the same branches give the
+                        // same key and rebuilt command objects give a new one even when their
+                        // contents are equal. Null entries are skipped, so they never change the hash.
+                        hash = hash * 23 + RuntimeHelpers.GetHashCode(cmd);
+                    }
+                    // Branch boundary, so regrouping the same commands gives a new key.
+                    hash = hash * 31 + b + 1;
                 }
                 // The branch loop only runs again when the command identities change or a settings
                 // override has just arrived; otherwise only the slider is updated.

@@ -171,14 +171,19 @@ namespace ZENTANOR.GH2.Components.Core
                 zentanorCommands.ToArrays(out ICommand[][] commandGroups);
 
                 int customizationHash = 0;
-                foreach (var cmd in commandList)
+                for (int g = 0; g < commandGroups.Length; g++)
                 {
-                    if (cmd is null) continue;
-                    // Identity hashes mean the same command objects give the same hash, but
-                    // rebuilt, equal commands still count as a change. For example, with two
-                    // commands of hashes 5 and 7 the result is (0*23+5)*23+7 = 122. unchecked lets
-                    // it wrap on overflow.
-                    customizationHash = unchecked(customizationHash * 23 + RuntimeHelpers.GetHashCode(cmd));
+                    foreach (var cmd in commandGroups[g])
+                    {
+                        if (cmd is null) continue;
+                        // Identity hashes mean the same command objects give the same hash, but
+                        // rebuilt, equal commands still count as a change. For example, with two
+                        // commands of hashes 5 and 7 the result is (0*23+5)*23+7 = 122. unchecked
+                        // lets it wrap on overflow.
+                        customizationHash = unchecked(customizationHash * 23 + RuntimeHelpers.GetHashCode(cmd));
+                    }
+                    // Group boundary, so regrouping the same commands gives a new hash.
+                    customizationHash = unchecked(customizationHash * 31 + g + 1);
                 }
 
                 if (customizationHash != cmdHashBuffer || freshSettings)

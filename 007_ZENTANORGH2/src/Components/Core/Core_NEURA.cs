@@ -164,12 +164,17 @@ namespace ZENTANOR.GH2.Components.Core
             {
                 commandTree.ToArrays(out var branches);
                 int multiHash = 0;
-                foreach (var c in commandList)
+                for (int b = 0; b < branches.Length; b++)
                 {
-                    if (c is null) continue;
-                    // The hash uses reference identity, so only new command instances trigger a
-                    // rerun; overflow wraps. Two commands h1 and h2 give h1 * 23 + h2.
-                    unchecked { multiHash = multiHash * 23 + RuntimeHelpers.GetHashCode(c); }
+                    foreach (var c in branches[b])
+                    {
+                        if (c is null) continue;
+                        // The hash uses reference identity, so only new command instances trigger a
+                        // rerun; overflow wraps. Two commands h1 and h2 give h1 * 23 + h2.
+                        unchecked { multiHash = multiHash * 23 + RuntimeHelpers.GetHashCode(c); }
+                    }
+                    // Branch boundary, so regrouping the same commands gives a new hash.
+                    unchecked { multiHash = multiHash * 31 + b + 1; }
                 }
 
                 if (multiHash != cmdHashBuffer || freshSettings)

@@ -153,13 +153,18 @@ public sealed class Core_UR : ZENTANOR.GH2.Components.Abstract.Core
         {
             inputCommandTree.ToArrays(out var cmdArrays);
             var hashBuffer = 0;
-            foreach (var cmd in cmds)
+            for (var d = 0; d < cmdArrays.Length; d++)
             {
-                if (cmd is null) continue;
-                // Hashes object identity, not content, in a ×23 rolling hash; new command
-                // instances with equal values still trigger a rerun, and edits to a command in
-                // place are not detected.
-                hashBuffer = (hashBuffer * 23) + RuntimeHelpers.GetHashCode(cmd);
+                foreach (var cmd in cmdArrays[d])
+                {
+                    if (cmd is null) continue;
+                    // Hashes object identity, not content, in a ×23 rolling hash; new command
+                    // instances with equal values still trigger a rerun, and edits to a command
+                    // in place are not detected.
+                    hashBuffer = (hashBuffer * 23) + RuntimeHelpers.GetHashCode(cmd);
+                }
+                // Division boundary, so regrouping the same commands gives a new hash.
+                hashBuffer = (hashBuffer * 31) + d + 1;
             }
 
             if (!(hashBuffer == cmdHashBuffer & !freshSettings))
