@@ -187,6 +187,8 @@ namespace ZENTANOR.GH.Components.Core
 
                 // A fresh robot setup resends OV even if the value is unchanged.
                 SendOvSpeed(ovSpeed);
+                // The new driver has no run state yet either, so the run state is pushed again below.
+                runBuffer = null;
             }
 
             var effectiveSettings = ApplySettingsOverride();

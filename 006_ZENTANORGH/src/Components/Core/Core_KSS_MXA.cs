@@ -199,6 +199,9 @@ namespace ZENTANOR.GH.Components.Core
                 // OV is pushed right after setup so the controller gets the current override
                 // without waiting for an OV change.
                 SendOvSpeed(ovSpeed);
+                // The new driver has no move enable or run state yet either, so both are pushed again below.
+                moveEnableBuffer = null;
+                runBuffer = null;
             }
 
             // --- 11. Apply settings override. ---

@@ -191,6 +191,8 @@ public class Core_LANDALIA_Sunrise : Abstract.Core
             if (!await PerformRobotSetup(robotParam, Tools, collision,
                     "LANDALIA.LANDALIA_Sunrise_Driver", robotHash, "landalia_sunrise")) return;
             if (IsSolveStale(solveGeneration)) return;
+            // The new driver has no run state yet, so the run state is pushed again below.
+            runBuffer = null;
         }
 
         // The run state is sent to the client before any program, so the client

@@ -190,6 +190,8 @@ namespace ZENTANOR.GH.Components.Core
                 // Sent right after setup so the freshly loaded driver gets the override even when
                 // it equals the buffered value.
                 this.SendOvSpeed(ovSpeed);
+                // The new driver has no run state yet either, so the run state is pushed again below.
+                runBuffer = null;
             }
 
             var popSettings = ApplySettingsOverride();

@@ -298,6 +298,8 @@ namespace ZENTANOR.GH.Components.Core
                 // push the override speed once at setup; afterwards SendOvSpeed acts on
                 // value changes only
                 SendOvSpeed(_ovSpeed);
+                // The new driver has no run state yet either, so the run state is pushed again below.
+                runBuffer = null;
             }
 
             var overrideHeaders = ApplySettingsOverride();

@@ -211,6 +211,10 @@ namespace ZENTANOR.GH2.Components.Core
                 client!.RobotStateUpdatedEventHandler += MxARobotStateUpdated;
                 // OV is sent at once after setup so the fresh driver gets the current override.
                 SendOvSpeed(ovSpeed);
+                // The fresh driver has no move enable or run state yet either, so both are sent
+                // again below.
+                moveEnableBuffer = null;
+                runBuffer = null;
             }
 
             var settingsOverride = ApplySettingsOverride(access);

@@ -179,6 +179,8 @@ namespace ZENTANOR.GH2.Components.Core
                 if (!PerformRobotSetup(robotProperties, toolLibrary, collisionGeometry,
                                        "LANDALIA.LANDALIA_Sunrise_Driver", robotHash, access, "landalia_sunrise"))
                     return;
+                // The new driver has no run state yet, so Run is sent again below.
+                runBuffer = null;
             }
 
             var settings = ApplySettingsOverride(access);

@@ -186,6 +186,8 @@ public sealed class Core_NEURA_RT : ZENTANOR.GH2.Components.Abstract.Core
             // The speed override is pushed right after setup so the new driver starts with the
             // current OV value rather than its own default.
             SendOvSpeed(ovSpeed);
+            // The new driver has no run state yet either, so Run is sent again below.
+            runBuffer = null;
         }
 
         var settingsOverride = ApplySettingsOverride(access);

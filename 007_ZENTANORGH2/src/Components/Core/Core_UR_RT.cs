@@ -249,6 +249,8 @@ namespace ZENTANOR.GH2.Components.Core
 				// Sent right after setup because the new driver has no override yet, whatever
 				// ovSpeedBuffer already holds.
 				SendOvSpeed(ovSpeed);
+				// The new driver has no run state yet either, so the run state is pushed again below.
+				runBuffer = null;
 			}
 
 			// Read the override after setup so the settings can push a rebuilt component back

@@ -211,6 +211,8 @@ namespace ZENTANOR.GH2.Components.Core
                 // Sent directly after setup so the driver has the current override whatever
                 // ovSpeedBuffer holds.
                 SendOvSpeed( ovSpeed );
+                // The new driver has no run state yet either, so Run is sent again below.
+                runBuffer = null;
             }
 
             var overrideDic = ApplySettingsOverride( access );
