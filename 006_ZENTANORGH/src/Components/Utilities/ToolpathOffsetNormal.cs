@@ -59,9 +59,8 @@ namespace ZENTANOR.GH.Components.Utilities
             DA.GetData(1, ref OffsetStart);
             DA.GetData(2, ref OffsetEnd);
 
-            // CPPaths[0] throws if the input list is empty, so an empty list with a nonzero offset
-            // ends in a runtime exception, not a message.
-            if (OffsetStart != 0)
+            // An empty path list passes through unchanged.
+            if (OffsetStart != 0 && CPPaths.Count > 0)
             {
                 // The cast assumes every list item is a Params.Command; any other wrapper throws
                 // here.
@@ -113,7 +112,7 @@ namespace ZENTANOR.GH.Components.Utilities
             // This end pass runs after the start pass. With a single path, both edits land on the
             // same group, because CPPaths[Count - 1] already holds the group with the approach
             // added.
-            if (OffsetEnd != 0)
+            if (OffsetEnd != 0 && CPPaths.Count > 0)
             {
                 Params.Command target = (Params.Command)CPPaths[CPPaths.Count - 1];
                 if (target.Value.Type == Core.Primitives.Enums.CommandType.CPGroup)

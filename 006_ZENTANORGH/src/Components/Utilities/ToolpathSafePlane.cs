@@ -56,8 +56,8 @@ namespace ZENTANOR.GH.Components.Utilities
             DA.GetData(2, ref offsetStart);
             DA.GetData(3, ref offsetEnd);
 
-            // An empty path list throws here when offsetStart is true.
-            if (offsetStart)
+            // An empty path list passes through unchanged.
+            if (offsetStart && CPPaths.Count > 0)
             {
                 Params.Command target = (Params.Command)CPPaths[0];
                 if (target.Value.Type == Core.Primitives.Enums.CommandType.CPGroup)
@@ -104,7 +104,7 @@ namespace ZENTANOR.GH.Components.Utilities
 
             // This runs after the start pass. With a single path, it appends to the group that
             // already has the approach added.
-            if (offsetEnd)
+            if (offsetEnd && CPPaths.Count > 0)
             {
                 Params.Command target = (Params.Command)CPPaths[CPPaths.Count - 1];
                 if (target.Value.Type == Core.Primitives.Enums.CommandType.CPGroup)

@@ -80,10 +80,9 @@ namespace ZENTANOR.GH2.Components.Utilities
 
 
             //Check for offset factor
-            if (offsetStart != 0)
+            if (offsetStart != 0 && pathList.Count > 0)
             {
-                // With an empty twig, index 0 is out of range, so at least one path must be
-                // present.
+                // The twig is not empty here, so index 0 exists.
                 ICommand path = pathList[0];
                 if (path.Type == Core.Primitives.Enums.CommandType.CPGroup)
                 {
@@ -144,7 +143,7 @@ namespace ZENTANOR.GH2.Components.Utilities
 
             // This runs after the start step, so with one path and both offsets set the same group
             // gets both the approach and the retract.
-            if (offsetEnd != 0)
+            if (offsetEnd != 0 && pathList.Count > 0)
             {
                 //Check last motions in last path
                 ICommand path = pathList[pathList.Count - 1];

@@ -79,9 +79,9 @@ namespace ZENTANOR.GH2.Components.Utilities
 
 
             //Check for offset factor
-            if (safePlaneStart)
+            if (safePlaneStart && pathList.Count > 0)
             {
-                // With an empty twig, index 0 is out of range.
+                // The twig is not empty here, so index 0 exists.
                 ICommand path = pathList[0];
                 if (path.Type == Core.Primitives.Enums.CommandType.CPGroup)
                 {
@@ -137,7 +137,7 @@ namespace ZENTANOR.GH2.Components.Utilities
 
             // This runs after the start step, so with one path and both flags set the same group
             // gets both moves.
-            if (safePlaneEnd)
+            if (safePlaneEnd && pathList.Count > 0)
             {
                 //Check last motions in last path
                 ICommand path = pathList[pathList.Count - 1];
