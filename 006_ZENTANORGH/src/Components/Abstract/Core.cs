@@ -1328,7 +1328,7 @@ namespace ZENTANOR.GH.Components.Abstract
                     toolDisplayCache.TryGetValue("0", out toolParts);
                 }
                 bool toolAlarm = false;
-                if (robotState.AxisAlarm.Length != 0)
+                if (axisCount > 0 && axisCount <= robotState.AxisAlarm.Length)
                 {
                     // The tool turns red with the alarm of the last robot axis.
                     toolAlarm = robotState.AxisAlarm[axisCount - 1];

@@ -370,7 +370,7 @@ public class Visualizer : GH_Component
         }
 
         bool wristAlarm = false;
-        if(robotState.AxisAlarm.Length != 0)
+        if(activeGroupCount > 0 && activeGroupCount <= robotState.AxisAlarm.Length)
         {
             // The alarm of the last robot axis colours the whole tool red.
             wristAlarm = robotState.AxisAlarm[activeGroupCount - 1];

@@ -1271,9 +1271,9 @@ namespace ZENTANOR.GH2.Components.Abstract
                     toolDisplayCache.TryGetValue("0", out toolParts);
 
                 bool toolAlarm = false;
-                // The tool alarm reads the last robot axis slot (axisCount - 1). An empty
-                // AxisAlarm array means no alarm.
-                if (robotState.AxisAlarm.Length != 0)
+                // The tool alarm reads the last robot axis slot (axisCount - 1). An AxisAlarm
+                // array without that slot means no alarm.
+                if (axisCount > 0 && axisCount <= robotState.AxisAlarm.Length)
                     toolAlarm = robotState.AxisAlarm[axisCount - 1];
                 // RobotTransformations rows are transposed into RhinoCommon transforms. Row
                 // axisCount of group 0 is the flange, so group 0 needs at least axisCount + 1

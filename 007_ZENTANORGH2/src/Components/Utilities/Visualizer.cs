@@ -174,7 +174,7 @@ public sealed class Visualizer : Component, IRemovalAware
 
         // Alarm flags start at axis 1, so the flange's flag sits one below its matrix index (index
         // 6 reads AxisAlarm[5]).
-        bool toolAlarm = robotState.AxisAlarm.Length != 0
+        bool toolAlarm = toolFlangeIndex > 0 && (toolFlangeIndex - 1) < robotState.AxisAlarm.Length
             && robotState.AxisAlarm[toolFlangeIndex - 1];
 
         for (int k = 0; k < toolMeshes.Count; k++)
