@@ -10,8 +10,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA.Classes
         {
             get
             {
-                bool cmponentvalue = cmd.BUSY;
-                return cmponentvalue;
+                return cmd.BUSY;
             }
         }
 
@@ -66,19 +65,19 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA.Classes
 
         public short AXISGROUPIDX
         {
-            get { short cmponentvalue = cmd.AXISGROUPIDX; return cmponentvalue; }
+            get { return cmd.AXISGROUPIDX; }
             set { cmd.AXISGROUPIDX = value; }
         }
 
         public short BUFFERMODE
         {
-            get { short cmponentvalue = cmd.BUFFERMODE; return cmponentvalue; }
+            get { return cmd.BUFFERMODE; }
             set { cmd.BUFFERMODE = value; }
         }
 
         public bool EXECUTECMD
         {
-            get { bool cmponentvalue = cmd.EXECUTECMD; return cmponentvalue; }
+            get { return cmd.EXECUTECMD; }
             set { cmd.EXECUTECMD = value; }
         }
 

@@ -10,8 +10,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA.Classes
         {
             get
             {
-                bool cmponentvalue = cmd.BUSY;
-                return cmponentvalue;
+                return cmd.BUSY;
             }
         }
 
@@ -65,15 +64,15 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA.Classes
         }
 
         public short AXISGROUPIDX
-        { get { short cmponentvalue = cmd.AXISGROUPIDX; return cmponentvalue; } set { cmd.AXISGROUPIDX = value; }
+        { get { return cmd.AXISGROUPIDX; } set { cmd.AXISGROUPIDX = value; }
           }
 
         public short BUFFERMODE
-        { get { short cmponentvalue = cmd.BUFFERMODE; return cmponentvalue; } set { cmd.BUFFERMODE = value; }
+        { get { return cmd.BUFFERMODE; } set { cmd.BUFFERMODE = value; }
         }
 
         public bool EXECUTECMD
-        { get { bool cmponentvalue = cmd.EXECUTECMD; return cmponentvalue; } set { cmd.EXECUTECMD = value; }
+        { get { return cmd.EXECUTECMD; } set { cmd.EXECUTECMD = value; }
         }
 
         /// <summary>
