@@ -99,10 +99,10 @@ namespace ZENTANOR.GH2.Components.Automation
 
 			// Converted to the gRPC message so the JSON matches what Deserialize parses back with
 			// JsonParser.
-			ZENTANOR.GRPC.Task grpcaTask = ToGRPCConverter.ToGRPC(task);
-			string quaternionAsJson = JsonFormatter.Default.Format(grpcaTask);
+			ZENTANOR.GRPC.Task grpcTask = ToGRPCConverter.ToGRPC(task);
+			string taskAsJson = JsonFormatter.Default.Format(grpcTask);
 
-			access.SetItem(0, quaternionAsJson);
+			access.SetItem(0, taskAsJson);
 		}
 	}
 }
