@@ -649,21 +649,16 @@ public static class ToGRPCConverter
         switch (motion.Type)
         {
             case CommandType.LIN:
-                var linCmd = new MotionCommand {LinMotion = ((Core.Commands.Motion.LIN)motion).ToGRPC()};
-                return linCmd;
+                return new MotionCommand {LinMotion = ((Core.Commands.Motion.LIN)motion).ToGRPC()};
             case CommandType.PTP:
-                var ptpCmd = new MotionCommand {PtpMotion = ((Core.Commands.Motion.PTP)motion).ToGRPC()};
-                return ptpCmd;
+                return new MotionCommand {PtpMotion = ((Core.Commands.Motion.PTP)motion).ToGRPC()};
             case CommandType.Axis:
-                var axisCmd = new MotionCommand {AxisMotion = ((Core.Commands.Motion.Axis)motion).ToGRPC()};
-                return axisCmd;
+                return new MotionCommand {AxisMotion = ((Core.Commands.Motion.Axis)motion).ToGRPC()};
             case CommandType.Circular:
-                var circCmd = new MotionCommand
+                return new MotionCommand
                     {CircularMotion = ((Core.Commands.Motion.Circular)motion).ToGRPC()};
-                return circCmd;
             default:
-                var defCmd = new MotionCommand();
-                return defCmd;
+                return new MotionCommand();
         }
     }
 

@@ -169,8 +169,7 @@ namespace ZENTANOR.GH.Static
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 UriBuilder uri = new UriBuilder(System.Reflection.Assembly.GetAssembly(typeof(Core_KSS_KRL)).Location);
-                string path = Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path))!;
-                return path;
+                return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path))!;
             }
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))

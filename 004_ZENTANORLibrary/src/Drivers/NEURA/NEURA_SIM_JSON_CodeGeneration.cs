@@ -562,8 +562,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
         /// </summary>
         public override List<string> baseToString(string baseId)
         {
-            var list = new List<string>();
-            return list;
+            return new List<string>();
         }
 
         public override List<string> toolToString(string toolID)
@@ -668,8 +667,7 @@ namespace ZENTANOR.Library.Drivers.NEURA
 
         public override List<string> whileToString(While whileCommand, List<string> body)
         {
-            var list = new List<string>();
-            return list;
+            return new List<string>();
         }
         public override List<string> ifElseToString(IfElse ifElse, List<string> ifTrue, List<string> ifFalse)
         {
@@ -680,18 +678,15 @@ namespace ZENTANOR.Library.Drivers.NEURA
         }
         public override List<string> endToString(End endCommand)
         {
-            var list = new List<string>();
-            return list;
+            return new List<string>();
         }
         public override List<string> endSection()
         {
-            var list = new List<string>();
-            return list;
+            return new List<string>();
         }
         public override List<string> startSection(string name)
         {
-            var list = new List<string>();
-            return list;
+            return new List<string>();
         }
 
 

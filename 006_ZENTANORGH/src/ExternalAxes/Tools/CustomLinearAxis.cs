@@ -150,10 +150,9 @@ namespace ZENTANOR.GH.ExternalAxes.Tools
 
             // An empty or whitespace name falls back to the default.
             string axisName = string.IsNullOrWhiteSpace(name) ? "Custom Linear Axis" : name;
-            string? safeAxisName = axisName;
             ExternalAxis axis = ExternalAxis.CreateLinearRail(
                 axisName,
-                (safeAxisName as string),
+                axisName,
                 frame?.Value ?? new Core.Primitives.CartesianPosition(),
                 axisPlane.ZAxis.ToVector3(),
                 (float)axisRange.T0,

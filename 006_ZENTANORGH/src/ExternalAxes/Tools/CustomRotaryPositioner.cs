@@ -164,10 +164,9 @@ namespace ZENTANOR.GH.ExternalAxes.Tools
             MeshInputChecks.WarnHeavyMeshes(this, "Workpiece Mesh", workpieceMeshes);
 
             string axisName = string.IsNullOrWhiteSpace(name) ? "Custom Positioner" : name;
-            string? safeAxisName = axisName;
             ExternalAxis axis = ExternalAxis.CreateRotarySingle(
                 axisName,
-                (safeAxisName as string),
+                axisName,
                 frame?.Value ?? new Core.Primitives.CartesianPosition(1500f, 0f, 500f, 0f, 0f, 0f),
                 axisPlane.Origin.ToVector3(),
                 axisPlane.ZAxis.ToVector3(),
