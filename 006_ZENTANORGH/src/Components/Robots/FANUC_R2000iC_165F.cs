@@ -53,7 +53,7 @@ namespace ZENTANOR.GH.Components.Robots
                 robot = new ZENTANOR.Library.Robots.FANUC.FANUC_R2000iC_165F();
             }
 
-            DA.SetData(0, new ZENTANOR.GH.Params.Robot((IRobotProperties)robot));
+            DA.SetData(0, new ZENTANOR.GH.Params.Robot(robot));
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ namespace ZENTANOR.GH.Components.Robots
                 robot = new ZENTANOR.Library.Robots.IGUS.IGUS_ReBel();
             }
 
-            DA.SetData(0, new ZENTANOR.GH.Params.Robot((IRobotProperties)robot));
+            DA.SetData(0, new ZENTANOR.GH.Params.Robot(robot));
         }
 
         /// <summary>

@@ -54,7 +54,7 @@ namespace ZENTANOR.GH.Components.Robots
                 robot = new ZENTANOR.Library.Robots.LANDALIA.LANDALIA_KR10R1420();
             }
                 
-            DA.SetData(0, new ZENTANOR.GH.Params.Robot((IRobotProperties)robot));
+            DA.SetData(0, new ZENTANOR.GH.Params.Robot(robot));
         }
 
         /// <summary>

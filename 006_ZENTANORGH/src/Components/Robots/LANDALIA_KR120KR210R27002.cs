@@ -54,7 +54,7 @@ namespace ZENTANOR.GH.Components.Robots
                 robot = new ZENTANOR.Library.Robots.LANDALIA.LANDALIA_KR120KR210R27002();
             }
                 
-            DA.SetData(0, new ZENTANOR.GH.Params.Robot((IRobotProperties)robot));
+            DA.SetData(0, new ZENTANOR.GH.Params.Robot(robot));
         }
 
         /// <summary>
