@@ -166,14 +166,14 @@ namespace ZENTANOR.GH.Components.Core
             var tools = robotOutput.Item2;
             if (tools == null) return;
             bool forceSetup = CheckForceSetup();
-            int cmdHashBuffer2 = ComputeCommandHash(cmdsList);
+            int cmdHash = ComputeCommandHash(cmdsList);
             // int.MinValue is the failure value from ComputeCommandHash; nothing is simulated in
             // that case.
-            if (cmdHashBuffer2 == int.MinValue) return;
+            if (cmdHash == int.MinValue) return;
             // Adding RUN to the hash makes a RUN toggle look like a command change, so step 13
             // reruns as Synchronise or Simulate. For example, a hash of 41 becomes 42 with RUN
             // true.
-            cmdHashBuffer2 += Convert.ToInt32(run);
+            cmdHash += Convert.ToInt32(run);
 
             // --- 8. Ensure the server connection. ---
             if (!await EnsureConnection(ip)) return;
@@ -183,12 +183,12 @@ namespace ZENTANOR.GH.Components.Core
             CheckSettingsOverrideChanged();
 
             // --- 10. Robot setup when connected and the robot changed. ---
-            bool runFalling = connectFeedback.Status == Status.Success
+            bool newSetup = connectFeedback.Status == Status.Success
                            && actIP == ip
                            && (robotHash != robotHashBuffer || forceSetup);
             // While a setup is being debounced this solve stops; a later solve performs the setup.
-            if (runFalling && DebounceSetup()) return;
-            if (runFalling)
+            if (newSetup && DebounceSetup()) return;
+            if (newSetup)
             {
                 if (!await PerformRobotSetup(robot, tools, collisionObjects,
                         "LANDALIA.KSS_MXA_Driver", robotHash, "landalia_mxa"))
@@ -306,7 +306,7 @@ namespace ZENTANOR.GH.Components.Core
             }
 
             // --- 13. Simulate or synchronise when commands or settings changed. ---
-            if (cmdHashBuffer2 != cmdHashBuffer || freshSettings)
+            if (cmdHash != cmdHashBuffer || freshSettings)
             {
                 freshSettings = false;
                 ZENTANOR.Core.Commands.Task simTask = new ZENTANOR.Core.Commands.Task();
@@ -347,7 +347,7 @@ namespace ZENTANOR.GH.Components.Core
                 // A missing result counts as valid, so only an explicit invalid simulation gives
                 // InvalidResult.
                 isValid = (simFeedback.Result == null) || simFeedback.Result.IsValid;
-                cmdHashBuffer = cmdHashBuffer2;
+                cmdHashBuffer = cmdHash;
             }
             else
             {
