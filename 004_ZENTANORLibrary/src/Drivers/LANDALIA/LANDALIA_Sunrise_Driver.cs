@@ -711,7 +711,7 @@ public class LANDALIA_Sunrise_Driver : MInterfaces.IRobotDriver
             return false;
         }
         // The simulation data is indexed by motion index; a missing entry counts as not simulated.
-        SimulationData? data = owner.SimulationData is { } data1 && ownerIndex < data1.Length ? data1[ownerIndex] : null;
+        SimulationData? data = owner.SimulationData is { } ownerData && ownerIndex < ownerData.Length ? ownerData[ownerIndex] : null;
         float[]? axes = data?.JointData?.AxisValues;
         // Only a seven-joint solution with no out-of-reach flag is sent; otherwise the controller
         // keeps its previous target.
