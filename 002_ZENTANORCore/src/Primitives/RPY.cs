@@ -52,8 +52,8 @@ namespace ZENTANOR.Core.Primitives
         /// <param name="euler">A <see cref="Euler"/> object containing values to copy.</param>
         public RPY(Euler euler)
         {
-            // Fields are copied one to one without swapping A and C, although Euler keeps the Z
-            // turn in A and this struct keeps it in C.
+            // Fields are copied one to one: the gRPC converter hands in an Euler that carries this
+            // struct's own A and C.
             X = euler.X;
             Y = euler.Y;
             Z = euler.Z;

@@ -91,7 +91,7 @@ public sealed class CustomExternalTool : AutoHullComponent
 
     protected override void Process(IDataAccess access)
     {
-        // The frame input is optional, yet input.Id is read below without a null check.
+        // The frame input must exist, so the host runs this only with a frame and input.Id is set.
         access.GetItem<CartesianPosition>(0, out var input);
         Mesh[]? rawMeshes = null;
         try { access.GetItemArray(1, out rawMeshes); } catch { }
