@@ -949,12 +949,11 @@ public class FANUC_6DOF : Generic.Solver
 	}
 
 	/// <summary>
-	/// The path length passed here is 0, so this overload always returns 0.
+	/// Forwards to the overload that takes the straight distance between the two positions.
 	/// </summary>
 	public override float CalculateCartesianTime(CartesianTarget previousPosition,
 		CartesianTarget currentPosition)
 	{
-		var _ = 0.0f;
 		return CalculateCartesianTime(previousPosition, currentPosition, 0f, false,
 			out _);
 	}

@@ -307,8 +307,8 @@ namespace ZENTANOR.GH.Components.Core
         }
 
         /// <summary>
-        /// Sends the OV speed value to the server, and only updates
-        /// <see cref="ovSpeedBuffer"/> on a successful ack so a failed set
+        /// Sends the OV speed value to the server. <see cref="ovSpeedBuffer"/>
+        /// is set when the call starts and reset on a failed ack, so a failed set
         /// is retried on the next solve rather than treated as a value
         /// the controller actually has.
         /// </summary>
