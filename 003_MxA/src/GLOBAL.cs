@@ -57,7 +57,7 @@ namespace MxA
 		{
 			bool ret = false;
 			// The byte is widened without sign extension, so the result is always 0..255.
-			O = BYTE_TO_INT((byte)	KRC4_INPUT[(int)BYTEPOS]);
+			O = BYTE_TO_INT(KRC4_INPUT[BYTEPOS]);
 			return ret;
 		}
 
@@ -152,7 +152,7 @@ namespace MxA
 			byte TEMPBYTE=0, V1=0, V2=0;
 			bool ret = false;
 			
-			TEMPBYTE = (byte) KRC4_INPUT[BYTEPOS];
+			TEMPBYTE = KRC4_INPUT[BYTEPOS];
 
 			BitUtil.ChBit(ref V1, 0, BitUtil.IsBitSet(TEMPBYTE,0));
 			BitUtil.ChBit(ref V1, 1, BitUtil.IsBitSet(TEMPBYTE,1));
@@ -173,7 +173,7 @@ namespace MxA
 		{
 			byte TEMP = 0; 
 			bool ret = false;
-			TEMP = (byte) KRC4_INPUT[BYTEPOS];
+			TEMP = KRC4_INPUT[BYTEPOS];
 			// Bytes above 127 wrap to negative values, so 0xFF becomes -1.
 			O = BYTE_TO_SINT(TEMP);
 
@@ -320,7 +320,7 @@ namespace MxA
 
 		public static int DINT_TO_TIME(Int32 arg)
 		{
-			return (int)arg;
+			return arg;
 		}
 		
 		public static int DWORD_TO_DINT(UInt32 arg)
@@ -330,7 +330,7 @@ namespace MxA
 
 		public static int INT_TO_DINT(Int16 arg)
 		{
-			return (int)arg;
+			return arg;
 		}
 
 		public static byte INT_TO_BYTE(Int16 arg)
@@ -364,12 +364,12 @@ namespace MxA
 		public static bool REAL_TO_BOOL(float arg)
 		{
 			// Any nonzero value is true, including NaN, because NaN never equals 0.
-			return ( (arg == (float) 0 ) ? false : true);
+			return ( (arg == 0) ? false : true);
 		}
 		
 		public static Int16 BYTE_TO_INT(byte arg)
 		{
-			return (Int16) arg;
+			return arg;
 		}
 		
 		public static sbyte BYTE_TO_SINT(byte arg)

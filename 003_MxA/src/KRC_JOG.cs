@@ -982,7 +982,7 @@ public class KRC_JOG
         // may be recorded so far, and no abort may be pending. While an abort is in flight the
         // move block sees a false request even if a button is pressed again.
         KRC_MOVE_1.EXECUTECMD      = M_EXECUTECMD && ERRORID == 0 && !M_EXECUTEABORT;
-        KRC_MOVE_1.MOVETYPE        = (short)M_MOVETYPE;
+        KRC_MOVE_1.MOVETYPE        = M_MOVETYPE;
         // POSITION and AXISPOSITION are assigned through their setters. Whether the move block
         // keeps a reference or a copy depends on its own property implementation.
         KRC_MOVE_1.POSITION        = M_POSITION;
@@ -1019,7 +1019,7 @@ public class KRC_JOG
         ERROR   = ERRORID != 0;
 
         //Call internal KRC_ABORT_FB
-        KRC_ABORT_1.AXISGROUPIDX = (short)AXISGROUPIDX;
+        KRC_ABORT_1.AXISGROUPIDX = AXISGROUPIDX;
         // The abort block is cycled every time with the latched abort flag as its request. Its
         // rising edge therefore comes on the first cycle after the last button is released.
         KRC_ABORT_1.EXECUTECMD   = M_EXECUTEABORT;

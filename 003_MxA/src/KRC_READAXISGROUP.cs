@@ -560,13 +560,13 @@ namespace MxA
                 this.I = 1;
                 while (this.I <= 12)
                 {
-                    this.FTMP = (float)GLOBAL.KRC_AXISGROUPREFARR[this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[this.I];
+                    this.FTMP = GLOBAL.KRC_AXISGROUPREFARR[this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[this.I];
                     // This detects values that lie exactly on a .5. For example, with 2.5: (2.5 -
                     // 0.5) * 10 = 20, 20 / 10 = 2 by integer division, and 2 + 0.5 = 2.5 equals
                     // the input. The test works the same way for -2.5, since -30 / 10 = -3 and -3
                     // + 0.5 = -2.5.
                     this.NTMP1 = GLOBAL.REAL_TO_DINT((this.FTMP - 0.5f) * 10);
-                    this.FTMP1 = (float)(this.NTMP1 / 10 + 0.5f);
+                    this.FTMP1 = this.NTMP1 / 10 + 0.5f;
                     this.BTMP1 = (this.FTMP == this.FTMP1);
                     // A value that sits exactly on .5 is pushed 0.01 away from zero, for example
                     // 2.5 becomes 2.51 and -2.5 becomes -2.51. This stops the conversion to an
@@ -575,11 +575,11 @@ namespace MxA
                     {
                         if (this.FTMP > 0)
                         {
-                            this.FTMP = (float)(this.FTMP + 0.01f);
+                            this.FTMP = this.FTMP + 0.01f;
                         }
                         else
                         {
-                            this.FTMP = (float)(this.FTMP - 0.01f);
+                            this.FTMP = this.FTMP - 0.01f;
                         }
                     }
 

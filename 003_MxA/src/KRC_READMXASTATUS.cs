@@ -34,10 +34,10 @@ namespace MxA {
             {
                 this.ERRORID = 0;
                 this.ERROR = false;
-                bool flag2 = GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].INITIALIZED && GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].ONLINE;
+                bool flag2 = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].INITIALIZED && GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].ONLINE;
                 if (flag2)
                 {
-                    this.STATUS = GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.GROUPSTATE;
+                    this.STATUS = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.GROUPSTATE;
                 }
                 else
                 {

@@ -84,15 +84,15 @@ namespace MxA
       // carries both range ends.
       INT_DATA[2] = 0;
       INT_DATA[3] = GLOBAL.INT32_MIN_VAL;
-      INT_DATA[4] = GLOBAL.INT32_MIN_VAL + (Int32)1;
+      INT_DATA[4] = GLOBAL.INT32_MIN_VAL + 1;
       INT_DATA[5] = GLOBAL.INT32_MAX_VAL;
       
-      REAL_DATA[1] = (float)1;
-      REAL_DATA[2] = (float)0;
+      REAL_DATA[1] = 1;
+      REAL_DATA[2] = 0;
       // Int32 limits stored as float lose precision; MIN + 1 and MAX round to the nearest
       // representable float.
       REAL_DATA[3] = GLOBAL.INT32_MIN_VAL;
-      REAL_DATA[4] = GLOBAL.INT32_MIN_VAL + (Int32)1;
+      REAL_DATA[4] = GLOBAL.INT32_MIN_VAL + 1;
       REAL_DATA[5] = GLOBAL.INT32_MAX_VAL;
       REAL_DATA[6] = (float)0.4;
       REAL_DATA[7] = (float)0.5;
@@ -108,7 +108,7 @@ namespace MxA
       REAL_DATA[16] = (float)1.5;
       REAL_DATA[17] = (float)1.5000001;
       REAL_DATA[18] = (float)1.6;
-      REAL_DATA[19] = (float)2;
+      REAL_DATA[19] = 2;
       REAL_DATA[20] = (float)2.0;
       REAL_DATA[21] = (float)2.1;
       REAL_DATA[22] = (float)2.2;

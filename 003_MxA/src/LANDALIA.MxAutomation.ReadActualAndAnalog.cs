@@ -51,7 +51,7 @@ namespace MxA
             this.ERRORID = 0;
             // Only groups 1 to 5 are accepted. The check has to come before any use of
             // KRC_AXISGROUPREFARR, which is indexed by this value.
-            if (this.AXISGROUPIDX < (short)1 || this.AXISGROUPIDX > (short)5)
+            if (this.AXISGROUPIDX < 1 || this.AXISGROUPIDX > 5)
             {
                 // On this path DONE and the axis outputs are not touched, so they keep whatever
                 // they held in the last valid cycle.
@@ -62,9 +62,9 @@ namespace MxA
             {
                 this.MXA_EXECUTECOMMAND_1.AXISGROUPIDX = this.AXISGROUPIDX;
                 this.MXA_EXECUTECOMMAND_1.EXECUTE = this.EXECUTECMD;
-                this.MXA_EXECUTECOMMAND_1.CMDID = (short)25;
-                this.MXA_EXECUTECOMMAND_1.BUFFERMODE = (short)0;
-                this.MXA_EXECUTECOMMAND_1.COMMANDSIZE = (short)1;
+                this.MXA_EXECUTECOMMAND_1.CMDID = 25;
+                this.MXA_EXECUTECOMMAND_1.BUFFERMODE = 0;
+                this.MXA_EXECUTECOMMAND_1.COMMANDSIZE = 1;
                 // The command is set for direct execution only, never queued, and is not run while
                 // the group ignores initialisation.
                 this.MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = true;
@@ -77,18 +77,18 @@ namespace MxA
                 {
                     // The return array is 1-based. Slots 1 to 6 hold the robot axes and slots 7 to
                     // 12 hold the external axes E1 to E6.
-                    this.A1 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[1]);
-                    this.A2 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[2]);
-                    this.A3 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[3]);
-                    this.A4 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[4]);
-                    this.A5 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[5]);
-                    this.A6 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[6]);
-                    this.E1 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[7]);
-                    this.E2 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[8]);
-                    this.E3 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[9]);
-                    this.E4 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[10]);
-                    this.E5 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[11]);
-                    this.E6 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[12]);
+                    this.A1 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[1]);
+                    this.A2 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[2]);
+                    this.A3 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[3]);
+                    this.A4 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[4]);
+                    this.A5 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[5]);
+                    this.A6 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[6]);
+                    this.E1 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[7]);
+                    this.E2 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[8]);
+                    this.E3 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[9]);
+                    this.E4 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[10]);
+                    this.E5 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[11]);
+                    this.E6 = GLOBAL.REAL_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[12]);
                 }
                 this.DONE = this.MXA_EXECUTECOMMAND_1.DONE;
                 this.ERRORID = this.MXA_EXECUTECOMMAND_1.ERRORID;
@@ -152,7 +152,7 @@ namespace MxA
         {
             // With an out-of-range index only VALID drops. All the pose fields keep their last
             // values.
-            if (this.AXISGROUPIDX < (short)1 || this.AXISGROUPIDX > (short)5)
+            if (this.AXISGROUPIDX < 1 || this.AXISGROUPIDX > 5)
             {
                 this.VALID = false;
             }
@@ -160,21 +160,21 @@ namespace MxA
             {
                 // The pose fields are copied even when VALID ends up false, so callers should
                 // check VALID before using them.
-                this.POSITION = GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.POSACT;
-                this.X = (float)GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.POSACT.X;
-                this.Y = (float)GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.POSACT.Y;
-                this.Z = (float)GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.POSACT.Z;
-                this.A = (float)GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.POSACT.A;
-                this.B = (float)GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.POSACT.B;
-                this.C = (float)GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.POSACT.C;
-                this.STATUS = GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.POSACT.STATUS;
-                this.TURN = GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.POSACT.TURN;
-                this.TOOL = GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.TOOLACT;
-                this.BASE = GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.BASEACT;
-                this.IPOMODE = GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.IPOMODEACT;
+                this.POSITION = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.POSACT;
+                this.X = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.POSACT.X;
+                this.Y = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.POSACT.Y;
+                this.Z = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.POSACT.Z;
+                this.A = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.POSACT.A;
+                this.B = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.POSACT.B;
+                this.C = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.POSACT.C;
+                this.STATUS = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.POSACT.STATUS;
+                this.TURN = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.POSACT.TURN;
+                this.TOOL = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.TOOLACT;
+                this.BASE = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.BASEACT;
+                this.IPOMODE = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.IPOMODEACT;
                 // The position counts as valid only when the controller marks it valid and the
                 // group is both initialised and online.
-                this.VALID = GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.POSACTVALID && GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].INITIALIZED && GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].ONLINE;
+                this.VALID = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.POSACTVALID && GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].INITIALIZED && GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].ONLINE;
             }
         }
     }
@@ -189,7 +189,7 @@ namespace MxA
 
         public void OnCycle()
         {
-            if (this.AXISGROUPIDX < (short)1 || this.AXISGROUPIDX > (short)5)
+            if (this.AXISGROUPIDX < 1 || this.AXISGROUPIDX > 5)
             {
                 this.VALID = false;
             }
@@ -197,8 +197,8 @@ namespace MxA
             {
                 // VALUE is refreshed whenever the index is in range. VALID alone tells you whether
                 // the group is initialised and online.
-                this.VALUE = (float)GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].KRCSTATE.VELACT;
-                this.VALID = GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].INITIALIZED && GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].ONLINE;
+                this.VALUE = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.VELACT;
+                this.VALID = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].INITIALIZED && GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].ONLINE;
             }
         }
     }
@@ -229,7 +229,7 @@ namespace MxA
         {
             this.ORDERID = 0;
             this.ERRORID = 0;
-            if (this.AXISGROUPIDX < (short)1 || this.AXISGROUPIDX > (short)5)
+            if (this.AXISGROUPIDX < 1 || this.AXISGROUPIDX > 5)
             {
                 this.ERRORID = 506;
                 this.ERROR = true;
@@ -238,9 +238,9 @@ namespace MxA
             {
                 this.MXA_EXECUTECOMMAND_1.AXISGROUPIDX = this.AXISGROUPIDX;
                 this.MXA_EXECUTECOMMAND_1.EXECUTE = this.EXECUTECMD;
-                this.MXA_EXECUTECOMMAND_1.CMDID = (short)11;
-                this.MXA_EXECUTECOMMAND_1.BUFFERMODE = (short)0;
-                this.MXA_EXECUTECOMMAND_1.COMMANDSIZE = (short)1;
+                this.MXA_EXECUTECOMMAND_1.CMDID = 11;
+                this.MXA_EXECUTECOMMAND_1.BUFFERMODE = 0;
+                this.MXA_EXECUTECOMMAND_1.COMMANDSIZE = 1;
                 this.MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = true;
                 this.MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = false;
                 this.MXA_EXECUTECOMMAND_1.IGNOREINIT = false;
@@ -250,13 +250,13 @@ namespace MxA
                 // same cycle.
                 if (this.MXA_EXECUTECOMMAND_1.WRITECMDPAR)
                 {
-                    GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].COMMAND.CMDPARINT[1] = GLOBAL.INT_TO_DINT(this.NUMBER);
+                    GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].COMMAND.CMDPARINT[1] = GLOBAL.INT_TO_DINT(this.NUMBER);
                 }
                 // VALUE changes only when return data is flagged. Between reads it keeps the
                 // previous reading.
                 if (this.MXA_EXECUTECOMMAND_1.READCMDDATARET)
                 {
-                    this.VALUE = (float)GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[1];
+                    this.VALUE = (float)GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[1];
                 }
                 this.DONE = this.MXA_EXECUTECOMMAND_1.DONE;
                 this.ERRORID = this.MXA_EXECUTECOMMAND_1.ERRORID;
@@ -292,7 +292,7 @@ namespace MxA
         {
             this.ORDERID = 0;
             this.ERRORID = 0;
-            if (this.AXISGROUPIDX < (short)1 || this.AXISGROUPIDX > (short)5)
+            if (this.AXISGROUPIDX < 1 || this.AXISGROUPIDX > 5)
             {
                 this.ERRORID = 506;
                 this.ERROR = true;
@@ -301,9 +301,9 @@ namespace MxA
             {
                 this.MXA_EXECUTECOMMAND_1.AXISGROUPIDX = this.AXISGROUPIDX;
                 this.MXA_EXECUTECOMMAND_1.EXECUTE = this.EXECUTECMD;
-                this.MXA_EXECUTECOMMAND_1.CMDID = (short)12;
-                this.MXA_EXECUTECOMMAND_1.BUFFERMODE = (short)0;
-                this.MXA_EXECUTECOMMAND_1.COMMANDSIZE = (short)1;
+                this.MXA_EXECUTECOMMAND_1.CMDID = 12;
+                this.MXA_EXECUTECOMMAND_1.BUFFERMODE = 0;
+                this.MXA_EXECUTECOMMAND_1.COMMANDSIZE = 1;
                 this.MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = true;
                 this.MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = false;
                 this.MXA_EXECUTECOMMAND_1.IGNOREINIT = false;
@@ -312,11 +312,11 @@ namespace MxA
                 // executor requests parameters.
                 if (this.MXA_EXECUTECOMMAND_1.WRITECMDPAR)
                 {
-                    GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].COMMAND.CMDPARINT[1] = GLOBAL.INT_TO_DINT(this.NUMBER);
+                    GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].COMMAND.CMDPARINT[1] = GLOBAL.INT_TO_DINT(this.NUMBER);
                 }
                 if (this.MXA_EXECUTECOMMAND_1.READCMDDATARET)
                 {
-                    this.VALUE = (float)GLOBAL.KRC_AXISGROUPREFARR[(int)this.AXISGROUPIDX].CMDSTATE.CMDDATARETURN[1];
+                    this.VALUE = (float)GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].CMDSTATE.CMDDATARETURN[1];
                 }
                 this.DONE = this.MXA_EXECUTECOMMAND_1.DONE;
                 this.ERRORID = this.MXA_EXECUTECOMMAND_1.ERRORID;

@@ -45,14 +45,14 @@ namespace MxA
             
             MXA_EXECUTECOMMAND_1.AXISGROUPIDX = AXISGROUPIDX;
             MXA_EXECUTECOMMAND_1.EXECUTE = EXECUTECMD;
-            MXA_EXECUTECOMMAND_1.CMDID = (short)40;
-            MXA_EXECUTECOMMAND_1.BUFFERMODE = (short)0;
-            MXA_EXECUTECOMMAND_1.COMMANDSIZE = (short)1;
+            MXA_EXECUTECOMMAND_1.CMDID = 40;
+            MXA_EXECUTECOMMAND_1.BUFFERMODE = 0;
+            MXA_EXECUTECOMMAND_1.COMMANDSIZE = 1;
             // Both direct and queued execution are enabled, so this query can run without waiting
             // behind queued motion.
-            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = (bool)true;
-            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = (bool)true;
-            MXA_EXECUTECOMMAND_1.IGNOREINIT = (bool)false;
+            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = true;
+            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = true;
+            MXA_EXECUTECOMMAND_1.IGNOREINIT = false;
             MXA_EXECUTECOMMAND_1.OnCycle();
             // Parameters are written into the shared command slot only in the cycle the executor
             // requests them, so other blocks on the same axis group are not overwritten at other
@@ -79,7 +79,7 @@ namespace MxA
             ABORTED = MXA_EXECUTECOMMAND_1.ABORTED;
             ERRORID = MXA_EXECUTECOMMAND_1.ERRORID;
             // The error flag follows the executor's error id. Zero means no error.
-            ERROR = (bool)(ERRORID != (short)0);
+            ERROR = ERRORID != 0;
             ORDERID = MXA_EXECUTECOMMAND_1.ORDERID;
         }
     }
@@ -133,14 +133,14 @@ namespace MxA
             
             MXA_EXECUTECOMMAND_1.AXISGROUPIDX = AXISGROUPIDX;
             MXA_EXECUTECOMMAND_1.EXECUTE = EXECUTECMD;
-            MXA_EXECUTECOMMAND_1.CMDID = (short)41;
+            MXA_EXECUTECOMMAND_1.CMDID = 41;
             MXA_EXECUTECOMMAND_1.BUFFERMODE = BUFFERMODE;
-            MXA_EXECUTECOMMAND_1.COMMANDSIZE = (short)1;
+            MXA_EXECUTECOMMAND_1.COMMANDSIZE = 1;
             // Direct execution is disabled, so tracking changes stay ordered with queued motion
             // commands.
-            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = (bool)false;
-            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = (bool)true;
-            MXA_EXECUTECOMMAND_1.IGNOREINIT = (bool)false;
+            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = false;
+            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = true;
+            MXA_EXECUTECOMMAND_1.IGNOREINIT = false;
             MXA_EXECUTECOMMAND_1.OnCycle();
             if (MXA_EXECUTECOMMAND_1.WRITECMDPAR)
             {
@@ -167,7 +167,7 @@ namespace MxA
             DONE = MXA_EXECUTECOMMAND_1.DONE;
             ABORTED = MXA_EXECUTECOMMAND_1.ABORTED;
             ERRORID = MXA_EXECUTECOMMAND_1.ERRORID;
-            ERROR = (bool)(ERRORID != (short)0);
+            ERROR = ERRORID != 0;
             ORDERID = MXA_EXECUTECOMMAND_1.ORDERID;
         }
     }
@@ -208,12 +208,12 @@ namespace MxA
             
             MXA_EXECUTECOMMAND_1.AXISGROUPIDX = AXISGROUPIDX;
             MXA_EXECUTECOMMAND_1.EXECUTE = EXECUTECMD;
-            MXA_EXECUTECOMMAND_1.CMDID = (short)42;
+            MXA_EXECUTECOMMAND_1.CMDID = 42;
             MXA_EXECUTECOMMAND_1.BUFFERMODE = BUFFERMODE;
-            MXA_EXECUTECOMMAND_1.COMMANDSIZE = (short)1;
-            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = (bool)false;
-            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = (bool)true;
-            MXA_EXECUTECOMMAND_1.IGNOREINIT = (bool)false;
+            MXA_EXECUTECOMMAND_1.COMMANDSIZE = 1;
+            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = false;
+            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = true;
+            MXA_EXECUTECOMMAND_1.IGNOREINIT = false;
             MXA_EXECUTECOMMAND_1.OnCycle();
             if (MXA_EXECUTECOMMAND_1.WRITECMDPAR)
             {
@@ -224,7 +224,7 @@ namespace MxA
             DONE = MXA_EXECUTECOMMAND_1.DONE;
             ABORTED = MXA_EXECUTECOMMAND_1.ABORTED;
             ERRORID = MXA_EXECUTECOMMAND_1.ERRORID;
-            ERROR = (bool)(ERRORID != (short)0);
+            ERROR = ERRORID != 0;
             ORDERID = MXA_EXECUTECOMMAND_1.ORDERID;
         }
     }
@@ -264,11 +264,11 @@ namespace MxA
             
             MXA_EXECUTECOMMAND_1.AXISGROUPIDX = AXISGROUPIDX;
             MXA_EXECUTECOMMAND_1.EXECUTE = EXECUTECMD;
-            MXA_EXECUTECOMMAND_1.CMDID = (short)43;
-            MXA_EXECUTECOMMAND_1.BUFFERMODE = (short)0;
-            MXA_EXECUTECOMMAND_1.COMMANDSIZE = (short)1;
-            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = (bool)true;
-            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = (bool)true;
+            MXA_EXECUTECOMMAND_1.CMDID = 43;
+            MXA_EXECUTECOMMAND_1.BUFFERMODE = 0;
+            MXA_EXECUTECOMMAND_1.COMMANDSIZE = 1;
+            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = true;
+            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = true;
             MXA_EXECUTECOMMAND_1.OnCycle();
             if (MXA_EXECUTECOMMAND_1.WRITECMDPAR)
             {
@@ -283,7 +283,7 @@ namespace MxA
             DONE = MXA_EXECUTECOMMAND_1.DONE;
             ABORTED = MXA_EXECUTECOMMAND_1.ABORTED;
             ERRORID = MXA_EXECUTECOMMAND_1.ERRORID;
-            ERROR = (bool)(ERRORID != (short)0);
+            ERROR = ERRORID != 0;
             ORDERID = MXA_EXECUTECOMMAND_1.ORDERID;
         }
     }
@@ -322,12 +322,12 @@ namespace MxA
             
             MXA_EXECUTECOMMAND_1.AXISGROUPIDX = AXISGROUPIDX;
             MXA_EXECUTECOMMAND_1.EXECUTE = EXECUTECMD;
-            MXA_EXECUTECOMMAND_1.CMDID = (short)7;
+            MXA_EXECUTECOMMAND_1.CMDID = 7;
             MXA_EXECUTECOMMAND_1.BUFFERMODE = BUFFERMODE;
-            MXA_EXECUTECOMMAND_1.COMMANDSIZE = (short)1;
-            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = (bool)false;
-            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = (bool)true;
-            MXA_EXECUTECOMMAND_1.IGNOREINIT = (bool)false;
+            MXA_EXECUTECOMMAND_1.COMMANDSIZE = 1;
+            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = false;
+            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = true;
+            MXA_EXECUTECOMMAND_1.IGNOREINIT = false;
             MXA_EXECUTECOMMAND_1.OnCycle();
             if (MXA_EXECUTECOMMAND_1.WRITECMDPAR)
             {
@@ -337,7 +337,7 @@ namespace MxA
             DONE = MXA_EXECUTECOMMAND_1.DONE;
             ABORTED = MXA_EXECUTECOMMAND_1.ABORTED;
             ERRORID = MXA_EXECUTECOMMAND_1.ERRORID;
-            ERROR = (bool)(ERRORID != (short)0);
+            ERROR = ERRORID != 0;
             ORDERID = MXA_EXECUTECOMMAND_1.ORDERID;
         }
     }
@@ -380,12 +380,12 @@ namespace MxA
             
             MXA_EXECUTECOMMAND_1.AXISGROUPIDX = AXISGROUPIDX;
             MXA_EXECUTECOMMAND_1.EXECUTE = EXECUTECMD;
-            MXA_EXECUTECOMMAND_1.CMDID = (short)5;
+            MXA_EXECUTECOMMAND_1.CMDID = 5;
             MXA_EXECUTECOMMAND_1.BUFFERMODE = BUFFERMODE;
-            MXA_EXECUTECOMMAND_1.COMMANDSIZE = (short)1;
-            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = (bool)false;
-            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = (bool)true;
-            MXA_EXECUTECOMMAND_1.IGNOREINIT = (bool)false;
+            MXA_EXECUTECOMMAND_1.COMMANDSIZE = 1;
+            MXA_EXECUTECOMMAND_1.ENABLEDIRECTEXE = false;
+            MXA_EXECUTECOMMAND_1.ENABLEQUEUEEXE = true;
+            MXA_EXECUTECOMMAND_1.IGNOREINIT = false;
             MXA_EXECUTECOMMAND_1.OnCycle();
             if (MXA_EXECUTECOMMAND_1.WRITECMDPAR)
             {
@@ -400,7 +400,7 @@ namespace MxA
             DONE = MXA_EXECUTECOMMAND_1.DONE;
             ABORTED = MXA_EXECUTECOMMAND_1.ABORTED;
             ERRORID = MXA_EXECUTECOMMAND_1.ERRORID;
-            ERROR = (bool)(ERRORID != (short)0);
+            ERROR = ERRORID != 0;
             ORDERID = MXA_EXECUTECOMMAND_1.ORDERID;
         }
     }
@@ -469,13 +469,13 @@ namespace MxA
             GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCCONTROL.SHOWTRACE = SHOWTRACE;
             // A value of zero or less leaves the shared heartbeat timeout unchanged. Only a
             // positive value overrides it.
-            if (MAXSUBMITCYCLE > (short)0)
+            if (MAXSUBMITCYCLE > 0)
             {
                 GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].HEARTBEATTO = MAXSUBMITCYCLE;
             }
             // The outputs count as meaningful only when the axis group is both initialized and
             // online.
-            VALID = (bool)(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].INITIALIZED && GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].ONLINE);
+            VALID = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].INITIALIZED && GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].ONLINE;
             QUEUECOUNT = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.QUEUECOUNT;
             POSACTVALID = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.POSACTVALID;
             BRAKEACTIVE = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].KRCSTATE.BRAKEACTIVE;
@@ -496,7 +496,7 @@ namespace MxA
             // The timer input drops for one cycle after Q goes true, which restarts it. This makes
             // the timer fire once per second while the axis group is online, and never while it is
             // offline.
-            TON_1SEC.IN = (bool)(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].ONLINE && !TON_1SEC.Q);
+            TON_1SEC.IN = GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].ONLINE && !TON_1SEC.Q;
             TON_1SEC.PT = GLOBAL.MKTIME(1, 0, 1, 0, 0, 0);// TIME#1S;
             TON_1SEC.OnCycle();
             CYCLCNT++;
@@ -531,10 +531,10 @@ namespace MxA
                 HBCYCDIFF1000 = HBCYCDIFF;
                 PCOSHBCYCDIFF1000 = PCOSHBCYCDIFF;
                 CYCLCNT1000 = CYCLCNT;
-                if (HBCYCDIFF > (short)0)
+                if (HBCYCDIFF > 0)
                 {
                     // Integer division truncates. Example: 1000 / 3 gives 333.
-                    SUBMITCYC_ACT = (short)((short)1000 / HBCYCDIFF);
+                    SUBMITCYC_ACT = (short)(1000 / HBCYCDIFF);
                 }
                 else
                 {
@@ -544,13 +544,13 @@ namespace MxA
                 }
                 // A minimum of zero means "not yet seeded". It is seeded with the configured
                 // heartbeat timeout, so the first real measurement below it replaces it.
-                if (SUBMITCYC_MIN == (short)0)
+                if (SUBMITCYC_MIN == 0)
                 {
                     SUBMITCYC_MIN = GLOBAL.DINT_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].HEARTBEATTO);
                 }
                 // Only positive readings may lower the minimum, so the -1 marker never becomes the
                 // minimum.
-                if (SUBMITCYC_ACT < SUBMITCYC_MIN && SUBMITCYC_ACT > (short)0)
+                if (SUBMITCYC_ACT < SUBMITCYC_MIN && SUBMITCYC_ACT > 0)
                 {
                     SUBMITCYC_MIN = SUBMITCYC_ACT;
                 }
@@ -558,7 +558,7 @@ namespace MxA
                 {
                     SUBMITCYC_MAX = SUBMITCYC_ACT;
                 }
-                if (PCOSHBCYCDIFF > (int)0)
+                if (PCOSHBCYCDIFF > 0)
                 {
                     PROCONOSCYC_ACT = GLOBAL.DINT_TO_INT(GLOBAL.REAL_TO_DINT(1000/ PCOSHBCYCDIFF + 0.5f));
                 }
@@ -566,11 +566,11 @@ namespace MxA
                 {
                     PROCONOSCYC_ACT = -1;
                 }
-                if (PROCONOSCYC_MIN == (short)0)
+                if (PROCONOSCYC_MIN == 0)
                 {
                     PROCONOSCYC_MIN = GLOBAL.DINT_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].HEARTBEATTO);
                 }
-                if (PROCONOSCYC_ACT < PROCONOSCYC_MIN && PROCONOSCYC_ACT > (short)0)
+                if (PROCONOSCYC_ACT < PROCONOSCYC_MIN && PROCONOSCYC_ACT > 0)
                 {
                     PROCONOSCYC_MIN = PROCONOSCYC_ACT;
                 }
@@ -583,8 +583,8 @@ namespace MxA
                 SECSUM++;
                 // Total elapsed milliseconds since the averages were last reset, one second per
                 // timer pulse. Example: after 10 pulses this is 10000.
-                AVG_DURATION = ((int)SECSUM * (int)1000);
-                if (HBSUM > (int)0)
+                AVG_DURATION = (SECSUM * 1000);
+                if (HBSUM > 0)
                 {
                     // Average cycle time equals total milliseconds over total heartbeat steps.
                     // Example: 10000 ms and 1250 steps give 8.
@@ -594,7 +594,7 @@ namespace MxA
                 {
                     SUBMITCYC_AVG = -1;
                 }
-                if (PCOSHBSUM > (int)0)
+                if (PCOSHBSUM > 0)
                 {
                     PROCONOSCYC_AVG = GLOBAL.DINT_TO_INT(AVG_DURATION / PCOSHBSUM);
                 }
@@ -605,19 +605,19 @@ namespace MxA
                 // The running sums and minimums restart after more than 3600 seconds. They also
                 // restart when the elapsed milliseconds fall below a step count, because in that
                 // case the average would come out below 1 ms.
-                if (SECSUM > (int)3600 || AVG_DURATION < HBSUM || AVG_DURATION < PCOSHBSUM)
+                if (SECSUM > 3600 || AVG_DURATION < HBSUM || AVG_DURATION < PCOSHBSUM)
                 {
-                    HBSUM = (int)0;
-                    PCOSHBSUM = (int)0;
-                    SECSUM = (int)0;
-                    PROCONOSCYC_MIN = (short)0;
-                    SUBMITCYC_MIN = (short)0;
+                    HBSUM = 0;
+                    PCOSHBSUM = 0;
+                    SECSUM = 0;
+                    PROCONOSCYC_MIN = 0;
+                    SUBMITCYC_MIN = 0;
                 }
                 // The per-second counters clear only on the timer pulse, so each pulse sees
                 // exactly one second's worth of steps.
-                CYCLCNT = (int)0;
-                HBCYCDIFF = (short)0;
-                PCOSHBCYCDIFF = (int)0;
+                CYCLCNT = 0;
+                HBCYCDIFF = 0;
+                PCOSHBCYCDIFF = 0;
             }
             // While offline, every cycle figure is forced back to its "no data" value and the
             // minimums return to the timeout. The next online period then starts from a clean
@@ -628,7 +628,7 @@ namespace MxA
                 SUBMITCYC_MIN = GLOBAL.DINT_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].HEARTBEATTO);
                 SUBMITCYC_MAX = -1;
                 SUBMITCYC_AVG = -1;
-                AVG_DURATION = (int)0;
+                AVG_DURATION = 0;
                 PROCONOSCYC_ACT = -1;
                 PROCONOSCYC_MIN = GLOBAL.DINT_TO_INT(GLOBAL.KRC_AXISGROUPREFARR[AXISGROUPIDX].HEARTBEATTO);
                 PROCONOSCYC_MAX = -1;

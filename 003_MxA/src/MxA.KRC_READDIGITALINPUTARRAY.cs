@@ -101,7 +101,7 @@ namespace MxA
         }
 
         //Call KRCINTERFACE method
-        MXA_EXECUTECOMMAND_1.AXISGROUPIDX = (short) AXISGROUPIDX;
+        MXA_EXECUTECOMMAND_1.AXISGROUPIDX = AXISGROUPIDX;
         MXA_EXECUTECOMMAND_1.EXECUTE = EXECUTECMD;
         // Command id 38 selects this read request at the controller.
         MXA_EXECUTECOMMAND_1.CMDID = 38;
