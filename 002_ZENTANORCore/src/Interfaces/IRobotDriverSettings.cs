@@ -43,13 +43,13 @@ namespace ZENTANOR.Core.Interfaces
                         // The emitted container takes the item list itself, not a copy.
                         newSettings.Add(new SettingsContainer
                         {
-                            ReferenceItem = (ISettingsItem)tabContainer.ReferenceItem.Clone(),
+                            ReferenceItem = tabContainer.ReferenceItem.Clone(),
                             Items = tabContainer.Items
                         });
                     }
                     tabContainer = new SettingsContainer
                     {
-                        ReferenceItem = (ISettingsItem)item.Clone(),
+                        ReferenceItem = item.Clone(),
                         IsOpen = true,
                         Items = new List<ISettingsItem>()
                     };
@@ -61,7 +61,7 @@ namespace ZENTANOR.Core.Interfaces
                     case SettingsType.StartGroup:
                         groupContainer = new SettingsContainer
                         {
-                            ReferenceItem = (ISettingsItem)item.Clone(),
+                            ReferenceItem = item.Clone(),
                             IsOpen = true,
                             Items = new List<ISettingsItem>()
                         };
@@ -69,7 +69,7 @@ namespace ZENTANOR.Core.Interfaces
                     case SettingsType.EndGroup:
                         tabContainer.Items.Add(new SettingsContainer
                         {
-                            ReferenceItem = (ISettingsItem)groupContainer.ReferenceItem.Clone(),
+                            ReferenceItem = groupContainer.ReferenceItem.Clone(),
                             Items = groupContainer.Items
                         });
 
@@ -77,18 +77,18 @@ namespace ZENTANOR.Core.Interfaces
                         // the tab.
                         groupContainer = new SettingsContainer
                         {
-                            ReferenceItem = (ISettingsItem)item.Clone(),
+                            ReferenceItem = item.Clone(),
                             IsOpen = false,
                         };
                         break;
                     default:
                         if (groupContainer.IsOpen)
                         {
-                            groupContainer.Items.Add((ISettingsItem)item.Clone());
+                            groupContainer.Items.Add(item.Clone());
                         }
                         else
                         {
-                            tabContainer.Items.Add((ISettingsItem)item.Clone());
+                            tabContainer.Items.Add(item.Clone());
                         }
                         break;
                 }
@@ -99,7 +99,7 @@ namespace ZENTANOR.Core.Interfaces
             {
                 newSettings.Add(new SettingsContainer
                 {
-                    ReferenceItem = (ISettingsItem)tabContainer.ReferenceItem.Clone(),
+                    ReferenceItem = tabContainer.ReferenceItem.Clone(),
                     Items = tabContainer.Items
                 });
             }

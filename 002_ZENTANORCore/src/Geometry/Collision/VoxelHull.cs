@@ -165,7 +165,7 @@ namespace ZENTANOR.Core.Geometry.Collision
             }
             // The clipped range is replaced by the tight bounds of the voxels actually kept. If
             // none are kept, Min stays at int.MaxValue and Max at 0.
-            Min = new Vec3Int((uint)int.MaxValue);
+            Min = new Vec3Int(int.MaxValue);
             Max = new Vec3Int(0u);
             foreach (var v in SurfaceVoxels) { MinMaxVoxelRegion(v); }
             foreach (var v in NewSurfaceVoxels) { MinMaxVoxelRegion(v); }

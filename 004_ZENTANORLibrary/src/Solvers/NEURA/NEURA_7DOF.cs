@@ -387,7 +387,7 @@ namespace ZENTANOR.Library.Solvers.NEURA
             CoordinateSystem tr0Positioner = CoordinateSystem.WorldXY; // A1 frame
             for (int i = 0; i < 7; i++)
             {
-                float computeRadian = ((float)target.AxisValues[i] * (float)Math.PI / 180);
+                float computeRadian = (target.AxisValues[i] * (float)Math.PI / 180);
                 Transform transform = Transform.Rotation(computeRadian, cs[i].Normal, cs[i].Origin);
 
                 // Joint i moves only the downstream joint frames i+1..6, the flange frame, and

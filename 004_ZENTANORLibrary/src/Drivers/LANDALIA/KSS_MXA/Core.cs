@@ -931,7 +931,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA.KSS_MXA
                     foreach (var LIN in commandGroup.CPMotions)
                     {
                         if (walkCts.IsCancellationRequested) break;
-                        var linCommand = LINtoMXA((LIN)LIN, commandGroup as CPMotionGroup);
+                        var linCommand = LINtoMXA((LIN)LIN, commandGroup);
                         EnqueueCommand(linCommand);
                     }
                     break;
