@@ -98,7 +98,7 @@ namespace ZENTANOR.GH2.Components.Utilities
                         Core.Commands.Motion.LIN motion = (Core.Commands.Motion.LIN)motions.CPMotions[0];
                         // The LIN is also round-tripped, so the prepended motion keeps its own
                         // target and shares no state with the original first motion.
-                        LINMotion motionGRPC = (LINMotion)ToGRPCConverter.ToGRPC(motion);
+                        LINMotion motionGRPC = ToGRPCConverter.ToGRPC(motion);
                         var transform = FromGRPCConverter.FromGRPC(motionGRPC);
                         CartesianTarget target = transform.Target;
                         // Only the normal direction of the target frame is used, and the
@@ -161,7 +161,7 @@ namespace ZENTANOR.GH2.Components.Utilities
                     {
                         //Get LIN motion and check normal of coordinate system
                         Core.Commands.Motion.LIN motion = (Core.Commands.Motion.LIN)motions.CPMotions[motions.CPMotions.Length - 1];
-                        LINMotion motionGRPC = (LINMotion)ToGRPCConverter.ToGRPC(motion);
+                        LINMotion motionGRPC = ToGRPCConverter.ToGRPC(motion);
                         var transform = FromGRPCConverter.FromGRPC(motionGRPC);
                         CartesianTarget target = transform.Target;
                         System.Numerics.Vector3 normal = new Core.Geometry.CoordinateSystem(target.Position.Matrix).Normal;

@@ -97,7 +97,7 @@ namespace ZENTANOR.GH2.Components.Utilities
                         Core.Commands.Motion.LIN motion = (Core.Commands.Motion.LIN)motions.CPMotions[0];
                         // The LIN is round-tripped so that the new safe-plane motion is a separate
                         // object from the first motion.
-                        LINMotion motionGRPC = (LINMotion)ToGRPCConverter.ToGRPC(motion);
+                        LINMotion motionGRPC = ToGRPCConverter.ToGRPC(motion);
                         var transform = FromGRPCConverter.FromGRPC(motionGRPC);
                         CartesianTarget target = transform.Target;
                         var origin = new Core.Geometry.CoordinateSystem(target.Position.Matrix);
@@ -152,7 +152,7 @@ namespace ZENTANOR.GH2.Components.Utilities
                     {
                         //Get LIN motion and its origin
                         Core.Commands.Motion.LIN motion = (Core.Commands.Motion.LIN)motions.CPMotions[motions.CPMotions.Length - 1];
-                        LINMotion motionGRPC = (LINMotion)ToGRPCConverter.ToGRPC(motion);
+                        LINMotion motionGRPC = ToGRPCConverter.ToGRPC(motion);
                         var transform = FromGRPCConverter.FromGRPC(motionGRPC);
                         CartesianTarget target = transform.Target;
                         var origin = new Core.Geometry.CoordinateSystem(target.Position.Matrix);
