@@ -436,15 +436,15 @@ public class Methods
             // A snapshot is taken before the true branch. Both branches then start from the same
             // inherited state. After the IfElse, the state left by the false branch carries on,
             // and tools from both branches remain in toolDictionary.
-            string previousTool2 = previousTool;
-            var bufferedBases2 = new List<Base>(bufferedBases);
-            var bufferedCpSpeed2 = new List<float>(bufferedCpSpeed);
-            var bufferedPtpSpeed2 = new List<float>(bufferedPtpSpeed);
-            var previousExternalAxisValues2 = new List<float>(previousExternalAxisValues);
+            string savedPreviousTool = previousTool;
+            var savedBufferedBases = new List<Base>(bufferedBases);
+            var savedBufferedCpSpeed = new List<float>(bufferedCpSpeed);
+            var savedBufferedPtpSpeed = new List<float>(bufferedPtpSpeed);
+            var savedPreviousExternalAxisValues = new List<float>(previousExternalAxisValues);
 
             // The redundancy box is copied as well, because the true branch writes into element 0
             // in place. Without the copy, its value would leak into the false branch.
-            var previousRedundancyValue2 = new List<float>(previousRedundancyValue);
+            var savedPreviousRedundancyValue = new List<float>(previousRedundancyValue);
 
 
             //Execute true case, then check false case with previous values
@@ -452,14 +452,14 @@ public class Methods
                 ref previousExternalAxisValues, ref toolDictionary, ref previousRedundancyValue, axisOffset);
 
             // Restore the previous values from backup variables
-            previousTool = previousTool2;
+            previousTool = savedPreviousTool;
             // The copies are assigned back through ref parameters, so the caller's variables now
             // point to these lists rather than the originals.
-            bufferedBases = bufferedBases2;
-            bufferedCpSpeed = bufferedCpSpeed2;
-            bufferedPtpSpeed = bufferedPtpSpeed2;
-            previousExternalAxisValues = previousExternalAxisValues2;
-            previousRedundancyValue = previousRedundancyValue2;
+            bufferedBases = savedBufferedBases;
+            bufferedCpSpeed = savedBufferedCpSpeed;
+            bufferedPtpSpeed = savedBufferedPtpSpeed;
+            previousExternalAxisValues = savedPreviousExternalAxisValues;
+            previousRedundancyValue = savedPreviousRedundancyValue;
 
 
             // Handle false case
