@@ -2611,6 +2611,25 @@ namespace ZENTANOR.GH.Components.Abstract
             return cmdHash;
         }
 
+        /// <summary>
+        /// The Mass-Customization change key: order-dependent over each branch's size and its non-null
+        /// commands, so moving commands between branches changes it. Hashes 5 then 7 in one branch give
+        /// ((0*31+2)*23+5)*23+7 = 1180, and 7 then 5 give 1224. Overflow wraps in the default unchecked
+        /// context.
+        /// </summary>
+        protected static int ComputeBranchedCommandHash(Grasshopper.Kernel.Data.GH_Structure<ZENTANOR.GH.Params.Command> tree)
+        {
+            int cmdHash = 0;
+            foreach (var branch in tree.Branches)
+            {
+                cmdHash = cmdHash * 31 + branch.Count;
+                foreach (var cmd in branch)
+                    if (cmd != null && cmd.Value != null)
+                        cmdHash = cmdHash * 23 + cmd.Hash;
+            }
+            return cmdHash;
+        }
+
         protected void ShowRealtimeWithoutCommands(bool run, bool livePose)
         {
             UpdateToolpath(null);

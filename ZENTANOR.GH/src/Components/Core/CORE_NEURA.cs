@@ -152,11 +152,7 @@ public class Core_NEURA : Abstract.Core
         // Mass-Customization is enabled.
         if (massCustomization && commandsInput.Branches.Count > 0)
         {
-            int totalHash = 0;
-            // The hash depends on order and on each branch's size, and null commands are skipped.
-            // Hashes 5 then 7 in one branch give 0*31+2=2, then 2*23+5=51, then 51*23+7=1180.
-            // Integer overflow wraps silently, since C# arithmetic is unchecked by default.
-            foreach (var branch in commandsInput.Branches) { totalHash = totalHash * 31 + branch.Count; foreach (var cmd in branch) if (cmd?.Value is not null) totalHash = totalHash * 23 + cmd.Hash; }
+            int totalHash = ComputeBranchedCommandHash(commandsInput);
 
             // The same commands and unchanged settings mean only the slider can have moved. In
             // that case the server is asked for a new robot state rather than re-simulating every

@@ -163,20 +163,7 @@ namespace ZENTANOR.GH.Components.Core
             //**********MASS-CUSTOMIZATION BRANCH*****************
             if (massCustomization && cmdsTree.Branches.Count > 0)
             {
-                // Order-dependent hash over each branch's size and its non-null commands; for
-                // hashes 5 then 7 in one branch it gives ((0*31+2)*23+5)*23+7 = 1180, and moving
-                // commands between branches changes it. Unchecked int arithmetic wraps on overflow.
-                var cmdHash = 0;
-                foreach (var branch in cmdsTree.Branches)
-                {
-                    cmdHash = (cmdHash * 31) + branch.Count;
-                    foreach (var cmd in branch)
-                    {
-                        if (cmd == null || cmd.Value == null)
-                            continue;
-                        cmdHash = (cmdHash * 23) + cmd.Hash;
-                    }
-                }
+                var cmdHash = ComputeBranchedCommandHash(cmdsTree);
 
                 // freshSettings also forces a full rerun when only the settings changed.
                 if (cmdHash != cmdHashBuffer || freshSettings)

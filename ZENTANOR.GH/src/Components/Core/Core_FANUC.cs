@@ -191,18 +191,7 @@ namespace ZENTANOR.GH.Components.Core
 
             if (massCustomization && cmdsTree.Branches.Count > 0)
             {
-                // This is an order-sensitive rolling hash over non-null commands; integer overflow
-                // simply wraps. Each branch's size is folded in before its commands, so hashes 5 and
-                // 7 in one branch give ((0*31+2)*23+5)*23+7 = 1180, the order 7 then 5 gives 1224,
-                // and moving commands between branches changes the hash.
-                var cmdHash = 0;
-                foreach (var branch in cmdsTree.Branches)
-                {
-                    cmdHash = cmdHash * 31 + branch.Count;
-                    foreach (var f in branch)
-                        if (f != null && f.Value != null)
-                            cmdHash = cmdHash * 23 + f.Hash;
-                }
+                var cmdHash = ComputeBranchedCommandHash(cmdsTree);
 
                 // freshSettings forces a full resimulation after a settings change even when the
                 // commands are unchanged.

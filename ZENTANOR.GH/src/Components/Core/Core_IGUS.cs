@@ -177,17 +177,7 @@ namespace ZENTANOR.GH.Components.Core
 
             if (massCustomization && cmdsTree.Branches.Count > 0)
             {
-                // This is an order-sensitive rolling hash of each branch's size and its non-null
-                // commands, with wraparound on overflow. For example, 5 then 7 in one branch gives
-                // 1180. Moving commands between branches changes it.
-                var cmdHash = 0;
-                foreach (var branch in cmdsTree.Branches)
-                {
-                    cmdHash = cmdHash * 31 + branch.Count;
-                    foreach (var f in branch)
-                        if (f != null && f.Value != null)
-                            cmdHash = cmdHash * 23 + f.Hash;
-                }
+                var cmdHash = ComputeBranchedCommandHash(cmdsTree);
 
                 if (cmdHash != cmdHashBuffer || freshSettings)
                 {

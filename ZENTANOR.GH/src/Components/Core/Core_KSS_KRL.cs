@@ -156,9 +156,7 @@ namespace ZENTANOR.GH.Components.Core
             //When disabled (default), the existing single-path behavior is used unchanged.
             if (massCustomization && cmdsTree.Branches.Count > 0)
             {
-                // Hash folds each branch size and every non-null command in branch order; it may
-                // wrap on overflow, and moving commands between branches changes it.
-                int cmdHash = 0; foreach (var br in cmdsTree.Branches) { cmdHash = cmdHash * 31 + br.Count; foreach (var cmd in br) { if (cmd != null && cmd.Value != null) cmdHash = cmdHash * 23 + cmd.Hash; } }
+                int cmdHash = ComputeBranchedCommandHash(cmdsTree);
 
                 if (cmdHash != cmdHashBuffer || freshSettings)
                 {

@@ -240,20 +240,7 @@ public class Core_LANDALIA_Sunrise : Abstract.Core
 
         if (massCustomization && commands.Branches.Count > 0)
         {
-            // Order-dependent hash over each branch's size and its commands: with hashes 5 then 7
-            // in one branch the result is ((0*31+2)*23+5)*23+7 = 1180, while 7 then 5 gives 1224,
-            // and moving commands between branches changes it. Null commands are skipped but
-            // counted in the branch size. unchecked lets the value wrap on overflow.
-            var cmdHash = 0;
-            foreach (var branch in commands.Branches)
-            {
-                cmdHash = unchecked((cmdHash * 31) + branch.Count);
-                foreach (var cmd in branch)
-                {
-                    if (cmd is not null && cmd.Value is not null)
-                        cmdHash = unchecked((cmdHash * 23) + cmd.Hash);
-                }
-            }
+            var cmdHash = ComputeBranchedCommandHash(commands);
 
             if (cmdHash != cmdHashBuffer || this.freshSettings)
             {

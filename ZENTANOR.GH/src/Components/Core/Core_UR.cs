@@ -114,17 +114,7 @@ namespace ZENTANOR.GH.Components.Core
       // ── Mass-customisation branch ───────────────────────────────────────────
       if (massCustomization && cmdsTree.Branches.Count > 0)
       {
-        // The hash folds each branch's size, then its non-null command hashes in order with factor
-        // 23, so regrouping or reordering commands changes it. For example, hashes 5 then 7 in one
-        // branch give ((0*31+2)*23+5)*23+7 = 1180. Overflow wraps silently, which is harmless for
-        // a change check.
-        int cmdHash = 0;
-        foreach (var branch in cmdsTree.Branches)
-        {
-          cmdHash = cmdHash * 31 + branch.Count;
-          foreach (var cmd in branch)
-            if (cmd?.Value != null) cmdHash = cmdHash * 23 + cmd.Hash;
-        }
+        int cmdHash = ComputeBranchedCommandHash(cmdsTree);
         // A setting change must force a re-run even when the command hash is unchanged, so
         // freshSettings is checked alongside the hash.
         if (cmdHash == cmdHashBuffer && !freshSettings)

@@ -1050,6 +1050,26 @@ namespace ZENTANOR.GH2.Components.Abstract
             return hash;
         }
 
+        /// <summary>
+        /// The Mass-Customization change key: the identity hashes of each branch's non-null commands
+        /// in order, then a branch boundary. The same command objects in the same branches give the
+        /// same key; rebuilt commands give a new one even when their contents are equal, and so does
+        /// regrouping the same commands. Overflow wraps.
+        /// </summary>
+        protected static int ComputeBranchedIdentityHash(ICommand?[][] branches)
+        {
+            int hash = 0;
+            for (int b = 0; b < branches.Length; b++)
+            {
+                foreach (var cmd in branches[b] ?? [])
+                {
+                    if (cmd != null) hash = unchecked(hash * 23 + System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(cmd));
+                }
+                hash = unchecked(hash * 31 + b + 1);
+            }
+            return hash;
+        }
+
         protected void ShowRealtimeWithoutCommands(bool run, bool livePose = false)
         {
             UpdateToolpath(null);

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Grasshopper2.Components;
 using Grasshopper2.Data;
 using Grasshopper2.Parameters;
@@ -181,20 +180,7 @@ namespace ZENTANOR.GH2.Components.Core
             {
                 // --- MASS CUSTOMIZATION MODE: process each branch separately ---
                 cmdTree.ToArrays(out ICommand?[][] branches);
-                int hash = 0;
-                for (int b = 0; b < branches.Length; b++)
-                {
-                    foreach (var cmd in branches[b] ?? [])
-                    {
-                        if (cmd == null) continue;
-                        // Identity hash, so the same command objects in the same branches give the
-                        // same key and rebuilt command objects give a new one even when their
-                        // contents are equal. Null entries are skipped, so they never change the hash.
-                        hash = hash * 23 + RuntimeHelpers.GetHashCode(cmd);
-                    }
-                    // Branch boundary, so regrouping the same commands gives a new key.
-                    hash = hash * 31 + b + 1;
-                }
+                int hash = ComputeBranchedIdentityHash(branches);
                 // The branch loop only runs again when the command identities change or a settings
                 // override has just arrived; otherwise only the slider is updated.
                 if (hash != cmdHashBuffer || freshSettings)

@@ -16,7 +16,6 @@ using ZENTANOR.GH2.Static;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace ZENTANOR.GH2.Components.Core
 {
@@ -170,21 +169,7 @@ namespace ZENTANOR.GH2.Components.Core
                 // program.
                 zentanorCommands.ToArrays(out ICommand[][] commandGroups);
 
-                int customizationHash = 0;
-                for (int g = 0; g < commandGroups.Length; g++)
-                {
-                    foreach (var cmd in commandGroups[g])
-                    {
-                        if (cmd is null) continue;
-                        // Identity hashes mean the same command objects give the same hash, but
-                        // rebuilt, equal commands still count as a change. For example, with two
-                        // commands of hashes 5 and 7 the result is (0*23+5)*23+7 = 122. unchecked
-                        // lets it wrap on overflow.
-                        customizationHash = unchecked(customizationHash * 23 + RuntimeHelpers.GetHashCode(cmd));
-                    }
-                    // Group boundary, so regrouping the same commands gives a new hash.
-                    customizationHash = unchecked(customizationHash * 31 + g + 1);
-                }
+                int customizationHash = ComputeBranchedIdentityHash(commandGroups);
 
                 if (customizationHash != cmdHashBuffer || freshSettings)
                 {

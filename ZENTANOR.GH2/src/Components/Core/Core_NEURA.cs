@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Grasshopper2;
 using Grasshopper2.Components;
 using Grasshopper2.UI;
@@ -163,19 +162,7 @@ namespace ZENTANOR.GH2.Components.Core
             if (massCustomization && commandTree != null && commandTree.PathCount > 1)
             {
                 commandTree.ToArrays(out var branches);
-                int multiHash = 0;
-                for (int b = 0; b < branches.Length; b++)
-                {
-                    foreach (var c in branches[b])
-                    {
-                        if (c is null) continue;
-                        // The hash uses reference identity, so only new command instances trigger a
-                        // rerun; overflow wraps. Two commands h1 and h2 give h1 * 23 + h2.
-                        unchecked { multiHash = multiHash * 23 + RuntimeHelpers.GetHashCode(c); }
-                    }
-                    // Branch boundary, so regrouping the same commands gives a new hash.
-                    unchecked { multiHash = multiHash * 31 + b + 1; }
-                }
+                int multiHash = ComputeBranchedIdentityHash(branches);
 
                 if (multiHash != cmdHashBuffer || freshSettings)
                 {

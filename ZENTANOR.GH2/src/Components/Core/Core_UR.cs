@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Eto.Drawing;
 using Grasshopper2.Components;
 using Grasshopper2.Data;
@@ -152,20 +151,7 @@ public sealed class Core_UR : ZENTANOR.GH2.Components.Abstract.Core
         if (massCustomization && inputCommandTree is not null && inputCommandTree.PathCount > 1)
         {
             inputCommandTree.ToArrays(out var cmdArrays);
-            var hashBuffer = 0;
-            for (var d = 0; d < cmdArrays.Length; d++)
-            {
-                foreach (var cmd in cmdArrays[d])
-                {
-                    if (cmd is null) continue;
-                    // Hashes object identity, not content, in a ×23 rolling hash; new command
-                    // instances with equal values still trigger a rerun, and edits to a command
-                    // in place are not detected.
-                    hashBuffer = (hashBuffer * 23) + RuntimeHelpers.GetHashCode(cmd);
-                }
-                // Division boundary, so regrouping the same commands gives a new hash.
-                hashBuffer = (hashBuffer * 31) + d + 1;
-            }
+            var hashBuffer = ComputeBranchedIdentityHash(cmdArrays);
 
             if (!(hashBuffer == cmdHashBuffer & !freshSettings))
             {
