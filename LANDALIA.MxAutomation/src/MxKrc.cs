@@ -90,9 +90,6 @@ namespace MxA
         public short IN_VAL_1TO8;
         public bool ABORTACTIVE;
 
-        /// <summary>
-        /// ABORTACTIVE is not copied, so the target keeps its previous value for it.
-        /// </summary>
         public void CopyFrom(MXA_KRC_STATE rhs)
         {
             POSACT.CopyFrom(rhs.POSACT);
@@ -120,6 +117,7 @@ namespace MxA
             TOUCHUP = rhs.TOUCHUP;
             TOUCHUP_INDEX = rhs.TOUCHUP_INDEX;
             IN_VAL_1TO8 = rhs.IN_VAL_1TO8;
+            ABORTACTIVE = rhs.ABORTACTIVE;
         }
     }
 
