@@ -245,8 +245,8 @@ namespace ZENTANOR.GH.Components.Core
                 actualRuntimeMessage = null;
 
                 var robotTask = new ZENTANOR.Core.Commands.Task();
-                // The task type follows Run as written: true gives Simulation, false gives
-                // Realtime.
+                // With Run true the program is sent only after a valid simulation; with Run false
+                // it is still generated, and the Run variable keeps the driver from starting it.
                 if (run)
                     robotTask.TaskType = TaskType.ExecuteOnSimulationSuccessTask;
                 else

@@ -508,7 +508,7 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
                 SimulationResult result = null;
                 if (task.TaskType == TaskType.ExecuteOnSimulationSuccessTask || task.TaskType == TaskType.SimulateTask || task.TaskType == TaskType.SimulateAndExecuteTask)
                 {
-                    // Motion, Both and Num tasks are simulated. A command-only task gets an empty
+                    // The three simulating task types are simulated. ExecuteTask gets an empty
                     // result and skips the solver.
                     simResult = await solver.SimulateTask(task, SolverSettings);
                     result = SimulationDataContainer.ToSimulationResult(simResult, AxisOffset);
@@ -532,7 +532,8 @@ namespace ZENTANOR.Library.Drivers.LANDALIA
                 // rebinds the list to its own generator's warnings.
                 this.CodeGenerationWarnings = new List<string>();
 
-                // Command and Num tasks always emit KRL; motion tasks only when the simulation is valid.
+                // ExecuteTask and SimulateAndExecuteTask always emit KRL, ExecuteOnSimulationSuccessTask
+                // only when the simulation is valid, SimulateTask never.
                 switch (task.TaskType)
                 {
 
